@@ -1,0 +1,2565 @@
+namespace ComponentPro.Net.SecureShell {
+
+    using System;
+    using System.Collections;
+    using System.Diagnostics;
+    using System.Globalization;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Security.Cryptography;
+    using System.Text;
+    using System.Threading;
+
+    using ComponentPro.Diagnostics;
+    using ComponentPro.Net;
+    using ComponentPro.Security.Authentication;
+
+    internal class c_QHA : c_AA {
+
+        #region Constants
+
+        /// <summary>
+        /// Port assigned to SSH by IANA, 22.
+        /// </summary>
+        public const int c_TNQ = 22;
+
+        internal const string c_SS = "SshSession";
+
+        // Numbers lower than SSH_MAX_BANNER_LEN (32768 bytes) MUST NOT be used for MAX_PACKET_SIZE
+        private const int InitialReceiveBufferSize = 32 * 1024;
+
+        // must not exceed UINT32 MAX
+        private const int MaxPacketSize = 1024 * 1024;
+
+        // size of the send buffer, also the base of automatically chosen forwarding ports
+        private const int SendBufferSize = 50000;
+
+        #endregion
+
+        // wait start tick
+        private int _waitStart;
+
+        // unencrypted channel
+        private c_Y _socket;
+
+        // stores the queried host name
+        private string _hostName;
+
+        // SSH session host key fingerprint
+        private SecureShellFingerprint _fingerprint;
+
+        // session id - computed by the first key exchange of the session
+        private byte[] _sessionId;
+
+        // holds session options
+        private c_FHA _options;
+
+        // receive buffer position
+        private int _receivedLength;
+
+        // holds the most recently used channel
+        private c_XGA _activeChannel;
+
+        // session state
+        private c_HHA _state;
+
+        // client state flags
+        private bool _authenticated, _sending, _authenticating, _serviceAccepted;
+
+        // contains error that occurred while sending a packet
+        private Exception _sendError;
+
+        // sent by client
+        private byte[] _clientIdentification;
+
+        // sent by server
+        private byte[] _serverIdentificationBytes;
+
+        // sent by server
+        private string _serverIdentification;
+
+        // set for OpenSSH servers
+        private bool _isOpenSsh;
+
+        // set for Sun_SSH_1*, OpenSSH_3*
+        private bool _isLegacyServer;
+
+        // starting point for automatically chosen forwarding ports
+        private int _nextForwardPort;
+
+        private TransportFactory _transportFactory;
+
+        #region Events
+
+        /// <summary>
+        /// Occurs when the banner message is received.
+        /// </summary>
+        public event BannerEventHandler Banner;
+
+        /// <summary>
+        /// Occurs when the server is being authenticated via public key.
+        /// </summary>
+        public event HostKeyVerifyingEventHandler HostKeyVerifying;
+
+        /// <summary>
+        /// Occurs when a authentication request is received from the server.
+        /// </summary>
+        public event SshAuthenticationRequestEventHandler AuthenticationRequest;
+
+        /// <summary>
+        /// Occurs when a password change request is received from the server.
+        /// </summary>
+        public event PasswordChangeRequestEventHandler PasswordChangeRequest;
+
+        #endregion
+
+        #region Private Fields
+
+        /// <summary>
+        /// Receive timeout.
+        /// </summary>
+        private int _timeout = 60000;
+
+        /// <summary>
+        /// Encoding in use.
+        /// </summary>
+        private Encoding _encoding = Encoding.UTF8;
+
+        /// <summary>
+        /// Holds SSH session parameters.
+        /// </summary>
+        private c_PHA _parameters = new c_PHA();
+
+        /// <summary>
+        /// Holds SSH algorithms in use.
+        /// </summary>
+        private c_ZGA _algorithms = c_ZGA.c_A2D;
+
+        /// <summary>
+        /// Holds input (decryption) channel object.
+        /// </summary>
+        private c_AI _inbound = new c_BI();
+
+        /// <summary>
+        /// Holds outbound (encryption) channel object.
+        /// </summary>
+        private c_AI _outbound = new c_BI();
+
+        /// <summary>
+        /// Reusable buffer for sending.
+        /// </summary>
+        private readonly byte[] _sendBuffer = new byte[SendBufferSize];
+
+        /// <summary>
+        /// Buffer passed to the receive methods.
+        /// </summary>
+        private byte[] _receiveBuffer = new byte[InitialReceiveBufferSize];
+
+        /// <summary>
+        /// Reusable buffer for packet composition.
+        /// </summary>
+        private readonly c_WGA _packetWriter;
+
+        /// <summary>
+        /// Channel hash.
+        /// </summary>
+        private readonly Hashtable _channels = new Hashtable();
+
+        // for accessing internal state in a thread-safe manner
+        private readonly object _syncRoot = new object();
+
+        /// <summary>
+        /// Queue of packets waiting to be sent.
+        /// </summary>
+        private readonly Queue _sendQueue = new Queue();
+
+        /// <summary>
+        /// Queue of authentication packets received.
+        /// </summary>
+        private readonly Queue _authenticationQueue = new Queue();
+
+        /// <summary>
+        /// Queue of transport layer packets received.
+        /// </summary>
+        private readonly Queue _transportQueue = new Queue();
+
+        /// <summary>
+        /// Queue of requests.
+        /// </summary>
+        private readonly Queue _requestQueue = new Queue();
+
+        /// <summary>
+        /// Holds port => channel request queue mapping.
+        /// </summary>
+        private readonly Hashtable _forwardingQueues = new Hashtable();
+
+        // held by the thread that receives packets
+        private object _receiveLock = new object();
+
+        internal object c_F3D { get { return _syncRoot; } } // synchronization root
+
+        /// <summary>
+        /// Gets or sets the length of time until a receive call will time out.
+        /// The value is specified in milliseconds. Value -1 means infinite.
+        /// </summary>
+        public int c_SXB {
+            get { return _timeout == Int32.MaxValue ? -1 : _timeout; }
+            set {
+                if (value < -1) {
+                    throw new ArgumentOutOfRangeException( "value", value, "Argument is out of range of valid values.");
+                } else if (value < 1) {
+                    _timeout = Int32.MaxValue;
+                } else if (value < 1000) {
+                    _timeout = 1000;
+                } else {
+                    _timeout = value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Holds underlaying non-encrypted stream.
+        /// </summary>
+        public c_Y c_WYB { get { return _socket; } }
+
+        /// <summary>
+        /// Gets or sets the encoding that should be used to encode command and server responses.
+        /// </summary>
+        public Encoding c_R1B {
+            get { return _encoding; }
+            set {
+                if (value == null) {
+                    throw new ArgumentNullException( "value");
+                }
+                if (_encoding == value ) {
+                    return;
+                }
+                _encoding = value;
+            }
+        }
+
+        /// <summary>
+        /// Gets the IPEndPoint to which this object is connected.
+        /// </summary>
+        public EndPoint c_WXB { get { return _socket.c_WXB; } }
+        
+        /// <summary>
+        /// Gets the EndPoint to which this object connection is bound.
+        /// </summary>
+        public EndPoint c_VXB { get { return _socket.c_VXB; } }
+        
+        /// <summary>
+        /// Gets or Sets whether the object has semi-permanent connection to the resource.
+        /// </summary>
+        public bool c_UXB { get { return _socket.c_UXB; } }
+
+        /// <summary>
+        /// Gets the value that indicates whether the session is authenticated.
+        /// </summary>
+        public bool c_VNQ { get { return _authenticated; } }
+
+        /// <summary>
+        /// Gets or sets session parameters.
+        /// </summary>
+        public c_PHA c_EYC {
+            get { return _parameters; }
+            set {
+                if (_parameters.c_O5D) {
+                    throw new InvalidOperationException( "Cannot change parameters that are being used for a session.");
+                }
+                if (value == null) {
+                    value = new c_PHA();
+                }
+                if (value.c_O5D) { // read only?
+                    _parameters = value.c_SAC();
+                } else { // no
+                    _parameters = value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets options for this session.
+        /// </summary>
+        public c_FHA c_Y7A {
+            get { return _options; }
+            set { _options = value; }
+        }
+
+        /// <summary>
+        /// Gets information about algorithms used in the current session.
+        /// </summary>
+        public c_ZGA c_Z6A { get { return _algorithms; } }
+
+        /// <summary>
+        /// Gets session host key fingerprint.
+        /// </summary>
+        public SecureShellFingerprint c_WNQ { get { return _fingerprint; } }
+
+        /// <summary>
+        /// Gets the state of this connection.
+        /// </summary>
+        public c_HHA c_MB { get { return _state; } }
+
+        /// <summary>
+        /// Gets string identifying the server.
+        /// </summary>
+        public string c_XNQ { get { return _serverIdentification; } }
+
+        #endregion
+        #region Derived members
+
+        private bool IsAffectedFSecure() {
+            if (_serverIdentification == null) {
+                return false;
+            }
+            if (_serverIdentification.IndexOf( "-2.") < 0) {
+                return false;
+            }
+            if (_serverIdentification.IndexOf( "F-SECURE") < 0) {
+                return false;
+            }
+            if (_serverIdentification.IndexOf( "-2.0.") >= 0) {
+                return true;
+            }
+            if (_serverIdentification.IndexOf( "-2.1 ") >= 0) {
+                return true;
+            }
+            if (_serverIdentification.IndexOf( "-2.1.0") >= 0) {
+                return true;
+            }
+            if (_serverIdentification.IndexOf( "-2.2.0") >= 0) {
+                return true;
+            }
+            if (_serverIdentification.IndexOf( "-2.3.0") >= 0) {
+                return true;
+            }
+            // 3.0.1 uses HMAC-MD5 - OK
+            return false;
+        }
+
+        #endregion
+        #region Basic event handling members
+
+        internal void c_D0D( TraceEventType eventType, string message, byte[] data, int offset, int count) {
+            XTrace.WriteLine( null, this, eventType, base.c_HYB, message, "SecureShell", data, offset, count);
+        }
+
+        internal void c_D0D( TraceEventType eventType, string message) {
+            XTrace.WriteLine( null, this, eventType, base.c_HYB, message, "SSH");
+        }
+
+        internal void c_D0D( TraceEventType eventType, string format, params object[] args) {
+            XTrace.WriteLine( null, this, eventType, base.c_HYB, String.Format( format, args), "SSH");
+        }
+
+        internal void c_VIE( Exception error) {
+            c_D0D( TraceEventType.Error, error.ToString());
+        }
+
+        #endregion
+
+        // must be public
+        public c_QHA() : this((c_Y) null) {
+            // CTOR
+        }
+
+        public c_QHA( Socket socket) : this((c_Y) new c_MA( socket)) {
+            // CTOR
+        }
+
+        public c_QHA( c_Y socket) {
+            if (socket != null) {
+                _socket = socket;
+
+                // session state depending on stream state
+                if (_socket.c_QWB() == c_V.Connected) {
+                    _state = c_HHA.Connected;
+                }
+            }
+
+            _hostName = null;
+            
+            _packetWriter = new c_WGA( Encoding.UTF8);
+
+        } //constructor
+
+        #region SSH protocol methods
+
+        /// <summary>
+        /// Gets a value indicating whether there is some data to be read. Note that error
+        /// may occur nonetheless as session may have terminated.
+        /// </summary>
+        internal bool c_C0D { get { return _receivedLength > 0; } }
+
+        /// <summary>
+        /// Receives enough bytes to make at least count bytes available.
+        /// </summary>
+        private bool Receive( int count) {
+            if (_receivedLength >= count) {
+                return true;
+            }
+
+            if (_state == c_HHA.Terminated) {
+                return false;
+            }
+
+            if (count > _receiveBuffer.Length) {
+                if (count >= MaxPacketSize) {
+                    throw new SshException( c_GHA.ProtocolError,
+                        string.Format( "Received a packet that is too long - {0} bytes.", count));
+                }
+
+                // grow buffer capacity
+                int nLen = _receiveBuffer.Length;
+                while (nLen < count)
+                    nLen *= 2;
+
+                byte[] aNew = new byte[ nLen];
+                Array.Copy( _receiveBuffer, 0, aNew, 0, _receivedLength);
+                _receiveBuffer = aNew;
+            }
+
+            int nStart = Environment.TickCount;
+
+            do {
+                if (!_socket.c_RWB( 1000000, c_W.Receive)) {
+                    int nWait = Environment.TickCount - nStart;
+                    if (nWait > _timeout) {
+                        throw new SshException( SshExceptionStatus.Timeout,
+                            "The operation was not completed within the specified time limit.");
+                    }
+                    continue;
+                }
+                int nPosition = _socket.c_LXB(
+                    _receiveBuffer, _receivedLength, _receiveBuffer.Length - _receivedLength, SocketFlags.None);
+                if (nPosition == 0) {
+                    // connection closed
+
+                    // disconnect
+                    lock (_syncRoot) {
+                        _state = c_HHA.Terminated;
+                        _socket.c_AUB();
+                    }
+
+                    c_D0D( TraceEventType.Verbose, "SSH connection closed.");
+
+                    return false;
+                }
+
+                c_D0D( TraceEventType.Transfer, "Received SSH data: ", _receiveBuffer, _receivedLength, nPosition);
+
+                _receivedLength += nPosition;
+            } while (_receivedLength < count);
+
+            return true;
+        }
+
+        /// <summary>
+        /// Sends a single message.
+        /// </summary>
+        /// <param name="packet">Message to send.</param>
+        /// <param name="force">True if the message has to be sent even while keys are being exchanged.</param>
+        internal void c_OIQ(c_HG packet, bool force) {
+            bool bQueued = false;
+            while (true) {
+                lock (_syncRoot) {
+                    if (_state != c_HHA.KeyExchange && _state != c_HHA.Ready) {
+                        throw new SshException( c_GHA.ProtocolError,
+                            "Cannot perform requested operation in current session state.");
+                    }
+                    if (_state != c_HHA.KeyExchange || force) {
+                        if (!_sending) {
+                            _sending = true;
+                        } else {
+                            // another thread is sending, it will send this packet too
+                            bQueued = true;
+                            _sendQueue.Enqueue( packet);
+                        }
+                        break;
+                    }
+                }
+                // wait until the key exchange is finished
+                Thread.Sleep( 0);
+            }
+
+            if (bQueued) {
+                while (packet.c_GHQ == false) {
+                    if (_sendError != null) {
+                        throw new SshException( c_GHA.ProtocolError,
+                            "Error while sending packet.", _sendError);
+                    }
+                    Thread.Sleep( 0);
+                }
+                return;
+            }
+
+            try {
+                while (true) {
+                    try {
+                        _packetWriter.SetLength( 0);
+                        packet.c_GUB( _packetWriter);
+                        byte[] aBuf = _packetWriter.GetBuffer();
+                        byte uCode = aBuf[ 0];
+                        int nLength = (int) _packetWriter.Length;
+
+                        // authentication requests may carry a password
+                        int nTraced = uCode == (byte) c_KGA.SSH_MSG_USERAUTH_REQUEST ? 0 : nLength;
+                        c_D0D( TraceEventType.Transfer, String.Format( "-> Packet {0} ({1} bytes).",
+                            (c_KGA) uCode, nLength), aBuf, 0, nTraced);
+
+                        nLength = _outbound.c_GBQ( aBuf, nLength, _sendBuffer);
+                        _socket.c_HXB( _sendBuffer, 0, nLength, SocketFlags.None);
+
+                        // mark packet as sent
+                        packet.c_GHQ = true;
+
+                        lock (_syncRoot) {
+                            if (_sendQueue.Count == 0) {
+                                return;
+                            }
+                            packet = (c_HG) _sendQueue.Dequeue();
+                        }
+                    } catch (Exception e) {
+                        Exception aError = new SshException( c_GHA.ProtocolError,
+                            "Error while sending packet.", e);
+                        lock (_syncRoot) {
+                            _sendError = e;
+                        }
+                        c_AUB( aError);
+                        throw aError;
+                    }
+                }
+            } finally {
+                lock (_syncRoot) {
+                    _sending = false;
+                }
+            }
+        } //c_OIQ
+
+        /// <summary>
+        /// Sends a message.
+        /// </summary>
+        internal void c_OIQ( c_HG packet) {
+            c_OIQ( packet, false);
+        } //c_OIQ
+
+        /// <summary>
+        /// Receives a packet.
+        /// </summary>
+        private int ReceivePacket( out byte[] packet) {
+            // receive and decrypt packet length field
+            if (!Receive( _inbound.c_SYH)) {
+                packet = null;
+                return 0;
+            }
+            int nMacLength = _inbound.c_EBQ( _receiveBuffer);
+
+            // receive more data if needed
+            if (nMacLength > _receivedLength && !Receive( nMacLength)) {
+                throw new SshException( SshExceptionStatus.ConnectionClosed,
+                    "The session was closed by the remote connection end.");
+            }
+
+            int nLength = _inbound.c_FBQ( _receiveBuffer, out packet);
+
+            // remove packet from cache
+            _receivedLength -= nMacLength;
+            Array.Copy(_receiveBuffer, nMacLength, _receiveBuffer, 0, _receivedLength);
+
+            return nLength;
+        } //ReceivePacket
+
+        /// <summary>
+        /// Forcibly disconnects from SSH server.
+        /// </summary>
+        internal void c_AUB(Exception error) {
+            c_HHA nState = _state;
+            if (nState == c_HHA.Initial || nState == c_HHA.Terminated) {
+                return; //already disconnected
+            }
+
+            try {
+                bool bRemote = false;
+                uint uCode;
+                string sMessage;
+                if (error != null) {
+                    uCode = 2;
+                    SshException aE = error as SshException;
+                    if (aE != null) {
+                        if (!aE.c_MMQ) {
+                            // error does not require sending disconnect message
+                            return;
+                        }
+                        bRemote = aE.Remote;
+                        if (aE.Reason > 0) {
+                            uCode = (uint) aE.Reason;
+                        }
+                        sMessage = aE.Message;
+                    } else {
+                        sMessage = "Internal error.";
+                    }
+                } else {
+                    uCode = 11;
+                    sMessage = "Session closed.";
+                }
+                if (!bRemote) {
+                    try {
+                        c_EFA aC = new c_EFA( uCode, sMessage);
+                        c_OIQ( aC, true);
+                    } catch {
+                        // cannot ensure delivery
+                    }
+                }
+            } finally {
+                lock (_syncRoot) {
+                    _state = c_HHA.Terminated;
+                    _socket.c_AUB();
+                }
+            }
+        } //c_AUB
+
+        /// <summary>
+        /// Forciby closes the object.
+        /// </summary>
+        public void c_AUB() {
+            try {
+                c_AUB((Exception) null);
+            } catch (Exception e) {
+                c_VIE(e);
+                throw;
+            }
+        } //c_AUB
+
+        /// <summary>
+        /// Starts measuring the wait time.
+        /// </summary>
+        internal void c_C1D() {
+            _waitStart = Environment.TickCount;
+        } //c_C1D
+
+        /// <summary>
+        /// Determines whether the wait has taken too long.
+        /// </summary>
+        internal void c_RIE() {
+            if (_timeout <= 0) {
+                return;
+            }
+            int nWait = Environment.TickCount - _waitStart;
+            if (nWait > _timeout) {
+                throw new SshException( SshExceptionStatus.Timeout,
+                    "The operation was not completed within the specified time limit.");
+            }
+        } //c_RIE
+
+        /// <summary>
+        /// Performs key renegotiation and/or message processing.
+        /// </summary>
+        /// <param name="condition">Provides condition that must be satisfied for wait to end. The wait
+        /// continues while the method returns c_C1B. If null, only pending data is processed.
+        /// </param>
+        internal object c_D1D( c_SHA condition, params object[] args) {
+            bool bKeeper;
+            lock (_syncRoot) {
+                switch (_state) {
+                    case c_HHA.Terminated:
+                        if (_receivedLength == 0) {
+                            return null;
+                        }
+                        break;
+                    case c_HHA.KeyExchange:
+                    case c_HHA.Ready:
+                        break;
+                    default:
+                        throw new SshException( c_GHA.ProtocolError,
+                            "Cannot perform requested operation in current session state.");
+                }
+
+                // test if we are the keeper thread
+                bKeeper = Monitor.TryEnter( _receiveLock);
+            }
+
+            object aRes;
+            if (!bKeeper) {
+
+                // not proceeding as the receiving thread
+                if (condition == null) {
+                    return null;
+                }
+
+                // do until all is done - we have to force the condition re-check
+                do {
+                    aRes = condition( args);
+
+                    // we're done once the condition is fulfiled
+                    if (aRes != c_C1B) {
+                        return aRes;
+                    }
+                } while (Monitor.TryEnter( _receiveLock, 1) == false);
+            }
+
+            // we're the keeper thread
+
+            try {
+                while (true) {
+                    // got condition to end wait?
+                    if (condition != null) {
+                        aRes = condition( args);
+                        if (aRes != c_C1B) {
+                            return aRes;
+                        }
+                    } else {
+                        // nothing to receive?
+                        if (_receivedLength == 0 && !_socket.c_RWB( 1, c_W.Receive)) {
+                            return null;
+                        }
+                    }
+
+                    // received packet?
+                    byte[] aPacket;
+                    int nLength = ReceivePacket( out aPacket);
+                    if (nLength == 0) {
+                        // connection closed
+                        return null;
+                    }
+
+                    c_D0D( TraceEventType.Transfer, String.Format("<- Packet {0} ({1} bytes).",
+                        (c_KGA) aPacket[0], nLength), aPacket, 0, nLength);
+
+                    // handle key re-exchange request
+                    if (aPacket[0] == (byte) c_KGA.SSH_MSG_KEXINIT && _state != c_HHA.KeyExchange) {
+                        _state = c_HHA.KeyExchange;
+                        byte[] aKexInit = new byte[ nLength];
+                        Array.Copy( aPacket, 0, aKexInit, 0, nLength);
+                        PerformKeyExchange( aKexInit, false);
+                    } else {
+                        DispatchPacket( aPacket, 0, nLength);
+                    }
+                }
+            } catch (Exception e) {
+                c_AUB( e);
+                throw;
+            } finally {
+                lock (_syncRoot) {
+                    Monitor.Exit( _receiveLock);
+                }
+            }
+        } //c_D1D
+
+        /// <summary>
+        /// Distributes packet.
+        /// </summary>
+        private void DispatchPacket(byte[] data, int offset, int count) {
+            byte uCode = data[ offset];
+            if (uCode == 0) {
+                // undefined packets must be responded to
+                c_IFA aFl = new c_IFA(_inbound.c_NTD);
+                c_OIQ( aFl, true);
+            } else if (uCode < 50) {
+                DispatchTransportPacket( data, offset, count); //transport layer
+            } else if (uCode < 80) { //authentication
+                if (uCode == 50) {
+                    //not implemented
+                    c_IFA aFl = new c_IFA(_inbound.c_NTD);
+                    c_OIQ( aFl, true);
+                    return;
+                }
+
+                // received a authentication packet - must save for later processing
+                byte[] aDat = new byte[ count];
+                Array.Copy( data, offset, aDat, 0, count);
+                lock (_syncRoot) {
+                    if (_authenticating) {
+                        _authenticationQueue.Enqueue( aDat);
+                        return;
+                    }
+                }
+
+                // we're not checking authentication at the time, message is not expected
+                throw new SshException( c_GHA.ProtocolError,
+                    string.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.",
+                    uCode));
+
+            } else if (uCode < 90) { //channel client
+                c_KGA nCode = (c_KGA) uCode;
+                switch (nCode) {
+                    case c_KGA.SSH_MSG_GLOBAL_REQUEST: //global requests
+                        #region Global request
+
+                        c_AGA aAq = new c_AGA(data, offset, count, _encoding);
+                        if (aAq.c_XEQ == false) {
+                            break;
+                        }
+
+                        c_CGA aAs = new c_CGA();
+                        c_OIQ( aAs, true);
+                        break;
+
+                        #endregion
+                    case c_KGA.SSH_MSG_REQUEST_SUCCESS:
+                    case c_KGA.SSH_MSG_REQUEST_FAILURE: //request reply
+                        #region Request reply
+
+                        c_DHA aReq;
+                        lock (_requestQueue.SyncRoot) {
+                            if (_requestQueue.Count == 0) {
+                                throw new SshException( SshExceptionStatus.UnexpectedMessage,
+                                    String.Format( "Unexpected {0} message received.", "SSH_MSG_REQUEST_FAILURE"));
+                            }
+                            aReq = (c_DHA) _requestQueue.Dequeue();
+                        }
+
+                        try {
+                            if (nCode == c_KGA.SSH_MSG_REQUEST_SUCCESS) {
+                                c_BGA aRep = new c_BGA(
+                                    data, offset, count, _encoding, aReq.c_FJE);
+                                aReq.c_SBB( aRep);
+
+                                int nPort = 0;
+                                switch (aReq.c_FJE) {
+                                    case c_MGA.ForwardPort:
+                                        nPort = (int) (uint) aReq.c_FTD.c_FXG[ 1];
+                                        break;
+                                    case c_MGA.ForwardAnyPort:
+                                        nPort = (int) (uint) aReq.c_FXG[ 0];
+                                        break;
+                                }
+
+                                if (nPort != 0) {
+                                    lock (_forwardingQueues.SyncRoot) {
+
+                                        if (_forwardingQueues.ContainsKey( nPort)) {
+                                            throw new SshException( SshExceptionStatus.UnexpectedMessage,
+                                                String.Format( "Unexpected {0} message received.", "SSH_MSG_REQUEST_SUCCESS"));
+                                        }
+
+                                        // incoming connection requests for the port are queued here
+                                        _forwardingQueues.Add( nPort, new Queue());
+                                    }
+                                }
+                            } else {
+                                new c_CGA( data, offset, count, _encoding);
+                            }
+                        } finally {
+                            aReq.c_SBB();
+                        }
+                        break;
+
+                        #endregion
+                    default:
+                        c_IFA aFl = new c_IFA( _inbound.c_NTD);
+                        c_OIQ(aFl, true);
+                        break;
+                }
+            } else if (uCode < 128) { //channel server
+                if (uCode == 90) {
+                    c_DGA aAr = new c_DGA( data, offset, count, _encoding);
+
+                    // connection request
+                    if (aAr.c_MAA == "forwarded-tcpip") {
+
+                        // find the queue
+                        int nPort = (int) (uint) aAr.c_FXG[ 1];
+                        Queue aQueue;
+                        lock (_forwardingQueues.SyncRoot) {
+                            aQueue = _forwardingQueues[ nPort] as Queue;
+                        }
+
+                        // enqueue the packet if there is a port
+                        if (aQueue != null) {
+                            lock (aQueue.SyncRoot) {
+                                aQueue.Enqueue( aAr);
+                            }
+                            return;
+                        }
+                    }
+
+                    // closed port
+                    c_EGA aAt = new c_EGA( aAr.c_FFQ, 1, "Not supported.");
+                    c_OIQ( aAt, true);
+                    return;
+                }
+
+                if (count < 5) {
+                    throw new SshException(
+                        c_GHA.ProtocolError, String.Format(
+                        CultureInfo.InvariantCulture, "Unsupported packet {0}.", uCode));
+                }
+
+                // channel id
+                uint uChannel = c_NGA.c_LLE( data, offset + 1);
+
+                // lookup the channel
+                c_XGA aXn = _channels[ uChannel] as c_XGA;
+                if (aXn == null) {
+
+                    // packet 101 from OpenSSH is ignored
+                    if (data[ offset] == 101 && _isOpenSsh) {
+                        c_D0D( TraceEventType.Verbose, "Ignoring packet 101.");
+                        return;
+                    }
+
+                    // packets for the most recently used channel are still accepted
+                    if (_activeChannel != null && _activeChannel.c_DFQ == uChannel
+                        && data[ offset] == (byte) c_KGA.SSH_MSG_CHANNEL_EXTENDED_DATA) {
+                        aXn = _activeChannel;
+                    } else if (_activeChannel != null && data[ offset] == (byte) c_KGA.SSH_MSG_CHANNEL_REQUEST) {
+                        aXn = _activeChannel;
+                    } else {
+                        throw new SshException( c_GHA.ProtocolError,
+                            "Packet for non-existent channel received.");
+                    }
+                }
+                aXn.c_HIQ( data, offset, count);
+
+            } else {
+                throw new SshException(
+                    c_GHA.ProtocolError, String.Format(
+                    CultureInfo.InvariantCulture, "Unsupported packet {0}.", uCode));
+            }
+        } //DispatchPacket
+
+        /// <summary>
+        /// Distributes transport layer packet.
+        /// </summary>
+        private void DispatchTransportPacket(byte[] data, int offset, int count) {
+            byte uCode = data[ offset];
+            switch (uCode) {
+                case 1:
+                    c_EFA aOn = new c_EFA(data, offset, count, _encoding);
+                    string sMessage = aOn.c_KUD;
+                    if (sMessage.Length > 0) {
+                        char chUp = Char.ToUpper( sMessage[ 0], CultureInfo.InvariantCulture);
+                        sMessage = chUp + sMessage.Substring( 1);
+                        sMessage = sMessage.TrimEnd( '.');
+                    }
+                    throw new SshException( aOn.c_T3L, true, sMessage);
+
+                case 2:
+                case 4:
+                    // debug info and ignore messages
+                    return;
+
+                case 3:
+                    //service request was rejected message (server side)
+                    throw new SshException( SshExceptionStatus.OperationFailure,
+                        "Requested service is not implemented.");
+
+                case (byte) c_KGA.SSH_MSG_NEWKEYS:
+                    if (_state != c_HHA.KeyExchange) {
+                        throw new SshException( SshExceptionStatus.UnexpectedMessage,
+                            String.Format( "Unexpected {0} message received.", "SSH_MSG_NEWKEYS"));
+                    }
+
+                    lock (_inbound) {
+                        if (_inbound == null) {
+                            throw new SshException( c_GHA.ProtocolError,
+                                "Duplicate SSH_MSG_NEWKEYS received.");
+                        }
+
+                        _inbound.c_CKC();
+                        _inbound = null;
+                    }
+                    break;
+
+                case 6:
+                case (byte) c_KGA.SSH_MSG_KEXINIT:
+                    break;
+
+                default:
+                    if (data[ offset] < (byte) 30) {
+                        throw new SshException( c_GHA.ProtocolError,
+                            String.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.", data[ offset]));
+                    }
+                    break;
+            }
+
+            // hand over to the key exchange
+            byte[] aData = new byte[ count];
+            Array.Copy( data, offset, aData, 0, count);
+            lock (_syncRoot) {
+                _transportQueue.Enqueue( aData);
+            }
+        } //DispatchTransportPacket
+
+        /// <summary>
+        /// Dequeues the first packet of the given queue if there is any.
+        /// </summary>
+        private object DequeuePacket(object[] args) {
+            Queue f = (Queue) args[ 0];
+            if (_state == c_HHA.Terminated) {
+                return null;
+            }
+            byte[] aPack;
+            lock (_syncRoot) {
+                if (f.Count > 0)
+                    aPack = (byte[])f.Dequeue();
+                else
+                    aPack = null;
+            }
+            if (aPack != null) {
+                return aPack;
+            }
+            return c_C1B;
+        } //DequeuePacket
+
+        /// <summary>
+        /// Gets the first packet from the given queue.
+        /// </summary>
+        internal byte[] c_TLQ( c_IHA queueKind) {
+            Queue q;
+            if (queueKind == c_IHA.Authentication) {
+                q = _authenticationQueue;
+            } else {
+                q = _transportQueue;
+            }
+
+            c_C1D();
+
+            c_SHA aRes = new c_SHA( DequeuePacket);
+            object nResult = c_D1D( aRes, q);
+
+            if (_state == c_HHA.Terminated) {
+                throw new SshException( SshExceptionStatus.ConnectionClosed,
+                    "The session was closed by the remote connection end.");
+            }
+
+            return (byte[]) nResult;
+        } //c_TLQ
+
+        /// <summary>
+        /// Connects to SSH server.
+        /// </summary>
+        public void c_TWB( string serverName) {
+            c_TWB( serverName, c_TNQ);
+        } //c_TWB
+
+        /// <summary>
+        /// Connects to SSH server.
+        /// </summary>
+        public void c_TWB( string serverName, int serverPort) {
+            if (serverName == null) {
+                throw new ArgumentNullException( "serverName", "Hostname cannot be null.");
+            }
+            if (serverName.Trim().Length == 0) {
+                throw new ArgumentException( "Hostname cannot be empty.", "serverName");
+            }
+            if ((serverPort < 1) || (serverPort > 65535)) {
+                throw new ArgumentOutOfRangeException( "serverPort", serverPort, "Port is out of range of valid values.");
+            }
+
+            try {
+
+                lock (_syncRoot) {
+                    if (_state != c_HHA.Initial) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "The session has already been connected.");
+                    }
+                    _state = c_HHA.Connected;
+                    if (_socket == null) {
+                        _socket = new c_MA();
+                    }
+                    c_D0D( TraceEventType.Information, "Connecting to {0}:{1} using {2} {3}.", serverName, serverPort,
+                        c_SS, GetType().Assembly.GetName().Version);
+                    _socket.c_TWB( serverName, serverPort);
+                    ExchangeIdentification();
+
+                    c_FYB = serverName;
+                    c_GYB = serverPort;
+
+                    if (_hostName == null) {
+                        _hostName = serverName;
+                    }
+                }
+
+            } catch (Exception e) {
+                c_VIE( e);
+                throw;
+            }
+        } //c_TWB
+
+        /// <summary>
+        /// Connects to SSH server.
+        /// </summary>
+        public void c_TWB( EndPoint endPoint) {
+            try {
+                lock (_syncRoot) {
+                    if (_state != c_HHA.Initial) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "The session has already been connected.");
+                    }
+                    _state = c_HHA.Connected;
+                    if (_socket == null) {
+                        _socket = new c_MA();
+                    }
+                    c_D0D( TraceEventType.Information, "Connecting to {0} using {1} {2}.", endPoint.ToString(),
+                        c_SS, GetType().Assembly.GetName().Version);
+                    _socket.c_TWB( endPoint);
+                    ExchangeIdentification();
+                }
+
+            } catch (Exception e) {
+                c_VIE( e);
+                throw;
+            }
+        } //c_TWB
+
+        /// <summary>
+        /// Exchanges identification strings with the server and starts the key exchange.
+        /// </summary>
+        private void ExchangeIdentification() {
+            try {
+                _parameters = _parameters.c_T5D();
+
+                // produce client's welcome message
+                Version v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+                string sBanner = "SSH-2.0-ComponentProSSH_" + v;
+
+                _clientIdentification = _encoding.GetBytes( sBanner);
+
+                byte[] aCr = new byte[ _clientIdentification.Length + 2];
+                _clientIdentification.CopyTo( aCr, 0);
+                aCr[ aCr.Length - 2] = 13;
+                aCr[ aCr.Length - 1] = 10;
+
+                bool bSendFirst = (_options & c_FHA.WaitForServerIdentification) == 0;
+
+                // send the message now unless the server's has to come first
+                if (bSendFirst) {
+                    _socket.c_HXB( aCr, 0, aCr.Length, SocketFlags.None);
+                }
+
+                // wait for welcome message from server
+                bool bComplete = false;
+                _receivedLength = 0;
+                int nStart = Environment.TickCount;
+                int nLineCount = 0;
+                while (!bComplete) {
+                    if (!_socket.c_RWB( 1000000, c_W.Receive)) {
+                        int nWait = (Environment.TickCount - nStart);
+                        if (nWait > _timeout) {
+                            throw new SshException( SshExceptionStatus.Timeout,
+                                "Timeout exceeded while waiting for welcome message. Make sure you are " +
+                                "connecting to an SSH or SFTP server.");
+                        }
+                        continue;
+                    }
+                    int nPosition;
+                    try {
+                        nPosition = _socket.c_LXB( _receiveBuffer, _receivedLength, _receiveBuffer.Length - _receivedLength, SocketFlags.None);
+                    } catch (SocketException e) {
+
+                        // connection reset is handled as closed connection
+                        if (e.ErrorCode != 10054) {
+                            throw e;
+                        }
+                        nPosition = 0;
+                    }
+                    if (nPosition == 0) {
+                        // connection closed
+                        lock (_syncRoot) {
+                            _state = c_HHA.Terminated;
+                            _socket.c_AUB();
+                        }
+
+                        throw new SshException( SshExceptionStatus.ConnectionClosed,
+                            "The session was closed by the remote connection end. " +
+                            "Make sure you are connecting to an SSH or SFTP server.");
+                    }
+                    for (int i = 0; i < nPosition; i++) {
+                        // LF means end of line
+                        if (_receiveBuffer[ _receivedLength + i] == 0x0A) {
+                            int nLen;
+
+                            // check if CR is there
+                            if (i > 0 && _receiveBuffer[ _receivedLength + i - 1] == 0x0D) {
+                                nLen = i - 1;
+                            } else {
+                                nLen = i;
+                            }
+                            nLen += _receivedLength;
+
+                            // extract line
+                            byte[] aFil= new byte[ nLen];
+                            Array.Copy( _receiveBuffer, 0, aFil, 0, nLen);
+
+                            string sBan = _encoding.GetString( aFil, 0, aFil.Length);
+                            nPosition -= i + 1;
+
+                            // remove line from buffer
+                            Array.Copy( _receiveBuffer, _receivedLength + (i + 1), _receiveBuffer, 0, nPosition);
+                            _receivedLength = 0;
+                            i = -1;
+
+                            nLineCount++;
+
+                            // 1st line looking like an FTP greeting
+                            if (nLineCount == 1 && sBan.Length >= 4
+                                && Char.IsNumber( sBan[ 0]) && Char.IsNumber( sBan[ 1])
+                                && Char.IsNumber( sBan[ 2]) && (sBan[ 3] == ' ' || sBan[ 3] == '-')
+                                ) {
+                                throw new SshException( c_GHA.ConnectionLost,
+                                    "ComponentPro SFTP does not support FTP or FTP/SSL protocol. Use ComponentPro FTP or " +
+                                    "FTP/SSL component instead.");
+                            }
+
+                            // server banner must be in form SSH-(\d+.\d+)-text
+                            if (sBan.StartsWith( "SSH-") && sBan.Length >= 6) {
+                                bool bOk = false;
+
+                                if (sBan[ 5] == '.') {
+
+                                    // allow SSH-1.99 for backward compatibility
+                                    if (sBan.StartsWith("SSH-1.99") || (sBan[4] >= '2' && sBan[4] <= '9')) {
+                                        bOk = true;
+                                    }
+                                } else if (sBan[ 4] >= '1' && sBan[4] <= '9' && sBan[5] >= '0' && sBan[5] <= '9') {
+                                    bOk = true;
+                                }
+                                if (!bOk) {
+                                    throw new SshException( c_GHA.ProtocolVersionNotSupported,
+                                        "Unsupported protocol version.");
+                                }
+                                c_D0D( TraceEventType.Verbose, "Server is '{0}'.", sBan);
+
+                                // store welcome info
+                                _serverIdentification = sBan;
+                                _isOpenSsh = _serverIdentification.IndexOf("-OpenSSH_") >= 0;
+                                _isLegacyServer = _serverIdentification.IndexOf("Sun_SSH_1") >= 0
+                                    || _serverIdentification.IndexOf("OpenSSH_3.") >= 0;
+
+                                bComplete = true;
+                                _serverIdentificationBytes =  aFil;
+                                break;
+                            }
+                        }
+                    }
+                    _receivedLength += nPosition;
+
+                    if (_receivedLength >= _receiveBuffer.Length) {
+                        throw new SshException( c_GHA.ProtocolError,
+                            "Welcome message is too long.");
+                    }
+                } //while !bComplete
+
+                // send the message now if it was held back
+                if (!bSendFirst) {
+                    _socket.c_HXB( aCr, 0, aCr.Length, SocketFlags.None);
+                }
+
+                // progress to key exchange
+                lock (_syncRoot) {
+                    _state = c_HHA.KeyExchange;
+                }
+            } catch (Exception e) {
+                c_AUB( e);
+                throw;
+            }
+
+            PerformKeyExchange((byte[]) null, true);
+        } //ExchangeIdentification
+
+        /// <summary>
+        /// Performs key exchange.
+        /// </summary>
+        private void PerformKeyExchange( byte[] serverKexInit, bool verifyHostKey) {
+            lock (_syncRoot) {
+                switch (_state) {
+                    case c_HHA.Ready:
+                        if (serverKexInit != null) {
+                            throw new SshException( SshExceptionStatus.OperationFailure,
+                                "Cannot perform requested operation in current session state.");
+                        }
+
+                        // user initiated key renegotiation
+                        _state = c_HHA.KeyExchange;
+                        break;
+                    case c_HHA.KeyExchange:
+                        break;
+                    default:
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "Cannot perform requested operation in current session state.");
+                }
+            }
+
+            c_D0D( TraceEventType.Information, "Negotiation started.");
+
+            try {
+                // build client description and read server's
+                c_JFA aDes = new c_JFA( _parameters, _serverIdentification);
+                c_OIQ( aDes, true);
+                byte[] aServ = aDes.c_GCC( _encoding);
+
+                // if no negotiation is yet in progress, await packet from server
+                if (serverKexInit == null) {
+                    serverKexInit = c_TLQ( c_IHA.Transport);
+                }
+                c_JFA aCli = new c_JFA( serverKexInit, 0, serverKexInit.Length, _encoding);
+
+                // encryption client to server
+                SshEncryptionAlgorithm nC2SEnc;
+                int nC2SBlockSize;
+                string sC2SEncName;
+                SymmetricAlgorithm aC2SEnc = aCli.c_EDQ( aDes, out nC2SEnc, out nC2SBlockSize,
+                    out sC2SEncName);
+
+                // encryption server to client
+                SshEncryptionAlgorithm nS2CEnc;
+                int nS2CBlockSize;
+                string sS2CEncName;
+                SymmetricAlgorithm aS2CEnc = aCli.c_FDQ( aDes, out nS2CEnc, out nS2CBlockSize,
+                    out sS2CEncName);
+
+                // MAC algs
+                SshMacAlgorithm nMac1, nMac2;
+                KeyedHashAlgorithm aHash1 = aCli.c_GDQ( aDes, out nMac1);
+                KeyedHashAlgorithm aHash2 = aCli.c_IDQ( aDes, out nMac2);
+
+                // compression
+                string sCompC2s = aCli.c_JDQ( aDes);
+                string sCompS2c = aCli.c_MDQ( aDes);
+
+                // key exchange args
+                SshKeyExchangeAlgorithm nKey;
+                SshHostKeyAlgorithm nHka;
+                c_LHA aKey = aCli.c_ADQ( aDes, out nKey, out nHka);
+
+                // check
+                bool bGuilty = aC2SEnc == null || aS2CEnc == null ||
+                    aHash1 == null || aHash2 == null || aKey == null;
+
+                if (bGuilty || !aCli.c_VCQ( aDes)) {
+                    // skip the packet sent on a wrong guess
+                    if (aCli.c_UCQ) {
+                        byte[] aPac = c_TLQ( c_IHA.Transport);
+                        if (aPac[ 0] < 30) {
+                            throw new SshException( c_GHA.ProtocolError,
+                                string.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.", aPac[ 0]));
+                        }
+                    }
+                }
+
+                if (bGuilty) {
+                    throw new SshException( c_GHA.KeyExchangeFailed,
+                        "The client and the server have no common algorithms.");
+                }
+
+                // remember old input channel
+                c_AI aInboundOld = _inbound;
+
+                // relay key exchange
+                byte[] aSerFix, aHash, aHka;
+                try {
+                    aKey.c_N1D( this, _clientIdentification, _serverIdentificationBytes, aServ, serverKexInit, out aSerFix, out aHash, out aHka);
+
+                    // verify host's key
+                    _fingerprint = SecureShellFingerprint.Compute( aHka);
+                    if (verifyHostKey && HostKeyVerifying != null) {
+                        HostKeyVerifyingEventArgs e = new HostKeyVerifyingEventArgs(_fingerprint.c_E0C,
+                            _fingerprint.ToString(), _algorithms.c_CMQ.ToString().ToLower());
+                        HostKeyVerifying( this, e);
+                        if (e.Accept == false) {
+                            c_D0D( TraceEventType.Information, "Fingerprint rejected.");
+                            throw new SshException( c_GHA.KeyExchangeFailed,
+                                "The fingerprint was rejected by the client.");
+                        }
+                    }
+
+                    // compute session id if first kex on given session
+                    if (_sessionId == null) {
+                        _sessionId = (byte[]) aHash.Clone();
+                    }
+
+                    // generate keys and IVs
+                    SHA1 aShaPro = SHA1.Create();
+                    c_QGA aKeyGen = new c_QGA( aShaPro, aSerFix, aHash, _sessionId);
+                    aC2SEnc.IV = aKeyGen.c_SGQ( 'A', aC2SEnc.BlockSize / 8);
+                    aS2CEnc.IV = aKeyGen.c_SGQ( 'B', aS2CEnc.BlockSize / 8);
+                    aC2SEnc.Key = aKeyGen.c_SGQ( 'C', aC2SEnc.KeySize / 8);
+                    aS2CEnc.Key = aKeyGen.c_SGQ( 'D', aS2CEnc.KeySize / 8);
+
+                    // F-Secure SSH uses a invalid length parameter for internals - fix it
+                    if (nMac1 == SshMacAlgorithm.SHA1 && IsAffectedFSecure()) {
+                        aHash1.Key = aKeyGen.c_SGQ( 'E', 16);
+                        aHash2.Key = aKeyGen.c_SGQ( 'F', 16);
+                    } else {
+                        aHash1.Key = aKeyGen.c_SGQ( 'E', aHash1.HashSize / 8);
+                        aHash2.Key = aKeyGen.c_SGQ( 'F', aHash2.HashSize / 8);
+                    }
+
+                    // clean up
+                    aShaPro.Clear();
+
+                    // relay new key
+                    c_KFA aNeKe = new c_KFA();
+                    c_OIQ( aNeKe, true);
+
+                    if (aC2SEnc is RijndaelManaged || aS2CEnc is RijndaelManaged) {
+                        c_D0D( TraceEventType.Verbose, ".NET 3.5 not available - slow AES implementation will be used.");
+                    }
+
+                    // transform output channel
+                    _outbound.c_CKC();
+                    _outbound = new c_DI(
+                        _outbound, aHash1, aC2SEnc, sCompC2s != null);
+                    if (sCompC2s == "zlib") {
+                        _outbound.c_QNE();
+                    }
+
+                    // wait for server's new keys
+                    byte[] apServ = c_TLQ( c_IHA.Transport);
+                    new c_KFA(apServ, 0, apServ.Length, _encoding);
+
+                } catch (Exception e) {
+                    SshException aX = e as SshException;
+                    if (aX != null) {
+                        throw new SshException(
+                            aX.Reason, aX.Remote,
+                            "Key exchange failed. " + e.Message, e);
+                    }
+                    throw new SshException( c_GHA.KeyExchangeFailed,
+                        "Key exchange failed.", e);
+                }
+                // setup input decryption
+                lock (_syncRoot) {
+                    _inbound = new c_EI(
+                        aInboundOld, aHash2, aS2CEnc, sCompS2c != null);
+                    if (sCompS2c == "zlib") {
+                        _inbound.c_QNE();
+                    }
+
+                    // remember algorithms
+                    _algorithms = new c_ZGA( nMac1, nMac2, nC2SEnc, sC2SEncName,
+                        nS2CEnc, sS2CEncName, nKey, nHka, nC2SBlockSize, nS2CBlockSize,
+                        sCompC2s != null, sCompS2c != null);
+
+                    // return to ready state
+                    _state = c_HHA.Ready;
+                }
+
+                c_D0D( TraceEventType.Information, "Negotiation finished.");
+            } catch (Exception e) {
+                c_D0D( TraceEventType.Verbose, "Negotiation failed: {0}", e);
+                c_AUB(e);
+                throw;
+            }
+        } //PerformKeyExchange
+
+        public void c_N1D() {
+            bool bBegin = false;
+            lock (_syncRoot) {
+                if (_state == c_HHA.Connected) {
+                    bBegin = true;
+                } else {
+                    bBegin = false;
+                }
+            }
+
+            try {
+                if (bBegin) {
+                    ExchangeIdentification();
+                } else {
+                    PerformKeyExchange((byte[]) null, false);
+                }
+            } catch (Exception e) {
+                c_VIE(e);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Gets the next authentication packet, handling banners.
+        /// </summary>
+        private byte[] ReceiveAuthenticationPacket() {
+            while (true) {
+
+                byte[] aPac = c_TLQ( c_IHA.Authentication);
+                byte uCode = aPac[ 0];
+                switch (uCode) {
+                    case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                        c_D0D( TraceEventType.Verbose, "Authentication successful.");
+                        _inbound.c_QNE();
+                        _outbound.c_QNE();
+                        return aPac;
+                    case (byte) c_KGA.SSH_MSG_USERAUTH_BANNER: {
+                        c_TFA aBan = new c_TFA(aPac, 0, aPac.Length, _encoding);
+                        c_D0D( TraceEventType.Information, "Received banner: {0}", aBan.c_MLF);
+                        if (Banner != null) {
+                            Banner( this, new BannerEventArgs( aBan.c_MLF));
+                        }
+                    }
+                        break;
+                    default:
+                        return aPac;
+                }
+            }
+        } //ReceiveAuthenticationPacket
+
+        /// <summary>
+        /// Changes user's password.
+        /// </summary>
+        /// <param name="userName">Username whose password to change.</param>
+        /// <param name="oldPassword">Current password of the user</param>
+        /// <param name="newPassword">User's new password.</param>
+        public SshPasswordChangeResult c_LPQ(string userName, string oldPassword, string newPassword) {
+            if (userName == null) {
+                throw new ArgumentNullException( "userName");
+            }
+            if (oldPassword == null) {
+                throw new ArgumentNullException( "oldPassword");
+            }
+            if (newPassword == null) {
+                throw new ArgumentNullException( "newPassword");
+            }
+
+            try {
+                lock (_syncRoot) {
+                    if (_authenticating) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "Authentication is already in progress.");
+                    }
+                    if (_authenticated) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "Already authenticated.");
+                    }
+                    if (_state != c_HHA.Ready) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "Cannot perform requested operation in current session state.");
+                    }
+                    _authenticating = true;
+                }
+
+                try {
+                    RequestAuthenticationService();
+
+                    // send query
+                    c_OIQ( new c_SFA( "ssh-connection", userName, oldPassword, newPassword, _encoding));
+
+                    // process response
+                    byte[] aPac = ReceiveAuthenticationPacket();
+                    switch (aPac[ 0]) {
+                        case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                            _authenticated = true;
+                            return SshPasswordChangeResult.Success;
+                        case (byte) c_KGA.SSH_MSG_USERAUTH_PASSWD_CHANGEREQ:
+                            // not accepted
+                            throw new SshException( c_GHA.AuthenticationFailed,
+                                "The password was not changed because the new password was not acceptable.");
+                        case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                            c_UFA aFai = new  c_UFA(aPac, 0, aPac.Length, _encoding);
+                            if (aFai.c_HEQ) {
+                                return SshPasswordChangeResult.NotAuthenticated;
+                            }
+                            return SshPasswordChangeResult.Failure;
+                        default:
+                            throw new SshException( c_GHA.AuthenticationFailed,
+                                string.Format(CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
+                    }
+                } finally {
+                    lock (_syncRoot) {
+                        _authenticating = false;
+                    }
+                }
+            } catch (Exception e) {
+                c_VIE(e);
+                throw;
+            }
+        } //c_LPQ
+
+        /// <summary>
+        /// Authenticate user with private key.
+        /// </summary>
+        /// <param name="userName">User name to authenticate</param>
+        /// <param name="privateKey">Private key to authenticate with.</param>
+        public void c_O6B( string userName, SecureShellKey privateKey) {
+            if (userName == null) {
+                throw new ArgumentNullException( "userName");
+            }
+            if (privateKey == null) {
+                throw new ArgumentNullException( "privateKey");
+            }
+            c_O6B( userName, null, privateKey);
+        } //c_O6B
+
+        /// <summary>
+        /// Authenticate user with password.
+        /// </summary>
+        public void c_O6B( string userName, string password) {
+            if (userName == null) {
+                throw new ArgumentNullException( "userName");
+            }
+            if (password == null) {
+                throw new ArgumentNullException( "password");
+            }
+            Authenticate( userName, password, null, null);
+        } //c_O6B
+
+        /// <summary>
+        /// Authenticate user with password and/or public key.
+        /// </summary>
+        public void c_O6B( string userName, string password, SecureShellKey privateKey) {
+            if (userName == null) {
+                throw new ArgumentNullException( "userName");
+            }
+            if (password == null && privateKey == null) {
+                throw new ArgumentException(
+                    "Either private key or password must be specified.");
+            }
+            Authenticate( userName, password, privateKey, null);
+        } //c_O6B
+
+        /// <summary>
+        /// Authenticate user with single signon.
+        /// </summary>
+        public void c_O6B( c_AHA credentials) {
+            if (credentials == null) {
+                throw new ArgumentNullException( "credentials");
+            }
+            Authenticate( string.Empty, null, null, credentials);
+        } //c_O6B
+
+        /// <summary>
+        /// Requests authentication service.
+        /// </summary>
+        private void RequestAuthenticationService() {
+            if (!_serviceAccepted) {
+                c_OIQ( new c_HFA( "ssh-userauth"), false);
+
+                // then we wait for service acceptance from the server
+                byte[] aPac = c_TLQ( c_IHA.Transport);
+                new c_GFA(aPac, 0, aPac.Length, _encoding);
+                // if we're here, no exception was thrown and service was accepted
+                _serviceAccepted = true;
+            }
+        } //RequestAuthenticationService
+
+        /// <summary>
+        /// Authenticate user through gssapi-with-mic method.
+        /// </summary>
+        private void AuthenticateGssapi(string targetName, c_AHA credentials) {
+            string[] aMechs = credentials.c_UMQ();
+            c_D0D( TraceEventType.Verbose, "Trying GSSAPI authentication ({0}).",
+                string.Join( ", ", aMechs));
+
+            // send request
+            c_OIQ( new c_SFA("ssh-connection", aMechs), false);
+
+            // get response type packet
+            byte[] aPac = ReceiveAuthenticationPacket();
+            string sMech;
+            switch (aPac[ 0]) {
+                case (byte) c_KGA.SSH_MSG_USERAUTH_GSSAPI_RESPONSE:
+                    c_XFA aRes = new c_XFA(aPac, 0, aPac.Length, _encoding);
+                    sMech = aRes.c_QEQ.c_RAC;
+                    c_D0D( TraceEventType.Verbose, "Selected algorithm is {0}.", sMech);
+                    break;
+
+                case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                    new c_UFA(aPac, 0, aPac.Length, _encoding);
+                    throw new SshException( c_GHA.AuthenticationFailed,
+                        "Authentication through SSPI failed.");
+
+                default:
+                    throw new SshException( c_GHA.AuthenticationFailed,
+                        string.Format( CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
+            }
+
+            c_TA aSspi = null;
+
+            try {
+                switch (sMech) {
+                    case "1.3.6.1.4.1.311.2.2.10":
+                        aSspi = new c_TA( "NTLM",
+                            c_WA.Outbound, targetName, c_VA.Confidentiality |
+                            c_VA.Integrity, credentials.c_EYB,
+                            credentials.c_GZB, credentials.c_CU);
+                        break;
+                    case "1.2.840.113554.1.2.2":
+                        aSspi = new c_TA( "Kerberos",
+                            c_WA.Outbound, "host/" + targetName, c_VA.Confidentiality |
+                            c_VA.Integrity, credentials.c_EYB,
+                            credentials.c_GZB, credentials.c_CU);
+                        break;
+                    default:
+                        throw new SshException( c_GHA.AuthenticationFailed,
+                            "Unsupported SSPI mechanism.");
+                }
+
+                // process messages
+                byte[] aSer = null;
+                while (true) {
+
+                    // get new gssapi token and send it
+                    bool bOk = false;
+                    byte[] aTok = aSspi.c_A3B( aSer, out bOk);
+                    if (aTok.Length > 0) {
+                        c_OIQ( new c_YFA( aTok));
+                    }
+
+                    // gssapi is complete, send integrity check
+                    if (bOk) {
+
+                        // build message to integrity-check
+                        c_WGA aSec = new c_WGA(_encoding);
+                        c_HG.c_GUB( aSec, _sessionId, false);
+                        c_HG.c_GUB( aSec, (byte) c_KGA.SSH_MSG_USERAUTH_REQUEST);
+                        c_HG.c_GUB( aSec, "");
+                        c_HG.c_GUB( aSec, "ssh-connection");
+                        c_HG.c_GUB( aSec, "gssapi-with-mic");
+                        aTok = aSspi.c_J9B( aSec.ToArray());
+
+                        c_OIQ( new c_ZFA(aTok));
+                    }
+
+                    try {
+                        aPac = ReceiveAuthenticationPacket();
+                    } catch (SshException e) {
+                        // integrity check not accepted
+                        if (bOk && e.Status == SshExceptionStatus.OperationFailure) {
+                            throw new SshException( c_GHA.ConnectionLost,
+                                "Authentication through SSPI failed.");
+                        }
+                        throw;
+                    }
+
+                    // process packet
+                    switch (aPac[ 0]) {
+                        case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                            new c_UFA(aPac, 0, aPac.Length, _encoding);
+                            throw new SshException( c_GHA.AuthenticationFailed,
+                                "Authentication through SSPI failed.");
+
+                        case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                            if (bOk) {
+                                return;
+                            }
+                            throw new SshException( c_GHA.AuthenticationFailed,
+                                string.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.", aPac[ 0]));
+
+                        case (byte) c_KGA.SSH_MSG_USERAUTH_GSSAPI_TOKEN:
+                            if (bOk) {
+                                throw new SshException( c_GHA.AuthenticationFailed,
+                                    string.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.", aPac[ 0]));
+                            }
+                            c_YFA aTokPac = new c_YFA(aPac, 0, aPac.Length, _encoding);
+                            aSer = aTokPac.c_MLF;
+
+                            break;
+
+                        default:
+                            throw new SshException( c_GHA.AuthenticationFailed,
+                                string.Format( CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
+                    }
+                } //while
+            } catch (SspiException e) {
+                throw new SshException( c_GHA.AuthenticationFailed,
+                    e.Message, e);
+            } finally {
+                // clean up
+                if (aSspi != null) {
+                    aSspi.Dispose();
+                }
+            }
+        } //AuthenticateGssapi
+
+        /// <summary>
+        /// Authenticate user through simple authentication (login and password).
+        /// </summary>
+        private bool AuthenticatePassword(string userName, string password, bool publicKeyTried) {
+            while (true) {
+                c_D0D( TraceEventType.Verbose, "Trying password authentication for '{0}'.", userName);
+                c_OIQ( new c_SFA( "ssh-connection", userName, password, _encoding), false);
+
+                // receive response
+                byte[] aPac = ReceiveAuthenticationPacket();
+                switch (aPac[ 0]) {
+                    case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                        _authenticated = true;
+                        c_EYB = userName;
+                        return true;
+
+                    case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                        c_UFA aFai = new c_UFA(aPac, 0, aPac.Length, _encoding);
+                        if (aFai.c_HEQ) {
+                            // some methods OK, others didn't succeed
+                            c_D0D( TraceEventType.Verbose, "Partially successful.");
+                        }
+                        if (publicKeyTried) {
+
+                            if (aFai.c_HEQ == false) {
+                                throw new SshException( c_GHA.AuthenticationFailed,
+                                    "A supplied password or user name is incorrect.");
+                            }
+
+                            // partial success - public key has to be allowed next
+                            bool bPas = Array.IndexOf<string>( aFai.c_GEQ,
+                                "publickey") >= 0;
+                            if (bPas == false) {
+                                throw new SshException( c_GHA.AuthenticationFailed,
+                                    string.Format( CultureInfo.InvariantCulture,
+                                    "Authentication was partially successful, but server requires " +
+                                    "additional authentication with: '{0}'.",
+                                    string.Join( ",", aFai.c_GEQ)));
+                            }
+                        } else {
+
+                            if (aFai.c_HEQ) {
+                                throw new SshException( c_GHA.AuthenticationFailed,
+                                    string.Format( CultureInfo.InvariantCulture,
+                                    "Authentication was partially successful, but server requires " +
+                                    "additional authentication with: '{0}'.",
+                                    string.Join( ",", aFai.c_GEQ)));
+                            }
+
+                            if (Array.IndexOf<string>( aFai.c_GEQ, "password") < 0) {
+                                throw new SshException( c_GHA.AuthenticationFailed,
+                                    string.Format( CultureInfo.InvariantCulture,
+                                    "Authentication method not supported. Supported " +
+                                    "methods: '{0}'.", string.Join( ",", aFai.c_GEQ)));
+                            }
+                        }
+                        return false;
+
+                    case (byte) c_KGA.SSH_MSG_USERAUTH_PASSWD_CHANGEREQ:
+                        // allow the password change request
+                        _authenticating = false;
+
+                        c_OGA aPas = new c_OGA(aPac, 0, aPac.Length, _encoding);
+                        bool bNac = false;
+                        bool bRetry = false;
+                        while (true) {
+                            PasswordChangeRequestEventArgs e = new PasswordChangeRequestEventArgs(aPas.c_OGQ, aPas.c_PGQ, bNac);
+                            if (PasswordChangeRequest == null) {
+                                break;
+                            }
+                            PasswordChangeRequest( this, e);
+                            if (e.Cancel) {
+                                break;
+                            }
+
+                            SshPasswordChangeResult nRes = c_LPQ( userName, password,
+                                e.NewPassword);
+                            if (nRes == SshPasswordChangeResult.Success) {
+                                _authenticated = true;
+                                return true;
+                            }
+                            if (nRes == SshPasswordChangeResult.NotAuthenticated) {
+                                password = e.NewPassword;
+                                bRetry = true;
+                                break;
+                            }
+                            bNac = true;
+                        }
+                        if (bRetry) {
+                            continue;
+                        }
+
+                        // not handled
+                        throw new SshException( SshExceptionStatus.PasswordChangeRequired,
+                            "The user must change the password first.");
+
+                    default:
+                        throw new SshException( c_GHA.AuthenticationFailed,
+                            string.Format( CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
+                }
+            }
+        } //AuthenticatePassword
+
+        /// <summary>
+        /// Authenticate user through keyboard-interactive method.
+        /// </summary>
+        private bool AuthenticateInteractive(string userName, string password) {
+            c_D0D( TraceEventType.Verbose, "Trying interactive authentication for '{0}'.", userName);
+            c_OIQ( new c_SFA( "ssh-connection", userName, new string[0]), false);
+
+            int nNac = 0;
+            bool bEvent = false;
+            bool bPas = false;
+            while (true) {
+                // get server's request
+                byte[] aPac = ReceiveAuthenticationPacket();
+                switch (aPac[ 0]) {
+                    case (byte) c_KGA.SSH_MSG_USERAUTH_INFO_REQUEST:
+                        break;
+
+                    case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                        _authenticated = true;
+                        c_EYB = userName;
+                        return true;
+
+                    case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                        c_UFA aFai = new c_UFA(aPac, 0, aPac.Length, _encoding);
+                        if (nNac > 0) {
+                            if (Array.IndexOf<string>( aFai.c_GEQ, "keyboard-interactive") >= 0) {
+                                if (bEvent || !bPas) {
+                                    throw new SshException( c_GHA.AuthenticationFailed,
+                                        "Supplied information not accepted by the server.");
+                                }
+                                return false;
+                            }
+                            if (aFai.c_HEQ) {
+                                throw new SshException( c_GHA.AuthenticationFailed,
+                                    string.Format( CultureInfo.InvariantCulture,
+                                    "Authentication was partially successful, but server requires " +
+                                    "additional authentication with: '{0}'.",
+                                    string.Join( ",", aFai.c_GEQ)));
+                            }
+                        }
+                        throw new SshException( c_GHA.AuthenticationFailed,
+                            string.Format( CultureInfo.InvariantCulture,
+                            "Authentication method not supported. Supported " +
+                            "methods: '{0}'.", string.Join( ",", aFai.c_GEQ)));
+
+                    default:
+                        throw new SshException(
+                            c_GHA.AuthenticationFailed, String.Format(
+                            CultureInfo.InvariantCulture, "Unexpected packet {0}.", aPac[ 0]));
+                }
+                nNac++;
+
+                // server requests information
+                c_VFA aReq = new c_VFA(aPac, 0, aPac.Length, _encoding);
+                c_WFA aRes = null;
+
+                // send password
+                if (bPas == false && aReq.c_NEQ.Length == 1
+                        && aReq.c_NEQ[ 0].IndexOf( "assword:") >= 0) {
+                    bPas = true;
+                    aRes = new c_WFA(new string[] { password});
+                }
+
+                if (aRes == null && AuthenticationRequest != null) {
+                    // request event handling
+                    SshAuthenticationRequestEventArgs e = new SshAuthenticationRequestEventArgs(
+                        aReq.c_SS, aReq.c_LEQ, aReq.c_NEQ, aReq.c_OEQ);
+                    c_D0D(TraceEventType.Information, "Authentication request event called.");
+                    AuthenticationRequest(this, e);
+                    if (e.Cancel) {
+                        c_D0D(TraceEventType.Information, "Authentication canceled.");
+                        throw new SshException(
+                            c_GHA.AuthenticationFailed, "Authentication canceled.");
+                    }
+                    if (e.Items.Count > 0) {
+                        bEvent = true;
+                        aRes = new c_WFA( e.Items.c_KLQ());
+                    }
+                }
+
+                if (aRes == null && aReq.c_NEQ.Length == 0) {
+                    // informative prompt, answered by an empty response
+                    aRes = new c_WFA(new string[] { });
+                }
+
+                if (aRes == null) {
+                    throw new SshException( c_GHA.AuthenticationFailed,
+                        String.Format(
+                        CultureInfo.InvariantCulture, "Authentication prompt '{0}' (pass {1}) " +
+                        "cannot be answered programatically. Use AuthenticationRequest " +
+                        "event instead.", String.Join(",", aReq.c_NEQ), nNac));
+                }
+
+                c_OIQ( aRes, false);
+            }
+        } //AuthenticateInteractive
+
+        /// <summary>
+        /// Authenticate user with password and/or private key or single signon.
+        /// </summary>
+        private void Authenticate(string userName, string password, SecureShellKey privateKey, c_AHA credentials) {
+            try {
+                string sTask = null;
+
+                lock (_syncRoot) {
+                    if (_authenticating) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "Authentication is already in progress.");
+                    }
+                    if (_authenticated) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "Already authenticated.");
+                    }
+                    if (_state != c_HHA.Ready) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "Cannot perform requested operation in current session state.");
+                    }
+                    if (credentials != null) {
+                        // target name used for gssapi only
+                        sTask = credentials.c_TMQ;
+                        if (sTask == null) {
+                            sTask = _hostName;
+                        }
+                        if (sTask == null) {
+                            throw new InvalidOperationException(
+                                "The target hostname needs to be specified.");
+                        }
+                    }
+
+                    _authenticating = true;
+                }
+
+                try {
+
+                    // does nothing if the service was already accepted
+                    RequestAuthenticationService();
+
+                    string[] aAuthRes = null;
+                    byte[] aPac;
+
+                    // request allowed auth methods
+                    c_OIQ( new c_SFA("ssh-connection", userName), false);
+                    while (aAuthRes == null) {
+
+                        // get response type packet
+                        aPac = ReceiveAuthenticationPacket();
+                        byte uCode = aPac[ 0];
+                        switch (uCode) {
+                            case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                                c_UFA aFai = new c_UFA(aPac, 0, aPac.Length, _encoding);
+                                aAuthRes = aFai.c_GEQ;
+                                c_D0D( TraceEventType.Verbose,
+                                    "Allowed authentication methods: {0}.", string.Join( ", ", aAuthRes));
+                                break;
+
+                            case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                                _authenticated = true;
+                                c_EYB = userName;
+                                return;
+
+                            default:
+                                throw new SshException(
+                                    c_GHA.AuthenticationFailed, String.Format(
+                                    CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
+                        }
+                    } //while not aAuthRes
+
+                    SshAuthenticationMethod nAmf = _parameters.c_ANQ;
+
+                    // choose authentication method
+                    bool bGif = Array.IndexOf<string>(
+                        aAuthRes, "gssapi-with-mic") >= 0 &&
+                        (nAmf & SshAuthenticationMethod.GssapiWithMic) != 0;
+                    bool bKey = Array.IndexOf<string>(
+                        aAuthRes, "publickey") >= 0 &&
+                        (nAmf & SshAuthenticationMethod.PublicKey) != 0;
+                    bool bPad = Array.IndexOf<string>(
+                        aAuthRes, "password") >= 0 &&
+                        (nAmf & SshAuthenticationMethod.Password) != 0;
+                    bool bKai = Array.IndexOf<string>(
+                        aAuthRes, "keyboard-interactive") >= 0 &&
+                        (nAmf & SshAuthenticationMethod.KeyboardInteractive) != 0;
+
+                    if (credentials != null) {
+                        if (bGif) {
+                            AuthenticateGssapi( sTask, credentials);
+                            _authenticated = true;
+                            c_EYB = userName;
+                            return;
+                        }
+                    }
+
+                    if (privateKey != null) {
+                        if (bKey) {
+                            if (password != null) {
+                                // try password first if requested
+                                if (bPad && (_options & c_FHA.PasswordBeforePublicKey) != 0
+                                    && AuthenticatePassword( userName, password, true)) {
+                                    _authenticated = true;
+                                    c_EYB = userName;
+                                    return;
+                                }
+                            }
+                            c_D0D( TraceEventType.Verbose, "Trying public key authentication for '{0}'.", userName);
+                            c_OIQ( new c_SFA( "ssh-connection", userName, _sessionId, privateKey), false);
+
+                            // receive success or failure
+                            aPac = ReceiveAuthenticationPacket();
+                            switch (aPac[ 0]) {
+                                case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                                    _authenticated = true;
+                                    c_EYB = userName;
+                                    return;
+
+                                case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                                    c_UFA aFai = new c_UFA(aPac, 0, aPac.Length, _encoding);
+                                    if (aFai.c_HEQ == false) {
+                                        throw new SshException( c_GHA.AuthenticationFailed,
+                                            "A supplied public key was not accepted by the server or the user name is incorrect.");
+                                    }
+
+                                    // partially accepted, another method is required
+                                    c_D0D( TraceEventType.Verbose, "Partially successful.");
+                                    bPad = Array.IndexOf<string>( aFai.c_GEQ,
+                                        "password") >= 0;
+                                    bKai = Array.IndexOf<string>( aFai.c_GEQ,
+                                        "keyboard-interactive") >= 0;
+                                    if (password == null || (!bPad && !bKai)) {
+                                        throw new SshException( c_GHA.AuthenticationFailed,
+                                            string.Format( CultureInfo.InvariantCulture,
+                                            "Authentication was partially successful, but server requires " +
+                                            "additional authentication with: '{0}'.",
+                                            string.Join( ",", aFai.c_GEQ)));
+                                    }
+                                    break;
+
+                                default:
+                                    throw new SshException(
+                                        c_GHA.AuthenticationFailed, String.Format(
+                                        CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
+                            }
+                        }
+                    }
+
+                    if (password != null) {
+                        if (bPad) {
+                            if (AuthenticatePassword( userName, password, false)) {
+                                return;
+                            }
+                            // failed password authentication, try keyboard interactive on older servers
+                            if (bKai && _isLegacyServer) {
+                                c_D0D( TraceEventType.Information,
+                                    "Unsuccessful authentication, trying interactive instead.");
+                            } else {
+                                throw new SshException( c_GHA.AuthenticationFailed,
+                                    "A supplied password or user name is incorrect.");
+                            }
+                        }
+
+                        if (bKai) {
+                            if (AuthenticateInteractive( userName, password)) {
+                                return;
+                            }
+                            throw new SshException( c_GHA.AuthenticationFailed,
+                                "A supplied password or user name is incorrect.");
+                        }
+                    }
+
+                    // no more authentication methods
+                    throw new SshException( c_GHA.AuthenticationFailed,
+                        string.Format( CultureInfo.InvariantCulture,
+                        "No suitable authentication method is supported. Supported " +
+                        "methods: '{0}'.", string.Join( ",", aAuthRes)));
+                } finally {
+                    lock (_syncRoot) {
+                        _authenticating = false;
+                    }
+                }
+            } catch (Exception e) {
+                c_VIE( e);
+                throw;
+            }
+        } //Authenticate
+
+        #endregion
+        #region Channel stuff
+
+        internal void c_PIQ( c_XGA channel) {
+            lock (_channels.SyncRoot) {
+                _channels.Remove( channel.c_DFQ);
+                _activeChannel = channel;
+            }
+        } //c_PIQ
+
+        /// <summary>
+        /// Creates a new channel.
+        /// </summary>
+        private c_XGA CreateChannel( c_JHA channelType, int windowSize) {
+            lock (_channels.SyncRoot) {
+
+                uint uNum;
+
+                // obtain channel id that is not yet in use
+                if (_channels.Count == 0) {
+                    uNum = 0;
+                } else {
+                    byte[] aBuf = new byte[ 4];
+                    do {
+                        c_NGA.c_LSD( aBuf, 0, aBuf.Length);
+                        uNum = BitConverter.ToUInt32( aBuf, 0);
+                    } while (_channels.ContainsKey( uNum));
+                }
+
+                c_XGA aGan = new c_XGA( this, uNum, channelType, windowSize, _encoding);
+                _channels.Add( uNum, aGan);
+
+                return aGan;
+            }
+        } //CreateChannel
+
+        /// <summary>
+        /// Determines if the channel is still being opened.
+        /// </summary>
+        private object IsChannelOpening( object[] args) {
+            c_XGA aChl = (c_XGA) args[ 0];
+            if (_state == c_HHA.Terminated) {
+                return null;
+            }
+            if (aChl.c_MB == c_TGA.Opening) {
+                // keep waiting
+                return c_C1B;
+            }
+            return null; // opened or failed
+        } //IsChannelOpening
+
+        /// <summary>
+        /// Sends a request to open new channel.
+        /// </summary>
+        private c_XGA OpenChannel(c_JHA channelType, int windowSize, params object[] args) {
+            try {
+                lock (_syncRoot) {
+                    if (_state != c_HHA.Ready) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "Cannot perform requested operation in current session state.");
+                    }
+                }
+                // request channel opening
+                c_XGA aChl = CreateChannel( channelType, windowSize);
+
+                c_DGA aReq = new c_DGA(aChl, args);
+                c_OIQ( aReq);
+
+                // wait until confirmed
+                c_C1D();
+                c_SHA aRes = new c_SHA( IsChannelOpening);
+                c_D1D( aRes, aChl);
+
+                if (_state == c_HHA.Terminated) {
+                    throw new SshException( SshExceptionStatus.ConnectionClosed,
+                        "The session was closed by the remote connection end.");
+                }
+                if (aChl.c_KJO != null) {
+                    throw aChl.c_KJO;
+                }
+
+                return aChl;
+            } catch (Exception e) {
+                c_VIE( e);
+                throw;
+            }
+        } //OpenChannel
+
+        /// <summary>
+        /// Opens a session channel.
+        /// </summary>
+        public c_XGA c_VQQ( c_JHA channelType, int windowSize) {
+            if (channelType != c_JHA.Session) {
+                throw new SshException( SshExceptionStatus.OperationFailure,
+                    "This method can only open session channels.");
+            }
+            return OpenChannel( channelType, windowSize);
+        } //c_VQQ
+
+        /// <summary>
+        /// Opens a default session channel.
+        /// </summary>
+        public c_XGA c_XQQ() {
+            return OpenChannel( c_JHA.Session, 128 * 1024);
+        } //c_XQQ
+
+        /// <summary>
+        /// Opens a direct-tcpip channel.
+        /// </summary>
+        public c_XGA c_BKQ( IPEndPoint endPoint) {
+            return OpenChannel( c_JHA.DirectTcpip, 128 * 1024, endPoint.Address.ToString(), endPoint.Port);
+        } //c_BKQ
+
+        /// <summary>
+        /// Opens a direct-tcpip channel.
+        /// </summary>
+        public c_XGA c_BKQ( string host, int port) {
+            return OpenChannel( c_JHA.DirectTcpip, 128 * 1024, host, port);
+        } //c_BKQ
+
+        public void c_EIG() {
+            // build packet
+            c_FFA aPac = new c_FFA((byte[]) null);
+
+            // send keep-alive message
+            c_OIQ( aPac, true);
+        } //c_EIG
+
+        #endregion
+        #region Forwarding responses processing
+
+        /// <summary>
+        /// Determines if the response has been processed.
+        /// </summary>
+        private object IsRequestCompleted( object[] args) {
+            c_DHA aFwd = (c_DHA) args[ 0];
+            if (_state == c_HHA.Terminated) {
+                return null;
+            }
+            if (aFwd.c_HLQ) {
+                return aFwd.c_FXG;
+            }
+            return c_C1B; // still waiting
+        } //IsRequestCompleted
+
+        /// <summary>
+        /// Sends a request and awaits response.
+        /// </summary>
+        /// <returns>Response values, null if the request failed.</returns>
+        private object[] SendGlobalRequest(c_AGA request, c_MGA kind) {
+            c_DHA aReq = new c_DHA(request, kind);
+
+            object aRes;
+            lock (_requestQueue.SyncRoot) {
+
+                // send request
+                c_OIQ(request);
+
+                _requestQueue.Enqueue( aReq);
+            }
+
+            // wait for response
+            c_C1D();
+            c_SHA aAit = new c_SHA( IsRequestCompleted);
+            aRes = c_D1D( aAit, aReq);
+
+            if (_state == c_HHA.Terminated) {
+                throw new SshException( SshExceptionStatus.ConnectionClosed,
+                    "The session was closed by the remote connection end.");
+            }
+
+            return aRes as object[];
+        }
+
+        #endregion
+        #region TCP Port forwarding
+
+        /// <summary>
+        /// Open socket for listening custom port on server and forwarding it to local resource.
+        /// </summary>
+        /// <param name="address">Address to listen on at the remote end.</param>
+        /// <param name="port">Port to open on remote end for listening, 0 for any.</param>
+        /// <returns>Object that must be used in c_DRQ( ) call to stop forwarding.
+        /// </returns>
+		public SshForwardingHandle c_ARQ( string address, int port) {
+            if (address == null) {
+                throw new ArgumentNullException( "address");
+            }
+            if (port < 0 || port > 65535) {
+                throw new ArgumentOutOfRangeException( "port", port,
+                    "Port is out of range of valid values.");
+            }
+
+            try {
+
+                if (port != 0) {
+                    // ensure no queue exists for the given port
+                    lock (_forwardingQueues.SyncRoot) {
+                        if (_forwardingQueues.ContainsKey(port)) {
+                            throw new SshException( SshExceptionStatus.OperationFailure,
+                                "The specified port is already forwarder.");
+                        }
+                    }
+                }
+
+                if (_nextForwardPort == 0) {
+                    _nextForwardPort = Environment.TickCount % 3000;
+                }
+
+                if (port == 0 && _isOpenSsh) {
+                    // choose the port ourselves
+
+                    int nDrop = 0; // avoid endless loop if something acts weird
+                    for (int i=0; i<16; i++) {
+                        if (nDrop >= 1024) {
+                            break;
+                        }
+                        int nPort = _nextForwardPort + SendBufferSize;
+                        _nextForwardPort = (_nextForwardPort + 7) % 9997;
+                        lock (_forwardingQueues.SyncRoot) {
+                            if (_forwardingQueues.ContainsKey(nPort)) {
+                                i--; // don't count this one
+                                nDrop++;
+                                continue;
+                            }
+                        }
+                        c_AGA aReq = new c_AGA(
+                            "tcpip-forward", true, address, nPort);
+                        object[] aPtt = SendGlobalRequest( aReq, c_MGA.ForwardPort);
+                        if (aPtt != null) {
+                            port = nPort;
+                            break;
+                        }
+                    }
+                    if (port == 0) {
+                        // we couldn't find a free port
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "Unable to start port forwarding.");
+                    }
+                } else {
+                    c_AGA aReq = new c_AGA(
+                        "tcpip-forward", true, address, port);
+                    object[] aPtt = SendGlobalRequest( aReq, port == 0 ? c_MGA.ForwardAnyPort : c_MGA.ForwardPort);
+                    if (aPtt == null) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "Unable to start port forwarding.");
+                    }
+
+                    if (port == 0) {
+                        // the port assigned by the server
+                        port = (int) (uint) aPtt[ 0];
+                    }
+                }
+
+                SshForwardingHandle aClient = new SshForwardingHandle( address, port);
+                return aClient;
+            } catch (Exception e) {
+                c_VIE( e);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Stop forwarding.
+        /// </summary>
+        /// <param name="handle">Forwarding handle to discard.</param>
+        public void c_DRQ( SshForwardingHandle handle) {
+            if (handle == null) {
+                throw new ArgumentNullException( "handle");
+            }
+
+            try {
+                int nPort = handle.Port;
+                Queue aQueue;
+
+                // unbind the queue
+                lock (_forwardingQueues.SyncRoot) {
+                    aQueue = _forwardingQueues[ nPort] as Queue;
+                    if (aQueue == null) {
+                        throw new SshException( SshExceptionStatus.OperationFailure,
+                            "The specified forwarding hadle is no longer valid.");
+                    }
+                    _forwardingQueues.Remove( nPort);
+                }
+
+                // reject all pending connections
+                c_DGA aCon;
+                while (true) {
+                    lock (aQueue.SyncRoot) {
+                        if (aQueue.Count > 0) {
+                            aCon = (c_DGA) aQueue.Dequeue();
+                        } else {
+                            aCon = null;
+                        }
+                    }
+                    if (aCon == null) {
+                        break;
+                    }
+                    c_EGA aCls = new c_EGA( aCon.c_FFQ, 0, "");
+                    c_OIQ( aCls);
+                }
+
+                // send query
+                c_AGA aReq = new c_AGA(
+                    "cancel-tcpip-forward", true, handle.Address, handle.Port);
+                object[] aRep = SendGlobalRequest( aReq, c_MGA.CancelForwarding);
+                if (aRep == null) {
+                    throw new SshException( SshExceptionStatus.OperationFailure,
+                        "Unable to start port forwarding.");
+                }
+            } catch (Exception e) {
+                c_VIE( e);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Waits for a connection to port previously open with c_ARQ( ).
+        /// </summary>
+        /// <param name="handle">Forwarding handle.</param>
+        /// <param name="timeout">Time to wait in milliseconds.</param>
+        public c_XGA c_GRQ(SshForwardingHandle handle, int timeout) {
+            if (handle == null) {
+                throw new ArgumentNullException( "handle");
+            }
+
+            try {
+                int nPort = handle.Port;
+                Queue q;
+                lock (_forwardingQueues.SyncRoot) {
+                    q = _forwardingQueues[ nPort] as Queue;
+                }
+                if (q == null) {
+                    throw new SshException( SshExceptionStatus.OperationFailure,
+                        "The specified forwarding hadle is no longer valid.");
+                }
+
+                int nTime = Environment.TickCount;
+                c_C1D();
+
+                // wait for data on queue
+                while (true) {
+                    c_D1D( null, q, nTime, timeout);
+                    if (_state == c_HHA.Terminated) {
+                        throw new SshException( SshExceptionStatus.ConnectionClosed,
+                            "The session was closed by the remote connection end.");
+                    }
+
+                    // see if there is a connection request to be processed
+                    c_DGA aReq;
+                    lock (q.SyncRoot) {
+                        if (q.Count > 0) {
+                            aReq = (c_DGA) q.Dequeue();
+                        } else {
+                            aReq = null;
+                        }
+                    }
+                    if (aReq != null) {
+                        c_XGA aChl = CreateChannel(c_JHA.ForwardedTcpip, 128 * 1024);
+                        c_FGA aChc = aChl.c_UIQ( aReq);
+                        c_OIQ( aChc);
+                        return aChl;
+                    }
+
+                    // end if timeout passed
+                    if (timeout == 1) {
+                        return null;
+                    }
+                    if (timeout > 1) {
+                        int nDur = Environment.TickCount - nTime;
+                        if (nDur > timeout) {
+                            // elapsed
+                            break;
+                        }
+                    }
+                }
+
+                return null;
+            } catch (Exception e) {
+                c_VIE( e);
+                throw;
+            }
+        }
+
+        public c_XGA c_GRQ( SshForwardingHandle handle) {
+            return c_GRQ( handle, -1);
+        }
+
+        public c_X c_AKQ() {
+            lock( _syncRoot ) {
+                if( _transportFactory == null ) {
+                    _transportFactory = new TransportFactory( this);
+                }
+                return _transportFactory;
+            }
+        }
+
+        internal static readonly object c_C1B = new object();
+
+        private class TransportFactory: c_X {
+            private readonly c_QHA _session;
+            public TransportFactory( c_QHA session) {
+                _session = session;
+            }
+            public c_Y c_PWB() {
+                return new c_YGA( _session);
+            }
+        }
+
+        internal delegate object c_SHA( object[] args);
+
+        #endregion
+    } //c_QHA
+}

@@ -1,0 +1,4 @@
+internal class KexDhGexReplyMessage : KexDhReplyMessage {
+  public KexDhGexReplyMessage(byte[] data, int offset, int count, System.Text.Encoding encoding) : base(data, offset, count, c_KGA.KexDhGexReply, encoding) {
+  }
+}

@@ -1,0 +1,18 @@
+internal class KexDhGexRequestMessage : c_HG {
+  private readonly int minBits;
+  private readonly int preferredBits;
+  private readonly int maxBits;
+
+  public override void c_GUB(c_WGA writer) {
+    c_HG.c_GUB(writer, (byte) c_KGA.KexDhGexRequest);
+    c_HG.c_GUB(writer, (uint) this.minBits);
+    c_HG.c_GUB(writer, (uint) this.preferredBits);
+    c_HG.c_GUB(writer, (uint) this.maxBits);
+  }
+
+  public KexDhGexRequestMessage(int minBits, int preferredBits, int maxBits) {
+    this.minBits = minBits;
+    this.preferredBits = preferredBits;
+    this.maxBits = maxBits;
+  }
+}

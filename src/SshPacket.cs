@@ -1,0 +1,821 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+using ComponentPro.Net;
+
+#pragma warning disable 0169, 1591, 0183, 0219
+
+/// <summary>
+/// Serialises a user-authentication request: type 50, user name, service name, method name, then
+/// the method-specific bytes prepared by the chosen constructor.
+/// </summary>
+internal class UserAuthRequestMessage : c_HG {
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)50);
+        c_HG.c_GUB(writer, userName);
+        c_HG.c_GUB(writer, serviceName);
+        c_HG.c_GUB(writer, methodName);
+        // The "none" method carries no method data, so nothing follows the method name.
+        if (methodData != null)
+            c_HG.c_GUB(writer, methodData, true);
+    }
+
+    private readonly string userName;
+    private readonly string serviceName;
+    private readonly string methodName;
+    private readonly byte[] methodData;
+
+    /// <summary>
+    /// GSSAPI request: a mechanism count, then each mechanism OID wrapped as a length-prefixed DER
+    /// object.
+    /// </summary>
+    public UserAuthRequestMessage(string serviceName, string[] mechanisms) {
+        this.serviceName = serviceName;
+        this.userName = "";
+        this.methodName = "gssapi-with-mic";
+        var writer = new c_WGA(System.Text.Encoding.ASCII);
+        c_HG.c_GUB(writer, (uint)mechanisms.Length);
+        foreach (var mechanismName in mechanisms) {
+            byte[] oid = (new c_GE(mechanismName)).c_GCC();
+            // The prefix counts the two header bytes as well, e.g. a 9-byte OID is written as 11,
+            // then 0x06 0x09, then the 9 content bytes.
+            c_HG.c_GUB(writer, (uint)(oid.Length + 2));
+            c_HG.c_GUB(writer, (byte)0x06);
+            // A single length byte is the DER short form, which holds only for encoded OIDs
+            // shorter than 128 bytes.
+            c_HG.c_GUB(writer, (byte)oid.Length);
+            c_HG.c_GUB(writer, oid, true);
+        }
+        this.methodData = writer.ToArray();
+    }
+
+    public UserAuthRequestMessage(string serviceName, string userName) {
+        this.serviceName = serviceName;
+        this.userName = userName;
+        this.methodName = "none";
+    }
+
+    public UserAuthRequestMessage(string serviceName, string userName, string password, Encoding encoding)
+        : this(serviceName, userName) {
+        this.methodName = "password";
+        var writer = new c_WGA(encoding);
+        // False marks a plain login rather than a password change.
+        c_HG.c_GUB(writer, false);
+        c_HG.c_GUB(writer, password);
+        this.methodData = writer.ToArray();
+    }
+
+    public UserAuthRequestMessage(string serviceName, string userName, string oldPassword, string newPassword, Encoding encoding)
+        : this(serviceName, userName) {
+        this.methodName = "password";
+        var writer = new c_WGA(encoding);
+        // True marks a password change, so the old password is followed by the new one.
+        c_HG.c_GUB(writer, true);
+        c_HG.c_GUB(writer, oldPassword);
+        c_HG.c_GUB(writer, newPassword);
+        this.methodData = writer.ToArray();
+    }
+
+    public UserAuthRequestMessage(string serviceName, string userName, string[] submethods) : this(serviceName, userName) {
+        this.methodName = "keyboard-interactive";
+        var writer = new c_WGA(System.Text.Encoding.ASCII);
+        // Empty language tag, then the requested submethods.
+        c_HG.c_GUB(writer, "");
+        c_HG.c_GUB(writer, submethods);
+        this.methodData = writer.ToArray();
+    }
+
+    public UserAuthRequestMessage(string serviceName, string userName, byte[] sessionId, SecureShellKey key)
+        : this(serviceName, userName) {
+        this.methodName = "publickey";
+        var writer = new c_WGA(System.Text.Encoding.ASCII);
+        // True means a signature follows, so the server checks it instead of only asking whether
+        // the key is acceptable.
+        c_HG.c_GUB(writer, true);
+        c_HG.c_GUB(writer, key.c_ORD);
+        c_HG.c_GUB(writer, key.GetPublicKey(), false);
+        // Snapshot taken before the signature is appended; these exact bytes are hashed below and
+        // must match what precedes the signature in the sent message.
+        byte[] publicKeyData = writer.ToArray();
+
+        System.Security.Cryptography.HashAlgorithm hashAlgorithm = System.Security.Cryptography.SHA1.Create();
+
+        // The signed data repeats the header written by c_GUB (type 50, user, service, method)
+        // after the session id. If either the order here or the order in c_GUB changes, the
+        // server's signature check fails.
+        var signedDataWriter = new c_WGA(System.Text.Encoding.ASCII);
+        c_HG.c_GUB(signedDataWriter, sessionId, false);
+        c_HG.c_GUB(signedDataWriter, (byte)50);
+        c_HG.c_GUB(signedDataWriter, this.userName);
+        c_HG.c_GUB(signedDataWriter, this.serviceName);
+        c_HG.c_GUB(signedDataWriter, this.methodName);
+        byte[] signedData = signedDataWriter.ToArray();
+
+        // Hash order is header first, then the flag, algorithm and key bytes, matching their order
+        // on the wire.
+        hashAlgorithm.TransformBlock(signedData, 0, signedData.Length, signedData, 0);
+        hashAlgorithm.TransformBlock(publicKeyData, 0, publicKeyData.Length, publicKeyData, 0);
+        hashAlgorithm.TransformFinalBlock(new byte[0], 0, 0);
+        byte[] signature = key.c_AMC(hashAlgorithm.Hash);
+
+        // Appended to the same writer, so methodData ends up as flag, algorithm, key, signature.
+        c_HG.c_GUB(writer, signature, false);
+        this.methodData = writer.ToArray();
+    }
+}
+
+internal class UserAuthBannerMessage : c_HG {
+    private readonly string message;
+
+    public string Message {
+        get {
+            return message;
+        }
+    }
+
+    /// <summary>
+    /// Parses a banner (type 53); any other type throws SshException.
+    /// </summary>
+    public UserAuthBannerMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new c_VGA(data, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 53)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+
+        var text = reader.c_HWF();
+        var builder = new StringBuilder();
+        for (var i = 0; i < text.Length; i++) {
+            char ch = text[i];
+            // Control characters, including newlines, and DEL become spaces, so banner text cannot
+            // send terminal control codes and a multi-line banner prints as one line.
+            if (ch >= 0x20 && ch != 0x7f)
+                builder.Append(ch);
+            else
+                builder.Append(' ');
+        }
+        this.message = builder.ToString();
+
+        // The trailing language tag is read only to consume it.
+        reader.c_HWF();
+    }
+}
+
+internal class UserAuthFailureMessage : c_HG {
+    private readonly string[] authentications;
+    private readonly bool partialSuccess;
+
+    public string[] Authentications {
+        get {
+            return authentications;
+        }
+    }
+
+    public bool PartialSuccess {
+        get {
+            return partialSuccess;
+        }
+    }
+
+    /// <summary>
+    /// Parses a failure (type 51): the methods that may continue, then whether the last attempt
+    /// partly succeeded.
+    /// </summary>
+    public UserAuthFailureMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new c_VGA(data, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 51)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+
+        this.authentications = reader.c_TCQ();
+        this.partialSuccess = reader.c_IJO();
+    }
+}
+
+internal class UserAuthInfoRequestMessage : c_HG {
+    private string name;
+    private string instruction;
+    private string language;
+    private string[] prompts;
+    private bool[] echoes;
+
+    public string Name {
+        get {
+            return name;
+        }
+    }
+
+    public string Instruction {
+        get {
+            return instruction;
+        }
+    }
+
+    public string[] Prompts {
+        get {
+            return prompts;
+        }
+    }
+
+    public bool[] Echoes {
+        get {
+            return echoes;
+        }
+    }
+
+    /// <summary>
+    /// Type 60 is also the GSSAPI response number; the caller must know which method is in progress
+    /// to pick the parser.
+    /// </summary>
+    public UserAuthInfoRequestMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new c_VGA(data, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 60)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+
+        this.name = reader.c_HWF();
+        this.instruction = reader.c_HWF();
+        this.language = reader.c_HWF();
+
+        uint promptCount = reader.c_EUF();
+        // Caps the prompt count before allocating, so a corrupt or oversized count cannot force
+        // huge arrays.
+        if (promptCount > 1024)
+            throw new InvalidOperationException();
+        this.prompts = new string[promptCount];
+        this.echoes = new bool[promptCount];
+        // Each prompt is immediately followed by its echo flag.
+        for (var i = 0; i < this.prompts.Length; i++) {
+            this.prompts[i] = reader.c_HWF();
+            this.echoes[i] = reader.c_IJO();
+        }
+    }
+}
+
+internal class UserAuthInfoResponseMessage : c_HG {
+    private readonly string[] responses;
+
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)61);
+        // Responses must be given in the same order as the prompts they answer.
+        c_HG.c_GUB(writer, (uint)this.responses.Length);
+        for (var i = 0; i < this.responses.Length; i++)
+            c_HG.c_GUB(writer, this.responses[i]);
+    }
+
+    public UserAuthInfoResponseMessage(params string[] responses) {
+        this.responses = responses;
+    }
+}
+
+internal class GssapiResponseMessage : c_HG {
+    private readonly c_GE mechanism;
+
+    public c_GE Mechanism {
+        get {
+            return mechanism;
+        }
+    }
+
+    /// <summary>
+    /// Shares type 60 with the keyboard-interactive info request.
+    /// </summary>
+    public GssapiResponseMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new c_VGA(data, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 60)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+
+        var oidData = reader.c_LHM();
+        this.mechanism = c_GE.c_ICC(oidData);
+    }
+}
+
+internal class GssapiTokenMessage : c_HG {
+    private readonly byte[] token;
+
+    /// <summary>
+    /// Type 61 is shared with the keyboard-interactive info response.
+    /// </summary>
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)61);
+        c_HG.c_GUB(writer, token, false);
+    }
+
+    public byte[] Token {
+        get {
+            return token;
+        }
+    }
+
+    public GssapiTokenMessage(byte[] token) {
+        this.token = token;
+    }
+
+    public GssapiTokenMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new c_VGA(data, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 61)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+
+        this.token = reader.c_LHM();
+    }
+}
+
+internal class GssapiMicMessage : c_HG {
+    private readonly byte[] mic;
+
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)66);
+        c_HG.c_GUB(writer, mic, false);
+    }
+
+    public byte[] Mic {
+        get {
+            return mic;
+        }
+    }
+
+    public GssapiMicMessage(byte[] mic) {
+        this.mic = mic;
+    }
+}
+
+internal class RequestSuccessMessage : c_HG {
+    private readonly object[] data;
+
+    public object[] Data {
+        get {
+            return this.data;
+        }
+    }
+
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)81);
+        c_HG.c_GUB(writer, this.data);
+    }
+
+    /// <summary>
+    /// The reply does not say which request it answers, so the caller supplies requestType to
+    /// decide the payload shape. Only B carries a value (one uint); unknown types throw
+    /// NotSupportedException.
+    /// </summary>
+    public RequestSuccessMessage(byte[] buffer, int offset, int count, Encoding encoding, c_MGA requestType) {
+        var reader = new c_VGA(buffer, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 81)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+
+        switch (requestType) {
+            case c_MGA.A:
+            case c_MGA.C:
+                this.data = new object[0];
+                break;
+            case c_MGA.B:
+                this.data = new object[1] { reader.c_EUF() };
+                break;
+            default:
+                throw new NotSupportedException();
+        }
+    }
+
+    public RequestSuccessMessage() {
+    }
+}
+
+internal class RequestFailureMessage : c_HG {
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)82);
+    }
+
+    public RequestFailureMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new c_VGA(data, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 82)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+    }
+
+    public RequestFailureMessage() {
+    }
+}
+
+internal class ChannelOpenMessage : c_HG {
+    public const string SessionChannelType = "session";
+    public const string DirectTcpIpChannelType = "direct-tcpip";
+    public const string ForwardedTcpIpChannelType = "forwarded-tcpip";
+
+    private readonly string channelType;
+    private readonly uint senderChannel;
+    private readonly uint initialWindowSize;
+    private readonly uint maximumPacketSize;
+    private readonly object[] data;
+
+    public string ChannelType {
+        get {
+            return this.channelType;
+        }
+    }
+
+    public uint SenderChannel {
+        get {
+            return this.senderChannel;
+        }
+    }
+
+    public uint InitialWindowSize {
+        get {
+            return this.initialWindowSize;
+        }
+    }
+
+    public uint MaximumPacketSize {
+        get {
+            return this.maximumPacketSize;
+        }
+    }
+
+    public object[] Data {
+        get {
+            return this.data;
+        }
+    }
+
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)90);
+        c_HG.c_GUB(writer, this.channelType);
+        c_HG.c_GUB(writer, this.senderChannel);
+        c_HG.c_GUB(writer, this.initialWindowSize);
+        c_HG.c_GUB(writer, this.maximumPacketSize);
+        c_HG.c_GUB(writer, this.data);
+    }
+
+    public ChannelOpenMessage(byte[] buffer, int offset, int count, Encoding encoding) {
+        var reader = new c_VGA(buffer, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 90)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+
+        this.channelType = reader.c_HWF();
+        this.senderChannel = reader.c_EUF();
+        this.initialWindowSize = reader.c_EUF();
+        this.maximumPacketSize = reader.c_EUF();
+
+        // Session opens carry no extra fields and leave data null. The TCP/IP types carry host,
+        // port, originator host and originator port. Any other type throws NotSupportedException.
+        switch (this.channelType) {
+            case ChannelOpenMessage.SessionChannelType:
+                break;
+            case ChannelOpenMessage.ForwardedTcpIpChannelType:
+            case ChannelOpenMessage.DirectTcpIpChannelType:
+                this.data = new object[4] {
+					reader.c_HWF(),
+					reader.c_EUF(),
+					reader.c_HWF(),
+					reader.c_EUF()
+				};
+                break;
+            default:
+                throw new NotSupportedException();
+        }
+    }
+
+    public ChannelOpenMessage(c_XGA channel, object[] arguments) {
+        switch (channel.c_MAA) {
+            case c_JHA.Session:
+                channelType = SessionChannelType;
+                // A session channel takes no arguments; passing any throws.
+                if (arguments.Length != 0)
+                    throw new NotSupportedException();
+                break;
+            case c_JHA.DirectTcpIp:
+                channelType = DirectTcpIpChannelType;
+                data = new object[4] {
+					(string)arguments[0], 
+					(uint)(int)arguments[1], 
+					"0.0.0.0", 
+					(uint)0
+				};
+                break;
+            case c_JHA.ForwardedTcpIp:
+                channelType = ForwardedTcpIpChannelType;
+                data = new object[4] {
+					(string)arguments[0], 
+					(uint)(int)arguments[1], 
+					"0.0.0.0", 
+					(uint)0
+				};
+                break;
+            default:
+                throw new NotSupportedException();
+        }
+        this.senderChannel = channel.c_DFQ;
+        this.initialWindowSize = (uint)channel.c_EFQ;
+        // Packet size is limited to 0x4000 (16384) and never exceeds the window, e.g. a window of
+        // 8192 gives 8192, a window of 1048576 gives 16384.
+        this.maximumPacketSize = Math.Min(this.initialWindowSize, 0x4000);
+    }
+}
+
+internal class ChannelOpenFailureMessage : c_HG {
+    private readonly uint recipientChannel;
+    private readonly uint reasonCode;
+    private readonly string description;
+    private readonly string language;
+
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)92);
+        c_HG.c_GUB(writer, recipientChannel);
+        c_HG.c_GUB(writer, reasonCode);
+        c_HG.c_GUB(writer, description);
+        c_HG.c_GUB(writer, language);
+    }
+
+    public uint RecipientChannel {
+        get {
+            return recipientChannel;
+        }
+    }
+
+    public uint ReasonCode {
+        get {
+            return reasonCode;
+        }
+    }
+
+    public string Description {
+        get {
+            return description;
+        }
+    }
+
+    /// <summary>
+    /// Locally built failures always send an empty language tag.
+    /// </summary>
+    public ChannelOpenFailureMessage(uint recipientChannel, uint reasonCode, string description) {
+        this.recipientChannel = recipientChannel;
+        this.reasonCode = reasonCode;
+        this.description = description;
+        language = "";
+    }
+
+    public ChannelOpenFailureMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new c_VGA(data, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 92)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+
+        this.recipientChannel = reader.c_EUF();
+        this.reasonCode = reader.c_EUF();
+        this.description = reader.c_HWF();
+        this.language = reader.c_HWF();
+    }
+}
+
+internal class ChannelOpenConfirmationMessage : c_HG {
+    private readonly uint recipientChannel;
+    private readonly uint senderChannel;
+    private readonly uint initialWindowSize;
+    private readonly uint maximumPacketSize;
+
+    public uint RecipientChannel {
+        get {
+            return recipientChannel;
+        }
+    }
+
+    public uint SenderChannel {
+        get {
+            return senderChannel;
+        }
+    }
+
+    public uint InitialWindowSize {
+        get {
+            return initialWindowSize;
+        }
+    }
+
+    public int MaximumPacketSize {
+        get {
+            // The wire value is unsigned, so values above int.MaxValue (e.g. 0xFFFFFFFF) are
+            // clamped instead of wrapping negative.
+            return maximumPacketSize <= int.MaxValue ? (int)maximumPacketSize : int.MaxValue;
+        }
+    }
+
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)91);
+        c_HG.c_GUB(writer, recipientChannel);
+        c_HG.c_GUB(writer, senderChannel);
+        c_HG.c_GUB(writer, initialWindowSize);
+        c_HG.c_GUB(writer, maximumPacketSize);
+    }
+
+    public ChannelOpenConfirmationMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new c_VGA(data, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 91)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+
+        this.recipientChannel = reader.c_EUF();
+        this.senderChannel = reader.c_EUF();
+        this.initialWindowSize = reader.c_EUF();
+        this.maximumPacketSize = reader.c_EUF();
+    }
+
+    public ChannelOpenConfirmationMessage(uint recipientChannel, uint senderChannel, uint initialWindowSize) {
+        this.recipientChannel = recipientChannel;
+        this.senderChannel = senderChannel;
+        this.initialWindowSize = initialWindowSize;
+        // Same rule as the open request: the smaller of the window and 16384.
+        maximumPacketSize = Math.Min(initialWindowSize, 0x4000);
+    }
+}
+
+internal class ChannelWindowAdjustMessage : c_HG {
+    private readonly uint recipientChannel;
+    private readonly uint bytesToAdd;
+
+    public uint RecipientChannel {
+        get {
+            return recipientChannel;
+        }
+    }
+
+    public uint BytesToAdd {
+        get {
+            return bytesToAdd;
+        }
+    }
+
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)93);
+        c_HG.c_GUB(writer, recipientChannel);
+        c_HG.c_GUB(writer, bytesToAdd);
+    }
+
+    public ChannelWindowAdjustMessage(uint recipientChannel, uint bytesToAdd) {
+        this.recipientChannel = recipientChannel;
+        this.bytesToAdd = bytesToAdd;
+    }
+
+    public ChannelWindowAdjustMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new c_VGA(data, offset, count, encoding);
+
+        byte messageType = reader.c_O7D();
+        if (messageType != 93)
+            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+
+        this.recipientChannel = reader.c_EUF();
+        this.bytesToAdd = reader.c_EUF();
+    }
+}
+
+internal class ChannelMessage : c_HG {
+    private readonly c_KGA messageType;
+    private readonly uint recipientChannel;
+
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)messageType);
+        c_HG.c_GUB(writer, recipientChannel);
+    }
+
+    /// <summary>
+    /// Only these types are accepted; any other throws NotSupportedException.
+    /// </summary>
+    public ChannelMessage(c_KGA messageType, uint recipientChannel) {
+        switch (messageType) {
+            case c_KGA.SSH_MSG_CHANNEL_DATA:
+            case c_KGA.SSH_MSG_CHANNEL_EOF:
+            case c_KGA.SSH_MSG_CHANNEL_CLOSE:
+            case c_KGA.SSH_MSG_CHANNEL_SUCCESS:
+            case c_KGA.SSH_MSG_CHANNEL_FAILURE:
+                break;
+            default:
+                throw new NotSupportedException();
+        }
+        this.messageType = messageType;
+        this.recipientChannel = recipientChannel;
+    }
+}
+
+internal class ChannelDataMessage : c_HG {
+    private readonly uint recipientChannel;
+    private readonly byte[] buffer;
+    private readonly int offset;
+    private readonly int count;
+
+    public override void c_GUB(c_WGA writer) {
+        c_HG.c_GUB(writer, (byte)94);
+        c_HG.c_GUB(writer, recipientChannel);
+        c_HG.c_GUB(writer, buffer, offset, count, false);
+    }
+
+    /// <summary>
+    /// Keeps a reference to the caller's array rather than a copy. The range must stay unchanged
+    /// until the message has been written.
+    /// </summary>
+    public ChannelDataMessage(uint recipientChannel, byte[] data, int offset, int count) {
+        this.recipientChannel = recipientChannel;
+        buffer = data;
+        this.offset = offset;
+        this.count = count;
+    }
+}
+
+/// <summary>
+/// Fixed-size byte ring guarded by one lock. Invariants: 0 &lt;= length &lt;= capacity and 0 &lt;=
+/// start &lt; capacity. Capacity must be positive because the position arithmetic takes a modulo by
+/// it.
+/// </summary>
+internal class CircularBuffer {
+    private readonly byte[] buffer;
+    private int start;
+    private int length;
+
+    public int Capacity {
+        get {
+            return buffer.Length;
+        }
+    }
+
+    public int FreeSpace {
+        get {
+            return buffer.Length - length;
+        }
+    }
+
+    public int Length {
+        get {
+            return length;
+        }
+    }
+
+    private readonly object syncRoot = new object();
+
+    public CircularBuffer(int capacity) {
+        buffer = new byte[capacity];
+    }
+
+    public void Write(byte[] data, int offset, int count) {
+        lock (syncRoot) {
+            // The write is all-or-nothing: when it does not fit, nothing is stored.
+            if (count > FreeSpace)
+                throw new InvalidOperationException("Not enough space in the buffer.");
+
+            // Example: capacity 8, start 6, length 1 gives writePosition 7 and spaceToEnd 1. A
+            // 3-byte write puts 1 byte at index 7 and 2 bytes at indexes 0-1.
+            int writePosition = (start + length) % buffer.Length;
+            // Updating length before copying is safe only because readers take the same lock.
+            length += count;
+            int spaceToEnd = buffer.Length - writePosition;
+
+            if (count <= spaceToEnd)
+                Array.Copy(data, offset, buffer, writePosition, count);
+            else {
+                Array.Copy(data, offset, buffer, writePosition, spaceToEnd);
+                Array.Copy(data, offset + spaceToEnd, buffer, 0, count - spaceToEnd);
+            }
+        }
+    }
+
+    public int Read(byte[] data, int offset, int count) {
+        lock (syncRoot) {
+            // Returns fewer bytes than asked when less is buffered, and 0 at once when empty; it
+            // never waits for data.
+            count = Math.Min(count, length);
+            if (count == 0)
+                return 0;
+
+            int bytesToEnd = buffer.Length - start;
+
+            if (count <= bytesToEnd) {
+                Array.Copy(buffer, start, data, offset, count);
+                // The modulo wraps start back to 0 when the read ends exactly at the end of the
+                // array.
+                start = (start + count) % buffer.Length;
+            } else {
+                Array.Copy(buffer, start, data, offset, bytesToEnd);
+                // The new start equals the size of the wrapped part. Example: capacity 8, start 6,
+                // count 5 gives bytesToEnd 2, copies indexes 6-7, then 0-2, and start becomes 3.
+                start = count - bytesToEnd;
+                Array.Copy(buffer, 0, data, offset + bytesToEnd, start);
+            }
+            length -= count;
+            return count;
+        }
+    }
+}
+
+#pragma warning restore 0169, 1591, 0183, 0219
