@@ -14,11 +14,11 @@ internal class KexDhGexGroupMessage : c_HG {
   }
 
   public KexDhGexGroupMessage(byte[] data, int offset, int count, System.Text.Encoding encoding) {
-    c_VGA reader = new c_VGA(data, offset, count, encoding);
-    byte num = reader.c_O7D();
-    if (num != (byte) c_KGA.KexDhGexGroup)
+    PacketReader reader = new PacketReader(data, offset, count, encoding);
+    byte num = reader.ReadByte();
+    if (num != (byte) c_KGA.SSH_MSG_KEX_DH_GEX_GROUP)
       throw new SshException(c_GHA.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", num));
-    this.prime = reader.c_LHM();
-    this.generator = reader.c_LHM();
+    this.prime = reader.ReadBlob();
+    this.generator = reader.ReadBlob();
   }
 }

@@ -1,6 +1,6 @@
 internal class KexDhGexInitMessage : KexDhInitMessage {
-  public override void c_GUB(c_WGA writer) {
-    c_HG.c_GUB(writer, (byte) c_KGA.KexDhGexInit);
+  public override void c_GUB(PacketWriter writer) {
+    c_HG.c_GUB(writer, (byte) c_KGA.SSH_MSG_KEX_DH_GEX_INIT);
     byte[] publicValue = this.GetPublicValue();
     c_HG.c_GUB(writer, publicValue, false);
   }

@@ -1,8 +1,8 @@
 internal class KexDhGexRequestOldMessage : c_HG {
   private readonly int preferredBits;
 
-  public override void c_GUB(c_WGA writer) {
-    c_HG.c_GUB(writer, (byte) c_KGA.KexDhGexRequestOld);
+  public override void c_GUB(PacketWriter writer) {
+    c_HG.c_GUB(writer, (byte) c_KGA.SSH_MSG_KEX_DH_GEX_REQUEST_OLD);
     c_HG.c_GUB(writer, (uint) this.preferredBits);
   }
 

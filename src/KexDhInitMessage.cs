@@ -3,8 +3,8 @@ internal class KexDhInitMessage : c_HG {
   private byte[] publicValue;
   private byte[] privateExponent;
 
-  public override void c_GUB(c_WGA writer) {
-    c_HG.c_GUB(writer, (byte) c_KGA.KexDhInit);
+  public override void c_GUB(PacketWriter writer) {
+    c_HG.c_GUB(writer, (byte) c_KGA.SSH_MSG_KEXDH_INIT);
     c_HG.c_GUB(writer, this.publicValue, false);
   }
 

@@ -13,40 +13,40 @@ internal class KexDhReplyMessage : c_HG {
   }
 
   public RSAParameters GetRsaParameters() {
-    c_VGA reader = new c_VGA(this.hostKey, 0, this.hostKey.Length, System.Text.Encoding.ASCII);
-    string str = reader.c_HWF();
+    PacketReader reader = new PacketReader(this.hostKey, 0, this.hostKey.Length, System.Text.Encoding.ASCII);
+    string str = reader.ReadString();
     if (str != "ssh-rsa")
       throw new NotSupportedException();
     return new RSAParameters() {
-      Exponent = reader.c_H1M(true),
-      Modulus = reader.c_H1M(true)
+      Exponent = reader.ReadMpint(true),
+      Modulus = reader.ReadMpint(true)
     };
   }
 
   public DSAParameters GetDsaParameters() {
-    c_VGA reader = new c_VGA(this.hostKey, 0, this.hostKey.Length, System.Text.Encoding.ASCII);
-    string str = reader.c_HWF();
+    PacketReader reader = new PacketReader(this.hostKey, 0, this.hostKey.Length, System.Text.Encoding.ASCII);
+    string str = reader.ReadString();
     if (str != "ssh-dss")
       throw new NotSupportedException();
     return new DSAParameters() {
-      P = reader.c_H1M(true),
-      Q = reader.c_H1M(true),
-      G = reader.c_H1M(true),
-      Y = reader.c_H1M(true)
+      P = reader.ReadMpint(true),
+      Q = reader.ReadMpint(true),
+      G = reader.ReadMpint(true),
+      Y = reader.ReadMpint(true)
     };
   }
 
   public byte[] GetSignature() {
     if (this.signature.Length == 40) {
-      c_VGA reader = new c_VGA(this.hostKey, 0, this.hostKey.Length, System.Text.Encoding.ASCII);
-      if (reader.c_HWF() == "ssh-dss")
+      PacketReader reader = new PacketReader(this.hostKey, 0, this.hostKey.Length, System.Text.Encoding.ASCII);
+      if (reader.ReadString() == "ssh-dss")
         return this.signature;
     }
-    c_VGA signatureReader = new c_VGA(this.signature, 0, this.signature.Length, System.Text.Encoding.ASCII);
-    string format = signatureReader.c_HWF();
+    PacketReader signatureReader = new PacketReader(this.signature, 0, this.signature.Length, System.Text.Encoding.ASCII);
+    string format = signatureReader.ReadString();
     if (format == null || !(format == "ssh-dss") && !(format == "ssh-rsa"))
       throw new NotSupportedException();
-    return signatureReader.c_LHM();
+    return signatureReader.ReadBlob();
   }
 
   public byte[] GetHostKey() {
@@ -54,16 +54,16 @@ internal class KexDhReplyMessage : c_HG {
   }
 
   protected KexDhReplyMessage(byte[] data, int offset, int count, c_KGA expectedType, System.Text.Encoding encoding) {
-    c_VGA reader = new c_VGA(data, offset, count, encoding);
-    byte num = reader.c_O7D();
+    PacketReader reader = new PacketReader(data, offset, count, encoding);
+    byte num = reader.ReadByte();
     if (num != (byte) expectedType)
       throw new SshException(c_GHA.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", num));
-    this.hostKey = reader.c_LHM();
-    this.serverPublicValue = reader.c_LHM();
-    this.signature = reader.c_LHM();
+    this.hostKey = reader.ReadBlob();
+    this.serverPublicValue = reader.ReadBlob();
+    this.signature = reader.ReadBlob();
   }
 
   public KexDhReplyMessage(byte[] data, int offset, int count, System.Text.Encoding encoding)
-    : this(data, offset, count, c_KGA.KexDhReply, encoding) {
+    : this(data, offset, count, c_KGA.SSH_MSG_KEXDH_REPLY, encoding) {
   }
 }

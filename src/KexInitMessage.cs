@@ -46,7 +46,7 @@ internal class KexInitMessage : c_HG {
     return null;
   }
 
-  public c_LHA NegotiateKeyExchange(KexInitMessage other, out SshKeyExchangeAlgorithm kexAlgorithm, out ComponentPro.Net.SshHostKeyAlgorithm hostKeyAlgorithm) {
+  public SshKeyExchange NegotiateKeyExchange(KexInitMessage other, out SshKeyExchangeAlgorithm kexAlgorithm, out ComponentPro.Net.SshHostKeyAlgorithm hostKeyAlgorithm) {
     string kexName = KexInitMessage.FindFirstMatch(other.kexAlgorithms, this.kexAlgorithms);
     string hostKeyName = KexInitMessage.FindFirstMatch(other.hostKeyAlgorithms, this.hostKeyAlgorithms);
     if (kexName == null || hostKeyName == null) {
@@ -73,7 +73,7 @@ internal class KexInitMessage : c_HG {
         return new c_OHA(14, hostKeyAlgorithm);
       case "diffie-hellman-group-exchange-sha1":
         kexAlgorithm = SshKeyExchangeAlgorithm.DiffieHellmanGroupExchangeSHA1;
-        return new c_NHA(hostKeyAlgorithm);
+        return new SshGroupExchangeKeyExchange(hostKeyAlgorithm);
     }
     kexAlgorithm = SshKeyExchangeAlgorithm.None;
     return null;
@@ -81,12 +81,12 @@ internal class KexInitMessage : c_HG {
 
   public SymmetricAlgorithm NegotiateEncryptionClientToServer(KexInitMessage other, out SshEncryptionAlgorithm encryptionAlgorithm, out int keySize, out string name) {
     name = KexInitMessage.FindFirstMatch(other.encryptionAlgorithmsClientToServer, this.encryptionAlgorithmsClientToServer);
-    return c_UGA.c_ACD(name, out encryptionAlgorithm, out keySize);
+    return SshCipherFactory.CreateAlgorithm(name, out encryptionAlgorithm, out keySize);
   }
 
   public SymmetricAlgorithm NegotiateEncryptionServerToClient(KexInitMessage other, out SshEncryptionAlgorithm encryptionAlgorithm, out int keySize, out string name) {
     name = KexInitMessage.FindFirstMatch(other.encryptionAlgorithmsServerToClient, this.encryptionAlgorithmsServerToClient);
-    return c_UGA.c_ACD(name, out encryptionAlgorithm, out keySize);
+    return SshCipherFactory.CreateAlgorithm(name, out encryptionAlgorithm, out keySize);
   }
 
   public KeyedHashAlgorithm NegotiateMacClientToServer(KexInitMessage other, out SshMacAlgorithm macAlgorithm) {
@@ -133,8 +133,8 @@ internal class KexInitMessage : c_HG {
     return null;
   }
 
-  public override void c_GUB(c_WGA writer) {
-    c_HG.c_GUB(writer, (byte) c_KGA.KexInit);
+  public override void c_GUB(PacketWriter writer) {
+    c_HG.c_GUB(writer, (byte) c_KGA.SSH_MSG_KEXINIT);
     c_HG.c_GUB(writer, this.cookie, true);
     c_HG.c_GUB(writer, this.kexAlgorithms);
     c_HG.c_GUB(writer, this.hostKeyAlgorithms);
@@ -172,14 +172,14 @@ internal class KexInitMessage : c_HG {
     return list.ToArray();
   }
 
-  public KexInitMessage(c_PHA settings, string serverVersion) {
+  public KexInitMessage(SshParameters settings, string serverVersion) {
     this.cookie = new byte[16];
-    c_XH.c_LSD(this.cookie, 0, this.cookie.Length);
-    SshKeyExchangeAlgorithm kexAlgorithm = settings.c_ICQ;
-    SshEncryptionAlgorithm encryptionAlgorithm = settings.c_JCQ;
-    string[] encryptionOrder = settings.c_MCQ();
-    bool cbcEnabled = (settings.c_LCQ & SshEncryptionMode.CBC) != 0;
-    bool ctrEnabled = (settings.c_LCQ & SshEncryptionMode.CTR) != 0;
+    RandomGenerator.GetBytes(this.cookie, 0, this.cookie.Length);
+    SshKeyExchangeAlgorithm kexAlgorithm = settings.KeyExchangeAlgorithm;
+    SshEncryptionAlgorithm encryptionAlgorithm = settings.EncryptionAlgorithm;
+    string[] encryptionOrder = settings.GetAlgorithmList();
+    bool cbcEnabled = (settings.EncryptionMode & SshEncryptionMode.CBC) != 0;
+    bool ctrEnabled = (settings.EncryptionMode & SshEncryptionMode.CTR) != 0;
     if (ctrEnabled && serverVersion.IndexOf("OpenSSH_4") >= 0)
       ctrEnabled = false;
     this.kexAlgorithms = KexInitMessage.FilterAlgorithms(kexAlgorithm, new string[3] {
@@ -191,8 +191,8 @@ internal class KexInitMessage : c_HG {
       SshKeyExchangeAlgorithm.DiffieHellmanGroup14SHA1,
       SshKeyExchangeAlgorithm.DiffieHellmanGroup1SHA1
     }, null);
-    if (settings.c_PCQ != ComponentPro.Net.SshHostKeyAlgorithm.RSA)
-      this.hostKeyAlgorithms = KexInitMessage.FilterAlgorithms(settings.c_QCQ, new string[2] {
+    if (settings.PreferredHostKeyAlgorithm != ComponentPro.Net.SshHostKeyAlgorithm.RSA)
+      this.hostKeyAlgorithms = KexInitMessage.FilterAlgorithms(settings.HostKeyAlgorithm, new string[2] {
         "ssh-dss",
         "ssh-rsa"
       }, new Enum[2] {
@@ -200,7 +200,7 @@ internal class KexInitMessage : c_HG {
         ComponentPro.Net.SshHostKeyAlgorithm.RSA
       }, null);
     else
-      this.hostKeyAlgorithms = KexInitMessage.FilterAlgorithms(settings.c_QCQ, new string[2] {
+      this.hostKeyAlgorithms = KexInitMessage.FilterAlgorithms(settings.HostKeyAlgorithm, new string[2] {
         "ssh-rsa",
         "ssh-dss"
       }, new Enum[2] {
@@ -346,7 +346,7 @@ internal class KexInitMessage : c_HG {
       }
     }
     if (!SecuritySettings.FipsAlgorithmsOnly)
-      this.macAlgorithmsClientToServer = KexInitMessage.FilterAlgorithms(settings.c_SCQ, new string[2] {
+      this.macAlgorithmsClientToServer = KexInitMessage.FilterAlgorithms(settings.MacAlgorithm, new string[2] {
         "hmac-sha1",
         "hmac-md5"
       }, new Enum[2] {
@@ -354,12 +354,12 @@ internal class KexInitMessage : c_HG {
         SshMacAlgorithm.MD5
       }, null);
     else
-      this.macAlgorithmsClientToServer = KexInitMessage.FilterAlgorithms(settings.c_SCQ, new string[1] {
+      this.macAlgorithmsClientToServer = KexInitMessage.FilterAlgorithms(settings.MacAlgorithm, new string[1] {
         "hmac-sha1"
       }, new Enum[1] {
         SshMacAlgorithm.SHA1
       }, null);
-    if (!settings.c_O8A)
+    if (!settings.Compression)
       this.compressionAlgorithmsClientToServer = new string[1] {
         "none"
       };
@@ -377,22 +377,22 @@ internal class KexInitMessage : c_HG {
   }
 
   public KexInitMessage(byte[] data, int offset, int count, System.Text.Encoding encoding) {
-    c_VGA reader = new c_VGA(data, offset, count, encoding);
-    byte num = reader.c_O7D();
-    if (num != (byte) c_KGA.KexInit)
+    PacketReader reader = new PacketReader(data, offset, count, encoding);
+    byte num = reader.ReadByte();
+    if (num != (byte) c_KGA.SSH_MSG_KEXINIT)
       throw new SshException(c_GHA.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", num));
-    this.cookie = reader.c_LHM(16);
-    this.kexAlgorithms = reader.c_TCQ();
-    this.hostKeyAlgorithms = reader.c_TCQ();
-    this.encryptionAlgorithmsClientToServer = reader.c_TCQ();
-    this.encryptionAlgorithmsServerToClient = reader.c_TCQ();
-    this.macAlgorithmsClientToServer = reader.c_TCQ();
-    this.macAlgorithmsServerToClient = reader.c_TCQ();
-    this.compressionAlgorithmsClientToServer = reader.c_TCQ();
-    this.compressionAlgorithmsServerToClient = reader.c_TCQ();
-    this.languagesClientToServer = reader.c_TCQ();
-    this.languagesServerToClient = reader.c_TCQ();
-    this.firstKexPacketFollows = reader.c_IJO();
-    reader.c_EUF();
+    this.cookie = reader.ReadBytes(16);
+    this.kexAlgorithms = reader.ReadNameList();
+    this.hostKeyAlgorithms = reader.ReadNameList();
+    this.encryptionAlgorithmsClientToServer = reader.ReadNameList();
+    this.encryptionAlgorithmsServerToClient = reader.ReadNameList();
+    this.macAlgorithmsClientToServer = reader.ReadNameList();
+    this.macAlgorithmsServerToClient = reader.ReadNameList();
+    this.compressionAlgorithmsClientToServer = reader.ReadNameList();
+    this.compressionAlgorithmsServerToClient = reader.ReadNameList();
+    this.languagesClientToServer = reader.ReadNameList();
+    this.languagesServerToClient = reader.ReadNameList();
+    this.firstKexPacketFollows = reader.ReadBoolean();
+    reader.ReadUInt32();
   }
 }

@@ -12,7 +12,7 @@ using ComponentPro.Net;
 /// the method-specific bytes prepared by the chosen constructor.
 /// </summary>
 internal class UserAuthRequestMessage : c_HG {
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)50);
         c_HG.c_GUB(writer, userName);
         c_HG.c_GUB(writer, serviceName);
@@ -35,7 +35,7 @@ internal class UserAuthRequestMessage : c_HG {
         this.serviceName = serviceName;
         this.userName = "";
         this.methodName = "gssapi-with-mic";
-        var writer = new c_WGA(System.Text.Encoding.ASCII);
+        var writer = new PacketWriter(System.Text.Encoding.ASCII);
         c_HG.c_GUB(writer, (uint)mechanisms.Length);
         foreach (var mechanismName in mechanisms) {
             byte[] oid = (new c_GE(mechanismName)).c_GCC();
@@ -60,7 +60,7 @@ internal class UserAuthRequestMessage : c_HG {
     public UserAuthRequestMessage(string serviceName, string userName, string password, Encoding encoding)
         : this(serviceName, userName) {
         this.methodName = "password";
-        var writer = new c_WGA(encoding);
+        var writer = new PacketWriter(encoding);
         // False marks a plain login rather than a password change.
         c_HG.c_GUB(writer, false);
         c_HG.c_GUB(writer, password);
@@ -70,7 +70,7 @@ internal class UserAuthRequestMessage : c_HG {
     public UserAuthRequestMessage(string serviceName, string userName, string oldPassword, string newPassword, Encoding encoding)
         : this(serviceName, userName) {
         this.methodName = "password";
-        var writer = new c_WGA(encoding);
+        var writer = new PacketWriter(encoding);
         // True marks a password change, so the old password is followed by the new one.
         c_HG.c_GUB(writer, true);
         c_HG.c_GUB(writer, oldPassword);
@@ -80,7 +80,7 @@ internal class UserAuthRequestMessage : c_HG {
 
     public UserAuthRequestMessage(string serviceName, string userName, string[] submethods) : this(serviceName, userName) {
         this.methodName = "keyboard-interactive";
-        var writer = new c_WGA(System.Text.Encoding.ASCII);
+        var writer = new PacketWriter(System.Text.Encoding.ASCII);
         // Empty language tag, then the requested submethods.
         c_HG.c_GUB(writer, "");
         c_HG.c_GUB(writer, submethods);
@@ -90,11 +90,11 @@ internal class UserAuthRequestMessage : c_HG {
     public UserAuthRequestMessage(string serviceName, string userName, byte[] sessionId, SecureShellKey key)
         : this(serviceName, userName) {
         this.methodName = "publickey";
-        var writer = new c_WGA(System.Text.Encoding.ASCII);
+        var writer = new PacketWriter(System.Text.Encoding.ASCII);
         // True means a signature follows, so the server checks it instead of only asking whether
         // the key is acceptable.
         c_HG.c_GUB(writer, true);
-        c_HG.c_GUB(writer, key.c_ORD);
+        c_HG.c_GUB(writer, key.AlgorithmName);
         c_HG.c_GUB(writer, key.GetPublicKey(), false);
         // Snapshot taken before the signature is appended; these exact bytes are hashed below and
         // must match what precedes the signature in the sent message.
@@ -105,7 +105,7 @@ internal class UserAuthRequestMessage : c_HG {
         // The signed data repeats the header written by c_GUB (type 50, user, service, method)
         // after the session id. If either the order here or the order in c_GUB changes, the
         // server's signature check fails.
-        var signedDataWriter = new c_WGA(System.Text.Encoding.ASCII);
+        var signedDataWriter = new PacketWriter(System.Text.Encoding.ASCII);
         c_HG.c_GUB(signedDataWriter, sessionId, false);
         c_HG.c_GUB(signedDataWriter, (byte)50);
         c_HG.c_GUB(signedDataWriter, this.userName);
@@ -118,7 +118,7 @@ internal class UserAuthRequestMessage : c_HG {
         hashAlgorithm.TransformBlock(signedData, 0, signedData.Length, signedData, 0);
         hashAlgorithm.TransformBlock(publicKeyData, 0, publicKeyData.Length, publicKeyData, 0);
         hashAlgorithm.TransformFinalBlock(new byte[0], 0, 0);
-        byte[] signature = key.c_AMC(hashAlgorithm.Hash);
+        byte[] signature = key.SignHash(hashAlgorithm.Hash);
 
         // Appended to the same writer, so methodData ends up as flag, algorithm, key, signature.
         c_HG.c_GUB(writer, signature, false);
@@ -139,13 +139,13 @@ internal class UserAuthBannerMessage : c_HG {
     /// Parses a banner (type 53); any other type throws SshException.
     /// </summary>
     public UserAuthBannerMessage(byte[] data, int offset, int count, Encoding encoding) {
-        var reader = new c_VGA(data, offset, count, encoding);
+        var reader = new PacketReader(data, offset, count, encoding);
 
-        byte messageType = reader.c_O7D();
+        byte messageType = reader.ReadByte();
         if (messageType != 53)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
-        var text = reader.c_HWF();
+        var text = reader.ReadString();
         var builder = new StringBuilder();
         for (var i = 0; i < text.Length; i++) {
             char ch = text[i];
@@ -159,39 +159,7 @@ internal class UserAuthBannerMessage : c_HG {
         this.message = builder.ToString();
 
         // The trailing language tag is read only to consume it.
-        reader.c_HWF();
-    }
-}
-
-internal class UserAuthFailureMessage : c_HG {
-    private readonly string[] authentications;
-    private readonly bool partialSuccess;
-
-    public string[] Authentications {
-        get {
-            return authentications;
-        }
-    }
-
-    public bool PartialSuccess {
-        get {
-            return partialSuccess;
-        }
-    }
-
-    /// <summary>
-    /// Parses a failure (type 51): the methods that may continue, then whether the last attempt
-    /// partly succeeded.
-    /// </summary>
-    public UserAuthFailureMessage(byte[] data, int offset, int count, Encoding encoding) {
-        var reader = new c_VGA(data, offset, count, encoding);
-
-        byte messageType = reader.c_O7D();
-        if (messageType != 51)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
-
-        this.authentications = reader.c_TCQ();
-        this.partialSuccess = reader.c_IJO();
+        reader.ReadString();
     }
 }
 
@@ -231,17 +199,17 @@ internal class UserAuthInfoRequestMessage : c_HG {
     /// to pick the parser.
     /// </summary>
     public UserAuthInfoRequestMessage(byte[] data, int offset, int count, Encoding encoding) {
-        var reader = new c_VGA(data, offset, count, encoding);
+        var reader = new PacketReader(data, offset, count, encoding);
 
-        byte messageType = reader.c_O7D();
+        byte messageType = reader.ReadByte();
         if (messageType != 60)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
-        this.name = reader.c_HWF();
-        this.instruction = reader.c_HWF();
-        this.language = reader.c_HWF();
+        this.name = reader.ReadString();
+        this.instruction = reader.ReadString();
+        this.language = reader.ReadString();
 
-        uint promptCount = reader.c_EUF();
+        uint promptCount = reader.ReadUInt32();
         // Caps the prompt count before allocating, so a corrupt or oversized count cannot force
         // huge arrays.
         if (promptCount > 1024)
@@ -250,8 +218,8 @@ internal class UserAuthInfoRequestMessage : c_HG {
         this.echoes = new bool[promptCount];
         // Each prompt is immediately followed by its echo flag.
         for (var i = 0; i < this.prompts.Length; i++) {
-            this.prompts[i] = reader.c_HWF();
-            this.echoes[i] = reader.c_IJO();
+            this.prompts[i] = reader.ReadString();
+            this.echoes[i] = reader.ReadBoolean();
         }
     }
 }
@@ -259,7 +227,7 @@ internal class UserAuthInfoRequestMessage : c_HG {
 internal class UserAuthInfoResponseMessage : c_HG {
     private readonly string[] responses;
 
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)61);
         // Responses must be given in the same order as the prompts they answer.
         c_HG.c_GUB(writer, (uint)this.responses.Length);
@@ -285,13 +253,13 @@ internal class GssapiResponseMessage : c_HG {
     /// Shares type 60 with the keyboard-interactive info request.
     /// </summary>
     public GssapiResponseMessage(byte[] data, int offset, int count, Encoding encoding) {
-        var reader = new c_VGA(data, offset, count, encoding);
+        var reader = new PacketReader(data, offset, count, encoding);
 
-        byte messageType = reader.c_O7D();
+        byte messageType = reader.ReadByte();
         if (messageType != 60)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
-        var oidData = reader.c_LHM();
+        var oidData = reader.ReadBlob();
         this.mechanism = c_GE.c_ICC(oidData);
     }
 }
@@ -302,7 +270,7 @@ internal class GssapiTokenMessage : c_HG {
     /// <summary>
     /// Type 61 is shared with the keyboard-interactive info response.
     /// </summary>
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)61);
         c_HG.c_GUB(writer, token, false);
     }
@@ -318,20 +286,20 @@ internal class GssapiTokenMessage : c_HG {
     }
 
     public GssapiTokenMessage(byte[] data, int offset, int count, Encoding encoding) {
-        var reader = new c_VGA(data, offset, count, encoding);
+        var reader = new PacketReader(data, offset, count, encoding);
 
-        byte messageType = reader.c_O7D();
+        byte messageType = reader.ReadByte();
         if (messageType != 61)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
-        this.token = reader.c_LHM();
+        this.token = reader.ReadBlob();
     }
 }
 
 internal class GssapiMicMessage : c_HG {
     private readonly byte[] mic;
 
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)66);
         c_HG.c_GUB(writer, mic, false);
     }
@@ -356,7 +324,7 @@ internal class RequestSuccessMessage : c_HG {
         }
     }
 
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)81);
         c_HG.c_GUB(writer, this.data);
     }
@@ -367,19 +335,19 @@ internal class RequestSuccessMessage : c_HG {
     /// NotSupportedException.
     /// </summary>
     public RequestSuccessMessage(byte[] buffer, int offset, int count, Encoding encoding, c_MGA requestType) {
-        var reader = new c_VGA(buffer, offset, count, encoding);
+        var reader = new PacketReader(buffer, offset, count, encoding);
 
-        byte messageType = reader.c_O7D();
+        byte messageType = reader.ReadByte();
         if (messageType != 81)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         switch (requestType) {
-            case c_MGA.A:
-            case c_MGA.C:
+            case c_MGA.ForwardPort:
+            case c_MGA.CancelForwarding:
                 this.data = new object[0];
                 break;
-            case c_MGA.B:
-                this.data = new object[1] { reader.c_EUF() };
+            case c_MGA.ForwardAnyPort:
+                this.data = new object[1] { reader.ReadUInt32() };
                 break;
             default:
                 throw new NotSupportedException();
@@ -391,16 +359,16 @@ internal class RequestSuccessMessage : c_HG {
 }
 
 internal class RequestFailureMessage : c_HG {
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)82);
     }
 
     public RequestFailureMessage(byte[] data, int offset, int count, Encoding encoding) {
-        var reader = new c_VGA(data, offset, count, encoding);
+        var reader = new PacketReader(data, offset, count, encoding);
 
-        byte messageType = reader.c_O7D();
+        byte messageType = reader.ReadByte();
         if (messageType != 82)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
     }
 
     public RequestFailureMessage() {
@@ -448,7 +416,7 @@ internal class ChannelOpenMessage : c_HG {
         }
     }
 
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)90);
         c_HG.c_GUB(writer, this.channelType);
         c_HG.c_GUB(writer, this.senderChannel);
@@ -458,16 +426,16 @@ internal class ChannelOpenMessage : c_HG {
     }
 
     public ChannelOpenMessage(byte[] buffer, int offset, int count, Encoding encoding) {
-        var reader = new c_VGA(buffer, offset, count, encoding);
+        var reader = new PacketReader(buffer, offset, count, encoding);
 
-        byte messageType = reader.c_O7D();
+        byte messageType = reader.ReadByte();
         if (messageType != 90)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
-        this.channelType = reader.c_HWF();
-        this.senderChannel = reader.c_EUF();
-        this.initialWindowSize = reader.c_EUF();
-        this.maximumPacketSize = reader.c_EUF();
+        this.channelType = reader.ReadString();
+        this.senderChannel = reader.ReadUInt32();
+        this.initialWindowSize = reader.ReadUInt32();
+        this.maximumPacketSize = reader.ReadUInt32();
 
         // Session opens carry no extra fields and leave data null. The TCP/IP types carry host,
         // port, originator host and originator port. Any other type throws NotSupportedException.
@@ -477,10 +445,10 @@ internal class ChannelOpenMessage : c_HG {
             case ChannelOpenMessage.ForwardedTcpIpChannelType:
             case ChannelOpenMessage.DirectTcpIpChannelType:
                 this.data = new object[4] {
-					reader.c_HWF(),
-					reader.c_EUF(),
-					reader.c_HWF(),
-					reader.c_EUF()
+					reader.ReadString(),
+					reader.ReadUInt32(),
+					reader.ReadString(),
+					reader.ReadUInt32()
 				};
                 break;
             default:
@@ -490,13 +458,13 @@ internal class ChannelOpenMessage : c_HG {
 
     public ChannelOpenMessage(c_XGA channel, object[] arguments) {
         switch (channel.c_MAA) {
-            case c_JHA.Session:
+            case ComponentPro.Net.ChannelType.Session:
                 channelType = SessionChannelType;
                 // A session channel takes no arguments; passing any throws.
                 if (arguments.Length != 0)
                     throw new NotSupportedException();
                 break;
-            case c_JHA.DirectTcpIp:
+            case ComponentPro.Net.ChannelType.DirectTcpIp:
                 channelType = DirectTcpIpChannelType;
                 data = new object[4] {
 					(string)arguments[0], 
@@ -505,7 +473,7 @@ internal class ChannelOpenMessage : c_HG {
 					(uint)0
 				};
                 break;
-            case c_JHA.ForwardedTcpIp:
+            case ComponentPro.Net.ChannelType.ForwardedTcpIp:
                 channelType = ForwardedTcpIpChannelType;
                 data = new object[4] {
 					(string)arguments[0], 
@@ -531,7 +499,7 @@ internal class ChannelOpenFailureMessage : c_HG {
     private readonly string description;
     private readonly string language;
 
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)92);
         c_HG.c_GUB(writer, recipientChannel);
         c_HG.c_GUB(writer, reasonCode);
@@ -568,16 +536,16 @@ internal class ChannelOpenFailureMessage : c_HG {
     }
 
     public ChannelOpenFailureMessage(byte[] data, int offset, int count, Encoding encoding) {
-        var reader = new c_VGA(data, offset, count, encoding);
+        var reader = new PacketReader(data, offset, count, encoding);
 
-        byte messageType = reader.c_O7D();
+        byte messageType = reader.ReadByte();
         if (messageType != 92)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
-        this.recipientChannel = reader.c_EUF();
-        this.reasonCode = reader.c_EUF();
-        this.description = reader.c_HWF();
-        this.language = reader.c_HWF();
+        this.recipientChannel = reader.ReadUInt32();
+        this.reasonCode = reader.ReadUInt32();
+        this.description = reader.ReadString();
+        this.language = reader.ReadString();
     }
 }
 
@@ -613,7 +581,7 @@ internal class ChannelOpenConfirmationMessage : c_HG {
         }
     }
 
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)91);
         c_HG.c_GUB(writer, recipientChannel);
         c_HG.c_GUB(writer, senderChannel);
@@ -622,16 +590,16 @@ internal class ChannelOpenConfirmationMessage : c_HG {
     }
 
     public ChannelOpenConfirmationMessage(byte[] data, int offset, int count, Encoding encoding) {
-        var reader = new c_VGA(data, offset, count, encoding);
+        var reader = new PacketReader(data, offset, count, encoding);
 
-        byte messageType = reader.c_O7D();
+        byte messageType = reader.ReadByte();
         if (messageType != 91)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
-        this.recipientChannel = reader.c_EUF();
-        this.senderChannel = reader.c_EUF();
-        this.initialWindowSize = reader.c_EUF();
-        this.maximumPacketSize = reader.c_EUF();
+        this.recipientChannel = reader.ReadUInt32();
+        this.senderChannel = reader.ReadUInt32();
+        this.initialWindowSize = reader.ReadUInt32();
+        this.maximumPacketSize = reader.ReadUInt32();
     }
 
     public ChannelOpenConfirmationMessage(uint recipientChannel, uint senderChannel, uint initialWindowSize) {
@@ -659,7 +627,7 @@ internal class ChannelWindowAdjustMessage : c_HG {
         }
     }
 
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)93);
         c_HG.c_GUB(writer, recipientChannel);
         c_HG.c_GUB(writer, bytesToAdd);
@@ -671,14 +639,14 @@ internal class ChannelWindowAdjustMessage : c_HG {
     }
 
     public ChannelWindowAdjustMessage(byte[] data, int offset, int count, Encoding encoding) {
-        var reader = new c_VGA(data, offset, count, encoding);
+        var reader = new PacketReader(data, offset, count, encoding);
 
-        byte messageType = reader.c_O7D();
+        byte messageType = reader.ReadByte();
         if (messageType != 93)
-            throw new ComponentPro.Net.SshException(c_GHA.InvalidData, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
-        this.recipientChannel = reader.c_EUF();
-        this.bytesToAdd = reader.c_EUF();
+        this.recipientChannel = reader.ReadUInt32();
+        this.bytesToAdd = reader.ReadUInt32();
     }
 }
 
@@ -686,7 +654,7 @@ internal class ChannelMessage : c_HG {
     private readonly c_KGA messageType;
     private readonly uint recipientChannel;
 
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)messageType);
         c_HG.c_GUB(writer, recipientChannel);
     }
@@ -716,7 +684,7 @@ internal class ChannelDataMessage : c_HG {
     private readonly int offset;
     private readonly int count;
 
-    public override void c_GUB(c_WGA writer) {
+    public override void c_GUB(PacketWriter writer) {
         c_HG.c_GUB(writer, (byte)94);
         c_HG.c_GUB(writer, recipientChannel);
         c_HG.c_GUB(writer, buffer, offset, count, false);

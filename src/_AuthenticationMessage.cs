@@ -56,7 +56,7 @@ internal class UserAuthFailureMessage : c_HG {
         // yields a garbage method list.
         if (messageId != UserAuthFailure) {
             throw new SshException(
-                c_GHA.D,
+                c_GHA.ProtocolError,
                 String.Format(
                     CultureInfo.InvariantCulture,
                     "Unexpected packet {0}.", messageId));

@@ -155,3 +155,12 @@ internal class c_AHA : ICloneable
 		this.mechanisms = (c_BHA[])mechanisms.Clone();
 	}
 }
+
+/// <summary>
+/// Single sign-on mechanisms: A is NTLM, B is Kerberos.
+/// </summary>
+internal enum c_BHA
+{
+	A,
+	B
+}

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using ComponentPro.Net;
+using ComponentPro.Net.SecureShell;
 
 /// <summary>
 /// Base class for one key-exchange method. An implementation fills all three out values, and it
@@ -30,7 +31,7 @@ internal abstract class SshKeyExchange
     /// Throws SshException when the signature does not verify, or when the algorithm is neither DSS
     /// nor RSA. It returns normally only on success.
     /// </summary>
-    protected static void VerifySignature(SshHostKeyAlgorithm algorithm, byte[] data, byte[] signature, c_LFA hostKey)
+    protected static void VerifySignature(SshHostKeyAlgorithm algorithm, byte[] data, byte[] signature, KexDhReplyMessage hostKey)
     {
         SHA1 hashAlgorithm = null;
         bool verified;
@@ -38,7 +39,7 @@ internal abstract class SshKeyExchange
         switch (algorithm)
         {
             case SshHostKeyAlgorithm.DSS:
-                DSAParameters dssparams = hostKey.c_AEC();
+                DSAParameters dssparams = hostKey.GetDsaParameters();
                 // Outside FIPS-only mode the library's own DSA type checks the signature against a
                 // SHA-1 hash. Inside FIPS-only mode the framework provider is used.
                 if (!ComponentPro.Security.SecuritySettings.FipsAlgorithmsOnly)
@@ -58,7 +59,7 @@ internal abstract class SshKeyExchange
                 }
                 break;
             case SshHostKeyAlgorithm.RSA:
-                RSAParameters rsaparams = hostKey.c_XDC();
+                RSAParameters rsaparams = hostKey.GetRsaParameters();
                 if (!ComponentPro.Security.SecuritySettings.FipsAlgorithmsOnly)
                 {
                     c_KE rsa = new c_KE();
@@ -86,7 +87,7 @@ internal abstract class SshKeyExchange
         }
         if (!verified)
         {
-            throw new SshException(ComponentPro.Net.c_GHA.E, "Server signature is not valid.");
+            throw new SshException(ComponentPro.Net.c_GHA.KeyExchangeFailed, "Server signature is not valid.");
         }
     }
 }
@@ -116,25 +117,25 @@ internal class SshGroupExchangeKeyExchange : SshKeyExchange
         }
 
         session.c_D0D(System.Diagnostics.TraceEventType.Verbose, "Group exchange.");
-        c_PFA gexinit = new c_PFA(preferredBits);
+        KexDhGexRequestOldMessage gexinit = new KexDhGexRequestOldMessage(preferredBits);
         session.c_OIQ(gexinit, true);
-        byte[] data = session.c_TLQ(ComponentPro.Net.c_IHA.A);
-        c_QFA msg = new c_QFA(data, 0, data.Length, System.Text.Encoding.ASCII);
-        byte[] generator = msg.c_UDQ();
-        byte[] prime = msg.c_TDQ();
+        byte[] data = session.c_TLQ(ComponentPro.Net.c_IHA.Transport);
+        KexDhGexGroupMessage msg = new KexDhGexGroupMessage(data, 0, data.Length, System.Text.Encoding.ASCII);
+        byte[] generator = msg.GetGenerator();
+        byte[] prime = msg.GetPrime();
 
         session.c_D0D(System.Diagnostics.TraceEventType.Verbose, "Negotiating key.");
-        c_NFA gexinitreply = new c_NFA(generator, prime);
+        KexDhGexInitMessage gexinitreply = new KexDhGexInitMessage(generator, prime);
         session.c_OIQ(gexinitreply, true);
-        byte[] clientPublic = gexinitreply.c_ODQ();
-        data = session.c_TLQ(ComponentPro.Net.c_IHA.A);
-        c_RFA kexdhreply = new c_RFA(data, 0, data.Length, System.Text.Encoding.ASCII);
-        byte[] signature = kexdhreply.c_MMC();
-        hostKey = kexdhreply.c_DPK();
-        byte[] serverPublic = kexdhreply.c_RDQ();
+        byte[] clientPublic = gexinitreply.GetPublicValue();
+        data = session.c_TLQ(ComponentPro.Net.c_IHA.Transport);
+        KexDhGexReplyMessage kexdhreply = new KexDhGexReplyMessage(data, 0, data.Length, System.Text.Encoding.ASCII);
+        byte[] signature = kexdhreply.GetSignature();
+        hostKey = kexdhreply.GetHostKey();
+        byte[] serverPublic = kexdhreply.GetServerPublicValue();
         // The shared secret is derived from the server's public value and the local state kept in
         // gexinitreply.
-        sharedSecret = gexinitreply.c_Y3C(serverPublic);
+        sharedSecret = gexinitreply.ComputeSharedSecret(serverPublic);
 
         session.c_D0D(System.Diagnostics.TraceEventType.Verbose, "Validating signature.");
         HashAlgorithm hashAlgorithm = SHA1.Create();

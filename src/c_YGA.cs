@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using ComponentPro.Net;
+using ComponentPro.Net.SecureShell;
 using System.Runtime.CompilerServices;
 
 /// <summary>
@@ -55,7 +56,7 @@ internal class c_YGA : c_Y
 
 	/// <summary>
 	/// Keeps polling while no data is available. It polls only while the channel is in state
-	/// c_KHA.B and the session reports c_C0D, and returns 0 once either stops holding.
+	/// ChannelState.Open and the session reports c_C0D, and returns 0 once either stops holding.
 	/// </summary>
 	public int c_TXB
 	{
@@ -68,7 +69,7 @@ internal class c_YGA : c_Y
 				{
 					return available;
 				}
-				if (this.channel.c_MB != c_KHA.B)
+				if (this.channel.c_MB != ChannelState.Open)
 				{
 					return 0;
 				}
@@ -97,7 +98,7 @@ internal class c_YGA : c_Y
 			{
 				return true;
 			}
-			return this.channel.c_MB == c_KHA.B;
+			return this.channel.c_MB == ChannelState.Open;
 		}
 	}
 
@@ -120,21 +121,21 @@ internal class c_YGA : c_Y
 	/// <summary>
 	/// Unlike c_UXB, this reads the channel's count directly and never runs the polling loop.
 	/// </summary>
-	public c_V c_QWB()
+	public SessionState c_QWB()
 	{
 		if (this.channel == null)
 		{
-			return c_V.A;
+			return SessionState.Disconnected;
 		}
 		if (this.channel.c_TXB > 0)
 		{
-			return c_V.B;
+			return SessionState.Connected;
 		}
-		if (this.channel.c_MB == c_KHA.B)
+		if (this.channel.c_MB == ChannelState.Open)
 		{
-			return c_V.B;
+			return SessionState.Connected;
 		}
-		return c_V.A;
+		return SessionState.Disconnected;
 	}
 
 	public bool c_RWB(int microSeconds, c_W mode)
@@ -283,7 +284,7 @@ internal class c_YGA : c_Y
 
 	/// <summary>
 	/// An exception returned as the result is rethrown as a new SshException. An SshException keeps
-	/// its Reason and Remote, any other gets c_GHA.L with Remote false, and the original becomes
+	/// its Reason and Remote, any other gets c_GHA.ConnectionLost with Remote false, and the original becomes
 	/// the inner exception.
 	/// </summary>
 	private static object EndInvoke(object target, IAsyncResult asyncResult, MethodInfo method)
@@ -298,7 +299,7 @@ internal class c_YGA : c_Y
 			{
 				throw new SshException(sshException.Reason, sshException.Remote, exception.Message, exception);
 			}
-			throw new SshException(c_GHA.L, false, exception.Message, exception);
+			throw new SshException(c_GHA.ConnectionLost, false, exception.Message, exception);
 		}
 		return returnValue;
 	}

@@ -5,7 +5,8 @@ namespace ComponentPro.Net
     internal enum ChannelType
     {
         Session = 0,
-        DirectTcpIp = 1
+        DirectTcpIp = 1,
+        ForwardedTcpIp = 2
     }
 
     /// <summary>

@@ -42,14 +42,14 @@ namespace ComponentPro.Net
 				throw new InvalidOperationException("Invalid decoder state.");
 			decryptor.TransformBlock(packet, 0, cipherBlockSize, packet, 0);
 			if (packet[0] != 0)
-				throw new SshException(c_GHA.D, "Received invalid packet.");
+				throw new SshException(c_GHA.ProtocolError, "Received invalid packet.");
 			int packetLength = packet[1] * 0x10000 + packet[2] * 0x100 + packet[3];
 			paddingLength = packet[4];
 			if (paddingLength < 4)
-				throw new SshException(c_GHA.D, "Received invalid packet.");
+				throw new SshException(c_GHA.ProtocolError, "Received invalid packet.");
 			payloadLength = packetLength - paddingLength - 1;
 			if (payloadLength < 1)
-				throw new SshException(c_GHA.D, "Received invalid packet.");
+				throw new SshException(c_GHA.ProtocolError, "Received invalid packet.");
 			return packetLength + 4 + macLength;
 		}
 
@@ -65,7 +65,7 @@ namespace ComponentPro.Net
 			for (; i < macLength; i++)
 			{
 				if (mac[i] != packet[remaining + cipherBlockSize + i])
-					throw new SshException(c_GHA.G, "Message authentication code is invalid.");
+					throw new SshException(c_GHA.MacError, "Message authentication code is invalid.");
 			}
 			int length;
 			if (decompressing == false)
@@ -82,17 +82,17 @@ namespace ComponentPro.Net
 					length = 0;
 					if (headerSkipped == false)
 					{
-						decompressor.c_Y9D(packet, 7, payloadLength - 2, c_SK.A);
+						decompressor.Write(packet, 7, payloadLength - 2, FlushMode.None);
 						headerSkipped = true;
 					}
 					else
 					{
-						decompressor.c_Y9D(packet, 5, payloadLength, c_SK.A);
+						decompressor.Write(packet, 5, payloadLength, FlushMode.None);
 					}
 					for (; ; )
 					{
-						length += decompressor.c_D1D(payload, length, payload.Length - length);
-						if (decompressor.c_MB == c_TK.A)
+						length += decompressor.Read(payload, length, payload.Length - length);
+						if (decompressor.State == CodecState.Idle)
 							break;
 						if (length == payload.Length)
 						{
@@ -104,7 +104,7 @@ namespace ComponentPro.Net
 				}
 				catch (Exception ex)
 				{
-					throw new SshException(c_GHA.H, "Error while decompressing data.", ex);
+					throw new SshException(c_GHA.CompressionError, "Error while decompressing data.", ex);
 				}
 			}
 			payloadLength = -1;

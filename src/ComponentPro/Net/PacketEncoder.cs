@@ -49,24 +49,24 @@ namespace ComponentPro.Net
 			{
 				try
 				{
-					compressor.c_Y9D(packet, 0, count, c_SK.B);
+					compressor.Write(packet, 0, count, FlushMode.Partial);
 					if (headerWritten == false)
 					{
 						output[5] = 120;
 						output[6] = 156;
-						count = compressor.c_D1D(output, 7, output.Length - 7) + 2;
+						count = compressor.Read(output, 7, output.Length - 7) + 2;
 						headerWritten = true;
 					}
 					else
 					{
-						count = compressor.c_D1D(output, 5, output.Length - 5);
+						count = compressor.Read(output, 5, output.Length - 5);
 					}
-					if (compressor.c_MB != c_TK.A)
-						throw new SshException(c_GHA.B, "Error while compressing data.", new InvalidOperationException("Compressed block size too long."));
+					if (compressor.State != CodecState.Idle)
+						throw new SshException(c_GHA.CompressionError, "Error while compressing data.", new InvalidOperationException("Compressed block size too long."));
 				}
 				catch (Exception ex)
 				{
-					throw new SshException(c_GHA.B, "Error while compressing data.", ex);
+					throw new SshException(c_GHA.CompressionError, "Error while compressing data.", ex);
 				}
 			}
 			else
@@ -82,13 +82,13 @@ namespace ComponentPro.Net
 			}
 			int packetLength = count + paddingLength + 1;
 			if (packetLength > 0xFFFF)
-				throw new SshException(c_GHA.D, String.Format("Attempt to send a packet that is too long - {0} bytes.", packetLength));
+				throw new SshException(c_GHA.ProtocolError, String.Format("Attempt to send a packet that is too long - {0} bytes.", packetLength));
 			output[0] = 0;
 			output[1] = 0;
 			output[2] = (byte)(packetLength >> 8);
 			output[3] = (byte)(packetLength & 0xFF);
 			output[4] = (byte)paddingLength;
-			c_NGA.c_LSD(output, count + 5, paddingLength);
+			RandomGenerator.GetBytes(output, count + 5, paddingLength);
 			var mac = ComputeMac(output, 0, paddedLength);
 			mac.CopyTo(output, paddedLength);
 			encryptor.TransformBlock(output, 0, paddedLength, output, 0);

@@ -141,6 +141,18 @@ namespace ComponentPro.Net
 	}
 
 	[Flags]
+	public enum SshEncryptionAlgorithm
+	{
+		None = 0,
+		AES = 1,
+		TripleDES = 2,
+		Blowfish = 4,
+		Twofish = 8,
+		RC4 = 0x10,
+		Any = 0xFF
+	}
+
+	[Flags]
 	public enum SshMacAlgorithm : long
 	{
 		None = 0,

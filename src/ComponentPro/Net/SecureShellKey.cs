@@ -213,11 +213,11 @@ namespace ComponentPro.Net
         public void Save(System.IO.Stream output, string password, object encryptionAlgorithm)
         {
             if (output == null) throw new ArgumentNullException("output");
-            c_QG format;
+            SecureShellKeyFormat format;
             string algorithm = ParseEncryptionAlgorithm(encryptionAlgorithm, out format);
             // Any means a PEM key encrypted with the named cipher. PuTTY and OpenSSH select those
             // file formats directly.
-            if (format == c_QG.Any)
+            if (format == SecureShellKeyFormat.Pkcs8)
             {
                 this._key.c_LAC(output, password, new c_GE(algorithm));
             }
@@ -238,13 +238,13 @@ namespace ComponentPro.Net
         public void Save(string path, string password, object encryptionAlgorithm)
         {
             if (path == null) throw new ArgumentNullException("path");
-            c_QG format;
+            SecureShellKeyFormat format;
             string algorithm = ParseEncryptionAlgorithm(encryptionAlgorithm, out format);
             // File.Create overwrites an existing file. The encryption argument is parsed before
             // this point, so a bad value leaves the file untouched.
             using (System.IO.Stream file = System.IO.File.Create(path))
             {
-                if (format == c_QG.Any)
+                if (format == SecureShellKeyFormat.Pkcs8)
                 {
                     this._key.c_LAC(file, password, new c_GE(algorithm));
                 }
@@ -332,7 +332,7 @@ namespace ComponentPro.Net
         /// A null value means Triple DES. Type arguments are mapped by base class, and names are
         /// matched without regard to case.
         /// </summary>
-        private static string ParseEncryptionAlgorithm(object encryptionAlgorithm, out c_QG format)
+        private static string ParseEncryptionAlgorithm(object encryptionAlgorithm, out SecureShellKeyFormat format)
         {
             if (encryptionAlgorithm == null) encryptionAlgorithm = "3DES";
             if (encryptionAlgorithm is System.Type)
@@ -356,24 +356,24 @@ namespace ComponentPro.Net
             switch (value)
             {
                 case "putty":
-                    format = c_QG.PuTTY;
+                    format = SecureShellKeyFormat.Putty;
                     return null;
                 case "openssh":
                 case "ssleay":
-                    format = c_QG.OpenSSH;
+                    format = SecureShellKeyFormat.OpenSsh;
                     return null;
                 case "3des":
                 case "tripledes":
                 case "1.2.840.113549.3.7":
-                    format = c_QG.Any;
+                    format = SecureShellKeyFormat.Pkcs8;
                     return "1.2.840.113549.3.7";
                 case "des":
                 case "1.3.14.3.2.7":
-                    format = c_QG.Any;
+                    format = SecureShellKeyFormat.Pkcs8;
                     return "1.3.14.3.2.7";
                 case "rc2":
                 case "1.2.840.113549.3.2":
-                    format = c_QG.Any;
+                    format = SecureShellKeyFormat.Pkcs8;
                     return "1.2.840.113549.3.2";
                 default:
                     throw new ArgumentException("Unsupported algorithm.", "encryptionAlgorithm");
@@ -475,7 +475,7 @@ namespace ComponentPro.Net
                     }
                     break;
             }
-            c_WGA writer = new c_WGA(Encoding.ASCII);
+            PacketWriter writer = new PacketWriter(Encoding.ASCII);
             c_HG.c_GUB(writer, _algorithmName);
             c_HG.c_GUB(writer, signature, false);
             return writer.ToArray();
@@ -489,7 +489,7 @@ namespace ComponentPro.Net
         {
             // Public key blob in SSH wire order. For RSA the order is e then n, and for DSA it is
             // p, q, g, y. Fingerprints and saved public keys depend on this order.
-            c_WGA writer = new c_WGA(Encoding.ASCII);
+            PacketWriter writer = new PacketWriter(Encoding.ASCII);
             c_HG.c_GUB(writer, _algorithmName);
             switch (_algorithmName)
             {

@@ -51,10 +51,10 @@ namespace ComponentPro.Net
 			this.handler = handler;
 		}
 
-		public void c_SBB(c_BGA response)
+		public void c_SBB(RequestSuccessMessage response)
 		{
 			this.completed = true;
-			this.results = response.c_FXG;
+			this.results = response.Data;
 		}
 
 		/// <summary>

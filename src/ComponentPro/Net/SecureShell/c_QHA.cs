@@ -14,7 +14,7 @@ namespace ComponentPro.Net.SecureShell {
     using ComponentPro.Net;
     using ComponentPro.Security.Authentication;
 
-    internal class c_QHA : c_AA {
+    internal class c_QHA : c_AA, ISecureShellClient {
 
         #region Constants
 
@@ -128,7 +128,7 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Holds SSH session parameters.
         /// </summary>
-        private c_PHA _parameters = new c_PHA();
+        private SshParameters _parameters = new SshParameters();
 
         /// <summary>
         /// Holds SSH algorithms in use.
@@ -138,12 +138,12 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Holds input (decryption) channel object.
         /// </summary>
-        private c_AI _inbound = new c_BI();
+        private PacketCodec _inbound = new c_BI();
 
         /// <summary>
         /// Holds outbound (encryption) channel object.
         /// </summary>
-        private c_AI _outbound = new c_BI();
+        private PacketCodec _outbound = new c_BI();
 
         /// <summary>
         /// Reusable buffer for sending.
@@ -158,7 +158,7 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Reusable buffer for packet composition.
         /// </summary>
-        private readonly c_WGA _packetWriter;
+        private readonly PacketWriter _packetWriter;
 
         /// <summary>
         /// Channel hash.
@@ -261,17 +261,17 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Gets or sets session parameters.
         /// </summary>
-        public c_PHA c_EYC {
+        public SshParameters c_EYC {
             get { return _parameters; }
             set {
-                if (_parameters.c_O5D) {
+                if (_parameters.IsReadOnly) {
                     throw new InvalidOperationException( "Cannot change parameters that are being used for a session.");
                 }
                 if (value == null) {
-                    value = new c_PHA();
+                    value = new SshParameters();
                 }
-                if (value.c_O5D) { // read only?
-                    _parameters = value.c_SAC();
+                if (value.IsReadOnly) { // read only?
+                    _parameters = value.Clone();
                 } else { // no
                     _parameters = value;
                 }
@@ -304,7 +304,26 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Gets string identifying the server.
         /// </summary>
-        public string c_XNQ { get { return _serverIdentification; } }
+        public string ServerId { get { return _serverIdentification; } }
+
+        /// <summary>
+        /// Gets whether the client waits for the server's identification before sending its own.
+        /// </summary>
+        public bool WaitForServerWelcomeMessage { get { return (_options & c_FHA.WaitForServerIdentification) != 0; } }
+
+        public SshMacAlgorithm MacAlgorithms { get { return _parameters.MacAlgorithm; } }
+
+        public SshEncryptionAlgorithm EncryptionAlgorithms { get { return _parameters.EncryptionAlgorithm; } }
+
+        public SshEncryptionMode EncryptionModes { get { return _parameters.EncryptionMode; } }
+
+        public SshAuthenticationMethod AuthenticationMethods { get { return _parameters.AuthenticationMethods; } }
+
+        public SshKeyExchangeAlgorithm KeyExchangeAlgorithms { get { return _parameters.KeyExchangeAlgorithm; } }
+
+        public SshHostKeyAlgorithm HostKeyAlgorithms { get { return _parameters.HostKeyAlgorithm; } }
+
+        public bool EnableCompression { get { return _parameters.Compression; } }
 
         #endregion
         #region Derived members
@@ -373,14 +392,14 @@ namespace ComponentPro.Net.SecureShell {
                 _socket = socket;
 
                 // session state depending on stream state
-                if (_socket.c_QWB() == c_V.Connected) {
+                if (_socket.c_QWB() == SessionState.Connected) {
                     _state = c_HHA.Connected;
                 }
             }
 
             _hostName = null;
             
-            _packetWriter = new c_WGA( Encoding.UTF8);
+            _packetWriter = new PacketWriter( Encoding.UTF8);
 
         } //constructor
 
@@ -508,7 +527,7 @@ namespace ComponentPro.Net.SecureShell {
                         c_D0D( TraceEventType.Transfer, String.Format( "-> Packet {0} ({1} bytes).",
                             (c_KGA) uCode, nLength), aBuf, 0, nTraced);
 
-                        nLength = _outbound.c_GBQ( aBuf, nLength, _sendBuffer);
+                        nLength = _outbound.Encode( aBuf, nLength, _sendBuffer);
                         _socket.c_HXB( _sendBuffer, 0, nLength, SocketFlags.None);
 
                         // mark packet as sent
@@ -549,11 +568,11 @@ namespace ComponentPro.Net.SecureShell {
         /// </summary>
         private int ReceivePacket( out byte[] packet) {
             // receive and decrypt packet length field
-            if (!Receive( _inbound.c_SYH)) {
+            if (!Receive( _inbound.BlockSize)) {
                 packet = null;
                 return 0;
             }
-            int nMacLength = _inbound.c_EBQ( _receiveBuffer);
+            int nMacLength = _inbound.DecodeHeader( _receiveBuffer);
 
             // receive more data if needed
             if (nMacLength > _receivedLength && !Receive( nMacLength)) {
@@ -561,7 +580,7 @@ namespace ComponentPro.Net.SecureShell {
                     "The session was closed by the remote connection end.");
             }
 
-            int nLength = _inbound.c_FBQ( _receiveBuffer, out packet);
+            int nLength = _inbound.DecodePayload( _receiveBuffer, out packet);
 
             // remove packet from cache
             _receivedLength -= nMacLength;
@@ -753,14 +772,14 @@ namespace ComponentPro.Net.SecureShell {
             byte uCode = data[ offset];
             if (uCode == 0) {
                 // undefined packets must be responded to
-                c_IFA aFl = new c_IFA(_inbound.c_NTD);
+                c_IFA aFl = new c_IFA(_inbound.SequenceNumber);
                 c_OIQ( aFl, true);
             } else if (uCode < 50) {
                 DispatchTransportPacket( data, offset, count); //transport layer
             } else if (uCode < 80) { //authentication
                 if (uCode == 50) {
                     //not implemented
-                    c_IFA aFl = new c_IFA(_inbound.c_NTD);
+                    c_IFA aFl = new c_IFA(_inbound.SequenceNumber);
                     c_OIQ( aFl, true);
                     return;
                 }
@@ -791,7 +810,7 @@ namespace ComponentPro.Net.SecureShell {
                             break;
                         }
 
-                        c_CGA aAs = new c_CGA();
+                        RequestFailureMessage aAs = new RequestFailureMessage();
                         c_OIQ( aAs, true);
                         break;
 
@@ -811,7 +830,7 @@ namespace ComponentPro.Net.SecureShell {
 
                         try {
                             if (nCode == c_KGA.SSH_MSG_REQUEST_SUCCESS) {
-                                c_BGA aRep = new c_BGA(
+                                RequestSuccessMessage aRep = new RequestSuccessMessage(
                                     data, offset, count, _encoding, aReq.c_FJE);
                                 aReq.c_SBB( aRep);
 
@@ -838,7 +857,7 @@ namespace ComponentPro.Net.SecureShell {
                                     }
                                 }
                             } else {
-                                new c_CGA( data, offset, count, _encoding);
+                                new RequestFailureMessage( data, offset, count, _encoding);
                             }
                         } finally {
                             aReq.c_SBB();
@@ -847,19 +866,19 @@ namespace ComponentPro.Net.SecureShell {
 
                         #endregion
                     default:
-                        c_IFA aFl = new c_IFA( _inbound.c_NTD);
+                        c_IFA aFl = new c_IFA( _inbound.SequenceNumber);
                         c_OIQ(aFl, true);
                         break;
                 }
             } else if (uCode < 128) { //channel server
                 if (uCode == 90) {
-                    c_DGA aAr = new c_DGA( data, offset, count, _encoding);
+                    ChannelOpenMessage aAr = new ChannelOpenMessage( data, offset, count, _encoding);
 
                     // connection request
-                    if (aAr.c_MAA == "forwarded-tcpip") {
+                    if (aAr.ChannelType == "forwarded-tcpip") {
 
                         // find the queue
-                        int nPort = (int) (uint) aAr.c_FXG[ 1];
+                        int nPort = (int) (uint) aAr.Data[ 1];
                         Queue aQueue;
                         lock (_forwardingQueues.SyncRoot) {
                             aQueue = _forwardingQueues[ nPort] as Queue;
@@ -875,7 +894,7 @@ namespace ComponentPro.Net.SecureShell {
                     }
 
                     // closed port
-                    c_EGA aAt = new c_EGA( aAr.c_FFQ, 1, "Not supported.");
+                    ChannelOpenFailureMessage aAt = new ChannelOpenFailureMessage( aAr.SenderChannel, 1, "Not supported.");
                     c_OIQ( aAt, true);
                     return;
                 }
@@ -887,7 +906,7 @@ namespace ComponentPro.Net.SecureShell {
                 }
 
                 // channel id
-                uint uChannel = c_NGA.c_LLE( data, offset + 1);
+                uint uChannel = RandomGenerator.GetUInt32( data, offset + 1);
 
                 // lookup the channel
                 c_XGA aXn = _channels[ uChannel] as c_XGA;
@@ -957,7 +976,7 @@ namespace ComponentPro.Net.SecureShell {
                                 "Duplicate SSH_MSG_NEWKEYS received.");
                         }
 
-                        _inbound.c_CKC();
+                        _inbound.Close();
                         _inbound = null;
                     }
                     break;
@@ -1109,7 +1128,7 @@ namespace ComponentPro.Net.SecureShell {
         /// </summary>
         private void ExchangeIdentification() {
             try {
-                _parameters = _parameters.c_T5D();
+                _parameters = _parameters.AsReadOnly();
 
                 // produce client's welcome message
                 Version v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
@@ -1286,7 +1305,7 @@ namespace ComponentPro.Net.SecureShell {
 
             try {
                 // build client description and read server's
-                c_JFA aDes = new c_JFA( _parameters, _serverIdentification);
+                KexInitMessage aDes = new KexInitMessage( _parameters, _serverIdentification);
                 c_OIQ( aDes, true);
                 byte[] aServ = aDes.c_GCC( _encoding);
 
@@ -1294,43 +1313,43 @@ namespace ComponentPro.Net.SecureShell {
                 if (serverKexInit == null) {
                     serverKexInit = c_TLQ( c_IHA.Transport);
                 }
-                c_JFA aCli = new c_JFA( serverKexInit, 0, serverKexInit.Length, _encoding);
+                KexInitMessage aCli = new KexInitMessage( serverKexInit, 0, serverKexInit.Length, _encoding);
 
                 // encryption client to server
                 SshEncryptionAlgorithm nC2SEnc;
                 int nC2SBlockSize;
                 string sC2SEncName;
-                SymmetricAlgorithm aC2SEnc = aCli.c_EDQ( aDes, out nC2SEnc, out nC2SBlockSize,
+                SymmetricAlgorithm aC2SEnc = aCli.NegotiateEncryptionClientToServer( aDes, out nC2SEnc, out nC2SBlockSize,
                     out sC2SEncName);
 
                 // encryption server to client
                 SshEncryptionAlgorithm nS2CEnc;
                 int nS2CBlockSize;
                 string sS2CEncName;
-                SymmetricAlgorithm aS2CEnc = aCli.c_FDQ( aDes, out nS2CEnc, out nS2CBlockSize,
+                SymmetricAlgorithm aS2CEnc = aCli.NegotiateEncryptionServerToClient( aDes, out nS2CEnc, out nS2CBlockSize,
                     out sS2CEncName);
 
                 // MAC algs
                 SshMacAlgorithm nMac1, nMac2;
-                KeyedHashAlgorithm aHash1 = aCli.c_GDQ( aDes, out nMac1);
-                KeyedHashAlgorithm aHash2 = aCli.c_IDQ( aDes, out nMac2);
+                KeyedHashAlgorithm aHash1 = aCli.NegotiateMacClientToServer( aDes, out nMac1);
+                KeyedHashAlgorithm aHash2 = aCli.NegotiateMacServerToClient( aDes, out nMac2);
 
                 // compression
-                string sCompC2s = aCli.c_JDQ( aDes);
-                string sCompS2c = aCli.c_MDQ( aDes);
+                string sCompC2s = aCli.NegotiateCompressionClientToServer( aDes);
+                string sCompS2c = aCli.NegotiateCompressionServerToClient( aDes);
 
                 // key exchange args
                 SshKeyExchangeAlgorithm nKey;
                 SshHostKeyAlgorithm nHka;
-                c_LHA aKey = aCli.c_ADQ( aDes, out nKey, out nHka);
+                SshKeyExchange aKey = aCli.NegotiateKeyExchange( aDes, out nKey, out nHka);
 
                 // check
                 bool bGuilty = aC2SEnc == null || aS2CEnc == null ||
                     aHash1 == null || aHash2 == null || aKey == null;
 
-                if (bGuilty || !aCli.c_VCQ( aDes)) {
+                if (bGuilty || !aCli.GuessesMatch( aDes)) {
                     // skip the packet sent on a wrong guess
-                    if (aCli.c_UCQ) {
+                    if (aCli.FirstKexPacketFollows) {
                         byte[] aPac = c_TLQ( c_IHA.Transport);
                         if (aPac[ 0] < 30) {
                             throw new SshException( c_GHA.ProtocolError,
@@ -1345,18 +1364,18 @@ namespace ComponentPro.Net.SecureShell {
                 }
 
                 // remember old input channel
-                c_AI aInboundOld = _inbound;
+                PacketCodec aInboundOld = _inbound;
 
                 // relay key exchange
                 byte[] aSerFix, aHash, aHka;
                 try {
-                    aKey.c_N1D( this, _clientIdentification, _serverIdentificationBytes, aServ, serverKexInit, out aSerFix, out aHash, out aHka);
+                    aKey.Exchange( this, _clientIdentification, _serverIdentificationBytes, aServ, serverKexInit, out aSerFix, out aHash, out aHka);
 
                     // verify host's key
                     _fingerprint = SecureShellFingerprint.Compute( aHka);
                     if (verifyHostKey && HostKeyVerifying != null) {
                         HostKeyVerifyingEventArgs e = new HostKeyVerifyingEventArgs(_fingerprint.c_E0C,
-                            _fingerprint.ToString(), _algorithms.c_CMQ.ToString().ToLower());
+                            _fingerprint.ToString(), nHka.ToString().ToLower());
                         HostKeyVerifying( this, e);
                         if (e.Accept == false) {
                             c_D0D( TraceEventType.Information, "Fingerprint rejected.");
@@ -1372,26 +1391,26 @@ namespace ComponentPro.Net.SecureShell {
 
                     // generate keys and IVs
                     SHA1 aShaPro = SHA1.Create();
-                    c_QGA aKeyGen = new c_QGA( aShaPro, aSerFix, aHash, _sessionId);
-                    aC2SEnc.IV = aKeyGen.c_SGQ( 'A', aC2SEnc.BlockSize / 8);
-                    aS2CEnc.IV = aKeyGen.c_SGQ( 'B', aS2CEnc.BlockSize / 8);
-                    aC2SEnc.Key = aKeyGen.c_SGQ( 'C', aC2SEnc.KeySize / 8);
-                    aS2CEnc.Key = aKeyGen.c_SGQ( 'D', aS2CEnc.KeySize / 8);
+                    SshKeyDerivation aKeyGen = new SshKeyDerivation( aShaPro, aSerFix, aHash, _sessionId);
+                    aC2SEnc.IV = aKeyGen.DeriveKey( 'A', aC2SEnc.BlockSize / 8);
+                    aS2CEnc.IV = aKeyGen.DeriveKey( 'B', aS2CEnc.BlockSize / 8);
+                    aC2SEnc.Key = aKeyGen.DeriveKey( 'C', aC2SEnc.KeySize / 8);
+                    aS2CEnc.Key = aKeyGen.DeriveKey( 'D', aS2CEnc.KeySize / 8);
 
                     // F-Secure SSH uses a invalid length parameter for internals - fix it
                     if (nMac1 == SshMacAlgorithm.SHA1 && IsAffectedFSecure()) {
-                        aHash1.Key = aKeyGen.c_SGQ( 'E', 16);
-                        aHash2.Key = aKeyGen.c_SGQ( 'F', 16);
+                        aHash1.Key = aKeyGen.DeriveKey( 'E', 16);
+                        aHash2.Key = aKeyGen.DeriveKey( 'F', 16);
                     } else {
-                        aHash1.Key = aKeyGen.c_SGQ( 'E', aHash1.HashSize / 8);
-                        aHash2.Key = aKeyGen.c_SGQ( 'F', aHash2.HashSize / 8);
+                        aHash1.Key = aKeyGen.DeriveKey( 'E', aHash1.HashSize / 8);
+                        aHash2.Key = aKeyGen.DeriveKey( 'F', aHash2.HashSize / 8);
                     }
 
                     // clean up
                     aShaPro.Clear();
 
                     // relay new key
-                    c_KFA aNeKe = new c_KFA();
+                    NewKeysMessage aNeKe = new NewKeysMessage();
                     c_OIQ( aNeKe, true);
 
                     if (aC2SEnc is RijndaelManaged || aS2CEnc is RijndaelManaged) {
@@ -1399,16 +1418,16 @@ namespace ComponentPro.Net.SecureShell {
                     }
 
                     // transform output channel
-                    _outbound.c_CKC();
-                    _outbound = new c_DI(
+                    _outbound.Close();
+                    _outbound = new PacketEncoder(
                         _outbound, aHash1, aC2SEnc, sCompC2s != null);
                     if (sCompC2s == "zlib") {
-                        _outbound.c_QNE();
+                        _outbound.EnableCompression();
                     }
 
                     // wait for server's new keys
                     byte[] apServ = c_TLQ( c_IHA.Transport);
-                    new c_KFA(apServ, 0, apServ.Length, _encoding);
+                    new NewKeysMessage(apServ, 0, apServ.Length, _encoding);
 
                 } catch (Exception e) {
                     SshException aX = e as SshException;
@@ -1422,10 +1441,10 @@ namespace ComponentPro.Net.SecureShell {
                 }
                 // setup input decryption
                 lock (_syncRoot) {
-                    _inbound = new c_EI(
+                    _inbound = new PacketDecoder(
                         aInboundOld, aHash2, aS2CEnc, sCompS2c != null);
                     if (sCompS2c == "zlib") {
-                        _inbound.c_QNE();
+                        _inbound.EnableCompression();
                     }
 
                     // remember algorithms
@@ -1478,14 +1497,14 @@ namespace ComponentPro.Net.SecureShell {
                 switch (uCode) {
                     case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
                         c_D0D( TraceEventType.Verbose, "Authentication successful.");
-                        _inbound.c_QNE();
-                        _outbound.c_QNE();
+                        _inbound.EnableCompression();
+                        _outbound.EnableCompression();
                         return aPac;
                     case (byte) c_KGA.SSH_MSG_USERAUTH_BANNER: {
-                        c_TFA aBan = new c_TFA(aPac, 0, aPac.Length, _encoding);
-                        c_D0D( TraceEventType.Information, "Received banner: {0}", aBan.c_MLF);
+                        UserAuthBannerMessage aBan = new UserAuthBannerMessage(aPac, 0, aPac.Length, _encoding);
+                        c_D0D( TraceEventType.Information, "Received banner: {0}", aBan.Message);
                         if (Banner != null) {
-                            Banner( this, new BannerEventArgs( aBan.c_MLF));
+                            Banner( this, new BannerEventArgs( aBan.Message));
                         }
                     }
                         break;
@@ -1533,7 +1552,7 @@ namespace ComponentPro.Net.SecureShell {
                     RequestAuthenticationService();
 
                     // send query
-                    c_OIQ( new c_SFA( "ssh-connection", userName, oldPassword, newPassword, _encoding));
+                    c_OIQ( new UserAuthRequestMessage( "ssh-connection", userName, oldPassword, newPassword, _encoding));
 
                     // process response
                     byte[] aPac = ReceiveAuthenticationPacket();
@@ -1546,8 +1565,8 @@ namespace ComponentPro.Net.SecureShell {
                             throw new SshException( c_GHA.AuthenticationFailed,
                                 "The password was not changed because the new password was not acceptable.");
                         case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
-                            c_UFA aFai = new  c_UFA(aPac, 0, aPac.Length, _encoding);
-                            if (aFai.c_HEQ) {
+                            UserAuthFailureMessage aFai = new  UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
+                            if (aFai.PartialSuccess) {
                                 return SshPasswordChangeResult.NotAuthenticated;
                             }
                             return SshPasswordChangeResult.Failure;
@@ -1642,20 +1661,20 @@ namespace ComponentPro.Net.SecureShell {
                 string.Join( ", ", aMechs));
 
             // send request
-            c_OIQ( new c_SFA("ssh-connection", aMechs), false);
+            c_OIQ( new UserAuthRequestMessage("ssh-connection", aMechs), false);
 
             // get response type packet
             byte[] aPac = ReceiveAuthenticationPacket();
             string sMech;
             switch (aPac[ 0]) {
                 case (byte) c_KGA.SSH_MSG_USERAUTH_GSSAPI_RESPONSE:
-                    c_XFA aRes = new c_XFA(aPac, 0, aPac.Length, _encoding);
-                    sMech = aRes.c_QEQ.c_RAC;
+                    GssapiResponseMessage aRes = new GssapiResponseMessage(aPac, 0, aPac.Length, _encoding);
+                    sMech = aRes.Mechanism.c_RAC;
                     c_D0D( TraceEventType.Verbose, "Selected algorithm is {0}.", sMech);
                     break;
 
                 case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
-                    new c_UFA(aPac, 0, aPac.Length, _encoding);
+                    new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
                     throw new SshException( c_GHA.AuthenticationFailed,
                         "Authentication through SSPI failed.");
 
@@ -1693,14 +1712,14 @@ namespace ComponentPro.Net.SecureShell {
                     bool bOk = false;
                     byte[] aTok = aSspi.c_A3B( aSer, out bOk);
                     if (aTok.Length > 0) {
-                        c_OIQ( new c_YFA( aTok));
+                        c_OIQ( new GssapiTokenMessage( aTok));
                     }
 
                     // gssapi is complete, send integrity check
                     if (bOk) {
 
                         // build message to integrity-check
-                        c_WGA aSec = new c_WGA(_encoding);
+                        PacketWriter aSec = new PacketWriter(_encoding);
                         c_HG.c_GUB( aSec, _sessionId, false);
                         c_HG.c_GUB( aSec, (byte) c_KGA.SSH_MSG_USERAUTH_REQUEST);
                         c_HG.c_GUB( aSec, "");
@@ -1708,7 +1727,7 @@ namespace ComponentPro.Net.SecureShell {
                         c_HG.c_GUB( aSec, "gssapi-with-mic");
                         aTok = aSspi.c_J9B( aSec.ToArray());
 
-                        c_OIQ( new c_ZFA(aTok));
+                        c_OIQ( new GssapiMicMessage(aTok));
                     }
 
                     try {
@@ -1725,7 +1744,7 @@ namespace ComponentPro.Net.SecureShell {
                     // process packet
                     switch (aPac[ 0]) {
                         case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
-                            new c_UFA(aPac, 0, aPac.Length, _encoding);
+                            new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
                             throw new SshException( c_GHA.AuthenticationFailed,
                                 "Authentication through SSPI failed.");
 
@@ -1741,8 +1760,8 @@ namespace ComponentPro.Net.SecureShell {
                                 throw new SshException( c_GHA.AuthenticationFailed,
                                     string.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.", aPac[ 0]));
                             }
-                            c_YFA aTokPac = new c_YFA(aPac, 0, aPac.Length, _encoding);
-                            aSer = aTokPac.c_MLF;
+                            GssapiTokenMessage aTokPac = new GssapiTokenMessage(aPac, 0, aPac.Length, _encoding);
+                            aSer = aTokPac.Token;
 
                             break;
 
@@ -1768,7 +1787,7 @@ namespace ComponentPro.Net.SecureShell {
         private bool AuthenticatePassword(string userName, string password, bool publicKeyTried) {
             while (true) {
                 c_D0D( TraceEventType.Verbose, "Trying password authentication for '{0}'.", userName);
-                c_OIQ( new c_SFA( "ssh-connection", userName, password, _encoding), false);
+                c_OIQ( new UserAuthRequestMessage( "ssh-connection", userName, password, _encoding), false);
 
                 // receive response
                 byte[] aPac = ReceiveAuthenticationPacket();
@@ -1779,43 +1798,43 @@ namespace ComponentPro.Net.SecureShell {
                         return true;
 
                     case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
-                        c_UFA aFai = new c_UFA(aPac, 0, aPac.Length, _encoding);
-                        if (aFai.c_HEQ) {
+                        UserAuthFailureMessage aFai = new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
+                        if (aFai.PartialSuccess) {
                             // some methods OK, others didn't succeed
                             c_D0D( TraceEventType.Verbose, "Partially successful.");
                         }
                         if (publicKeyTried) {
 
-                            if (aFai.c_HEQ == false) {
+                            if (aFai.PartialSuccess == false) {
                                 throw new SshException( c_GHA.AuthenticationFailed,
                                     "A supplied password or user name is incorrect.");
                             }
 
                             // partial success - public key has to be allowed next
-                            bool bPas = Array.IndexOf<string>( aFai.c_GEQ,
+                            bool bPas = Array.IndexOf<string>( aFai.AuthenticationMethods,
                                 "publickey") >= 0;
                             if (bPas == false) {
                                 throw new SshException( c_GHA.AuthenticationFailed,
                                     string.Format( CultureInfo.InvariantCulture,
                                     "Authentication was partially successful, but server requires " +
                                     "additional authentication with: '{0}'.",
-                                    string.Join( ",", aFai.c_GEQ)));
+                                    string.Join( ",", aFai.AuthenticationMethods)));
                             }
                         } else {
 
-                            if (aFai.c_HEQ) {
+                            if (aFai.PartialSuccess) {
                                 throw new SshException( c_GHA.AuthenticationFailed,
                                     string.Format( CultureInfo.InvariantCulture,
                                     "Authentication was partially successful, but server requires " +
                                     "additional authentication with: '{0}'.",
-                                    string.Join( ",", aFai.c_GEQ)));
+                                    string.Join( ",", aFai.AuthenticationMethods)));
                             }
 
-                            if (Array.IndexOf<string>( aFai.c_GEQ, "password") < 0) {
+                            if (Array.IndexOf<string>( aFai.AuthenticationMethods, "password") < 0) {
                                 throw new SshException( c_GHA.AuthenticationFailed,
                                     string.Format( CultureInfo.InvariantCulture,
                                     "Authentication method not supported. Supported " +
-                                    "methods: '{0}'.", string.Join( ",", aFai.c_GEQ)));
+                                    "methods: '{0}'.", string.Join( ",", aFai.AuthenticationMethods)));
                             }
                         }
                         return false;
@@ -1824,11 +1843,11 @@ namespace ComponentPro.Net.SecureShell {
                         // allow the password change request
                         _authenticating = false;
 
-                        c_OGA aPas = new c_OGA(aPac, 0, aPac.Length, _encoding);
+                        PasswordChangeRequestMessage aPas = new PasswordChangeRequestMessage(aPac, 0, aPac.Length, _encoding);
                         bool bNac = false;
                         bool bRetry = false;
                         while (true) {
-                            PasswordChangeRequestEventArgs e = new PasswordChangeRequestEventArgs(aPas.c_OGQ, aPas.c_PGQ, bNac);
+                            PasswordChangeRequestEventArgs e = new PasswordChangeRequestEventArgs(aPas.Prompt, aPas.Language, bNac);
                             if (PasswordChangeRequest == null) {
                                 break;
                             }
@@ -1870,7 +1889,7 @@ namespace ComponentPro.Net.SecureShell {
         /// </summary>
         private bool AuthenticateInteractive(string userName, string password) {
             c_D0D( TraceEventType.Verbose, "Trying interactive authentication for '{0}'.", userName);
-            c_OIQ( new c_SFA( "ssh-connection", userName, new string[0]), false);
+            c_OIQ( new UserAuthRequestMessage( "ssh-connection", userName, new string[0]), false);
 
             int nNac = 0;
             bool bEvent = false;
@@ -1888,27 +1907,27 @@ namespace ComponentPro.Net.SecureShell {
                         return true;
 
                     case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
-                        c_UFA aFai = new c_UFA(aPac, 0, aPac.Length, _encoding);
+                        UserAuthFailureMessage aFai = new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
                         if (nNac > 0) {
-                            if (Array.IndexOf<string>( aFai.c_GEQ, "keyboard-interactive") >= 0) {
+                            if (Array.IndexOf<string>( aFai.AuthenticationMethods, "keyboard-interactive") >= 0) {
                                 if (bEvent || !bPas) {
                                     throw new SshException( c_GHA.AuthenticationFailed,
                                         "Supplied information not accepted by the server.");
                                 }
                                 return false;
                             }
-                            if (aFai.c_HEQ) {
+                            if (aFai.PartialSuccess) {
                                 throw new SshException( c_GHA.AuthenticationFailed,
                                     string.Format( CultureInfo.InvariantCulture,
                                     "Authentication was partially successful, but server requires " +
                                     "additional authentication with: '{0}'.",
-                                    string.Join( ",", aFai.c_GEQ)));
+                                    string.Join( ",", aFai.AuthenticationMethods)));
                             }
                         }
                         throw new SshException( c_GHA.AuthenticationFailed,
                             string.Format( CultureInfo.InvariantCulture,
                             "Authentication method not supported. Supported " +
-                            "methods: '{0}'.", string.Join( ",", aFai.c_GEQ)));
+                            "methods: '{0}'.", string.Join( ",", aFai.AuthenticationMethods)));
 
                     default:
                         throw new SshException(
@@ -1918,20 +1937,20 @@ namespace ComponentPro.Net.SecureShell {
                 nNac++;
 
                 // server requests information
-                c_VFA aReq = new c_VFA(aPac, 0, aPac.Length, _encoding);
-                c_WFA aRes = null;
+                UserAuthInfoRequestMessage aReq = new UserAuthInfoRequestMessage(aPac, 0, aPac.Length, _encoding);
+                UserAuthInfoResponseMessage aRes = null;
 
                 // send password
-                if (bPas == false && aReq.c_NEQ.Length == 1
-                        && aReq.c_NEQ[ 0].IndexOf( "assword:") >= 0) {
+                if (bPas == false && aReq.Prompts.Length == 1
+                        && aReq.Prompts[ 0].IndexOf( "assword:") >= 0) {
                     bPas = true;
-                    aRes = new c_WFA(new string[] { password});
+                    aRes = new UserAuthInfoResponseMessage(new string[] { password});
                 }
 
                 if (aRes == null && AuthenticationRequest != null) {
                     // request event handling
                     SshAuthenticationRequestEventArgs e = new SshAuthenticationRequestEventArgs(
-                        aReq.c_SS, aReq.c_LEQ, aReq.c_NEQ, aReq.c_OEQ);
+                        aReq.Name, aReq.Instruction, aReq.Prompts, aReq.Echoes);
                     c_D0D(TraceEventType.Information, "Authentication request event called.");
                     AuthenticationRequest(this, e);
                     if (e.Cancel) {
@@ -1941,13 +1960,13 @@ namespace ComponentPro.Net.SecureShell {
                     }
                     if (e.Items.Count > 0) {
                         bEvent = true;
-                        aRes = new c_WFA( e.Items.c_KLQ());
+                        aRes = new UserAuthInfoResponseMessage( e.Items.c_KLQ());
                     }
                 }
 
-                if (aRes == null && aReq.c_NEQ.Length == 0) {
+                if (aRes == null && aReq.Prompts.Length == 0) {
                     // informative prompt, answered by an empty response
-                    aRes = new c_WFA(new string[] { });
+                    aRes = new UserAuthInfoResponseMessage(new string[] { });
                 }
 
                 if (aRes == null) {
@@ -1955,7 +1974,7 @@ namespace ComponentPro.Net.SecureShell {
                         String.Format(
                         CultureInfo.InvariantCulture, "Authentication prompt '{0}' (pass {1}) " +
                         "cannot be answered programatically. Use AuthenticationRequest " +
-                        "event instead.", String.Join(",", aReq.c_NEQ), nNac));
+                        "event instead.", String.Join(",", aReq.Prompts), nNac));
                 }
 
                 c_OIQ( aRes, false);
@@ -2006,7 +2025,7 @@ namespace ComponentPro.Net.SecureShell {
                     byte[] aPac;
 
                     // request allowed auth methods
-                    c_OIQ( new c_SFA("ssh-connection", userName), false);
+                    c_OIQ( new UserAuthRequestMessage("ssh-connection", userName), false);
                     while (aAuthRes == null) {
 
                         // get response type packet
@@ -2014,8 +2033,8 @@ namespace ComponentPro.Net.SecureShell {
                         byte uCode = aPac[ 0];
                         switch (uCode) {
                             case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
-                                c_UFA aFai = new c_UFA(aPac, 0, aPac.Length, _encoding);
-                                aAuthRes = aFai.c_GEQ;
+                                UserAuthFailureMessage aFai = new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
+                                aAuthRes = aFai.AuthenticationMethods;
                                 c_D0D( TraceEventType.Verbose,
                                     "Allowed authentication methods: {0}.", string.Join( ", ", aAuthRes));
                                 break;
@@ -2032,7 +2051,7 @@ namespace ComponentPro.Net.SecureShell {
                         }
                     } //while not aAuthRes
 
-                    SshAuthenticationMethod nAmf = _parameters.c_ANQ;
+                    SshAuthenticationMethod nAmf = _parameters.AuthenticationMethods;
 
                     // choose authentication method
                     bool bGif = Array.IndexOf<string>(
@@ -2069,7 +2088,7 @@ namespace ComponentPro.Net.SecureShell {
                                 }
                             }
                             c_D0D( TraceEventType.Verbose, "Trying public key authentication for '{0}'.", userName);
-                            c_OIQ( new c_SFA( "ssh-connection", userName, _sessionId, privateKey), false);
+                            c_OIQ( new UserAuthRequestMessage( "ssh-connection", userName, _sessionId, privateKey), false);
 
                             // receive success or failure
                             aPac = ReceiveAuthenticationPacket();
@@ -2080,24 +2099,24 @@ namespace ComponentPro.Net.SecureShell {
                                     return;
 
                                 case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
-                                    c_UFA aFai = new c_UFA(aPac, 0, aPac.Length, _encoding);
-                                    if (aFai.c_HEQ == false) {
+                                    UserAuthFailureMessage aFai = new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
+                                    if (aFai.PartialSuccess == false) {
                                         throw new SshException( c_GHA.AuthenticationFailed,
                                             "A supplied public key was not accepted by the server or the user name is incorrect.");
                                     }
 
                                     // partially accepted, another method is required
                                     c_D0D( TraceEventType.Verbose, "Partially successful.");
-                                    bPad = Array.IndexOf<string>( aFai.c_GEQ,
+                                    bPad = Array.IndexOf<string>( aFai.AuthenticationMethods,
                                         "password") >= 0;
-                                    bKai = Array.IndexOf<string>( aFai.c_GEQ,
+                                    bKai = Array.IndexOf<string>( aFai.AuthenticationMethods,
                                         "keyboard-interactive") >= 0;
                                     if (password == null || (!bPad && !bKai)) {
                                         throw new SshException( c_GHA.AuthenticationFailed,
                                             string.Format( CultureInfo.InvariantCulture,
                                             "Authentication was partially successful, but server requires " +
                                             "additional authentication with: '{0}'.",
-                                            string.Join( ",", aFai.c_GEQ)));
+                                            string.Join( ",", aFai.AuthenticationMethods)));
                                     }
                                     break;
 
@@ -2162,7 +2181,7 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Creates a new channel.
         /// </summary>
-        private c_XGA CreateChannel( c_JHA channelType, int windowSize) {
+        private c_XGA CreateChannel( ChannelType channelType, int windowSize) {
             lock (_channels.SyncRoot) {
 
                 uint uNum;
@@ -2173,7 +2192,7 @@ namespace ComponentPro.Net.SecureShell {
                 } else {
                     byte[] aBuf = new byte[ 4];
                     do {
-                        c_NGA.c_LSD( aBuf, 0, aBuf.Length);
+                        RandomGenerator.GetBytes( aBuf, 0, aBuf.Length);
                         uNum = BitConverter.ToUInt32( aBuf, 0);
                     } while (_channels.ContainsKey( uNum));
                 }
@@ -2193,7 +2212,7 @@ namespace ComponentPro.Net.SecureShell {
             if (_state == c_HHA.Terminated) {
                 return null;
             }
-            if (aChl.c_MB == c_TGA.Opening) {
+            if (aChl.c_MB == ChannelState.Opening) {
                 // keep waiting
                 return c_C1B;
             }
@@ -2203,7 +2222,7 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Sends a request to open new channel.
         /// </summary>
-        private c_XGA OpenChannel(c_JHA channelType, int windowSize, params object[] args) {
+        private c_XGA OpenChannel(ChannelType channelType, int windowSize, params object[] args) {
             try {
                 lock (_syncRoot) {
                     if (_state != c_HHA.Ready) {
@@ -2214,7 +2233,7 @@ namespace ComponentPro.Net.SecureShell {
                 // request channel opening
                 c_XGA aChl = CreateChannel( channelType, windowSize);
 
-                c_DGA aReq = new c_DGA(aChl, args);
+                ChannelOpenMessage aReq = new ChannelOpenMessage(aChl, args);
                 c_OIQ( aReq);
 
                 // wait until confirmed
@@ -2240,8 +2259,8 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Opens a session channel.
         /// </summary>
-        public c_XGA c_VQQ( c_JHA channelType, int windowSize) {
-            if (channelType != c_JHA.Session) {
+        public c_XGA c_VQQ( ChannelType channelType, int windowSize) {
+            if (channelType != ChannelType.Session) {
                 throw new SshException( SshExceptionStatus.OperationFailure,
                     "This method can only open session channels.");
             }
@@ -2252,22 +2271,34 @@ namespace ComponentPro.Net.SecureShell {
         /// Opens a default session channel.
         /// </summary>
         public c_XGA c_XQQ() {
-            return OpenChannel( c_JHA.Session, 128 * 1024);
+            return OpenChannel( ChannelType.Session, 128 * 1024);
         } //c_XQQ
 
         /// <summary>
         /// Opens a direct-tcpip channel.
         /// </summary>
         public c_XGA c_BKQ( IPEndPoint endPoint) {
-            return OpenChannel( c_JHA.DirectTcpip, 128 * 1024, endPoint.Address.ToString(), endPoint.Port);
+            return OpenChannel( ChannelType.DirectTcpIp, 128 * 1024, endPoint.Address.ToString(), endPoint.Port);
         } //c_BKQ
 
         /// <summary>
         /// Opens a direct-tcpip channel.
         /// </summary>
         public c_XGA c_BKQ( string host, int port) {
-            return OpenChannel( c_JHA.DirectTcpip, 128 * 1024, host, port);
+            return OpenChannel( ChannelType.DirectTcpIp, 128 * 1024, host, port);
         } //c_BKQ
+
+        public void KeepAlive() {
+            c_EIG();
+        }
+
+        public SshPasswordChangeResult ChangePassword(string userName, string oldPassword, string newPassword) {
+            return c_LPQ( userName, oldPassword, newPassword);
+        }
+
+        public void AuthenticateGssApi(string userName, string password, string domain) {
+            c_O6B( new c_AHA( userName, password, domain));
+        }
 
         public void c_EIG() {
             // build packet
@@ -2435,11 +2466,11 @@ namespace ComponentPro.Net.SecureShell {
                 }
 
                 // reject all pending connections
-                c_DGA aCon;
+                ChannelOpenMessage aCon;
                 while (true) {
                     lock (aQueue.SyncRoot) {
                         if (aQueue.Count > 0) {
-                            aCon = (c_DGA) aQueue.Dequeue();
+                            aCon = (ChannelOpenMessage) aQueue.Dequeue();
                         } else {
                             aCon = null;
                         }
@@ -2447,7 +2478,7 @@ namespace ComponentPro.Net.SecureShell {
                     if (aCon == null) {
                         break;
                     }
-                    c_EGA aCls = new c_EGA( aCon.c_FFQ, 0, "");
+                    ChannelOpenFailureMessage aCls = new ChannelOpenFailureMessage( aCon.SenderChannel, 0, "");
                     c_OIQ( aCls);
                 }
 
@@ -2498,17 +2529,17 @@ namespace ComponentPro.Net.SecureShell {
                     }
 
                     // see if there is a connection request to be processed
-                    c_DGA aReq;
+                    ChannelOpenMessage aReq;
                     lock (q.SyncRoot) {
                         if (q.Count > 0) {
-                            aReq = (c_DGA) q.Dequeue();
+                            aReq = (ChannelOpenMessage) q.Dequeue();
                         } else {
                             aReq = null;
                         }
                     }
                     if (aReq != null) {
-                        c_XGA aChl = CreateChannel(c_JHA.ForwardedTcpip, 128 * 1024);
-                        c_FGA aChc = aChl.c_UIQ( aReq);
+                        c_XGA aChl = CreateChannel(ChannelType.ForwardedTcpIp, 128 * 1024);
+                        ChannelOpenConfirmationMessage aChc = aChl.c_UIQ( aReq);
                         c_OIQ( aChc);
                         return aChl;
                     }

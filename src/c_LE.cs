@@ -1,0 +1,23 @@
+using System;
+using System.Security.Cryptography;
+
+/// <summary>
+/// Placeholder until the ciphers issue is done: the Twofish cipher.
+/// </summary>
+internal class c_LE : SymmetricAlgorithm {
+    public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV) {
+        throw new NotSupportedException();
+    }
+
+    public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV) {
+        throw new NotSupportedException();
+    }
+
+    public override void GenerateIV() {
+        throw new NotSupportedException();
+    }
+
+    public override void GenerateKey() {
+        throw new NotSupportedException();
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using ComponentPro.Net;
+using ComponentPro.Net.SecureShell;
+
+namespace SecureShell.Tests
+{
+    /// <summary>
+    /// The test sshd that tests/host/start-sshd.sh starts; environment variables override its values.
+    /// </summary>
+    internal static class TestHost
+    {
+        public static readonly string Host = Environment.GetEnvironmentVariable("SSH_TEST_HOST") ?? "127.0.0.1";
+        public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("SSH_TEST_PORT") ?? "2222");
+        public static readonly string User = Environment.GetEnvironmentVariable("SSH_TEST_USER") ?? "sshtest";
+        public static readonly string Password = Environment.GetEnvironmentVariable("SSH_TEST_PASSWORD") ?? "Test-Pass-1";
+
+        /// <summary>
+        /// A session connected with the given parameters, accepting any host key.
+        /// </summary>
+        public static c_QHA Connect(SshParameters parameters = null)
+        {
+            var session = new c_QHA();
+            if (parameters != null)
+                session.c_EYC = parameters;
+            session.HostKeyVerifying += (sender, e) => e.Accept = true;
+            session.c_TWB(Host, Port);
+            return session;
+        }
+
+        public static c_QHA ConnectAndLogin(SshParameters parameters = null)
+        {
+            var session = Connect(parameters);
+            session.c_O6B(User, Password);
+            return session;
+        }
+    }
+}
