@@ -13,6 +13,7 @@ namespace SecureShell.Tests
         public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("SSH_TEST_PORT") ?? "2222");
         public static readonly string User = Environment.GetEnvironmentVariable("SSH_TEST_USER") ?? "sshtest";
         public static readonly string Password = Environment.GetEnvironmentVariable("SSH_TEST_PASSWORD") ?? "Test-Pass-1";
+        public static readonly string Directory = Environment.GetEnvironmentVariable("SSH_TEST_DIR") ?? "/tmp/secureshell-sshd";
 
         /// <summary>
         /// A session connected with the given parameters, accepting any host key.
