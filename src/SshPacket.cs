@@ -676,6 +676,22 @@ internal class ChannelMessage : c_HG {
         this.messageType = messageType;
         this.recipientChannel = recipientChannel;
     }
+
+    public c_KGA MessageType {
+        get {
+            return messageType;
+        }
+    }
+
+    /// <summary>
+    /// Parses a channel message that carries only the recipient channel (EOF, CLOSE, SUCCESS,
+    /// FAILURE).
+    /// </summary>
+    public ChannelMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new PacketReader(data, offset, count, encoding);
+        this.messageType = (c_KGA)reader.ReadByte();
+        this.recipientChannel = reader.ReadUInt32();
+    }
 }
 
 internal class ChannelDataMessage : c_HG {
@@ -699,6 +715,124 @@ internal class ChannelDataMessage : c_HG {
         buffer = data;
         this.offset = offset;
         this.count = count;
+    }
+
+    public byte[] Buffer {
+        get {
+            return buffer;
+        }
+    }
+
+    public int Offset {
+        get {
+            return offset;
+        }
+    }
+
+    public int Count {
+        get {
+            return count;
+        }
+    }
+
+    public ChannelDataMessage(byte[] data, int offset, int count, Encoding encoding) {
+        var reader = new PacketReader(data, offset, count, encoding);
+
+        byte messageType = reader.ReadByte();
+        if (messageType != 94)
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+
+        this.recipientChannel = reader.ReadUInt32();
+        this.buffer = reader.ReadBlob();
+        this.count = this.buffer.Length;
+    }
+}
+
+internal class ChannelExtendedDataMessage : c_HG {
+    private readonly uint recipientChannel;
+    private readonly uint dataTypeCode;
+    private readonly byte[] data;
+
+    public uint DataTypeCode {
+        get {
+            return dataTypeCode;
+        }
+    }
+
+    public byte[] Data {
+        get {
+            return data;
+        }
+    }
+
+    public ChannelExtendedDataMessage(byte[] buffer, int offset, int count, Encoding encoding) {
+        var reader = new PacketReader(buffer, offset, count, encoding);
+
+        byte messageType = reader.ReadByte();
+        if (messageType != 95)
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+
+        this.recipientChannel = reader.ReadUInt32();
+        this.dataTypeCode = reader.ReadUInt32();
+        this.data = reader.ReadBlob();
+    }
+}
+
+/// <summary>
+/// A channel request (type 98): the request type, want-reply, then the type's own fields, which
+/// a parsed request keeps as bytes.
+/// </summary>
+internal class ChannelRequestMessage : c_HG {
+    private readonly uint recipientChannel;
+    private readonly string requestType;
+    private readonly bool wantReply;
+    private readonly object[] data;
+    private readonly byte[] requestData;
+
+    public string RequestType {
+        get {
+            return requestType;
+        }
+    }
+
+    public bool WantReply {
+        get {
+            return wantReply;
+        }
+    }
+
+    public byte[] RequestData {
+        get {
+            return requestData;
+        }
+    }
+
+    public override void c_GUB(PacketWriter writer) {
+        c_HG.c_GUB(writer, (byte)98);
+        c_HG.c_GUB(writer, recipientChannel);
+        c_HG.c_GUB(writer, requestType);
+        c_HG.c_GUB(writer, wantReply);
+        c_HG.c_GUB(writer, data);
+    }
+
+    public ChannelRequestMessage(uint recipientChannel, string requestType, bool wantReply, object[] data) {
+        this.recipientChannel = recipientChannel;
+        this.requestType = requestType;
+        this.wantReply = wantReply;
+        this.data = data;
+    }
+
+    public ChannelRequestMessage(byte[] buffer, int offset, int count, Encoding encoding) {
+        var reader = new PacketReader(buffer, offset, count, encoding);
+
+        byte messageType = reader.ReadByte();
+        if (messageType != 98)
+            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+
+        this.recipientChannel = reader.ReadUInt32();
+        this.requestType = reader.ReadString();
+        this.wantReply = reader.ReadBoolean();
+        this.requestData = reader.ReadRemaining();
     }
 }
 

@@ -305,16 +305,16 @@ internal class c_YGA : c_Y
 	}
 
 	/// <summary>
-	/// Resolved once by name and parameter types, so public "Connect" methods with the (EndPoint)
+	/// Resolved once by name and parameter types, so public "c_TWB" methods with the (EndPoint)
 	/// and (string, int) signatures must keep existing.
 	/// </summary>
 	static c_YGA()
 	{
-		c_YGA.connectEndPointMethod = typeof(c_YGA).GetMethod("Connect", new Type[]
+		c_YGA.connectEndPointMethod = typeof(c_YGA).GetMethod("c_TWB", new Type[]
 		{
 			typeof(EndPoint)
 		});
-		c_YGA.connectHostMethod = typeof(c_YGA).GetMethod("Connect", new Type[]
+		c_YGA.connectHostMethod = typeof(c_YGA).GetMethod("c_TWB", new Type[]
 		{
 			typeof(string),
 			typeof(int)
