@@ -1,23 +1,34 @@
-using System;
 using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto.Engines;
 
 /// <summary>
-/// Placeholder until the ciphers issue is done: the arcfour cipher.
+/// Arcfour (RC4), a stream cipher: encrypting and decrypting are the same operation and the IV
+/// is not used.
 /// </summary>
 internal class c_HD : SymmetricAlgorithm {
+    public c_HD() {
+        LegalBlockSizesValue = new[] { new KeySizes(8, 8, 0) };
+        LegalKeySizesValue = new[] { new KeySizes(40, 2048, 8) };
+        BlockSizeValue = 8;
+        KeySizeValue = 128;
+        ModeValue = CipherMode.ECB;
+        PaddingValue = PaddingMode.None;
+    }
+
     public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV) {
-        throw new NotSupportedException();
+        return new CipherTransform(new RC4Engine(), rgbKey);
     }
 
     public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV) {
-        throw new NotSupportedException();
+        return CreateDecryptor(rgbKey, rgbIV);
     }
 
     public override void GenerateIV() {
-        throw new NotSupportedException();
+        IVValue = new byte[1];
     }
 
     public override void GenerateKey() {
-        throw new NotSupportedException();
+        KeyValue = new byte[KeySizeValue / 8];
+        RandomGenerator.GetBytes(KeyValue, 0, KeyValue.Length);
     }
 }

@@ -1,23 +1,34 @@
-using System;
 using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto.Engines;
 
 /// <summary>
-/// Placeholder until the ciphers issue is done: the Twofish cipher.
+/// Twofish (128-bit blocks, keys of 128, 192 or 256 bits), ECB or CBC, no padding.
 /// </summary>
 internal class c_LE : SymmetricAlgorithm {
+    public c_LE() {
+        LegalBlockSizesValue = new[] { new KeySizes(128, 128, 0) };
+        LegalKeySizesValue = new[] { new KeySizes(128, 256, 64) };
+        BlockSizeValue = 128;
+        KeySizeValue = 256;
+        ModeValue = CipherMode.CBC;
+        PaddingValue = PaddingMode.None;
+    }
+
     public override ICryptoTransform CreateDecryptor(byte[] rgbKey, byte[] rgbIV) {
-        throw new NotSupportedException();
+        return new CipherTransform(new TwofishEngine(), Mode, false, rgbKey, rgbIV);
     }
 
     public override ICryptoTransform CreateEncryptor(byte[] rgbKey, byte[] rgbIV) {
-        throw new NotSupportedException();
+        return new CipherTransform(new TwofishEngine(), Mode, true, rgbKey, rgbIV);
     }
 
     public override void GenerateIV() {
-        throw new NotSupportedException();
+        IVValue = new byte[BlockSizeValue / 8];
+        RandomGenerator.GetBytes(IVValue, 0, IVValue.Length);
     }
 
     public override void GenerateKey() {
-        throw new NotSupportedException();
+        KeyValue = new byte[KeySizeValue / 8];
+        RandomGenerator.GetBytes(KeyValue, 0, KeyValue.Length);
     }
 }

@@ -8,7 +8,7 @@ namespace SecureShell.Tests
 {
     public class CodecTests
     {
-        private static byte[] Payload(int length)
+        internal static byte[] Payload(int length)
         {
             var payload = new byte[length];
             for (int i = 0; i < length; i++)
@@ -19,7 +19,7 @@ namespace SecureShell.Tests
         /// <summary>
         /// Encodes with one codec and decodes with the other, as the session's receive path does.
         /// </summary>
-        private static byte[] RoundTrip(PacketCodec encoder, PacketCodec decoder, byte[] payload)
+        internal static byte[] RoundTrip(PacketCodec encoder, PacketCodec decoder, byte[] payload)
         {
             var wire = new byte[payload.Length + 256];
             int length = encoder.Encode(payload, payload.Length, wire);
@@ -59,7 +59,7 @@ namespace SecureShell.Tests
             mac.Key = derivation.DeriveKey('E', mac.HashSize / 8);
         }
 
-        private static PacketCodec Codec(string cipherName, bool encoder, PacketCodec previous)
+        internal static PacketCodec Codec(string cipherName, bool encoder, PacketCodec previous)
         {
             SshEncryptionAlgorithm algorithm;
             int bits;
