@@ -16,7 +16,7 @@ namespace SecureShell.Tests
         /// <summary>
         /// A TCP echo server on 127.0.0.1 that serves its clients until the test ends.
         /// </summary>
-        private static int StartEchoServer()
+        internal static int StartEchoServer()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -45,7 +45,7 @@ namespace SecureShell.Tests
             return data;
         }
 
-        private static byte[] ReadExactly(c_XGA channel, int length)
+        internal static byte[] ReadExactly(c_XGA channel, int length)
         {
             var result = new byte[length];
             int total = 0;
