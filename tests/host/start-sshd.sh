@@ -36,6 +36,10 @@ EOF
 
 id "$user" >/dev/null 2>&1 || useradd -m -s /bin/sh "$user"
 echo "$user:$password" | chpasswd
+# A user whose password has expired, for the prompts that PAM asks through keyboard-interactive.
+id sshexpired >/dev/null 2>&1 || useradd -m -s /bin/sh sshexpired
+echo "sshexpired:Old-Pass-1" | chpasswd
+chage -d 0 sshexpired
 
 if [ -f "$dir/sshd.pid" ] && kill -0 "$(cat "$dir/sshd.pid")" 2>/dev/null; then
     kill "$(cat "$dir/sshd.pid")"

@@ -1950,7 +1950,7 @@ namespace ComponentPro.Net.SecureShell {
                 if (aRes == null && AuthenticationRequest != null) {
                     // request event handling
                     SshAuthenticationRequestEventArgs e = new SshAuthenticationRequestEventArgs(
-                        aReq.Name, aReq.Instruction, aReq.Prompts, aReq.Echoes);
+                        aReq.Name, aReq.Instruction, aReq.Prompts, Array.ConvertAll(aReq.Echoes, echo => !echo));
                     c_D0D(TraceEventType.Information, "Authentication request event called.");
                     AuthenticationRequest(this, e);
                     if (e.Cancel) {
