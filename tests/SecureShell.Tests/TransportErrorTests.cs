@@ -49,7 +49,7 @@ namespace SecureShell.Tests
             int port = Serve("220 FTP server ready.\r\n", 2000);
             var session = new c_QHA();
             var error = Assert.Throws<SshException>(() => session.c_TWB("127.0.0.1", port));
-            Assert.StartsWith("ComponentPro SFTP does not support FTP", error.Message);
+            Assert.Contains("does not support FTP or FTP/SSL protocol.", error.Message);
             Assert.Equal(c_HHA.Terminated, session.c_MB);
         }
 
