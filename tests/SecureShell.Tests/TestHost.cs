@@ -14,17 +14,20 @@ namespace SecureShell.Tests
         public static readonly string User = Environment.GetEnvironmentVariable("SSH_TEST_USER") ?? "sshtest";
         public static readonly string Password = Environment.GetEnvironmentVariable("SSH_TEST_PASSWORD") ?? "Test-Pass-1";
         public static readonly string Directory = Environment.GetEnvironmentVariable("SSH_TEST_DIR") ?? "/tmp/secureshell-sshd";
+        // The paramiko stand-in that tests/host/start-standin.sh starts.
+        public static readonly int StandInPort = int.Parse(Environment.GetEnvironmentVariable("SSH_STANDIN_PORT") ?? "2223");
+        public static readonly string StandInDirectory = Environment.GetEnvironmentVariable("SSH_STANDIN_DIR") ?? "/tmp/secureshell-standin";
 
         /// <summary>
         /// A session connected with the given parameters, accepting any host key.
         /// </summary>
-        public static c_QHA Connect(SshParameters parameters = null)
+        public static c_QHA Connect(SshParameters parameters = null, int port = 0)
         {
             var session = new c_QHA();
             if (parameters != null)
                 session.c_EYC = parameters;
             session.HostKeyVerifying += (sender, e) => e.Accept = true;
-            session.c_TWB(Host, Port);
+            session.c_TWB(Host, port == 0 ? Port : port);
             return session;
         }
 

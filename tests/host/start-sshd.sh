@@ -40,6 +40,14 @@ echo "$user:$password" | chpasswd
 id sshexpired >/dev/null 2>&1 || useradd -m -s /bin/sh sshexpired
 echo "sshexpired:Old-Pass-1" | chpasswd
 chage -d 0 sshexpired
+# Client keys for public-key authentication: an RSA and a DSA key in the user's authorized_keys.
+home=$(getent passwd "$user" | cut -d: -f6)
+mkdir -p "$home/.ssh"
+: > "$home/.ssh/authorized_keys"
+for type in rsa dsa; do
+    [ -f "$dir/client_${type}_key" ] || ssh-keygen -q -t $type -m PEM -N '' -f "$dir/client_${type}_key"
+    cat "$dir/client_${type}_key.pub" >> "$home/.ssh/authorized_keys"
+done
 
 if [ -f "$dir/sshd.pid" ] && kill -0 "$(cat "$dir/sshd.pid")" 2>/dev/null; then
     kill "$(cat "$dir/sshd.pid")"

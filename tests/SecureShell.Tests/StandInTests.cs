@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using ComponentPro.Net;
+using ComponentPro.Net.SecureShell;
+using Xunit;
+
+namespace SecureShell.Tests
+{
+    /// <summary>
+    /// Against the paramiko stand-in (stubs/standin-sshd.py), for what OpenSSH's sshd does not do.
+    /// </summary>
+    public class StandInTests
+    {
+        private const string Expired = "expired";
+
+        public StandInTests()
+        {
+            File.WriteAllText(Path.Combine(TestHost.StandInDirectory, "users.json"),
+                "{\"sshtest\": {\"password\": \"Test-Pass-1\", \"expired\": false}, \"expired\": {\"password\": \"Old-Pass-1\", \"expired\": true}}");
+        }
+
+        [Fact]
+        public void PasswordChangeRequestChangesThePasswordAndAuthenticates()
+        {
+            var session = TestHost.Connect(port: TestHost.StandInPort);
+            PasswordChangeRequestEventArgs request = null;
+            session.PasswordChangeRequest += (sender, e) => { request = e; e.NewPassword = "New-Pass-1"; };
+            session.c_O6B(Expired, "Old-Pass-1");
+            Assert.True(session.c_VNQ);
+            Assert.Equal("Your password has expired; choose a new one.", request.Prompt);
+            Assert.False(request.LastAttemptFailed);
+            session.c_AUB();
+
+            session = TestHost.Connect(port: TestHost.StandInPort);
+            var error = Assert.Throws<SshException>(() => session.c_O6B(Expired, "Old-Pass-1"));
+            Assert.Equal("A supplied password or user name is incorrect.", error.Message);
+            session = TestHost.Connect(port: TestHost.StandInPort);
+            session.c_O6B(Expired, "New-Pass-1");
+            Assert.True(session.c_VNQ);
+            session.c_AUB();
+        }
+
+        [Theory]
+        [InlineData(null, "The user must change the password first.")]
+        [InlineData("short", "The password was not changed because the new password was not acceptable.")]
+        public void PasswordChangeRequestCancelledOrRefused(string newPassword, string message)
+        {
+            var session = TestHost.Connect(port: TestHost.StandInPort);
+            session.PasswordChangeRequest += (sender, e) => { if (newPassword == null) e.Cancel = true; else e.NewPassword = newPassword; };
+            var error = Assert.Throws<SshException>(() => session.c_O6B(Expired, "Old-Pass-1"));
+            Assert.Equal(message, error.Message);
+            Assert.False(session.c_VNQ);
+        }
+
+        [Fact]
+        public void ChangePasswordAuthenticatesWithTheNewPassword()
+        {
+            ISecureShellClient session = TestHost.Connect(port: TestHost.StandInPort);
+            Assert.Equal(SshPasswordChangeResult.Success, session.ChangePassword(Expired, "Old-Pass-1", "New-Pass-2"));
+            Assert.Equal(SshPasswordChangeResult.Failure, TestHost.Connect(port: TestHost.StandInPort).c_LPQ(Expired, "Old-Pass-1", "New-Pass-3"));
+            TestHost.Connect(port: TestHost.StandInPort).c_O6B(Expired, "New-Pass-2");
+        }
+
+        [Fact]
+        public void ForwardsAPortThatTheServerPicks()
+        {
+            var session = TestHost.Connect(port: TestHost.StandInPort);
+            session.c_O6B(TestHost.User, TestHost.Password);
+            ForwardedRoundTrip(session, new byte[] { 1, 2, 3 });
+            session.c_AUB();
+        }
+
+        [Fact]
+        public void ConnectsWithGroupExchange()
+        {
+            var parameters = new SshParameters();
+            parameters.KeyExchangeAlgorithm = SshKeyExchangeAlgorithm.DiffieHellmanGroupExchangeSHA1;
+            var session = TestHost.Connect(parameters, TestHost.StandInPort);
+            Assert.StartsWith("SSH 2.0, DiffieHellmanGroupExchangeSHA1, RSA, ", session.c_Z6A.ToString());
+            session.c_O6B(TestHost.User, TestHost.Password);
+            Assert.True(session.c_VNQ);
+            session.c_AUB();
+        }
+
+        [Fact]
+        public void ZlibCompressesFromTheFirstPacketAfterTheKeyExchange()
+        {
+            var parameters = new SshParameters();
+            parameters.Compression = true;
+            var session = TestHost.Connect(parameters, TestHost.StandInPort);
+            Assert.EndsWith(", ZLIB/ZLIB", session.c_Z6A.ToString());
+            session.c_O6B(TestHost.User, TestHost.Password);
+            byte[] data = new byte[300 * 1024];
+            new Random(3).NextBytes(data);
+            Array.Clear(data, 0, 100 * 1024);
+            ForwardedRoundTrip(session, data);
+            session.c_AUB();
+        }
+
+        /// <summary>
+        /// Asks the server to pick a port, connects to it, and sends the data both ways through the
+        /// forwarded-tcpip channel.
+        /// </summary>
+        private static void ForwardedRoundTrip(c_QHA session, byte[] data)
+        {
+            SshForwardingHandle handle = session.c_ARQ("127.0.0.1", 0);
+            Assert.NotEqual(0, handle.Port);
+            using (var client = new TcpClient("127.0.0.1", handle.Port))
+            {
+                c_XGA channel = session.c_GRQ(handle, 10000);
+                Assert.Equal(ChannelType.ForwardedTcpIp, channel.c_MAA);
+                Task sending = Task.Run(() => client.GetStream().Write(data, 0, data.Length));
+                Assert.Equal(data, ChannelTests.ReadExactly(channel, data.Length));
+                sending.Wait();
+                sending = Task.Run(() => channel.c_HXB(data, 0, data.Length));
+                var received = new byte[data.Length];
+                client.GetStream().ReadExactly(received, 0, received.Length);
+                Assert.Equal(data, received);
+                sending.Wait();
+            }
+        }
+    }
+}
