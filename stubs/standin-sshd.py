@@ -2,7 +2,8 @@
 # what OpenSSH's sshd does not: SSH_MSG_USERAUTH_PASSWD_CHANGEREQ with real password changes,
 # tcpip-forward for port 0 with the chosen port in the reply, "zlib" compression from the first
 # packet after the key exchange, and diffie-hellman-group-exchange-sha1 through
-# SSH_MSG_KEX_DH_GEX_REQUEST_OLD.
+# SSH_MSG_KEX_DH_GEX_REQUEST_OLD; and gssapi-with-mic (Kerberos through Debian's python3-gssapi, the
+# keytab from KRB5_KTNAME) for an empty user name, the user being the ticket's principal.
 # Usage: /usr/bin/python3 standin-sshd.py <folder> <port>. The folder holds the host key and the
 # password store users.json: {"user": {"password": "...", "expired": true|false}}, read at every
 # password request and rewritten when a password changes.
@@ -15,6 +16,7 @@ import threading
 import paramiko
 from paramiko.auth_handler import AuthHandler
 from paramiko.common import AUTH_FAILED, AUTH_SUCCESSFUL, MSG_USERAUTH_REQUEST
+from paramiko.ssh_gss import GSSAuth
 
 folder, port = sys.argv[1], int(sys.argv[2])
 store = os.path.join(folder, "users.json")
@@ -43,10 +45,19 @@ def check_password(username, password, new_password):
 
 
 class PasswordChangeAuthHandler(AuthHandler):
-    """paramiko's server refuses every password change; this one answers password requests itself."""
+    """paramiko's server refuses every password change; this one answers password requests itself.
+    paramiko's gssapi-with-mic also takes one mechanism only: of several, Kerberos is handed on."""
 
     def _parse_userauth_request(self, m):
         username, service, method = m.get_text(), m.get_text(), m.get_text()
+        if method == "gssapi-with-mic" and m.get_int() > 1:
+            krb5 = GSSAuth(method).ssh_gss_oids("server")[4:]
+            m = paramiko.Message()
+            m.add_string(username)
+            m.add_string(service)
+            m.add_string(method)
+            m.add_int(1)
+            m.add_string(krb5)
         if method != "password" or self.authenticated or service != "ssh-connection":
             m.rewind()
             return AuthHandler._parse_userauth_request(self, m)
@@ -84,7 +95,13 @@ class Server(paramiko.ServerInterface):
         self.listeners = {}
 
     def get_allowed_auths(self, username):
-        return "password"
+        return "password,gssapi-with-mic"
+
+    def enable_auth_gssapi(self):
+        return True
+
+    def check_auth_gssapi_with_mic(self, username, gss_authenticated=AUTH_FAILED, cc_file=None):
+        return gss_authenticated
 
     def check_port_forward_request(self, address, port):
         listener = socket.socket()
