@@ -61,13 +61,11 @@ internal class c_GG {
     }
 
     /// <summary>
-    /// Loads a PuTTY v2 file, a PEM file (PKCS#8, plain or encrypted, or the traditional OpenSSH
-    /// one) or a DER PKCS#8 key.
+    /// Loads a PuTTY v2 file or a PEM file (PKCS#8, plain or encrypted, or the traditional OpenSSH
+    /// one).
     /// </summary>
     public void c_SDC(Stream input, string password) {
-        MemoryStream data = new MemoryStream();
-        input.CopyTo(data);
-        string text = Encoding.UTF8.GetString(data.ToArray());
+        string text = new StreamReader(input, Encoding.UTF8).ReadToEnd();
         try {
             if (text.StartsWith(PuttyHeader + ": ", StringComparison.Ordinal)) {
                 LoadPutty(text, password);
@@ -75,10 +73,6 @@ internal class c_GG {
                 object pem = new PemReader(new StringReader(text), new PasswordFinder(password)).ReadObject();
                 AsymmetricCipherKeyPair pair = pem as AsymmetricCipherKeyPair;
                 key = pair != null ? pair.Private : pem as AsymmetricKeyParameter;
-            } else if (password != null) {
-                key = PrivateKeyFactory.DecryptKey(password.ToCharArray(), data.ToArray());
-            } else {
-                key = PrivateKeyFactory.CreateKey(data.ToArray());
             }
         } catch (CryptographicException) {
             throw;
@@ -86,7 +80,7 @@ internal class c_GG {
             throw new CryptographicException("Cannot load the key; the file is damaged, of an unknown format, or the password is wrong.", e);
         }
         if (key == null || !key.IsPrivate) {
-            throw new CryptographicException("The file holds no private key.");
+            throw new CryptographicException("The file is of no known key format, or holds no private key.");
         }
     }
 

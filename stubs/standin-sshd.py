@@ -92,16 +92,12 @@ def pipe(receive, send, close):
 class Server(paramiko.ServerInterface):
     def __init__(self, transport):
         self.transport = transport
-        self.listeners = {}
 
     def get_allowed_auths(self, username):
         return "password,gssapi-with-mic"
 
     def enable_auth_gssapi(self):
         return True
-
-    def check_auth_gssapi_with_mic(self, username, gss_authenticated=AUTH_FAILED, cc_file=None):
-        return gss_authenticated
 
     def check_port_forward_request(self, address, port):
         listener = socket.socket()
@@ -112,14 +108,8 @@ class Server(paramiko.ServerInterface):
             return False
         listener.listen(5)
         port = listener.getsockname()[1]
-        self.listeners[port] = listener
         threading.Thread(target=self.forward, args=(listener, address, port), daemon=True).start()
         return port
-
-    def cancel_port_forward_request(self, address, port):
-        listener = self.listeners.pop(port, None)
-        if listener is not None:
-            listener.close()
 
     def forward(self, listener, address, port):
         """Opens a forwarded-tcpip channel for each connection to the port and copies both ways."""

@@ -44,9 +44,11 @@ namespace SecureShell.Tests
             Assert.Equal(SHA1.HashData(blob), Rsa.Fingerprint.ToArray(HashAlgorithmType.SHA1));
             Assert.Equal(md5, SecureShellFingerprint.FromBase64String(Convert.ToBase64String(blob)).ToString());
 
-            // The private key blob is the PKCS#8 key itself, which loads again.
-            Assert.Equal(blob, new SecureShellKey(Rsa.GetPrivateKey(), null).GetPublicKey());
-            Assert.Equal(Dsa.GetPublicKey(), new SecureShellKey(Dsa.GetPrivateKey(), null).GetPublicKey());
+            // The private key blob is the PKCS#8 key that an unencrypted Pkcs8 file holds.
+            var pkcs8 = new MemoryStream();
+            Rsa.Save(pkcs8, null, SecureShellKeyFormat.Pkcs8);
+            string[] lines = Encoding.ASCII.GetString(pkcs8.ToArray()).Split('\n');
+            Assert.Equal(string.Concat(lines.Skip(1).SkipLast(2)), Convert.ToBase64String(Rsa.GetPrivateKey()));
         }
 
         [Theory]
