@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 internal abstract class RandomGenerator {
     private const int PoolSize = 1024;  // pool size
 
-    private static RandomNumberGenerator _rng;
+    private static volatile RandomNumberGenerator _rng;
     private static byte[] _pool;
     private static int _available;
 
@@ -22,13 +22,13 @@ internal abstract class RandomGenerator {
     }
 
     public static void GetBytes(byte[] buffer, int offset, int count) {
-        // Double-checked creation; _pool is allocated inside the same lock so it exists whenever
-        // _rng does.
+        // Double-checked creation; _pool is allocated before _rng is published, so it exists
+        // whenever _rng does.
         if (_rng == null) {
             lock (typeof(RandomGenerator)) {
                 if (_rng == null) {
-                    _rng = RandomNumberGenerator.Create();
                     _pool = new byte[PoolSize];
+                    _rng = RandomNumberGenerator.Create();
                 }
             }
         }

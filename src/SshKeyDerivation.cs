@@ -51,10 +51,11 @@ internal class SshKeyDerivation {
             _hashAlgorithm.TransformBlock(block, 0, block.Length, block, 0);
             _hashAlgorithm.TransformFinalBlock(new byte[0], 0, 0);
 
-            // From the second round on, the hashed block is the previous digest rather than letter
-            // plus session id.
-            block = (byte[])_hashAlgorithm.Hash.Clone();
-            block.CopyTo(result, i);
+            // From the second round on, the hashed block is all the key output so far rather than
+            // letter plus session id.
+            _hashAlgorithm.Hash.CopyTo(result, i);
+            block = new byte[i + hashLength];
+            Array.Copy(result, block, block.Length);
         }
         // Trimmed only when the request is not a whole number of hash blocks.
         if (length == result.Length) {

@@ -28,12 +28,12 @@ internal class UserAuthRequestMessage : c_HG {
     private readonly byte[] methodData;
 
     /// <summary>
-    /// GSSAPI request: a mechanism count, then each mechanism OID wrapped as a length-prefixed DER
-    /// object.
+    /// GSSAPI request for the user name: a mechanism count, then each mechanism OID wrapped as a
+    /// length-prefixed DER object.
     /// </summary>
-    public UserAuthRequestMessage(string serviceName, string[] mechanisms) {
+    public UserAuthRequestMessage(string serviceName, string[] mechanisms, string userName) {
         this.serviceName = serviceName;
-        this.userName = "";
+        this.userName = userName;
         this.methodName = "gssapi-with-mic";
         var writer = new PacketWriter(System.Text.Encoding.ASCII);
         c_HG.c_GUB(writer, (uint)mechanisms.Length);

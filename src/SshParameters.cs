@@ -122,9 +122,11 @@ internal class SshParameters
     public bool Compression
     {
         get { return _compression; }
-        // This setter does not call CheckWritable, so Compression can still be changed on a
-        // read-only instance.
-        set { _compression = value; }
+        set
+        {
+            CheckWritable();
+            _compression = value;
+        }
     }
 
     private SshKeyExchangeAlgorithm _keyExchangeAlgorithm = SshKeyExchangeAlgorithm.Any;

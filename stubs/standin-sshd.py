@@ -3,10 +3,11 @@
 # tcpip-forward for port 0 with the chosen port in the reply, "zlib" compression from the first
 # packet after the key exchange, and diffie-hellman-group-exchange-sha1 through
 # SSH_MSG_KEX_DH_GEX_REQUEST_OLD; and gssapi-with-mic (Kerberos through Debian's python3-gssapi, the
-# keytab from KRB5_KTNAME) for an empty user name, the user being the ticket's principal.
+# keytab from KRB5_KTNAME) for a user of its store.
 # Usage: /usr/bin/python3 standin-sshd.py <folder> <port>. The folder holds the host key and the
 # password store users.json: {"user": {"password": "...", "expired": true|false}}, read at every
-# password request and rewritten when a password changes.
+# password request and rewritten when a password changes; a user with "partial": true needs one
+# more authentication after the change (a partial success).
 import json
 import os
 import socket
@@ -15,7 +16,7 @@ import threading
 
 import paramiko
 from paramiko.auth_handler import AuthHandler
-from paramiko.common import AUTH_FAILED, AUTH_SUCCESSFUL, MSG_USERAUTH_REQUEST
+from paramiko.common import AUTH_FAILED, AUTH_PARTIALLY_SUCCESSFUL, AUTH_SUCCESSFUL, MSG_USERAUTH_REQUEST
 from paramiko.ssh_gss import GSSAuth
 
 folder, port = sys.argv[1], int(sys.argv[2])
@@ -41,7 +42,7 @@ def check_password(username, password, new_password):
         users[username] = {"password": new_password, "expired": False}
         with open(store, "w") as f:
             json.dump(users, f)
-        return AUTH_SUCCESSFUL
+        return AUTH_PARTIALLY_SUCCESSFUL if user.get("partial") else AUTH_SUCCESSFUL
 
 
 class PasswordChangeAuthHandler(AuthHandler):
@@ -50,6 +51,8 @@ class PasswordChangeAuthHandler(AuthHandler):
 
     def _parse_userauth_request(self, m):
         username, service, method = m.get_text(), m.get_text(), m.get_text()
+        if method == "gssapi-with-mic" and username not in json.load(open(store)):
+            return self._send_auth_result(username, method, AUTH_FAILED)
         if method == "gssapi-with-mic" and m.get_int() > 1:
             krb5 = GSSAuth(method).ssh_gss_oids("server")[4:]
             m = paramiko.Message()

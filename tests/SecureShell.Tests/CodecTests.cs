@@ -173,6 +173,9 @@ namespace SecureShell.Tests
             byte[] k2 = sha.ComputeHash(Concat(prefix, exchangeHash, k1));
             Assert.Equal(Concat(k1, k2).AsSpan(0, 32).ToArray(), key);
             Assert.Equal(k1, derivation.DeriveKey('C', 20));
+            // K3 = HASH(K || H || K1 || K2)
+            byte[] k3 = sha.ComputeHash(Concat(prefix, exchangeHash, k1, k2));
+            Assert.Equal(Concat(k1, k2, k3).AsSpan(0, 50).ToArray(), derivation.DeriveKey('C', 50));
         }
 
         private static byte[] Concat(params byte[][] parts)

@@ -23,6 +23,19 @@ namespace SecureShell.Tests
             Directory.Delete(folder, true);
         }
 
+        /// <summary>
+        /// Hands out its data 100 bytes a call, as a network stream may.
+        /// </summary>
+        private class ChunkedStream : MemoryStream
+        {
+            public ChunkedStream(byte[] data) : base(data) { }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 100));
+            }
+        }
+
         [Fact]
         public void GeneratedKeysHaveTheirParametersBlobAndFingerprint()
         {
@@ -90,6 +103,7 @@ namespace SecureShell.Tests
             Assert.Equal(Rsa.GetPublicKey(), new SecureShellKey(path, null).GetPublicKey());
             using (var stream = File.OpenRead(path))
                 Assert.Equal(Rsa.GetRSAParameters().D, new SecureShellKey(stream, null).GetRSAParameters().D);
+            Assert.Equal(Rsa.GetPublicKey(), new SecureShellKey(new ChunkedStream(File.ReadAllBytes(path)), null).GetPublicKey());
 
             var output = new MemoryStream();
             Rsa.Save(output, Passphrase, format);

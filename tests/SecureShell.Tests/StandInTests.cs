@@ -18,26 +18,29 @@ namespace SecureShell.Tests
         public StandInTests()
         {
             File.WriteAllText(Path.Combine(TestHost.StandInDirectory, "users.json"),
-                "{\"sshtest\": {\"password\": \"Test-Pass-1\", \"expired\": false}, \"expired\": {\"password\": \"Old-Pass-1\", \"expired\": true}}");
+                "{\"sshtest\": {\"password\": \"Test-Pass-1\", \"expired\": false}, \"expired\": {\"password\": \"Old-Pass-1\", \"expired\": true}, " +
+                "\"partial\": {\"password\": \"Old-Pass-1\", \"expired\": true, \"partial\": true}}");
         }
 
-        [Fact]
-        public void PasswordChangeRequestChangesThePasswordAndAuthenticates()
+        [Theory]
+        [InlineData(Expired)]
+        [InlineData("partial")] // the change is a partial success, then the new password logs in
+        public void PasswordChangeRequestChangesThePasswordAndAuthenticates(string user)
         {
             var session = TestHost.Connect(port: TestHost.StandInPort);
             PasswordChangeRequestEventArgs request = null;
             session.PasswordChangeRequest += (sender, e) => { request = e; e.NewPassword = "New-Pass-1"; };
-            session.c_O6B(Expired, "Old-Pass-1");
+            session.c_O6B(user, "Old-Pass-1");
             Assert.True(session.c_VNQ);
             Assert.Equal("Your password has expired; choose a new one.", request.Prompt);
             Assert.False(request.LastAttemptFailed);
             session.c_AUB();
 
             session = TestHost.Connect(port: TestHost.StandInPort);
-            var error = Assert.Throws<SshException>(() => session.c_O6B(Expired, "Old-Pass-1"));
+            var error = Assert.Throws<SshException>(() => session.c_O6B(user, "Old-Pass-1"));
             Assert.Equal("A supplied password or user name is incorrect.", error.Message);
             session = TestHost.Connect(port: TestHost.StandInPort);
-            session.c_O6B(Expired, "New-Pass-1");
+            session.c_O6B(user, "New-Pass-1");
             Assert.True(session.c_VNQ);
             session.c_AUB();
         }

@@ -56,9 +56,9 @@ namespace ComponentPro.Net
 		{
 			if (!SecuritySettings.FipsAlgorithmsOnly)
 			{
-				return MD5.Create().ComputeHash(this.c_E0C);
+				return MD5.HashData(this.c_E0C);
 			}
-			return SHA1.Create().ComputeHash(this.c_E0C);
+			return SHA1.HashData(this.c_E0C);
 		}
 
 		public override string ToString()

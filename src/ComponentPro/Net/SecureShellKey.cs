@@ -150,10 +150,11 @@ namespace ComponentPro.Net
         public SecureShellKey(System.IO.Stream input, string password)
         {
             if (input == null) throw new ArgumentNullException("input");
-            // Only a single Read call is made. Data of 32767 bytes or more is refused. A stream
-            // that returns fewer bytes per call can pass an incomplete key to Load.
+            // Read until the end of the stream, however it hands out its data. Data of 32767 bytes
+            // or more is refused.
             byte[] data = new byte[32767];
-            int read = input.Read(data, 0, data.Length);
+            int read = 0, count;
+            while (read < data.Length && (count = input.Read(data, read, data.Length - read)) > 0) read += count;
             if (read >= 32767) throw new CryptographicException("File is too long.");
             input = new System.IO.MemoryStream(data, 0, read, false, false);
             this.Load(input, password);
@@ -329,8 +330,8 @@ namespace ComponentPro.Net
         }
 
         /// <summary>
-        /// A null value means Triple DES. Type arguments are mapped by base class, and names are
-        /// matched without regard to case.
+        /// A null value means Triple DES. Type arguments are mapped by base class (the base class
+        /// itself included), and names are matched without regard to case.
         /// </summary>
         private static string ParseEncryptionAlgorithm(object encryptionAlgorithm, out SecureShellKeyFormat format)
         {
@@ -338,15 +339,15 @@ namespace ComponentPro.Net
             if (encryptionAlgorithm is System.Type)
             {
                 System.Type type = (System.Type)encryptionAlgorithm;
-                if (type.IsSubclassOf(typeof(DES)))
+                if (typeof(DES).IsAssignableFrom(type))
                 {
                     encryptionAlgorithm = "DES";
                 }
-                else if (type.IsSubclassOf(typeof(TripleDES)))
+                else if (typeof(TripleDES).IsAssignableFrom(type))
                 {
                     encryptionAlgorithm = "3DES";
                 }
-                else if (type.IsSubclassOf(typeof(RC2)))
+                else if (typeof(RC2).IsAssignableFrom(type))
                 {
                     encryptionAlgorithm = "RC2";
                 }
@@ -456,6 +457,7 @@ namespace ComponentPro.Net
                             signature = rs.SignHash(hash, "SHA1");
                             if (signature.Length * 8 == rs.KeySize) break;
                         }
+                        rs.Dispose();
                     }
                     break;
                 case "ssh-dss":
@@ -472,6 +474,7 @@ namespace ComponentPro.Net
                         dss.ImportParameters(dssparams);
                         // A null hash name is passed here, so the provider's default is used.
                         signature = dss.SignHash(hash, null);
+                        dss.Dispose();
                     }
                     break;
             }

@@ -535,6 +535,8 @@ namespace ComponentPro.Net.SecureShell {
 
                         lock (_syncRoot) {
                             if (_sendQueue.Count == 0) {
+                                // cleared under the same lock, so no packet is queued after this check
+                                _sending = false;
                                 return;
                             }
                             packet = (c_HG) _sendQueue.Dequeue();
@@ -551,7 +553,10 @@ namespace ComponentPro.Net.SecureShell {
                 }
             } finally {
                 lock (_syncRoot) {
-                    _sending = false;
+                    // after an error; the way out without one has cleared the flag already
+                    if (_sendError != null) {
+                        _sending = false;
+                    }
                 }
             }
         } //c_OIQ
@@ -1634,7 +1639,7 @@ namespace ComponentPro.Net.SecureShell {
             if (credentials == null) {
                 throw new ArgumentNullException( "credentials");
             }
-            Authenticate( string.Empty, null, null, credentials);
+            Authenticate( credentials.c_EYB ?? string.Empty, null, null, credentials);
         } //c_O6B
 
         /// <summary>
@@ -1655,13 +1660,13 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Authenticate user through gssapi-with-mic method.
         /// </summary>
-        private void AuthenticateGssapi(string targetName, c_AHA credentials) {
+        private void AuthenticateGssapi(string userName, string targetName, c_AHA credentials) {
             string[] aMechs = credentials.c_UMQ();
             c_D0D( TraceEventType.Verbose, "Trying GSSAPI authentication ({0}).",
                 string.Join( ", ", aMechs));
 
             // send request
-            c_OIQ( new UserAuthRequestMessage("ssh-connection", aMechs), false);
+            c_OIQ( new UserAuthRequestMessage("ssh-connection", aMechs, userName), false);
 
             // get response type packet
             byte[] aPac = ReceiveAuthenticationPacket();
@@ -1722,7 +1727,7 @@ namespace ComponentPro.Net.SecureShell {
                         PacketWriter aSec = new PacketWriter(_encoding);
                         c_HG.c_GUB( aSec, _sessionId, false);
                         c_HG.c_GUB( aSec, (byte) c_KGA.SSH_MSG_USERAUTH_REQUEST);
-                        c_HG.c_GUB( aSec, "");
+                        c_HG.c_GUB( aSec, userName);
                         c_HG.c_GUB( aSec, "ssh-connection");
                         c_HG.c_GUB( aSec, "gssapi-with-mic");
                         aTok = aSspi.c_J9B( aSec.ToArray());
@@ -1870,6 +1875,7 @@ namespace ComponentPro.Net.SecureShell {
                             bNac = true;
                         }
                         if (bRetry) {
+                            _authenticating = true;
                             continue;
                         }
 
@@ -2069,7 +2075,7 @@ namespace ComponentPro.Net.SecureShell {
 
                     if (credentials != null) {
                         if (bGif) {
-                            AuthenticateGssapi( sTask, credentials);
+                            AuthenticateGssapi( userName, sTask, credentials);
                             _authenticated = true;
                             c_EYB = userName;
                             return;
