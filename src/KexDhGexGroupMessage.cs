@@ -1,7 +1,7 @@
 using System.Globalization;
 using ComponentPro.Net;
 
-internal class KexDhGexGroupMessage : c_HG {
+internal class KexDhGexGroupMessage : SshMessage {
   private readonly byte[] prime;
   private readonly byte[] generator;
 
@@ -16,8 +16,8 @@ internal class KexDhGexGroupMessage : c_HG {
   public KexDhGexGroupMessage(byte[] data, int offset, int count, System.Text.Encoding encoding) {
     PacketReader reader = new PacketReader(data, offset, count, encoding);
     byte num = reader.ReadByte();
-    if (num != (byte) c_KGA.SSH_MSG_KEX_DH_GEX_GROUP)
-      throw new SshException(c_GHA.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", num));
+    if (num != (byte) SshMessageType.SSH_MSG_KEX_DH_GEX_GROUP)
+      throw new SshException(DisconnectReason.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", num));
     this.prime = reader.ReadBlob();
     this.generator = reader.ReadBlob();
   }

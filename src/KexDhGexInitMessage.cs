@@ -1,8 +1,8 @@
 internal class KexDhGexInitMessage : KexDhInitMessage {
-  public override void c_GUB(PacketWriter writer) {
-    c_HG.c_GUB(writer, (byte) c_KGA.SSH_MSG_KEX_DH_GEX_INIT);
+  public override void Write(PacketWriter writer) {
+    SshMessage.Write(writer, (byte) SshMessageType.SSH_MSG_KEX_DH_GEX_INIT);
     byte[] publicValue = this.GetPublicValue();
-    c_HG.c_GUB(writer, publicValue, false);
+    SshMessage.Write(writer, publicValue, false);
   }
 
   public KexDhGexInitMessage(byte[] generator, byte[] prime)

@@ -1,13 +1,13 @@
-internal class KexDhGexRequestMessage : c_HG {
+internal class KexDhGexRequestMessage : SshMessage {
   private readonly int minBits;
   private readonly int preferredBits;
   private readonly int maxBits;
 
-  public override void c_GUB(PacketWriter writer) {
-    c_HG.c_GUB(writer, (byte) c_KGA.SSH_MSG_KEX_DH_GEX_REQUEST);
-    c_HG.c_GUB(writer, (uint) this.minBits);
-    c_HG.c_GUB(writer, (uint) this.preferredBits);
-    c_HG.c_GUB(writer, (uint) this.maxBits);
+  public override void Write(PacketWriter writer) {
+    SshMessage.Write(writer, (byte) SshMessageType.SSH_MSG_KEX_DH_GEX_REQUEST);
+    SshMessage.Write(writer, (uint) this.minBits);
+    SshMessage.Write(writer, (uint) this.preferredBits);
+    SshMessage.Write(writer, (uint) this.maxBits);
   }
 
   public KexDhGexRequestMessage(int minBits, int preferredBits, int maxBits) {

@@ -1,9 +1,9 @@
-internal class KexDhGexRequestOldMessage : c_HG {
+internal class KexDhGexRequestOldMessage : SshMessage {
   private readonly int preferredBits;
 
-  public override void c_GUB(PacketWriter writer) {
-    c_HG.c_GUB(writer, (byte) c_KGA.SSH_MSG_KEX_DH_GEX_REQUEST_OLD);
-    c_HG.c_GUB(writer, (uint) this.preferredBits);
+  public override void Write(PacketWriter writer) {
+    SshMessage.Write(writer, (byte) SshMessageType.SSH_MSG_KEX_DH_GEX_REQUEST_OLD);
+    SshMessage.Write(writer, (uint) this.preferredBits);
   }
 
   public KexDhGexRequestOldMessage(int preferredBits) {

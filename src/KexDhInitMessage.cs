@@ -1,11 +1,11 @@
-internal class KexDhInitMessage : c_HG {
+internal class KexDhInitMessage : SshMessage {
   private byte[] prime;
   private byte[] publicValue;
   private byte[] privateExponent;
 
-  public override void c_GUB(PacketWriter writer) {
-    c_HG.c_GUB(writer, (byte) c_KGA.SSH_MSG_KEXDH_INIT);
-    c_HG.c_GUB(writer, this.publicValue, false);
+  public override void Write(PacketWriter writer) {
+    SshMessage.Write(writer, (byte) SshMessageType.SSH_MSG_KEXDH_INIT);
+    SshMessage.Write(writer, this.publicValue, false);
   }
 
   public byte[] GetPublicValue() {
@@ -13,11 +13,11 @@ internal class KexDhInitMessage : c_HG {
   }
 
   public byte[] ComputeSharedSecret(byte[] serverPublicValue) {
-    return c_SD.c_L3C(this.prime, this.privateExponent, serverPublicValue);
+    return SshCrypto.ComputeDhSharedSecret(this.prime, this.privateExponent, serverPublicValue);
   }
 
   public KexDhInitMessage(byte[] generator, byte[] prime) {
     this.prime = prime;
-    c_SD.c_E3C(generator, this.prime, out this.privateExponent, out this.publicValue);
+    SshCrypto.CreateDhKeyPair(generator, this.prime, out this.privateExponent, out this.publicValue);
   }
 }

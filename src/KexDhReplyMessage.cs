@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using ComponentPro.Net;
 
-internal class KexDhReplyMessage : c_HG {
+internal class KexDhReplyMessage : SshMessage {
   private readonly byte[] hostKey;
   private readonly byte[] serverPublicValue;
   private readonly byte[] signature;
@@ -53,17 +53,17 @@ internal class KexDhReplyMessage : c_HG {
     return this.hostKey;
   }
 
-  protected KexDhReplyMessage(byte[] data, int offset, int count, c_KGA expectedType, System.Text.Encoding encoding) {
+  protected KexDhReplyMessage(byte[] data, int offset, int count, SshMessageType expectedType, System.Text.Encoding encoding) {
     PacketReader reader = new PacketReader(data, offset, count, encoding);
     byte num = reader.ReadByte();
     if (num != (byte) expectedType)
-      throw new SshException(c_GHA.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", num));
+      throw new SshException(DisconnectReason.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", num));
     this.hostKey = reader.ReadBlob();
     this.serverPublicValue = reader.ReadBlob();
     this.signature = reader.ReadBlob();
   }
 
   public KexDhReplyMessage(byte[] data, int offset, int count, System.Text.Encoding encoding)
-    : this(data, offset, count, c_KGA.SSH_MSG_KEXDH_REPLY, encoding) {
+    : this(data, offset, count, SshMessageType.SSH_MSG_KEXDH_REPLY, encoding) {
   }
 }

@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using ComponentPro.Net;
 using ComponentPro.Security;
 
-internal class KexInitMessage : c_HG {
+internal class KexInitMessage : SshMessage {
   private readonly byte[] cookie;
   private readonly string[] kexAlgorithms;
   private readonly string[] hostKeyAlgorithms;
@@ -67,10 +67,10 @@ internal class KexInitMessage : c_HG {
     switch (kexName) {
       case "diffie-hellman-group1-sha1":
         kexAlgorithm = SshKeyExchangeAlgorithm.DiffieHellmanGroup1SHA1;
-        return new c_OHA(2, hostKeyAlgorithm);
+        return new SshDiffieHellmanKeyExchange(2, hostKeyAlgorithm);
       case "diffie-hellman-group14-sha1":
         kexAlgorithm = SshKeyExchangeAlgorithm.DiffieHellmanGroup14SHA1;
-        return new c_OHA(14, hostKeyAlgorithm);
+        return new SshDiffieHellmanKeyExchange(14, hostKeyAlgorithm);
       case "diffie-hellman-group-exchange-sha1":
         kexAlgorithm = SshKeyExchangeAlgorithm.DiffieHellmanGroupExchangeSHA1;
         return new SshGroupExchangeKeyExchange(hostKeyAlgorithm);
@@ -120,34 +120,34 @@ internal class KexInitMessage : c_HG {
       case "hmac-md5":
         if (!SecuritySettings.FipsAlgorithmsOnly) {
           macAlgorithm = SshMacAlgorithm.MD5;
-          return new c_ZD(typeof(MD5CryptoServiceProvider));
+          return new HmacAlgorithm(typeof(MD5CryptoServiceProvider));
         }
         break;
       case "hmac-sha1":
         macAlgorithm = SshMacAlgorithm.SHA1;
         if (!SecuritySettings.FipsAlgorithmsOnly)
-          return new c_ZD(typeof(SHA1CryptoServiceProvider));
+          return new HmacAlgorithm(typeof(SHA1CryptoServiceProvider));
         return new HMACSHA1();
     }
     macAlgorithm = SshMacAlgorithm.None;
     return null;
   }
 
-  public override void c_GUB(PacketWriter writer) {
-    c_HG.c_GUB(writer, (byte) c_KGA.SSH_MSG_KEXINIT);
-    c_HG.c_GUB(writer, this.cookie, true);
-    c_HG.c_GUB(writer, this.kexAlgorithms);
-    c_HG.c_GUB(writer, this.hostKeyAlgorithms);
-    c_HG.c_GUB(writer, this.encryptionAlgorithmsClientToServer);
-    c_HG.c_GUB(writer, this.encryptionAlgorithmsServerToClient);
-    c_HG.c_GUB(writer, this.macAlgorithmsClientToServer);
-    c_HG.c_GUB(writer, this.macAlgorithmsServerToClient);
-    c_HG.c_GUB(writer, this.compressionAlgorithmsClientToServer);
-    c_HG.c_GUB(writer, this.compressionAlgorithmsServerToClient);
-    c_HG.c_GUB(writer, this.languagesClientToServer);
-    c_HG.c_GUB(writer, this.languagesServerToClient);
-    c_HG.c_GUB(writer, this.firstKexPacketFollows);
-    c_HG.c_GUB(writer, 0U);
+  public override void Write(PacketWriter writer) {
+    SshMessage.Write(writer, (byte) SshMessageType.SSH_MSG_KEXINIT);
+    SshMessage.Write(writer, this.cookie, true);
+    SshMessage.Write(writer, this.kexAlgorithms);
+    SshMessage.Write(writer, this.hostKeyAlgorithms);
+    SshMessage.Write(writer, this.encryptionAlgorithmsClientToServer);
+    SshMessage.Write(writer, this.encryptionAlgorithmsServerToClient);
+    SshMessage.Write(writer, this.macAlgorithmsClientToServer);
+    SshMessage.Write(writer, this.macAlgorithmsServerToClient);
+    SshMessage.Write(writer, this.compressionAlgorithmsClientToServer);
+    SshMessage.Write(writer, this.compressionAlgorithmsServerToClient);
+    SshMessage.Write(writer, this.languagesClientToServer);
+    SshMessage.Write(writer, this.languagesServerToClient);
+    SshMessage.Write(writer, this.firstKexPacketFollows);
+    SshMessage.Write(writer, 0U);
   }
 
   private static string[] FilterAlgorithms(Enum enabled, string[] names, Enum[] values, string[] order) {
@@ -317,7 +317,7 @@ internal class KexInitMessage : c_HG {
           SshEncryptionAlgorithm.RC4
         }, encryptionOrder);
     } else {
-      SymmetricAlgorithm symmetricAlgorithm = c_SD.c_KMC("AES", false);
+      SymmetricAlgorithm symmetricAlgorithm = SshCrypto.CreateAlgorithm("AES", false);
       try {
         if (cbcEnabled) {
           if (symmetricAlgorithm == null)
@@ -379,8 +379,8 @@ internal class KexInitMessage : c_HG {
   public KexInitMessage(byte[] data, int offset, int count, System.Text.Encoding encoding) {
     PacketReader reader = new PacketReader(data, offset, count, encoding);
     byte num = reader.ReadByte();
-    if (num != (byte) c_KGA.SSH_MSG_KEXINIT)
-      throw new SshException(c_GHA.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", num));
+    if (num != (byte) SshMessageType.SSH_MSG_KEXINIT)
+      throw new SshException(DisconnectReason.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unexpected packet {0}.", num));
     this.cookie = reader.ReadBytes(16);
     this.kexAlgorithms = reader.ReadNameList();
     this.hostKeyAlgorithms = reader.ReadNameList();

@@ -11,15 +11,15 @@ using ComponentPro.Net;
 /// Serialises a user-authentication request: type 50, user name, service name, method name, then
 /// the method-specific bytes prepared by the chosen constructor.
 /// </summary>
-internal class UserAuthRequestMessage : c_HG {
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)50);
-        c_HG.c_GUB(writer, userName);
-        c_HG.c_GUB(writer, serviceName);
-        c_HG.c_GUB(writer, methodName);
+internal class UserAuthRequestMessage : SshMessage {
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)50);
+        SshMessage.Write(writer, userName);
+        SshMessage.Write(writer, serviceName);
+        SshMessage.Write(writer, methodName);
         // The "none" method carries no method data, so nothing follows the method name.
         if (methodData != null)
-            c_HG.c_GUB(writer, methodData, true);
+            SshMessage.Write(writer, methodData, true);
     }
 
     private readonly string userName;
@@ -36,17 +36,17 @@ internal class UserAuthRequestMessage : c_HG {
         this.userName = userName;
         this.methodName = "gssapi-with-mic";
         var writer = new PacketWriter(System.Text.Encoding.ASCII);
-        c_HG.c_GUB(writer, (uint)mechanisms.Length);
+        SshMessage.Write(writer, (uint)mechanisms.Length);
         foreach (var mechanismName in mechanisms) {
-            byte[] oid = (new c_GE(mechanismName)).c_GCC();
+            byte[] oid = (new ObjectIdentifier(mechanismName)).GetBytes();
             // The prefix counts the two header bytes as well, e.g. a 9-byte OID is written as 11,
             // then 0x06 0x09, then the 9 content bytes.
-            c_HG.c_GUB(writer, (uint)(oid.Length + 2));
-            c_HG.c_GUB(writer, (byte)0x06);
+            SshMessage.Write(writer, (uint)(oid.Length + 2));
+            SshMessage.Write(writer, (byte)0x06);
             // A single length byte is the DER short form, which holds only for encoded OIDs
             // shorter than 128 bytes.
-            c_HG.c_GUB(writer, (byte)oid.Length);
-            c_HG.c_GUB(writer, oid, true);
+            SshMessage.Write(writer, (byte)oid.Length);
+            SshMessage.Write(writer, oid, true);
         }
         this.methodData = writer.ToArray();
     }
@@ -62,8 +62,8 @@ internal class UserAuthRequestMessage : c_HG {
         this.methodName = "password";
         var writer = new PacketWriter(encoding);
         // False marks a plain login rather than a password change.
-        c_HG.c_GUB(writer, false);
-        c_HG.c_GUB(writer, password);
+        SshMessage.Write(writer, false);
+        SshMessage.Write(writer, password);
         this.methodData = writer.ToArray();
     }
 
@@ -72,9 +72,9 @@ internal class UserAuthRequestMessage : c_HG {
         this.methodName = "password";
         var writer = new PacketWriter(encoding);
         // True marks a password change, so the old password is followed by the new one.
-        c_HG.c_GUB(writer, true);
-        c_HG.c_GUB(writer, oldPassword);
-        c_HG.c_GUB(writer, newPassword);
+        SshMessage.Write(writer, true);
+        SshMessage.Write(writer, oldPassword);
+        SshMessage.Write(writer, newPassword);
         this.methodData = writer.ToArray();
     }
 
@@ -82,8 +82,8 @@ internal class UserAuthRequestMessage : c_HG {
         this.methodName = "keyboard-interactive";
         var writer = new PacketWriter(System.Text.Encoding.ASCII);
         // Empty language tag, then the requested submethods.
-        c_HG.c_GUB(writer, "");
-        c_HG.c_GUB(writer, submethods);
+        SshMessage.Write(writer, "");
+        SshMessage.Write(writer, submethods);
         this.methodData = writer.ToArray();
     }
 
@@ -93,24 +93,24 @@ internal class UserAuthRequestMessage : c_HG {
         var writer = new PacketWriter(System.Text.Encoding.ASCII);
         // True means a signature follows, so the server checks it instead of only asking whether
         // the key is acceptable.
-        c_HG.c_GUB(writer, true);
-        c_HG.c_GUB(writer, key.AlgorithmName);
-        c_HG.c_GUB(writer, key.GetPublicKey(), false);
+        SshMessage.Write(writer, true);
+        SshMessage.Write(writer, key.AlgorithmName);
+        SshMessage.Write(writer, key.GetPublicKey(), false);
         // Snapshot taken before the signature is appended; these exact bytes are hashed below and
         // must match what precedes the signature in the sent message.
         byte[] publicKeyData = writer.ToArray();
 
         System.Security.Cryptography.HashAlgorithm hashAlgorithm = System.Security.Cryptography.SHA1.Create();
 
-        // The signed data repeats the header written by c_GUB (type 50, user, service, method)
-        // after the session id. If either the order here or the order in c_GUB changes, the
+        // The signed data repeats the header written by Write (type 50, user, service, method)
+        // after the session id. If either the order here or the order in Write changes, the
         // server's signature check fails.
         var signedDataWriter = new PacketWriter(System.Text.Encoding.ASCII);
-        c_HG.c_GUB(signedDataWriter, sessionId, false);
-        c_HG.c_GUB(signedDataWriter, (byte)50);
-        c_HG.c_GUB(signedDataWriter, this.userName);
-        c_HG.c_GUB(signedDataWriter, this.serviceName);
-        c_HG.c_GUB(signedDataWriter, this.methodName);
+        SshMessage.Write(signedDataWriter, sessionId, false);
+        SshMessage.Write(signedDataWriter, (byte)50);
+        SshMessage.Write(signedDataWriter, this.userName);
+        SshMessage.Write(signedDataWriter, this.serviceName);
+        SshMessage.Write(signedDataWriter, this.methodName);
         byte[] signedData = signedDataWriter.ToArray();
 
         // Hash order is header first, then the flag, algorithm and key bytes, matching their order
@@ -121,12 +121,12 @@ internal class UserAuthRequestMessage : c_HG {
         byte[] signature = key.SignHash(hashAlgorithm.Hash);
 
         // Appended to the same writer, so methodData ends up as flag, algorithm, key, signature.
-        c_HG.c_GUB(writer, signature, false);
+        SshMessage.Write(writer, signature, false);
         this.methodData = writer.ToArray();
     }
 }
 
-internal class UserAuthBannerMessage : c_HG {
+internal class UserAuthBannerMessage : SshMessage {
     private readonly string message;
 
     public string Message {
@@ -143,7 +143,7 @@ internal class UserAuthBannerMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 53)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         var text = reader.ReadString();
         var builder = new StringBuilder();
@@ -163,7 +163,7 @@ internal class UserAuthBannerMessage : c_HG {
     }
 }
 
-internal class UserAuthInfoRequestMessage : c_HG {
+internal class UserAuthInfoRequestMessage : SshMessage {
     private string name;
     private string instruction;
     private string language;
@@ -203,7 +203,7 @@ internal class UserAuthInfoRequestMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 60)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.name = reader.ReadString();
         this.instruction = reader.ReadString();
@@ -224,15 +224,15 @@ internal class UserAuthInfoRequestMessage : c_HG {
     }
 }
 
-internal class UserAuthInfoResponseMessage : c_HG {
+internal class UserAuthInfoResponseMessage : SshMessage {
     private readonly string[] responses;
 
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)61);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)61);
         // Responses must be given in the same order as the prompts they answer.
-        c_HG.c_GUB(writer, (uint)this.responses.Length);
+        SshMessage.Write(writer, (uint)this.responses.Length);
         for (var i = 0; i < this.responses.Length; i++)
-            c_HG.c_GUB(writer, this.responses[i]);
+            SshMessage.Write(writer, this.responses[i]);
     }
 
     public UserAuthInfoResponseMessage(params string[] responses) {
@@ -240,10 +240,10 @@ internal class UserAuthInfoResponseMessage : c_HG {
     }
 }
 
-internal class GssapiResponseMessage : c_HG {
-    private readonly c_GE mechanism;
+internal class GssapiResponseMessage : SshMessage {
+    private readonly ObjectIdentifier mechanism;
 
-    public c_GE Mechanism {
+    public ObjectIdentifier Mechanism {
         get {
             return mechanism;
         }
@@ -257,22 +257,22 @@ internal class GssapiResponseMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 60)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         var oidData = reader.ReadBlob();
-        this.mechanism = c_GE.c_ICC(oidData);
+        this.mechanism = ObjectIdentifier.FromDer(oidData);
     }
 }
 
-internal class GssapiTokenMessage : c_HG {
+internal class GssapiTokenMessage : SshMessage {
     private readonly byte[] token;
 
     /// <summary>
     /// Type 61 is shared with the keyboard-interactive info response.
     /// </summary>
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)61);
-        c_HG.c_GUB(writer, token, false);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)61);
+        SshMessage.Write(writer, token, false);
     }
 
     public byte[] Token {
@@ -290,18 +290,18 @@ internal class GssapiTokenMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 61)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.token = reader.ReadBlob();
     }
 }
 
-internal class GssapiMicMessage : c_HG {
+internal class GssapiMicMessage : SshMessage {
     private readonly byte[] mic;
 
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)66);
-        c_HG.c_GUB(writer, mic, false);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)66);
+        SshMessage.Write(writer, mic, false);
     }
 
     public byte[] Mic {
@@ -315,7 +315,7 @@ internal class GssapiMicMessage : c_HG {
     }
 }
 
-internal class RequestSuccessMessage : c_HG {
+internal class RequestSuccessMessage : SshMessage {
     private readonly object[] data;
 
     public object[] Data {
@@ -324,9 +324,9 @@ internal class RequestSuccessMessage : c_HG {
         }
     }
 
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)81);
-        c_HG.c_GUB(writer, this.data);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)81);
+        SshMessage.Write(writer, this.data);
     }
 
     /// <summary>
@@ -334,19 +334,19 @@ internal class RequestSuccessMessage : c_HG {
     /// decide the payload shape. Only B carries a value (one uint); unknown types throw
     /// NotSupportedException.
     /// </summary>
-    public RequestSuccessMessage(byte[] buffer, int offset, int count, Encoding encoding, c_MGA requestType) {
+    public RequestSuccessMessage(byte[] buffer, int offset, int count, Encoding encoding, GlobalRequestType requestType) {
         var reader = new PacketReader(buffer, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
         if (messageType != 81)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         switch (requestType) {
-            case c_MGA.ForwardPort:
-            case c_MGA.CancelForwarding:
+            case GlobalRequestType.ForwardPort:
+            case GlobalRequestType.CancelForwarding:
                 this.data = new object[0];
                 break;
-            case c_MGA.ForwardAnyPort:
+            case GlobalRequestType.ForwardAnyPort:
                 this.data = new object[1] { reader.ReadUInt32() };
                 break;
             default:
@@ -358,9 +358,9 @@ internal class RequestSuccessMessage : c_HG {
     }
 }
 
-internal class RequestFailureMessage : c_HG {
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)82);
+internal class RequestFailureMessage : SshMessage {
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)82);
     }
 
     public RequestFailureMessage(byte[] data, int offset, int count, Encoding encoding) {
@@ -368,14 +368,14 @@ internal class RequestFailureMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 82)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
     }
 
     public RequestFailureMessage() {
     }
 }
 
-internal class ChannelOpenMessage : c_HG {
+internal class ChannelOpenMessage : SshMessage {
     public const string SessionChannelType = "session";
     public const string DirectTcpIpChannelType = "direct-tcpip";
     public const string ForwardedTcpIpChannelType = "forwarded-tcpip";
@@ -416,13 +416,13 @@ internal class ChannelOpenMessage : c_HG {
         }
     }
 
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)90);
-        c_HG.c_GUB(writer, this.channelType);
-        c_HG.c_GUB(writer, this.senderChannel);
-        c_HG.c_GUB(writer, this.initialWindowSize);
-        c_HG.c_GUB(writer, this.maximumPacketSize);
-        c_HG.c_GUB(writer, this.data);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)90);
+        SshMessage.Write(writer, this.channelType);
+        SshMessage.Write(writer, this.senderChannel);
+        SshMessage.Write(writer, this.initialWindowSize);
+        SshMessage.Write(writer, this.maximumPacketSize);
+        SshMessage.Write(writer, this.data);
     }
 
     public ChannelOpenMessage(byte[] buffer, int offset, int count, Encoding encoding) {
@@ -430,7 +430,7 @@ internal class ChannelOpenMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 90)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.channelType = reader.ReadString();
         this.senderChannel = reader.ReadUInt32();
@@ -456,8 +456,8 @@ internal class ChannelOpenMessage : c_HG {
         }
     }
 
-    public ChannelOpenMessage(c_XGA channel, object[] arguments) {
-        switch (channel.c_MAA) {
+    public ChannelOpenMessage(SshChannel channel, object[] arguments) {
+        switch (channel.ChannelType) {
             case ComponentPro.Net.ChannelType.Session:
                 channelType = SessionChannelType;
                 // A session channel takes no arguments; passing any throws.
@@ -485,26 +485,26 @@ internal class ChannelOpenMessage : c_HG {
             default:
                 throw new NotSupportedException();
         }
-        this.senderChannel = channel.c_DFQ;
-        this.initialWindowSize = (uint)channel.c_EFQ;
+        this.senderChannel = channel.LocalId;
+        this.initialWindowSize = (uint)channel.WindowSize;
         // Packet size is limited to 0x4000 (16384) and never exceeds the window, e.g. a window of
         // 8192 gives 8192, a window of 1048576 gives 16384.
         this.maximumPacketSize = Math.Min(this.initialWindowSize, 0x4000);
     }
 }
 
-internal class ChannelOpenFailureMessage : c_HG {
+internal class ChannelOpenFailureMessage : SshMessage {
     private readonly uint recipientChannel;
     private readonly uint reasonCode;
     private readonly string description;
     private readonly string language;
 
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)92);
-        c_HG.c_GUB(writer, recipientChannel);
-        c_HG.c_GUB(writer, reasonCode);
-        c_HG.c_GUB(writer, description);
-        c_HG.c_GUB(writer, language);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)92);
+        SshMessage.Write(writer, recipientChannel);
+        SshMessage.Write(writer, reasonCode);
+        SshMessage.Write(writer, description);
+        SshMessage.Write(writer, language);
     }
 
     public uint RecipientChannel {
@@ -540,7 +540,7 @@ internal class ChannelOpenFailureMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 92)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
         this.reasonCode = reader.ReadUInt32();
@@ -549,7 +549,7 @@ internal class ChannelOpenFailureMessage : c_HG {
     }
 }
 
-internal class ChannelOpenConfirmationMessage : c_HG {
+internal class ChannelOpenConfirmationMessage : SshMessage {
     private readonly uint recipientChannel;
     private readonly uint senderChannel;
     private readonly uint initialWindowSize;
@@ -581,12 +581,12 @@ internal class ChannelOpenConfirmationMessage : c_HG {
         }
     }
 
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)91);
-        c_HG.c_GUB(writer, recipientChannel);
-        c_HG.c_GUB(writer, senderChannel);
-        c_HG.c_GUB(writer, initialWindowSize);
-        c_HG.c_GUB(writer, maximumPacketSize);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)91);
+        SshMessage.Write(writer, recipientChannel);
+        SshMessage.Write(writer, senderChannel);
+        SshMessage.Write(writer, initialWindowSize);
+        SshMessage.Write(writer, maximumPacketSize);
     }
 
     public ChannelOpenConfirmationMessage(byte[] data, int offset, int count, Encoding encoding) {
@@ -594,7 +594,7 @@ internal class ChannelOpenConfirmationMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 91)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
         this.senderChannel = reader.ReadUInt32();
@@ -611,7 +611,7 @@ internal class ChannelOpenConfirmationMessage : c_HG {
     }
 }
 
-internal class ChannelWindowAdjustMessage : c_HG {
+internal class ChannelWindowAdjustMessage : SshMessage {
     private readonly uint recipientChannel;
     private readonly uint bytesToAdd;
 
@@ -627,10 +627,10 @@ internal class ChannelWindowAdjustMessage : c_HG {
         }
     }
 
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)93);
-        c_HG.c_GUB(writer, recipientChannel);
-        c_HG.c_GUB(writer, bytesToAdd);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)93);
+        SshMessage.Write(writer, recipientChannel);
+        SshMessage.Write(writer, bytesToAdd);
     }
 
     public ChannelWindowAdjustMessage(uint recipientChannel, uint bytesToAdd) {
@@ -643,32 +643,32 @@ internal class ChannelWindowAdjustMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 93)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
         this.bytesToAdd = reader.ReadUInt32();
     }
 }
 
-internal class ChannelMessage : c_HG {
-    private readonly c_KGA messageType;
+internal class ChannelMessage : SshMessage {
+    private readonly SshMessageType messageType;
     private readonly uint recipientChannel;
 
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)messageType);
-        c_HG.c_GUB(writer, recipientChannel);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)messageType);
+        SshMessage.Write(writer, recipientChannel);
     }
 
     /// <summary>
     /// Only these types are accepted; any other throws NotSupportedException.
     /// </summary>
-    public ChannelMessage(c_KGA messageType, uint recipientChannel) {
+    public ChannelMessage(SshMessageType messageType, uint recipientChannel) {
         switch (messageType) {
-            case c_KGA.SSH_MSG_CHANNEL_DATA:
-            case c_KGA.SSH_MSG_CHANNEL_EOF:
-            case c_KGA.SSH_MSG_CHANNEL_CLOSE:
-            case c_KGA.SSH_MSG_CHANNEL_SUCCESS:
-            case c_KGA.SSH_MSG_CHANNEL_FAILURE:
+            case SshMessageType.SSH_MSG_CHANNEL_DATA:
+            case SshMessageType.SSH_MSG_CHANNEL_EOF:
+            case SshMessageType.SSH_MSG_CHANNEL_CLOSE:
+            case SshMessageType.SSH_MSG_CHANNEL_SUCCESS:
+            case SshMessageType.SSH_MSG_CHANNEL_FAILURE:
                 break;
             default:
                 throw new NotSupportedException();
@@ -677,7 +677,7 @@ internal class ChannelMessage : c_HG {
         this.recipientChannel = recipientChannel;
     }
 
-    public c_KGA MessageType {
+    public SshMessageType MessageType {
         get {
             return messageType;
         }
@@ -689,21 +689,21 @@ internal class ChannelMessage : c_HG {
     /// </summary>
     public ChannelMessage(byte[] data, int offset, int count, Encoding encoding) {
         var reader = new PacketReader(data, offset, count, encoding);
-        this.messageType = (c_KGA)reader.ReadByte();
+        this.messageType = (SshMessageType)reader.ReadByte();
         this.recipientChannel = reader.ReadUInt32();
     }
 }
 
-internal class ChannelDataMessage : c_HG {
+internal class ChannelDataMessage : SshMessage {
     private readonly uint recipientChannel;
     private readonly byte[] buffer;
     private readonly int offset;
     private readonly int count;
 
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)94);
-        c_HG.c_GUB(writer, recipientChannel);
-        c_HG.c_GUB(writer, buffer, offset, count, false);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)94);
+        SshMessage.Write(writer, recipientChannel);
+        SshMessage.Write(writer, buffer, offset, count, false);
     }
 
     /// <summary>
@@ -740,7 +740,7 @@ internal class ChannelDataMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 94)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
         this.buffer = reader.ReadBlob();
@@ -748,7 +748,7 @@ internal class ChannelDataMessage : c_HG {
     }
 }
 
-internal class ChannelExtendedDataMessage : c_HG {
+internal class ChannelExtendedDataMessage : SshMessage {
     private readonly uint recipientChannel;
     private readonly uint dataTypeCode;
     private readonly byte[] data;
@@ -770,7 +770,7 @@ internal class ChannelExtendedDataMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 95)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
         this.dataTypeCode = reader.ReadUInt32();
@@ -782,7 +782,7 @@ internal class ChannelExtendedDataMessage : c_HG {
 /// A channel request (type 98): the request type, want-reply, then the type's own fields, which
 /// a parsed request keeps as bytes.
 /// </summary>
-internal class ChannelRequestMessage : c_HG {
+internal class ChannelRequestMessage : SshMessage {
     private readonly uint recipientChannel;
     private readonly string requestType;
     private readonly bool wantReply;
@@ -807,12 +807,12 @@ internal class ChannelRequestMessage : c_HG {
         }
     }
 
-    public override void c_GUB(PacketWriter writer) {
-        c_HG.c_GUB(writer, (byte)98);
-        c_HG.c_GUB(writer, recipientChannel);
-        c_HG.c_GUB(writer, requestType);
-        c_HG.c_GUB(writer, wantReply);
-        c_HG.c_GUB(writer, data);
+    public override void Write(PacketWriter writer) {
+        SshMessage.Write(writer, (byte)98);
+        SshMessage.Write(writer, recipientChannel);
+        SshMessage.Write(writer, requestType);
+        SshMessage.Write(writer, wantReply);
+        SshMessage.Write(writer, data);
     }
 
     public ChannelRequestMessage(uint recipientChannel, string requestType, bool wantReply, object[] data) {
@@ -827,7 +827,7 @@ internal class ChannelRequestMessage : c_HG {
 
         byte messageType = reader.ReadByte();
         if (messageType != 98)
-            throw new ComponentPro.Net.SshException(c_GHA.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
+            throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
         this.requestType = reader.ReadString();

@@ -14,25 +14,25 @@ internal static class Program
             Console.Error.WriteLine("usage: SecureShell.Example host port user password command");
             return 2;
         }
-        var session = new c_QHA();
+        var session = new SshSession();
         session.HostKeyVerifying += (sender, e) =>
         {
             Console.WriteLine("Host key ({0}): {1}", e.HostKeyAlgorithm, e.HostKey);
             e.Accept = true;
         };
-        session.c_TWB(args[0], int.Parse(args[1]));
-        session.c_O6B(args[2], args[3]);
+        session.Connect(args[0], int.Parse(args[1]));
+        session.Authenticate(args[2], args[3]);
 
-        c_XGA channel = session.c_XQQ();
+        SshChannel channel = session.OpenSession();
         channel.ExtendedDataReceived += (sender, e) => Console.Error.Write(Encoding.UTF8.GetString(e.GetData()));
         channel.Request("exec", args[4]);
         var buffer = new byte[4096];
         int read;
-        while ((read = channel.c_LXB(buffer, 0, buffer.Length)) > 0)
+        while ((read = channel.Receive(buffer, 0, buffer.Length)) > 0)
             Console.Write(Encoding.UTF8.GetString(buffer, 0, read));
-        channel.c_AUB();
-        Console.WriteLine("Exit status: {0}", channel.ExitStatus.c_CLQ);
-        session.c_AUB();
+        channel.Close();
+        Console.WriteLine("Exit status: {0}", channel.ExitStatus.ExitCode);
+        session.Close();
         return 0;
     }
 }

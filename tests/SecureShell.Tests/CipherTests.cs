@@ -26,9 +26,9 @@ namespace SecureShell.Tests
         public void PublishedTestVectors()
         {
             // Blowfish: Schneier's first vector; Twofish: the all-zero 128-bit key of ECB_TBL.
-            Assert.Equal(Hex("4EF997456198DD78"), Encrypt(new c_QD(), new byte[8], new byte[8]));
-            Assert.Equal(Hex("9F589F5CF6122C32B6BFEC2F2AE8C35A"), Encrypt(new c_LE(), new byte[16], new byte[16]));
-            var rc4 = new c_HD().CreateEncryptor(Encoding.ASCII.GetBytes("Key"), null);
+            Assert.Equal(Hex("4EF997456198DD78"), Encrypt(new BlowfishAlgorithm(), new byte[8], new byte[8]));
+            Assert.Equal(Hex("9F589F5CF6122C32B6BFEC2F2AE8C35A"), Encrypt(new TwofishAlgorithm(), new byte[16], new byte[16]));
+            var rc4 = new ArcfourAlgorithm().CreateEncryptor(Encoding.ASCII.GetBytes("Key"), null);
             byte[] text = Encoding.ASCII.GetBytes("Plaintext");
             rc4.TransformBlock(text, 0, text.Length, text, 0);
             Assert.Equal(Hex("BBF316E8D940AF0AD3"), text);
@@ -37,7 +37,7 @@ namespace SecureShell.Tests
         [Fact]
         public void CbcChainsBlocksAndDecrypts()
         {
-            var cipher = new c_LE();
+            var cipher = new TwofishAlgorithm();
             byte[] key = CodecTests.Payload(32), iv = CodecTests.Payload(16), plain = new byte[32];
             var encrypted = cipher.CreateEncryptor(key, iv).TransformFinalBlock(plain, 0, 32);
             Assert.NotEqual(encrypted.AsSpan(0, 16).ToArray(), encrypted.AsSpan(16, 16).ToArray());
@@ -49,7 +49,7 @@ namespace SecureShell.Tests
         {
             byte[] key = CodecTests.Payload(16);
             var full = new byte[1536 + 64];
-            new c_HD().CreateEncryptor(key, null).TransformBlock(full, 0, full.Length, full, 0);
+            new ArcfourAlgorithm().CreateEncryptor(key, null).TransformBlock(full, 0, full.Length, full, 0);
             var dropped = new byte[64];
             new ArcfourDropAlgorithm().CreateDecryptor(key, null).TransformBlock(dropped, 0, 64, dropped, 0);
             Assert.Equal(full.AsSpan(1536).ToArray(), dropped);
@@ -67,8 +67,8 @@ namespace SecureShell.Tests
         [InlineData("arcfour256")]
         public void PacketsRoundTripThroughEachCipher(string name)
         {
-            PacketCodec encoder = CodecTests.Codec(name, true, new c_BI());
-            PacketCodec decoder = CodecTests.Codec(name, false, new c_BI());
+            PacketCodec encoder = CodecTests.Codec(name, true, new PlainPacketCodec());
+            PacketCodec decoder = CodecTests.Codec(name, false, new PlainPacketCodec());
             for (int length = 1; length < 3000; length += 997)
                 Assert.Equal(CodecTests.Payload(length), CodecTests.RoundTrip(encoder, decoder, CodecTests.Payload(length)));
         }
@@ -81,7 +81,7 @@ namespace SecureShell.Tests
         {
             var parameters = new SshParameters();
             parameters.EncryptionAlgorithm = algorithm;
-            byte[] data = new KexInitMessage(parameters, "SSH-2.0-Test").c_GCC(Encoding.ASCII);
+            byte[] data = new KexInitMessage(parameters, "SSH-2.0-Test").GetBytes(Encoding.ASCII);
             var reader = new PacketReader(data, 17, data.Length - 17, Encoding.ASCII);
             reader.ReadString();
             reader.ReadString();

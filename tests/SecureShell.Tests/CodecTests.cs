@@ -36,14 +36,14 @@ namespace SecureShell.Tests
         [Fact]
         public void PlainCodecPadsAndCountsPackets()
         {
-            var encoder = new c_BI();
-            var decoder = new c_BI();
+            var encoder = new PlainPacketCodec();
+            var decoder = new PlainPacketCodec();
             var wire = new byte[64];
             int length = encoder.Encode(Payload(3), 3, wire);
             Assert.Equal(16, length);
             Assert.Equal(12, wire[3]);
             Assert.Equal(8, wire[4]);
-            Assert.Equal(Payload(3), RoundTrip(new c_BI(), decoder, Payload(3)));
+            Assert.Equal(Payload(3), RoundTrip(new PlainPacketCodec(), decoder, Payload(3)));
             Assert.Equal(0u, encoder.SequenceNumber);
             Assert.Equal(0u, decoder.SequenceNumber);
             Assert.Equal(Payload(4), RoundTrip(encoder, decoder, Payload(4)));
@@ -64,7 +64,7 @@ namespace SecureShell.Tests
             SshEncryptionAlgorithm algorithm;
             int bits;
             SymmetricAlgorithm cipher = SshCipherFactory.CreateAlgorithm(cipherName, out algorithm, out bits);
-            KeyedHashAlgorithm mac = new c_ZD(typeof(SHA1CryptoServiceProvider));
+            KeyedHashAlgorithm mac = new HmacAlgorithm(typeof(SHA1CryptoServiceProvider));
             Key(cipher, mac);
             if (encoder)
                 return new PacketEncoder(previous, mac, cipher, false);
@@ -77,7 +77,7 @@ namespace SecureShell.Tests
         [InlineData("3des-cbc")]
         public void EncryptedPacketsRoundTripAndContinueTheSequence(string cipherName)
         {
-            var plain = new c_BI();
+            var plain = new PlainPacketCodec();
             plain.Encode(Payload(1), 1, new byte[64]);
             PacketCodec encoder = Codec(cipherName, true, plain);
             PacketCodec decoder = Codec(cipherName, false, plain);
@@ -90,8 +90,8 @@ namespace SecureShell.Tests
         [Fact]
         public void TamperedPacketFailsTheMac()
         {
-            PacketCodec encoder = Codec("aes128-cbc", true, new c_BI());
-            PacketCodec decoder = Codec("aes128-cbc", false, new c_BI());
+            PacketCodec encoder = Codec("aes128-cbc", true, new PlainPacketCodec());
+            PacketCodec decoder = Codec("aes128-cbc", false, new PlainPacketCodec());
             var wire = new byte[256];
             int length = encoder.Encode(Payload(40), 40, wire);
             wire[length - 1] ^= 1;
@@ -105,10 +105,10 @@ namespace SecureShell.Tests
         public void HmacMatchesTheFramework()
         {
             var key = Payload(80);
-            var mac = new c_ZD(typeof(MD5CryptoServiceProvider));
+            var mac = new HmacAlgorithm(typeof(MD5CryptoServiceProvider));
             mac.Key = Payload(16);
             Assert.Equal(new HMACMD5(Payload(16)).ComputeHash(key), mac.ComputeHash(key));
-            var longKey = new c_ZD(typeof(SHA1CryptoServiceProvider));
+            var longKey = new HmacAlgorithm(typeof(SHA1CryptoServiceProvider));
             longKey.Key = key;
             Assert.Equal(new HMACSHA1(key).ComputeHash(Payload(5)), longKey.ComputeHash(Payload(5)));
         }
@@ -117,16 +117,16 @@ namespace SecureShell.Tests
         public void WritersAreReadBackByPacketReader()
         {
             var writer = new PacketWriter(Encoding.UTF8);
-            c_HG.c_GUB(writer, (byte)7);
-            c_HG.c_GUB(writer, 0x01020304u);
-            c_HG.c_GUB(writer, true);
-            c_HG.c_GUB(writer, "h\u00e9");
-            c_HG.c_GUB(writer, new[] { "a", "b" });
-            c_HG.c_GUB(writer, new object[] { "x", 5u, false, (byte)9, new byte[] { 1 } });
-            c_HG.c_GUB(writer, new byte[] { 1, 2, 3 }, 1, 2, true);
-            c_HG.c_HKD(writer, new byte[] { 0, 0, 0x80, 1 });
-            c_HG.c_HKD(writer, new byte[] { 0, 0x7F });
-            c_HG.c_HKD(writer, new byte[] { 0 });
+            SshMessage.Write(writer, (byte)7);
+            SshMessage.Write(writer, 0x01020304u);
+            SshMessage.Write(writer, true);
+            SshMessage.Write(writer, "h\u00e9");
+            SshMessage.Write(writer, new[] { "a", "b" });
+            SshMessage.Write(writer, new object[] { "x", 5u, false, (byte)9, new byte[] { 1 } });
+            SshMessage.Write(writer, new byte[] { 1, 2, 3 }, 1, 2, true);
+            SshMessage.WriteMpint(writer, new byte[] { 0, 0, 0x80, 1 });
+            SshMessage.WriteMpint(writer, new byte[] { 0, 0x7F });
+            SshMessage.WriteMpint(writer, new byte[] { 0 });
             byte[] data = writer.ToArray();
             var reader = new PacketReader(data, 0, data.Length, Encoding.UTF8);
             Assert.Equal(7, reader.ReadByte());
@@ -149,15 +149,15 @@ namespace SecureShell.Tests
         [Fact]
         public void DiffieHellmanSidesAgree()
         {
-            byte[] prime = (byte[])typeof(c_OHA).GetField("_prime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .GetValue(new c_OHA(2, SshHostKeyAlgorithm.RSA));
+            byte[] prime = (byte[])typeof(SshDiffieHellmanKeyExchange).GetField("_prime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(new SshDiffieHellmanKeyExchange(2, SshHostKeyAlgorithm.RSA));
             Assert.Equal(129, prime.Length);
             byte[] x1, e1, x2, e2;
-            c_SD.c_E3C(new byte[] { 2 }, prime, out x1, out e1);
-            c_SD.c_E3C(new byte[] { 2 }, prime, out x2, out e2);
+            SshCrypto.CreateDhKeyPair(new byte[] { 2 }, prime, out x1, out e1);
+            SshCrypto.CreateDhKeyPair(new byte[] { 2 }, prime, out x2, out e2);
             Assert.NotEqual(e1, e2);
-            byte[] k1 = c_SD.c_L3C(prime, x1, e2);
-            Assert.Equal(k1, c_SD.c_L3C(prime, x2, e1));
+            byte[] k1 = SshCrypto.ComputeDhSharedSecret(prime, x1, e2);
+            Assert.Equal(k1, SshCrypto.ComputeDhSharedSecret(prime, x2, e1));
             Assert.True(k1[0] < 0x80 && (k1[0] != 0 || k1[1] >= 0x80));
         }
 

@@ -33,7 +33,7 @@ namespace SecureShell.Tests
         /// </summary>
         private static byte[] Inflate(byte[] compressed, params int[] cuts)
         {
-            var inflater = new c_OK();
+            var inflater = new ZlibDecompressor();
             var output = new MemoryStream();
             var buffer = new byte[1000];
             int start = 0;
@@ -78,7 +78,7 @@ namespace SecureShell.Tests
             cipher.Mode = CipherMode.CBC;
             cipher.Padding = PaddingMode.None;
             var mac = new HMACSHA1(new byte[20]);
-            PacketCodec codec = encoder ? (PacketCodec)new PacketEncoder(new c_BI(), mac, cipher, compression) : new PacketDecoder(new c_BI(), mac, cipher, compression);
+            PacketCodec codec = encoder ? (PacketCodec)new PacketEncoder(new PlainPacketCodec(), mac, cipher, compression) : new PacketDecoder(new PlainPacketCodec(), mac, cipher, compression);
             codec.EnableCompression();
             return codec;
         }
@@ -125,9 +125,9 @@ namespace SecureShell.Tests
             var parameters = new SshParameters();
             parameters.Compression = true;
             var session = TestHost.ConnectAndLogin(parameters);
-            Assert.EndsWith(", ZLIB/ZLIB", session.c_Z6A.ToString());
+            Assert.EndsWith(", ZLIB/ZLIB", session.Algorithms.ToString());
 
-            c_XGA channel = session.c_XQQ();
+            SshChannel channel = session.OpenSession();
             channel.Request("exec", "seq 1 60000");
             var expected = new StringBuilder();
             for (int i = 1; i <= 60000; i++)
@@ -136,24 +136,24 @@ namespace SecureShell.Tests
 
             byte[] random = new byte[300 * 1024];
             new Random(2).NextBytes(random);
-            channel = session.c_XQQ();
+            channel = session.OpenSession();
             channel.Request("exec", "cat");
-            channel.c_HXB(random, 0, random.Length);
+            channel.Send(random, 0, random.Length);
             channel.SendEndOfFile();
             Assert.Equal(random, ReadAll(channel));
 
-            channel = session.c_BKQ("127.0.0.1", ChannelTests.StartEchoServer());
-            channel.c_HXB(random, 0, 100000);
+            channel = session.OpenDirectTcpIp("127.0.0.1", ChannelTests.StartEchoServer());
+            channel.Send(random, 0, 100000);
             Assert.Equal(random.AsSpan(0, 100000).ToArray(), ChannelTests.ReadExactly(channel, 100000));
-            session.c_AUB();
+            session.Close();
         }
 
-        private static byte[] ReadAll(c_XGA channel)
+        private static byte[] ReadAll(SshChannel channel)
         {
             var output = new MemoryStream();
             var buffer = new byte[8192];
             int read;
-            while ((read = channel.c_LXB(buffer, 0, buffer.Length)) > 0)
+            while ((read = channel.Receive(buffer, 0, buffer.Length)) > 0)
                 output.Write(buffer, 0, read);
             return output.ToArray();
         }

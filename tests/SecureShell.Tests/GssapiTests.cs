@@ -31,11 +31,11 @@ namespace SecureShell.Tests
         /// <summary>
         /// A session to "localhost", for which the service principal host/localhost exists.
         /// </summary>
-        private static c_QHA Connect()
+        private static SshSession Connect()
         {
-            var session = new c_QHA();
+            var session = new SshSession();
             session.HostKeyVerifying += (sender, e) => e.Accept = true;
-            session.c_TWB("localhost", TestHost.StandInPort);
+            session.Connect("localhost", TestHost.StandInPort);
             return session;
         }
 
@@ -44,13 +44,13 @@ namespace SecureShell.Tests
         [InlineData(true)]
         public void AuthenticatesThroughKerberosWithAPassword(bool throughTheInterface)
         {
-            c_QHA session = Connect();
+            SshSession session = Connect();
             if (throughTheInterface)
                 ((ISecureShellClient)session).AuthenticateGssApi(TestHost.User, TestHost.Password, Realm);
             else
-                session.c_O6B(new c_AHA(TestHost.User, TestHost.Password, Realm));
-            Assert.True(session.c_VNQ);
-            session.c_AUB();
+                session.Authenticate(new SspiCredentials(TestHost.User, TestHost.Password, Realm));
+            Assert.True(session.IsAuthenticated);
+            session.Close();
         }
 
         [Fact]
@@ -66,27 +66,27 @@ namespace SecureShell.Tests
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
             }
-            c_QHA session = Connect();
-            session.c_O6B(new c_AHA(TestHost.User, null, null));
-            Assert.True(session.c_VNQ);
-            session.c_AUB();
+            SshSession session = Connect();
+            session.Authenticate(new SspiCredentials(TestHost.User, null, null));
+            Assert.True(session.IsAuthenticated);
+            session.Close();
         }
 
         [Fact]
         public void AWrongPasswordOrAnUnknownPackageFails()
         {
-            c_QHA session = Connect();
-            var error = Assert.Throws<SshException>(() => session.c_O6B(new c_AHA(TestHost.User, "Wrong-Pass-1", Realm)));
+            SshSession session = Connect();
+            var error = Assert.Throws<SshException>(() => session.Authenticate(new SspiCredentials(TestHost.User, "Wrong-Pass-1", Realm)));
             Assert.EndsWith("Decrypt integrity check failed.", error.Message);
             Assert.IsType<SspiException>(error.InnerException);
-            Assert.Throws<SspiException>(() => new c_TA("NTLM", c_WA.Outbound, "host/localhost", c_VA.Integrity, TestHost.User, TestHost.Password, Realm));
+            Assert.Throws<SspiException>(() => new SspiContext("NTLM", SspiDirection.Outbound, "host/localhost", SspiContextFlags.Integrity, TestHost.User, TestHost.Password, Realm));
         }
 
         [Fact]
         public void AServerWithoutGssapiIsRefused()
         {
-            c_QHA session = TestHost.Connect();
-            var error = Assert.Throws<SshException>(() => session.c_O6B(new c_AHA(TestHost.User, TestHost.Password, Realm)));
+            SshSession session = TestHost.Connect();
+            var error = Assert.Throws<SshException>(() => session.Authenticate(new SspiCredentials(TestHost.User, TestHost.Password, Realm)));
             Assert.StartsWith("No suitable authentication method is supported.", error.Message);
         }
     }

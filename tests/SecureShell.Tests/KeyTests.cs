@@ -81,7 +81,7 @@ namespace SecureShell.Tests
             if (cipher != null)
             {
                 string body = string.Concat(text.Split('\n').Where(line => !line.StartsWith("-----")));
-                byte[] oid = new c_GE(cipher).c_GCC();
+                byte[] oid = new ObjectIdentifier(cipher).GetBytes();
                 Assert.Contains(Convert.ToHexString(oid), Convert.ToHexString(Convert.FromBase64String(body)));
             }
 
@@ -189,31 +189,31 @@ namespace SecureShell.Tests
         {
             var key = new SecureShellKey(Path.Combine(TestHost.Directory, file), null);
             var session = TestHost.Connect();
-            session.c_O6B(TestHost.User, key);
-            Assert.True(session.c_VNQ);
-            session.c_AUB();
+            session.Authenticate(TestHost.User, key);
+            Assert.True(session.IsAuthenticated);
+            session.Close();
         }
 
         [Fact]
         public void AKeyThatIsNotAuthorizedIsRefusedUnlessThePasswordGoesFirst()
         {
             var session = TestHost.Connect();
-            var error = Assert.Throws<SshException>(() => session.c_O6B(TestHost.User, TestHost.Password, Rsa));
+            var error = Assert.Throws<SshException>(() => session.Authenticate(TestHost.User, TestHost.Password, Rsa));
             Assert.Equal("A supplied public key was not accepted by the server or the user name is incorrect.", error.Message);
 
             session = TestHost.Connect();
-            session.c_Y7A = c_FHA.PasswordBeforePublicKey;
-            session.c_O6B(TestHost.User, TestHost.Password, Rsa);
-            Assert.True(session.c_VNQ);
-            session.c_AUB();
+            session.Options = SshSessionOptions.PasswordBeforePublicKey;
+            session.Authenticate(TestHost.User, TestHost.Password, Rsa);
+            Assert.True(session.IsAuthenticated);
+            session.Close();
         }
 
         private static byte[] PublicBlob(string name, params byte[][] numbers)
         {
             var writer = new PacketWriter(Encoding.ASCII);
-            c_HG.c_GUB(writer, name);
+            SshMessage.Write(writer, name);
             foreach (byte[] number in numbers)
-                c_HG.c_HKD(writer, number);
+                SshMessage.WriteMpint(writer, number);
             return writer.ToArray();
         }
 

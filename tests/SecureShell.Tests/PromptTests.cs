@@ -7,7 +7,7 @@ namespace SecureShell.Tests
 {
     public class PromptTests
     {
-        private static c_QHA ConnectInteractiveOnly()
+        private static SshSession ConnectInteractiveOnly()
         {
             var parameters = new SshParameters();
             parameters.AuthenticationMethods = SshAuthenticationMethod.KeyboardInteractive;
@@ -23,10 +23,10 @@ namespace SecureShell.Tests
             // PAM's "Password: " prompt is answered by the code; only the empty request that
             // follows it reaches the event.
             session.AuthenticationRequest += (sender, e) => Assert.Equal(0, e.Items.Count);
-            session.c_O6B(TestHost.User, TestHost.Password);
-            Assert.True(session.c_VNQ);
+            session.Authenticate(TestHost.User, TestHost.Password);
+            Assert.True(session.IsAuthenticated);
             Assert.Equal("Welcome to the SecureShell test host.", banner.Trim());
-            session.c_AUB();
+            session.Close();
         }
 
         [Fact]
@@ -46,17 +46,17 @@ namespace SecureShell.Tests
                     item.Response = item.Prompt.Contains("Current password") ? "Old-Pass-1" : newPassword;
                 }
             };
-            session.c_O6B("sshexpired", "Old-Pass-1");
-            Assert.True(session.c_VNQ);
+            session.Authenticate("sshexpired", "Old-Pass-1");
+            Assert.True(session.IsAuthenticated);
             Assert.Contains("Current password", prompts[0].Prompt);
             Assert.All(prompts, item => Assert.True(item.IsSecret));
             Assert.True(prompts.Count >= 3);
-            session.c_AUB();
+            session.Close();
 
             session = ConnectInteractiveOnly();
-            session.c_O6B("sshexpired", newPassword);
-            Assert.True(session.c_VNQ);
-            session.c_AUB();
+            session.Authenticate("sshexpired", newPassword);
+            Assert.True(session.IsAuthenticated);
+            session.Close();
         }
 
         [Fact]
@@ -64,10 +64,10 @@ namespace SecureShell.Tests
         {
             var session = ConnectInteractiveOnly();
             session.AuthenticationRequest += (sender, e) => e.Cancel = true;
-            var error = Assert.Throws<SshException>(() => session.c_O6B(TestHost.User, TestHost.Password));
+            var error = Assert.Throws<SshException>(() => session.Authenticate(TestHost.User, TestHost.Password));
             Assert.Equal("Authentication canceled.", error.Message);
-            Assert.False(session.c_VNQ);
-            session.c_AUB();
+            Assert.False(session.IsAuthenticated);
+            session.Close();
         }
     }
 }

@@ -22,44 +22,44 @@ namespace SecureShell.Tests
             parameters.KeyExchangeAlgorithm = kex;
             parameters.HostKeyAlgorithm = hostKey;
             HostKeyVerifyingEventArgs seen = null;
-            var session = new c_QHA();
-            session.c_EYC = parameters;
+            var session = new SshSession();
+            session.Parameters = parameters;
             session.HostKeyVerifying += (sender, e) => { seen = e; e.Accept = true; };
-            session.c_TWB(TestHost.Host, TestHost.Port);
+            session.Connect(TestHost.Host, TestHost.Port);
 
             Assert.StartsWith("SSH-2.0-OpenSSH_", session.ServerId);
-            Assert.Equal(c_HHA.Ready, session.c_MB);
-            Assert.StartsWith("SSH 2.0, " + negotiated + ", ", session.c_Z6A.ToString());
+            Assert.Equal(SshSessionState.Ready, session.State);
+            Assert.StartsWith("SSH 2.0, " + negotiated + ", ", session.Algorithms.ToString());
             Assert.Equal(hostKey.ToString().ToLower(), seen.HostKeyAlgorithm);
             Assert.Equal(SecureShellFingerprint.Compute(seen.HostKeyData).ToString(), seen.HostKey);
             Assert.Matches("^([0-9a-f]{2}:){15}[0-9a-f]{2}$", seen.HostKey);
             string hostKeyFile = File.ReadAllText(Path.Combine(TestHost.Directory, hostKey == SshHostKeyAlgorithm.RSA ? "ssh_host_rsa_key.pub" : "ssh_host_dsa_key.pub"));
             Assert.Equal(hostKeyFile.Split(' ')[1], Convert.ToBase64String(seen.HostKeyData));
 
-            session.c_O6B(TestHost.User, TestHost.Password);
-            Assert.True(session.c_VNQ);
-            session.c_AUB();
-            Assert.Equal(c_HHA.Terminated, session.c_MB);
+            session.Authenticate(TestHost.User, TestHost.Password);
+            Assert.True(session.IsAuthenticated);
+            session.Close();
+            Assert.Equal(SshSessionState.Terminated, session.State);
         }
 
         [Fact]
         public void ConnectsToAnEndPoint()
         {
-            var session = new c_QHA();
+            var session = new SshSession();
             session.HostKeyVerifying += (sender, e) => e.Accept = true;
-            session.c_TWB(new IPEndPoint(IPAddress.Parse(TestHost.Host), TestHost.Port));
-            Assert.Equal(c_HHA.Ready, session.c_MB);
-            session.c_AUB();
+            session.Connect(new IPEndPoint(IPAddress.Parse(TestHost.Host), TestHost.Port));
+            Assert.Equal(SshSessionState.Ready, session.State);
+            session.Close();
         }
 
         [Fact]
         public void RejectedFingerprintEndsTheSession()
         {
-            var session = new c_QHA();
+            var session = new SshSession();
             session.HostKeyVerifying += (sender, e) => e.Accept = false;
-            var error = Assert.Throws<SshException>(() => session.c_TWB(TestHost.Host, TestHost.Port));
+            var error = Assert.Throws<SshException>(() => session.Connect(TestHost.Host, TestHost.Port));
             Assert.Equal("Key exchange failed. The fingerprint was rejected by the client.", error.Message);
-            Assert.Equal(c_HHA.Terminated, session.c_MB);
+            Assert.Equal(SshSessionState.Terminated, session.State);
         }
 
         [Theory]
@@ -76,29 +76,29 @@ namespace SecureShell.Tests
             parameters.SetAlgorithmList(cipher);
             parameters.MacAlgorithm = mac;
             var session = TestHost.ConnectAndLogin(parameters);
-            Assert.EndsWith(", " + cipher + "/" + cipher + ", " + mac + "/" + mac, session.c_Z6A.ToString());
-            Assert.Equal(mac, session.c_Z6A.c_YKQ);
-            session.c_AUB();
+            Assert.EndsWith(", " + cipher + "/" + cipher + ", " + mac + "/" + mac, session.Algorithms.ToString());
+            Assert.Equal(mac, session.Algorithms.OutgoingMac);
+            session.Close();
         }
 
         [Fact]
         public void WrongPasswordIsRefused()
         {
             var session = TestHost.Connect();
-            var error = Assert.Throws<SshException>(() => session.c_O6B(TestHost.User, "not-the-password"));
+            var error = Assert.Throws<SshException>(() => session.Authenticate(TestHost.User, "not-the-password"));
             Assert.Equal("A supplied password or user name is incorrect.", error.Message);
-            Assert.False(session.c_VNQ);
-            session.c_AUB();
+            Assert.False(session.IsAuthenticated);
+            session.Close();
         }
 
         [Fact]
         public void DisconnectSendsTheDisconnectMessage()
         {
             var session = TestHost.ConnectAndLogin();
-            int localPort = ((IPEndPoint)session.c_VXB).Port;
-            session.c_AUB();
-            Assert.Equal(c_HHA.Terminated, session.c_MB);
-            Assert.Throws<SshException>(() => session.c_EIG());
+            int localPort = ((IPEndPoint)session.LocalEndPoint).Port;
+            session.Close();
+            Assert.Equal(SshSessionState.Terminated, session.State);
+            Assert.Throws<SshException>(() => session.KeepAlive());
             string expected = "Received disconnect from 127.0.0.1 port " + localPort + ":11: Session closed.";
             string log = "";
             for (int i = 0; i < 50 && !log.Contains(expected); i++)
@@ -118,9 +118,9 @@ namespace SecureShell.Tests
                 var parameters = new SshParameters();
                 parameters.HostKeyAlgorithm = SshHostKeyAlgorithm.RSA;
                 var session = TestHost.ConnectAndLogin(parameters);
-                Assert.EndsWith(", aes256-cbc/aes256-cbc, SHA1/SHA1", session.c_Z6A.ToString());
-                Assert.True(session.c_VNQ);
-                session.c_AUB();
+                Assert.EndsWith(", aes256-cbc/aes256-cbc, SHA1/SHA1", session.Algorithms.ToString());
+                Assert.True(session.IsAuthenticated);
+                session.Close();
             }
             finally
             {
@@ -131,7 +131,7 @@ namespace SecureShell.Tests
         [Fact]
         public void ClientInterfaceReportsTheSessionSettings()
         {
-            var session = new c_QHA();
+            var session = new SshSession();
             var parameters = new SshParameters();
             parameters.MacAlgorithm = SshMacAlgorithm.MD5;
             parameters.EncryptionAlgorithm = SshEncryptionAlgorithm.TripleDES;
@@ -140,8 +140,8 @@ namespace SecureShell.Tests
             parameters.KeyExchangeAlgorithm = SshKeyExchangeAlgorithm.DiffieHellmanGroup1SHA1;
             parameters.HostKeyAlgorithm = SshHostKeyAlgorithm.DSS;
             parameters.Compression = true;
-            session.c_EYC = parameters;
-            session.c_Y7A = c_FHA.WaitForServerIdentification;
+            session.Parameters = parameters;
+            session.Options = SshSessionOptions.WaitForServerIdentification;
             session.HostKeyVerifying += (sender, e) => e.Accept = true;
             ISecureShellClient client = session;
             Assert.True(client.WaitForServerWelcomeMessage);
@@ -153,15 +153,15 @@ namespace SecureShell.Tests
             Assert.Equal(SshHostKeyAlgorithm.DSS, client.HostKeyAlgorithms);
             Assert.True(client.EnableCompression);
             Assert.Null(client.ServerId);
-            session.c_EYC.Compression = false;
+            session.Parameters.Compression = false;
 
-            session.c_TWB(TestHost.Host, TestHost.Port);
+            session.Connect(TestHost.Host, TestHost.Port);
             Assert.Equal(session.ServerId, client.ServerId);
-            Assert.EndsWith(", 3des-cbc/3des-cbc, MD5/MD5", session.c_Z6A.ToString());
-            session.c_O6B(TestHost.User, TestHost.Password);
+            Assert.EndsWith(", 3des-cbc/3des-cbc, MD5/MD5", session.Algorithms.ToString());
+            session.Authenticate(TestHost.User, TestHost.Password);
             client.KeepAlive();
-            Assert.True(session.c_VNQ);
-            session.c_AUB();
+            Assert.True(session.IsAuthenticated);
+            session.Close();
         }
     }
 }

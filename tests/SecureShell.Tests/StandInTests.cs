@@ -30,19 +30,19 @@ namespace SecureShell.Tests
             var session = TestHost.Connect(port: TestHost.StandInPort);
             PasswordChangeRequestEventArgs request = null;
             session.PasswordChangeRequest += (sender, e) => { request = e; e.NewPassword = "New-Pass-1"; };
-            session.c_O6B(user, "Old-Pass-1");
-            Assert.True(session.c_VNQ);
+            session.Authenticate(user, "Old-Pass-1");
+            Assert.True(session.IsAuthenticated);
             Assert.Equal("Your password has expired; choose a new one.", request.Prompt);
             Assert.False(request.LastAttemptFailed);
-            session.c_AUB();
+            session.Close();
 
             session = TestHost.Connect(port: TestHost.StandInPort);
-            var error = Assert.Throws<SshException>(() => session.c_O6B(user, "Old-Pass-1"));
+            var error = Assert.Throws<SshException>(() => session.Authenticate(user, "Old-Pass-1"));
             Assert.Equal("A supplied password or user name is incorrect.", error.Message);
             session = TestHost.Connect(port: TestHost.StandInPort);
-            session.c_O6B(user, "New-Pass-1");
-            Assert.True(session.c_VNQ);
-            session.c_AUB();
+            session.Authenticate(user, "New-Pass-1");
+            Assert.True(session.IsAuthenticated);
+            session.Close();
         }
 
         [Theory]
@@ -52,9 +52,9 @@ namespace SecureShell.Tests
         {
             var session = TestHost.Connect(port: TestHost.StandInPort);
             session.PasswordChangeRequest += (sender, e) => { if (newPassword == null) e.Cancel = true; else e.NewPassword = newPassword; };
-            var error = Assert.Throws<SshException>(() => session.c_O6B(Expired, "Old-Pass-1"));
+            var error = Assert.Throws<SshException>(() => session.Authenticate(Expired, "Old-Pass-1"));
             Assert.Equal(message, error.Message);
-            Assert.False(session.c_VNQ);
+            Assert.False(session.IsAuthenticated);
         }
 
         [Fact]
@@ -62,17 +62,17 @@ namespace SecureShell.Tests
         {
             ISecureShellClient session = TestHost.Connect(port: TestHost.StandInPort);
             Assert.Equal(SshPasswordChangeResult.Success, session.ChangePassword(Expired, "Old-Pass-1", "New-Pass-2"));
-            Assert.Equal(SshPasswordChangeResult.Failure, TestHost.Connect(port: TestHost.StandInPort).c_LPQ(Expired, "Old-Pass-1", "New-Pass-3"));
-            TestHost.Connect(port: TestHost.StandInPort).c_O6B(Expired, "New-Pass-2");
+            Assert.Equal(SshPasswordChangeResult.Failure, TestHost.Connect(port: TestHost.StandInPort).ChangePassword(Expired, "Old-Pass-1", "New-Pass-3"));
+            TestHost.Connect(port: TestHost.StandInPort).Authenticate(Expired, "New-Pass-2");
         }
 
         [Fact]
         public void ForwardsAPortThatTheServerPicks()
         {
             var session = TestHost.Connect(port: TestHost.StandInPort);
-            session.c_O6B(TestHost.User, TestHost.Password);
+            session.Authenticate(TestHost.User, TestHost.Password);
             ForwardedRoundTrip(session, new byte[] { 1, 2, 3 });
-            session.c_AUB();
+            session.Close();
         }
 
         [Fact]
@@ -81,10 +81,10 @@ namespace SecureShell.Tests
             var parameters = new SshParameters();
             parameters.KeyExchangeAlgorithm = SshKeyExchangeAlgorithm.DiffieHellmanGroupExchangeSHA1;
             var session = TestHost.Connect(parameters, TestHost.StandInPort);
-            Assert.StartsWith("SSH 2.0, DiffieHellmanGroupExchangeSHA1, RSA, ", session.c_Z6A.ToString());
-            session.c_O6B(TestHost.User, TestHost.Password);
-            Assert.True(session.c_VNQ);
-            session.c_AUB();
+            Assert.StartsWith("SSH 2.0, DiffieHellmanGroupExchangeSHA1, RSA, ", session.Algorithms.ToString());
+            session.Authenticate(TestHost.User, TestHost.Password);
+            Assert.True(session.IsAuthenticated);
+            session.Close();
         }
 
         [Fact]
@@ -93,31 +93,31 @@ namespace SecureShell.Tests
             var parameters = new SshParameters();
             parameters.Compression = true;
             var session = TestHost.Connect(parameters, TestHost.StandInPort);
-            Assert.EndsWith(", ZLIB/ZLIB", session.c_Z6A.ToString());
-            session.c_O6B(TestHost.User, TestHost.Password);
+            Assert.EndsWith(", ZLIB/ZLIB", session.Algorithms.ToString());
+            session.Authenticate(TestHost.User, TestHost.Password);
             byte[] data = new byte[300 * 1024];
             new Random(3).NextBytes(data);
             Array.Clear(data, 0, 100 * 1024);
             ForwardedRoundTrip(session, data);
-            session.c_AUB();
+            session.Close();
         }
 
         /// <summary>
         /// Asks the server to pick a port, connects to it, and sends the data both ways through the
         /// forwarded-tcpip channel.
         /// </summary>
-        private static void ForwardedRoundTrip(c_QHA session, byte[] data)
+        private static void ForwardedRoundTrip(SshSession session, byte[] data)
         {
-            SshForwardingHandle handle = session.c_ARQ("127.0.0.1", 0);
+            SshForwardingHandle handle = session.ForwardRemotePort("127.0.0.1", 0);
             Assert.NotEqual(0, handle.Port);
             using (var client = new TcpClient("127.0.0.1", handle.Port))
             {
-                c_XGA channel = session.c_GRQ(handle, 10000);
-                Assert.Equal(ChannelType.ForwardedTcpIp, channel.c_MAA);
+                SshChannel channel = session.AcceptForwardedChannel(handle, 10000);
+                Assert.Equal(ChannelType.ForwardedTcpIp, channel.ChannelType);
                 Task sending = Task.Run(() => client.GetStream().Write(data, 0, data.Length));
                 Assert.Equal(data, ChannelTests.ReadExactly(channel, data.Length));
                 sending.Wait();
-                sending = Task.Run(() => channel.c_HXB(data, 0, data.Length));
+                sending = Task.Run(() => channel.Send(data, 0, data.Length));
                 var received = new byte[data.Length];
                 client.GetStream().ReadExactly(received, 0, received.Length);
                 Assert.Equal(data, received);

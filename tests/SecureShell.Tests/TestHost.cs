@@ -21,20 +21,20 @@ namespace SecureShell.Tests
         /// <summary>
         /// A session connected with the given parameters, accepting any host key.
         /// </summary>
-        public static c_QHA Connect(SshParameters parameters = null, int port = 0)
+        public static SshSession Connect(SshParameters parameters = null, int port = 0)
         {
-            var session = new c_QHA();
+            var session = new SshSession();
             if (parameters != null)
-                session.c_EYC = parameters;
+                session.Parameters = parameters;
             session.HostKeyVerifying += (sender, e) => e.Accept = true;
-            session.c_TWB(Host, port == 0 ? Port : port);
+            session.Connect(Host, port == 0 ? Port : port);
             return session;
         }
 
-        public static c_QHA ConnectAndLogin(SshParameters parameters = null)
+        public static SshSession ConnectAndLogin(SshParameters parameters = null)
         {
             var session = Connect(parameters);
-            session.c_O6B(User, Password);
+            session.Authenticate(User, Password);
             return session;
         }
     }

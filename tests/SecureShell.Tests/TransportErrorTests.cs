@@ -47,19 +47,19 @@ namespace SecureShell.Tests
         public void FtpGreetingIsRefused()
         {
             int port = Serve("220 FTP server ready.\r\n", 2000);
-            var session = new c_QHA();
-            var error = Assert.Throws<SshException>(() => session.c_TWB("127.0.0.1", port));
+            var session = new SshSession();
+            var error = Assert.Throws<SshException>(() => session.Connect("127.0.0.1", port));
             Assert.Contains("does not support FTP or FTP/SSL protocol.", error.Message);
-            Assert.Equal(c_HHA.Terminated, session.c_MB);
+            Assert.Equal(SshSessionState.Terminated, session.State);
         }
 
         [Fact]
         public void SilentServerTimesOut()
         {
             int port = Serve(null, 5000);
-            var session = new c_QHA();
-            session.c_SXB = 1000;
-            var error = Assert.Throws<SshException>(() => session.c_TWB("127.0.0.1", port));
+            var session = new SshSession();
+            session.Timeout = 1000;
+            var error = Assert.Throws<SshException>(() => session.Connect("127.0.0.1", port));
             Assert.Equal(SshExceptionStatus.Timeout, error.Status);
             Assert.StartsWith("Timeout exceeded while waiting for welcome message.", error.Message);
         }
@@ -68,10 +68,10 @@ namespace SecureShell.Tests
         public void ServerClosingTheConnectionEndsTheSession()
         {
             int port = Serve("SSH-2.0-Test\r\n", 200);
-            var session = new c_QHA();
-            var error = Assert.Throws<SshException>(() => session.c_TWB("127.0.0.1", port));
+            var session = new SshSession();
+            var error = Assert.Throws<SshException>(() => session.Connect("127.0.0.1", port));
             Assert.Contains("The session was closed by the remote connection end.", error.Message);
-            Assert.Equal(c_HHA.Terminated, session.c_MB);
+            Assert.Equal(SshSessionState.Terminated, session.State);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace ComponentPro.Net
 		private readonly int macLength;
 		private readonly int cipherBlockSize;
 		private bool decompressing;
-		private readonly c_OK decompressor;
+		private readonly ZlibDecompressor decompressor;
 		private int paddingLength;
 		private bool headerSkipped;
 		private int payloadLength = -1;
@@ -23,7 +23,7 @@ namespace ComponentPro.Net
 			cipherBlockSize = Math.Max(decryptor.InputBlockSize, 8);
 			if (compression)
 			{
-				decompressor = new c_OK();
+				decompressor = new ZlibDecompressor();
 				var decoder = previous as PacketDecoder;
 				if (decoder != null)
 					decompressing = decoder.decompressing;
@@ -42,14 +42,14 @@ namespace ComponentPro.Net
 				throw new InvalidOperationException("Invalid decoder state.");
 			decryptor.TransformBlock(packet, 0, cipherBlockSize, packet, 0);
 			if (packet[0] != 0)
-				throw new SshException(c_GHA.ProtocolError, "Received invalid packet.");
+				throw new SshException(DisconnectReason.ProtocolError, "Received invalid packet.");
 			int packetLength = packet[1] * 0x10000 + packet[2] * 0x100 + packet[3];
 			paddingLength = packet[4];
 			if (paddingLength < 4)
-				throw new SshException(c_GHA.ProtocolError, "Received invalid packet.");
+				throw new SshException(DisconnectReason.ProtocolError, "Received invalid packet.");
 			payloadLength = packetLength - paddingLength - 1;
 			if (payloadLength < 1)
-				throw new SshException(c_GHA.ProtocolError, "Received invalid packet.");
+				throw new SshException(DisconnectReason.ProtocolError, "Received invalid packet.");
 			return packetLength + 4 + macLength;
 		}
 
@@ -65,7 +65,7 @@ namespace ComponentPro.Net
 			for (; i < macLength; i++)
 			{
 				if (mac[i] != packet[remaining + cipherBlockSize + i])
-					throw new SshException(c_GHA.MacError, "Message authentication code is invalid.");
+					throw new SshException(DisconnectReason.MacError, "Message authentication code is invalid.");
 			}
 			int length;
 			if (decompressing == false)
@@ -104,7 +104,7 @@ namespace ComponentPro.Net
 				}
 				catch (Exception ex)
 				{
-					throw new SshException(c_GHA.CompressionError, "Error while decompressing data.", ex);
+					throw new SshException(DisconnectReason.CompressionError, "Error while decompressing data.", ex);
 				}
 			}
 			payloadLength = -1;

@@ -9,7 +9,7 @@ namespace ComponentPro.Net
 		private readonly int cipherBlockSize;
 		private readonly int macLength;
 		private bool compressing;
-		private readonly c_LK compressor;
+		private readonly ZlibCompressor compressor;
 		private bool headerWritten;
 
 		public PacketEncoder(PacketCodec previous, KeyedHashAlgorithm mac, SymmetricAlgorithm cipher, bool compression)
@@ -20,7 +20,7 @@ namespace ComponentPro.Net
 			cipherBlockSize = Math.Max(encryptor.InputBlockSize, 8);
 			if (compression)
 			{
-				compressor = new c_LK();
+				compressor = new ZlibCompressor();
 				var encoder = previous as PacketEncoder;
 				if (encoder != null)
 					compressing = encoder.compressing;
@@ -62,11 +62,11 @@ namespace ComponentPro.Net
 						count = compressor.Read(output, 5, output.Length - 5);
 					}
 					if (compressor.State != CodecState.Idle)
-						throw new SshException(c_GHA.CompressionError, "Error while compressing data.", new InvalidOperationException("Compressed block size too long."));
+						throw new SshException(DisconnectReason.CompressionError, "Error while compressing data.", new InvalidOperationException("Compressed block size too long."));
 				}
 				catch (Exception ex)
 				{
-					throw new SshException(c_GHA.CompressionError, "Error while compressing data.", ex);
+					throw new SshException(DisconnectReason.CompressionError, "Error while compressing data.", ex);
 				}
 			}
 			else
@@ -82,7 +82,7 @@ namespace ComponentPro.Net
 			}
 			int packetLength = count + paddingLength + 1;
 			if (packetLength > 0xFFFF)
-				throw new SshException(c_GHA.ProtocolError, String.Format("Attempt to send a packet that is too long - {0} bytes.", packetLength));
+				throw new SshException(DisconnectReason.ProtocolError, String.Format("Attempt to send a packet that is too long - {0} bytes.", packetLength));
 			output[0] = 0;
 			output[1] = 0;
 			output[2] = (byte)(packetLength >> 8);

@@ -12,11 +12,11 @@ namespace ComponentPro.Net
 		/// <summary>
 		/// Raw key bytes. Hashing happens on every ToArray or ToString call, not at construction.
 		/// </summary>
-		internal readonly byte[] c_E0C;
+		internal readonly byte[] Key;
 
 		private SecureShellFingerprint(byte[] key)
 		{
-			this.c_E0C = key;
+			this.Key = key;
 		}
 
 		/// <summary>
@@ -56,9 +56,9 @@ namespace ComponentPro.Net
 		{
 			if (!SecuritySettings.FipsAlgorithmsOnly)
 			{
-				return MD5.HashData(this.c_E0C);
+				return MD5.HashData(this.Key);
 			}
-			return SHA1.HashData(this.c_E0C);
+			return SHA1.HashData(this.Key);
 		}
 
 		public override string ToString()
@@ -74,7 +74,7 @@ namespace ComponentPro.Net
 			HashAlgorithm hashAlgorithm = null;
 			if (!SecuritySettings.FipsAlgorithmsOnly || algorithm != HashAlgorithmType.MD5)
 			{
-				hashAlgorithm = (c_SD.c_KMC(algorithm.ToString()) as HashAlgorithm);
+				hashAlgorithm = (SshCrypto.CreateAlgorithm(algorithm.ToString()) as HashAlgorithm);
 			}
 			// Under FIPS, only types whose name ends in "CryptoServiceProvider" pass. Others fail
 			// like an unknown algorithm, and MD5 is refused before lookup.
@@ -86,7 +86,7 @@ namespace ComponentPro.Net
 			{
 				throw new ArgumentException("Unsupported hash algorithm.", "algorithm");
 			}
-			byte[] array = hashAlgorithm.ComputeHash(this.c_E0C);
+			byte[] array = hashAlgorithm.ComputeHash(this.Key);
 			hashAlgorithm.Clear();
 			return array;
 		}

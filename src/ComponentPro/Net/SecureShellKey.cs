@@ -15,15 +15,15 @@ namespace ComponentPro.Net
             get { return _algorithmName; }
         }
 
-        private c_GG _key;
+        private PrivateKey _key;
 
         /// <summary>
         /// Gets or sets the comment associated with this key.
         /// </summary>
         public string Comment
         {
-            get { return _key.c_JJD; }
-            set { _key.c_JJD = value; }
+            get { return _key.Comment; }
+            set { _key.Comment = value; }
         }
 
         private string _algorithmName;    // The SSH2 algorithm name of the key.
@@ -71,7 +71,7 @@ namespace ComponentPro.Net
                     using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(keySize))
                     {
                         RSAParameters parameters = rsa.ExportParameters(true);
-                        _key = new c_GG(parameters);
+                        _key = new PrivateKey(parameters);
                         _algorithmName = "ssh-rsa";
                     }
                     break;
@@ -79,7 +79,7 @@ namespace ComponentPro.Net
                     using (DSACryptoServiceProvider dsa = new DSACryptoServiceProvider(keySize))
                     {
                         DSAParameters parameters = dsa.ExportParameters(true);
-                        _key = new c_GG(parameters);
+                        _key = new PrivateKey(parameters);
                         _algorithmName = "ssh-dss";
                     }
                     break;
@@ -109,7 +109,7 @@ namespace ComponentPro.Net
             {
                 throw new CryptographicException("One or more parameters is missing.");
             }
-            _key = new c_GG(parameters);
+            _key = new PrivateKey(parameters);
             _algorithmName = "ssh-rsa";
         }
 
@@ -124,7 +124,7 @@ namespace ComponentPro.Net
             {
                 throw new CryptographicException("One or more parameters is missing.");
             }
-            _key = new c_GG(parameters);
+            _key = new PrivateKey(parameters);
             _algorithmName = "ssh-dss";
         }
 
@@ -180,11 +180,11 @@ namespace ComponentPro.Net
         {
             try
             {
-                c_GG key = new c_GG();
-                key.c_SDC(stream, password);
+                PrivateKey key = new PrivateKey();
+                key.Load(stream, password);
                 // The algorithm is chosen from the key's OID. Only the RSA and DSA identifiers are
                 // accepted.
-                switch (key.c_BEC.c_CEC.c_RAC)
+                switch (key.PrivateKeyAlgorithm.Algorithm.Value)
                 {
                     case "1.2.840.113549.1.1.1":
                         _algorithmName = "ssh-rsa";
@@ -220,11 +220,11 @@ namespace ComponentPro.Net
             // file formats directly.
             if (format == SecureShellKeyFormat.Pkcs8)
             {
-                this._key.c_LAC(output, password, new c_GE(algorithm));
+                this._key.Save(output, password, new ObjectIdentifier(algorithm));
             }
             else
             {
-                this._key.c_LAC(output, password, format);
+                this._key.Save(output, password, format);
             }
         }
 
@@ -247,11 +247,11 @@ namespace ComponentPro.Net
             {
                 if (format == SecureShellKeyFormat.Pkcs8)
                 {
-                    this._key.c_LAC(file, password, new c_GE(algorithm));
+                    this._key.Save(file, password, new ObjectIdentifier(algorithm));
                 }
                 else
                 {
-                    this._key.c_LAC(file, password, format);
+                    this._key.Save(file, password, format);
                 }
             }
         }
@@ -265,7 +265,7 @@ namespace ComponentPro.Net
         public void Save(System.IO.Stream output, string password, SecureShellKeyFormat format)
         {
             if (output == null) throw new ArgumentNullException("output");
-            this._key.c_LAC(output, password, format);
+            this._key.Save(output, password, format);
         }
 
         /// <summary>
@@ -305,13 +305,13 @@ namespace ComponentPro.Net
             if (output == null) throw new ArgumentNullException("output");
             string comment;
             // A null or empty comment is replaced with a default text.
-            if (string.IsNullOrEmpty(this._key.c_JJD))
+            if (string.IsNullOrEmpty(this._key.Comment))
             {
                 comment = "Saved by ComponentPro SSH";
             }
             else
             {
-                comment = this._key.c_JJD;
+                comment = this._key.Comment;
             }
             byte[] key = GetPublicKey();
             System.Text.StringBuilder builder = new System.Text.StringBuilder();
@@ -404,7 +404,7 @@ namespace ComponentPro.Net
         /// <returns>The private key blob.</returns>
         public byte[] GetPrivateKey()
         {
-            return _key.c_SGC();
+            return _key.GetPrivateKeyInfo();
         }
 
         /// <summary>
@@ -413,7 +413,7 @@ namespace ComponentPro.Net
         /// <returns>The DSA parameters.</returns>
         public DSAParameters GetDSAParameters()
         {
-            return _key.c_AEC();
+            return _key.GetDsaParameters();
         }
 
         /// <summary>
@@ -422,7 +422,7 @@ namespace ComponentPro.Net
         /// <returns>The RSA parameters.</returns>
         public RSAParameters GetRSAParameters()
         {
-            return _key.c_XDC();
+            return _key.GetRsaParameters();
         }
 
         /// <summary>
@@ -438,13 +438,13 @@ namespace ComponentPro.Net
                     RSAParameters r = this.GetRSAParameters();
                     if (!ComponentPro.Security.SecuritySettings.FipsAlgorithmsOnly)
                     {
-                        c_KE rsa = new c_KE();
+                        RsaSigner rsa = new RsaSigner();
                         rsa.ImportParameters(r);
                         // This retries up to 16 times until the signature length in bits equals
                         // the key size. If every attempt is short, the last signature is used.
                         for (int i = 0; i < 0x10; i++)
                         {
-                            signature = rsa.c_OHC(hash, "SHA1");
+                            signature = rsa.SignHash(hash, "SHA1");
                             if (signature.Length * 8 == rsa.KeySize) break;
                         }
                     }
@@ -464,9 +464,9 @@ namespace ComponentPro.Net
                     DSAParameters dssparams = this.GetDSAParameters();
                     if (!ComponentPro.Security.SecuritySettings.FipsAlgorithmsOnly)
                     {
-                        c_WD dss = new c_WD();
+                        DsaSigner dss = new DsaSigner();
                         dss.ImportParameters(dssparams);
-                        signature = dss.c_OHC(hash);
+                        signature = dss.SignHash(hash);
                     }
                     else
                     {
@@ -479,8 +479,8 @@ namespace ComponentPro.Net
                     break;
             }
             PacketWriter writer = new PacketWriter(Encoding.ASCII);
-            c_HG.c_GUB(writer, _algorithmName);
-            c_HG.c_GUB(writer, signature, false);
+            SshMessage.Write(writer, _algorithmName);
+            SshMessage.Write(writer, signature, false);
             return writer.ToArray();
         }
 
@@ -493,20 +493,20 @@ namespace ComponentPro.Net
             // Public key blob in SSH wire order. For RSA the order is e then n, and for DSA it is
             // p, q, g, y. Fingerprints and saved public keys depend on this order.
             PacketWriter writer = new PacketWriter(Encoding.ASCII);
-            c_HG.c_GUB(writer, _algorithmName);
+            SshMessage.Write(writer, _algorithmName);
             switch (_algorithmName)
             {
                 case "ssh-rsa":
                     RSAParameters rsaParams = this.GetRSAParameters();
-                    c_HG.c_HKD(writer, rsaParams.Exponent);
-                    c_HG.c_HKD(writer, rsaParams.Modulus);
+                    SshMessage.WriteMpint(writer, rsaParams.Exponent);
+                    SshMessage.WriteMpint(writer, rsaParams.Modulus);
                     break;
                 case "ssh-dss":
                     DSAParameters dsaParams = this.GetDSAParameters();
-                    c_HG.c_HKD(writer, dsaParams.P);
-                    c_HG.c_HKD(writer, dsaParams.Q);
-                    c_HG.c_HKD(writer, dsaParams.G);
-                    c_HG.c_HKD(writer, dsaParams.Y);
+                    SshMessage.WriteMpint(writer, dsaParams.P);
+                    SshMessage.WriteMpint(writer, dsaParams.Q);
+                    SshMessage.WriteMpint(writer, dsaParams.G);
+                    SshMessage.WriteMpint(writer, dsaParams.Y);
                     break;
             }
             return writer.ToArray();

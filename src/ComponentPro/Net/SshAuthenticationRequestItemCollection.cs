@@ -44,7 +44,7 @@ namespace ComponentPro.Net
 		/// <summary>
 		/// The responses, in the order of the prompts.
 		/// </summary>
-		internal string[] c_KLQ()
+		internal string[] GetResponses()
 		{
 			string[] responses = new string[this.items.Length];
 			for (int i = 0; i < responses.Length; i++)

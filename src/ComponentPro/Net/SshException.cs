@@ -4,14 +4,14 @@ namespace ComponentPro.Net
 {
 	/// <summary>
 	/// The exception thrown by a secure shell session. One made from a disconnect reason that did
-	/// not come from the server asks the session to send that reason to the server (c_MMQ).
+	/// not come from the server asks the session to send that reason to the server (SendDisconnect).
 	/// </summary>
 	[Serializable]
 	public class SshException : Exception
 	{
 		private readonly SshExceptionStatus status;
 
-		private readonly c_GHA reason;
+		private readonly DisconnectReason reason;
 
 		private readonly bool remote;
 
@@ -26,19 +26,19 @@ namespace ComponentPro.Net
 			this.status = status;
 		}
 
-		internal SshException(c_GHA reason, string message) : this(reason, false, message, null)
+		internal SshException(DisconnectReason reason, string message) : this(reason, false, message, null)
 		{
 		}
 
-		internal SshException(c_GHA reason, string message, Exception innerException) : this(reason, false, message, innerException)
+		internal SshException(DisconnectReason reason, string message, Exception innerException) : this(reason, false, message, innerException)
 		{
 		}
 
-		internal SshException(c_GHA reason, bool remote, string message) : this(reason, remote, message, null)
+		internal SshException(DisconnectReason reason, bool remote, string message) : this(reason, remote, message, null)
 		{
 		}
 
-		internal SshException(c_GHA reason, bool remote, string message, Exception innerException) : base(message, innerException)
+		internal SshException(DisconnectReason reason, bool remote, string message, Exception innerException) : base(message, innerException)
 		{
 			this.status = SshExceptionStatus.ProtocolError;
 			this.reason = reason;
@@ -54,7 +54,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		internal c_GHA Reason
+		internal DisconnectReason Reason
 		{
 			get
 			{
@@ -73,7 +73,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		internal bool c_MMQ
+		internal bool SendDisconnect
 		{
 			get
 			{
@@ -85,7 +85,7 @@ namespace ComponentPro.Net
 	/// <summary>
 	/// Disconnect reason codes of RFC 4253 section 11.1.
 	/// </summary>
-	internal enum c_GHA
+	internal enum DisconnectReason
 	{
 		HostNotAllowedToConnect = 1,
 		ProtocolError = 2,

@@ -7,86 +7,86 @@ namespace ComponentPro.Net
 	/// <summary>
 	/// A connected stream of bytes: a TCP socket, or a channel of another session.
 	/// </summary>
-	internal interface c_Y
+	internal interface ISocket
 	{
-		void c_TWB(string host, int port);
+		void Connect(string host, int port);
 
-		void c_TWB(EndPoint remoteEndPoint);
+		void Connect(EndPoint remoteEndPoint);
 
-		int c_HXB(byte[] buffer, int offset, int count, SocketFlags socketFlags);
+		int Send(byte[] buffer, int offset, int count, SocketFlags socketFlags);
 
-		int c_LXB(byte[] buffer, int offset, int count, SocketFlags socketFlags);
+		int Receive(byte[] buffer, int offset, int count, SocketFlags socketFlags);
 
-		bool c_RWB(int microSeconds, c_W mode);
+		bool Poll(int microSeconds, SelectMode mode);
 
-		SessionState c_QWB();
+		SessionState GetState();
 
-		void c_AUB();
+		void Close();
 
-		EndPoint c_WXB { get; }
+		EndPoint RemoteEndPoint { get; }
 
-		EndPoint c_VXB { get; }
+		EndPoint LocalEndPoint { get; }
 
-		bool c_UXB { get; }
+		bool Connected { get; }
 	}
 
 	/// <summary>
 	/// Makes sockets.
 	/// </summary>
-	internal interface c_X
+	internal interface ISocketFactory
 	{
-		c_Y c_PWB();
+		ISocket CreateSocket();
 	}
 
 	/// <summary>
-	/// c_Y over a TCP socket.
+	/// ISocket over a TCP socket.
 	/// </summary>
-	internal class c_MA : c_Y
+	internal class TcpSocket : ISocket
 	{
 		private Socket socket;
 
-		public c_MA()
+		public TcpSocket()
 		{
 		}
 
-		public c_MA(Socket socket)
+		public TcpSocket(Socket socket)
 		{
 			this.socket = socket;
 		}
 
-		public void c_TWB(string host, int port)
+		public void Connect(string host, int port)
 		{
 			this.socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
 			this.socket.Connect(host, port);
 		}
 
-		public void c_TWB(EndPoint remoteEndPoint)
+		public void Connect(EndPoint remoteEndPoint)
 		{
 			this.socket = new Socket(remoteEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 			this.socket.Connect(remoteEndPoint);
 		}
 
-		public int c_HXB(byte[] buffer, int offset, int count, SocketFlags socketFlags)
+		public int Send(byte[] buffer, int offset, int count, SocketFlags socketFlags)
 		{
 			return this.socket.Send(buffer, offset, count, socketFlags);
 		}
 
-		public int c_LXB(byte[] buffer, int offset, int count, SocketFlags socketFlags)
+		public int Receive(byte[] buffer, int offset, int count, SocketFlags socketFlags)
 		{
 			return this.socket.Receive(buffer, offset, count, socketFlags);
 		}
 
-		public bool c_RWB(int microSeconds, c_W mode)
+		public bool Poll(int microSeconds, SelectMode mode)
 		{
-			return this.socket.Poll(microSeconds, SelectMode.SelectRead);
+			return this.socket.Poll(microSeconds, mode);
 		}
 
-		public SessionState c_QWB()
+		public SessionState GetState()
 		{
 			return this.socket != null && this.socket.Connected ? SessionState.Connected : SessionState.Disconnected;
 		}
 
-		public void c_AUB()
+		public void Close()
 		{
 			if (this.socket != null)
 			{
@@ -94,7 +94,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		public EndPoint c_WXB
+		public EndPoint RemoteEndPoint
 		{
 			get
 			{
@@ -102,7 +102,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		public EndPoint c_VXB
+		public EndPoint LocalEndPoint
 		{
 			get
 			{
@@ -110,7 +110,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		public bool c_UXB
+		public bool Connected
 		{
 			get
 			{

@@ -1,6 +1,6 @@
 namespace ComponentPro.Net
 {
-	internal class c_CHA
+	internal class ChannelExitStatus
 	{
 		private int exitStatus;
 
@@ -10,7 +10,7 @@ namespace ComponentPro.Net
 
 		private string errorMessage;
 
-		public long c_CLQ
+		public long ExitCode
 		{
 			get
 			{
@@ -18,7 +18,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		public string c_DLQ
+		public string SignalName
 		{
 			get
 			{
@@ -26,7 +26,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		public bool c_ELQ
+		public bool CoreDumped
 		{
 			get
 			{
@@ -34,7 +34,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		public string c_SVI
+		public string ErrorMessage
 		{
 			get
 			{
@@ -44,9 +44,9 @@ namespace ComponentPro.Net
 
 		/// <summary>
 		/// The uint is cast to int, so values above int.MaxValue wrap negative. For example,
-		/// 4294967295 becomes -1, and c_CLQ then reports -1 as a long.
+		/// 4294967295 becomes -1, and ExitCode then reports -1 as a long.
 		/// </summary>
-		internal void c_VFQ(uint exitStatus)
+		internal void SetExitStatus(uint exitStatus)
 		{
 			this.exitStatus = (int)exitStatus;
 		}
@@ -54,14 +54,14 @@ namespace ComponentPro.Net
 		/// <summary>
 		/// Signal name, core flag and message are always set together in one call.
 		/// </summary>
-		internal void c_ZFQ(string signalName, bool coreDumped, string errorMessage)
+		internal void SetExitSignal(string signalName, bool coreDumped, string errorMessage)
 		{
 			this.signalName = signalName;
 			this.coreDumped = coreDumped;
 			this.errorMessage = errorMessage;
 		}
 
-		internal c_CHA()
+		internal ChannelExitStatus()
 		{
 		}
 	}

@@ -180,7 +180,7 @@ internal class CounterModeTransform : ICryptoTransform {
 }
 
 // Discard the first 1536 bytes of keystream.
-internal class ArcfourDropAlgorithm : c_HD
+internal class ArcfourDropAlgorithm : ArcfourAlgorithm
 {
     public override ICryptoTransform CreateDecryptor(byte[] key, byte[] iv) {
         ICryptoTransform transform = base.CreateDecryptor(key, iv);
@@ -220,7 +220,7 @@ internal static class SshCipherFactory {
             case "aes256-cbc":
                 keyBits = 256;
                 encryptionAlgorithm = SshEncryptionAlgorithm.AES;
-                algorithm = c_SD.c_KMC("AES", true);
+                algorithm = SshCrypto.CreateAlgorithm("AES", true);
                 keySize = 32;
                 blockSize = 16;
                 break;
@@ -228,7 +228,7 @@ internal static class SshCipherFactory {
             case "aes192-cbc":
                 keyBits = 192;
                 encryptionAlgorithm = SshEncryptionAlgorithm.AES;
-                algorithm = c_SD.c_KMC("AES", true);
+                algorithm = SshCrypto.CreateAlgorithm("AES", true);
                 keySize = 24;
                 blockSize = 16;
                 break;
@@ -236,7 +236,7 @@ internal static class SshCipherFactory {
             case "aes128-cbc":
                 keyBits = 128;
                 encryptionAlgorithm = SshEncryptionAlgorithm.AES;
-                algorithm = c_SD.c_KMC("AES", true);
+                algorithm = SshCrypto.CreateAlgorithm("AES", true);
                 keySize = 16;
                 blockSize = 16;
                 break;
@@ -248,7 +248,7 @@ internal static class SshCipherFactory {
                 }
                 keyBits = 128;
                 encryptionAlgorithm = SshEncryptionAlgorithm.RC4;
-                algorithm = new c_HD();
+                algorithm = new ArcfourAlgorithm();
                 keySize = 16;
                 // A stream cipher; a block size of 1 skips the block-size and mode setup below.
                 blockSize = 1;
@@ -286,7 +286,7 @@ internal static class SshCipherFactory {
                 }
                 keyBits = 128;
                 encryptionAlgorithm = SshEncryptionAlgorithm.Blowfish;
-                algorithm = new c_QD();
+                algorithm = new BlowfishAlgorithm();
                 keySize = 16;
                 blockSize = 8;
                 break;
@@ -300,7 +300,7 @@ internal static class SshCipherFactory {
                 }
                 keyBits = 256;
                 encryptionAlgorithm = SshEncryptionAlgorithm.Twofish;
-                algorithm = new c_LE();
+                algorithm = new TwofishAlgorithm();
                 keySize = 32;
                 blockSize = 16;
                 break;
@@ -313,7 +313,7 @@ internal static class SshCipherFactory {
                 }
                 keyBits = 192;
                 encryptionAlgorithm = SshEncryptionAlgorithm.Twofish;
-                algorithm = new c_LE();
+                algorithm = new TwofishAlgorithm();
                 keySize = 24;
                 blockSize = 16;
                 break;
@@ -326,7 +326,7 @@ internal static class SshCipherFactory {
                 }
                 keyBits = 128;
                 encryptionAlgorithm = SshEncryptionAlgorithm.Twofish;
-                algorithm = new c_LE();
+                algorithm = new TwofishAlgorithm();
                 keySize = 16;
                 blockSize = 16;
                 break;

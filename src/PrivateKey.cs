@@ -19,24 +19,24 @@ using BigInteger = Org.BouncyCastle.Math.BigInteger;
 /// A private key (RSA or DSA) and its files. PKCS#8 and the traditional OpenSSH (OpenSSL) PEM are
 /// handed on to BouncyCastle; the PuTTY version 2 file is read and written here.
 /// </summary>
-internal class c_GG {
+internal class PrivateKey {
     private const string PuttyHeader = "PuTTY-User-Key-File-2";
     private AsymmetricKeyParameter key;
     private string comment;
 
-    public c_GG() {
+    public PrivateKey() {
     }
 
-    public c_GG(RSAParameters parameters) {
+    public PrivateKey(RSAParameters parameters) {
         key = DotNetUtilities.GetRsaKeyPair(parameters).Private;
     }
 
-    public c_GG(DSAParameters parameters) {
+    public PrivateKey(DSAParameters parameters) {
         key = new DsaPrivateKeyParameters(new BigInteger(1, parameters.X), new DsaParameters(
             new BigInteger(1, parameters.P), new BigInteger(1, parameters.Q), new BigInteger(1, parameters.G)));
     }
 
-    public string c_JJD {
+    public string Comment {
         get {
             return comment;
         }
@@ -46,17 +46,17 @@ internal class c_GG {
     }
 
     /// <summary>
-    /// The key's algorithm identifier, as in its PKCS#8 form; c_CEC is its object identifier.
+    /// The key's algorithm identifier, as in its PKCS#8 form; Algorithm is its object identifier.
     /// </summary>
-    public c_GG c_BEC {
+    public PrivateKey PrivateKeyAlgorithm {
         get {
             return this;
         }
     }
 
-    public c_GE c_CEC {
+    public ObjectIdentifier Algorithm {
         get {
-            return new c_GE(PrivateKeyInfoFactory.CreatePrivateKeyInfo(key).PrivateKeyAlgorithm.Algorithm.Id);
+            return new ObjectIdentifier(PrivateKeyInfoFactory.CreatePrivateKeyInfo(key).PrivateKeyAlgorithm.Algorithm.Id);
         }
     }
 
@@ -64,7 +64,7 @@ internal class c_GG {
     /// Loads a PuTTY v2 file or a PEM file (PKCS#8, plain or encrypted, or the traditional OpenSSH
     /// one).
     /// </summary>
-    public void c_SDC(Stream input, string password) {
+    public void Load(Stream input, string password) {
         string text = new StreamReader(input, Encoding.UTF8).ReadToEnd();
         try {
             if (text.StartsWith(PuttyHeader + ": ", StringComparison.Ordinal)) {
@@ -88,7 +88,7 @@ internal class c_GG {
     /// Saves PKCS#8 PEM, encrypted when a password is given: PBES2 with PBKDF2 (HMAC-SHA1) and the
     /// given CBC cipher (3DES, DES or RC2 with a 128-bit key).
     /// </summary>
-    public void c_LAC(Stream output, string password, c_GE cipher) {
+    public void Save(Stream output, string password, ObjectIdentifier cipher) {
         PrivateKeyInfo info = PrivateKeyInfoFactory.CreatePrivateKeyInfo(key);
         if (string.IsNullOrEmpty(password)) {
             WritePem(output, new PemObject("PRIVATE KEY", info.GetEncoded()), null);
@@ -98,20 +98,20 @@ internal class c_GG {
         byte[] iv = new byte[8];
         RandomGenerator.GetBytes(salt, 0, salt.Length);
         RandomGenerator.GetBytes(iv, 0, iv.Length);
-        Asn1Encodable parameters = cipher.c_RAC == "1.2.840.113549.3.2" ? (Asn1Encodable)new RC2CbcParameter(58, iv) : new DerOctetString(iv);
+        Asn1Encodable parameters = cipher.Value == "1.2.840.113549.3.2" ? (Asn1Encodable)new RC2CbcParameter(58, iv) : new DerOctetString(iv);
         AlgorithmIdentifier algorithm = new AlgorithmIdentifier(PkcsObjectIdentifiers.IdPbeS2, new PbeS2Parameters(
             new KeyDerivationFunc(PkcsObjectIdentifiers.IdPbkdf2, new Pbkdf2Params(salt, 2048)),
-            new EncryptionScheme(new DerObjectIdentifier(cipher.c_RAC), parameters)));
+            new EncryptionScheme(new DerObjectIdentifier(cipher.Value), parameters)));
         IBufferedCipher engine = (IBufferedCipher)PbeUtilities.CreateEngine(algorithm);
         engine.Init(true, PbeUtilities.GenerateCipherParameters(algorithm, password.ToCharArray()));
         EncryptedPrivateKeyInfo encrypted = new EncryptedPrivateKeyInfo(algorithm, engine.DoFinal(info.GetEncoded()));
         WritePem(output, new PemObject("ENCRYPTED PRIVATE KEY", encrypted.GetEncoded()), null);
     }
 
-    public void c_LAC(Stream output, string password, SecureShellKeyFormat format) {
+    public void Save(Stream output, string password, SecureShellKeyFormat format) {
         switch (format) {
             case SecureShellKeyFormat.Pkcs8:
-                c_LAC(output, password, new c_GE("1.2.840.113549.3.7"));
+                Save(output, password, new ObjectIdentifier("1.2.840.113549.3.7"));
                 break;
             case SecureShellKeyFormat.OpenSsh:
                 WritePem(output, key, password);
@@ -127,11 +127,11 @@ internal class c_GG {
     /// <summary>
     /// The PKCS#8 PrivateKeyInfo, DER-encoded.
     /// </summary>
-    public byte[] c_SGC() {
+    public byte[] GetPrivateKeyInfo() {
         return PrivateKeyInfoFactory.CreatePrivateKeyInfo(key).GetDerEncoded();
     }
 
-    public DSAParameters c_AEC() {
+    public DSAParameters GetDsaParameters() {
         DsaPrivateKeyParameters dsa = (DsaPrivateKeyParameters)key;
         DsaParameters group = dsa.Parameters;
         int size = (group.P.BitLength + 7) / 8;
@@ -145,7 +145,7 @@ internal class c_GG {
         return parameters;
     }
 
-    public RSAParameters c_XDC() {
+    public RSAParameters GetRsaParameters() {
         return DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)key);
     }
 
@@ -175,19 +175,19 @@ internal class c_GG {
         RsaPrivateCrtKeyParameters rsa = key as RsaPrivateCrtKeyParameters;
         if (rsa != null) {
             algorithm = "ssh-rsa";
-            c_HG.c_GUB(pub, algorithm);
+            SshMessage.Write(pub, algorithm);
             foreach (BigInteger value in new BigInteger[] { rsa.PublicExponent, rsa.Modulus })
-                c_HG.c_HKD(pub, value.ToByteArrayUnsigned());
+                SshMessage.WriteMpint(pub, value.ToByteArrayUnsigned());
             foreach (BigInteger value in new BigInteger[] { rsa.Exponent, rsa.P, rsa.Q, rsa.QInv })
-                c_HG.c_HKD(priv, value.ToByteArrayUnsigned());
+                SshMessage.WriteMpint(priv, value.ToByteArrayUnsigned());
         } else {
             DsaPrivateKeyParameters dsa = (DsaPrivateKeyParameters)key;
             DsaParameters group = dsa.Parameters;
             algorithm = "ssh-dss";
-            c_HG.c_GUB(pub, algorithm);
+            SshMessage.Write(pub, algorithm);
             foreach (BigInteger value in new BigInteger[] { group.P, group.Q, group.G, group.G.ModPow(dsa.X, group.P) })
-                c_HG.c_HKD(pub, value.ToByteArrayUnsigned());
-            c_HG.c_HKD(priv, dsa.X.ToByteArrayUnsigned());
+                SshMessage.WriteMpint(pub, value.ToByteArrayUnsigned());
+            SshMessage.WriteMpint(priv, dsa.X.ToByteArrayUnsigned());
         }
         publicBlob = pub.ToArray();
         privateBlob = priv.ToArray();
@@ -316,11 +316,11 @@ internal class c_GG {
     /// </summary>
     private static string GetPuttyMac(string algorithm, string encryption, string name, byte[] publicBlob, byte[] privateBlob, string password) {
         PacketWriter writer = new PacketWriter(Encoding.UTF8);
-        c_HG.c_GUB(writer, algorithm);
-        c_HG.c_GUB(writer, encryption);
-        c_HG.c_GUB(writer, name);
-        c_HG.c_GUB(writer, publicBlob, false);
-        c_HG.c_GUB(writer, privateBlob, false);
+        SshMessage.Write(writer, algorithm);
+        SshMessage.Write(writer, encryption);
+        SshMessage.Write(writer, name);
+        SshMessage.Write(writer, publicBlob, false);
+        SshMessage.Write(writer, privateBlob, false);
         byte[] macKey = SHA1.HashData(Encoding.UTF8.GetBytes("putty-private-key-file-mac-key" + password));
         return Convert.ToHexString(HMACSHA1.HashData(macKey, writer.ToArray())).ToLowerInvariant();
     }

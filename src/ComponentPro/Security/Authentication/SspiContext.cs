@@ -4,14 +4,14 @@ using System.Text;
 
 namespace ComponentPro.Security.Authentication
 {
-	internal enum c_WA
+	internal enum SspiDirection
 	{
 		Inbound,
 		Outbound
 	}
 
 	[Flags]
-	internal enum c_VA
+	internal enum SspiContextFlags
 	{
 		None = 0,
 		Confidentiality = 0x10,
@@ -33,7 +33,7 @@ namespace ComponentPro.Security.Authentication
 	/// A client security context of a package. "Kerberos" runs over the system's GSSAPI library,
 	/// libgssapi_krb5.so.2; "NTLM" has no provider here.
 	/// </summary>
-	internal class c_TA : IDisposable
+	internal class SspiContext : IDisposable
 	{
 		private const string Library = "libgssapi_krb5.so.2";
 		private const uint MutualFlag = 2;
@@ -77,15 +77,15 @@ namespace ComponentPro.Security.Authentication
 		/// Imports the target as a Kerberos principal name; with a password, gets the credentials of
 		/// the user (the domain, when given, is the realm), else uses the default credentials.
 		/// </summary>
-		public c_TA(string package, c_WA direction, string targetName, c_VA flags, string userName, string password, string domain)
+		public SspiContext(string package, SspiDirection direction, string targetName, SspiContextFlags flags, string userName, string password, string domain)
 		{
 			if (package != "Kerberos")
 			{
 				throw new SspiException("The security package '" + package + "' is not available.");
 			}
 			this.mechanism = ReadOid("gss_mech_krb5");
-			this.flags = MutualFlag | ((flags & c_VA.Integrity) != 0 ? IntegrityFlag : 0) |
-				((flags & c_VA.Confidentiality) != 0 ? ConfidentialityFlag : 0);
+			this.flags = MutualFlag | ((flags & SspiContextFlags.Integrity) != 0 ? IntegrityFlag : 0) |
+				((flags & SspiContextFlags.Confidentiality) != 0 ? ConfidentialityFlag : 0);
 			this.target = ImportName(targetName);
 			if (password == null)
 			{
@@ -122,7 +122,7 @@ namespace ComponentPro.Security.Authentication
 		/// <summary>
 		/// Takes the server's token (null at first) and gives the next token to send.
 		/// </summary>
-		public byte[] c_A3B(byte[] serverToken, out bool complete)
+		public byte[] Initialize(byte[] serverToken, out bool complete)
 		{
 			byte[] input = serverToken ?? new byte[0];
 			GCHandle pin = GCHandle.Alloc(input, GCHandleType.Pinned);
@@ -148,7 +148,7 @@ namespace ComponentPro.Security.Authentication
 		/// <summary>
 		/// The message integrity code of the data.
 		/// </summary>
-		public byte[] c_J9B(byte[] data)
+		public byte[] GetMic(byte[] data)
 		{
 			GCHandle pin = GCHandle.Alloc(data, GCHandleType.Pinned);
 			try

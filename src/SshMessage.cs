@@ -4,16 +4,16 @@ using System.Text;
 using ComponentPro.Net;
 
 /// <summary>
-/// Base of every SSH message: a message writes itself through c_GUB, and the static c_GUB
+/// Base of every SSH message: a message writes itself through Write, and the static Write
 /// overloads write the SSH wire types (RFC 4251 section 5) to a PacketWriter.
 /// </summary>
-internal abstract class c_HG {
+internal abstract class SshMessage {
     private bool sent;
 
     /// <summary>
     /// Set once the message has been handed to the socket.
     /// </summary>
-    public bool c_GHQ {
+    public bool IsSent {
         get {
             return sent;
         }
@@ -25,63 +25,63 @@ internal abstract class c_HG {
     /// <summary>
     /// Writes the message; a message that is only ever read throws.
     /// </summary>
-    public virtual void c_GUB(PacketWriter writer) {
+    public virtual void Write(PacketWriter writer) {
         throw new NotSupportedException();
     }
 
     /// <summary>
     /// The serialised message, as it is hashed into the exchange hash.
     /// </summary>
-    public byte[] c_GCC(Encoding encoding) {
+    public byte[] GetBytes(Encoding encoding) {
         var writer = new PacketWriter(encoding);
-        c_GUB(writer);
+        Write(writer);
         return writer.ToArray();
     }
 
-    public static void c_GUB(PacketWriter writer, byte value) {
+    public static void Write(PacketWriter writer, byte value) {
         writer.WriteByte(value);
     }
 
-    public static void c_GUB(PacketWriter writer, uint value) {
+    public static void Write(PacketWriter writer, uint value) {
         writer.WriteByte((byte)(value >> 24));
         writer.WriteByte((byte)(value >> 16));
         writer.WriteByte((byte)(value >> 8));
         writer.WriteByte((byte)value);
     }
 
-    public static void c_GUB(PacketWriter writer, bool value) {
+    public static void Write(PacketWriter writer, bool value) {
         writer.WriteByte(value ? (byte)1 : (byte)0);
     }
 
-    public static void c_GUB(PacketWriter writer, string value) {
+    public static void Write(PacketWriter writer, string value) {
         byte[] bytes = writer.Encoding.GetBytes(value);
-        c_GUB(writer, bytes, 0, bytes.Length, false);
+        Write(writer, bytes, 0, bytes.Length, false);
     }
 
     /// <summary>
     /// A name-list: the names joined by commas, written as one string.
     /// </summary>
-    public static void c_GUB(PacketWriter writer, string[] names) {
-        c_GUB(writer, string.Join(",", names));
+    public static void Write(PacketWriter writer, string[] names) {
+        Write(writer, string.Join(",", names));
     }
 
     /// <summary>
     /// Writes each item by its type; a null array writes nothing.
     /// </summary>
-    public static void c_GUB(PacketWriter writer, object[] values) {
+    public static void Write(PacketWriter writer, object[] values) {
         if (values == null)
             return;
         foreach (object value in values) {
             if (value is string)
-                c_GUB(writer, (string)value);
+                Write(writer, (string)value);
             else if (value is uint)
-                c_GUB(writer, (uint)value);
+                Write(writer, (uint)value);
             else if (value is bool)
-                c_GUB(writer, (bool)value);
+                Write(writer, (bool)value);
             else if (value is byte)
-                c_GUB(writer, (byte)value);
+                Write(writer, (byte)value);
             else if (value is byte[])
-                c_GUB(writer, (byte[])value, false);
+                Write(writer, (byte[])value, false);
             else
                 throw new NotSupportedException();
         }
@@ -90,13 +90,13 @@ internal abstract class c_HG {
     /// <summary>
     /// Raw bytes when raw is true, else an SSH string (a uint32 length, then the bytes).
     /// </summary>
-    public static void c_GUB(PacketWriter writer, byte[] data, bool raw) {
-        c_GUB(writer, data, 0, data.Length, raw);
+    public static void Write(PacketWriter writer, byte[] data, bool raw) {
+        Write(writer, data, 0, data.Length, raw);
     }
 
-    public static void c_GUB(PacketWriter writer, byte[] data, int offset, int count, bool raw) {
+    public static void Write(PacketWriter writer, byte[] data, int offset, int count, bool raw) {
         if (!raw)
-            c_GUB(writer, (uint)count);
+            Write(writer, (uint)count);
         writer.Write(data, offset, count);
     }
 
@@ -104,16 +104,16 @@ internal abstract class c_HG {
     /// Writes an unsigned big-endian number as an mpint: leading zeros dropped, and one zero
     /// byte put back where the top bit would otherwise mark it negative.
     /// </summary>
-    public static void c_HKD(PacketWriter writer, byte[] value) {
+    public static void WriteMpint(PacketWriter writer, byte[] value) {
         int start = 0;
         while (start < value.Length && value[start] == 0)
             start++;
         int count = value.Length - start;
         if (count > 0 && value[start] >= 0x80) {
-            c_GUB(writer, (uint)(count + 1));
+            Write(writer, (uint)(count + 1));
             writer.WriteByte(0);
         } else {
-            c_GUB(writer, (uint)count);
+            Write(writer, (uint)count);
         }
         writer.Write(value, start, count);
     }
@@ -122,7 +122,7 @@ internal abstract class c_HG {
 /// <summary>
 /// SSH message numbers (RFC 4250 4.1, RFC 4252, RFC 4254, RFC 4256, RFC 4462).
 /// </summary>
-internal enum c_KGA : byte {
+internal enum SshMessageType : byte {
     SSH_MSG_DISCONNECT = 1,
     SSH_MSG_IGNORE = 2,
     SSH_MSG_UNIMPLEMENTED = 3,

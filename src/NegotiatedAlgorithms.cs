@@ -8,13 +8,13 @@ using System.Runtime.CompilerServices;
 /// constructor, so an instance never changes.
 /// </summary>
 [Serializable]
-internal class c_ZGA
+internal class NegotiatedAlgorithms
 {
 	/// <summary>
 	/// Built with the private constructor, so every field holds its default: null names, zero enum
 	/// values, no compression.
 	/// </summary>
-	internal static readonly c_ZGA c_A2D = new c_ZGA();
+	internal static readonly NegotiatedAlgorithms None = new NegotiatedAlgorithms();
 
 	private SshMacAlgorithm outgoingMac;
 
@@ -40,7 +40,7 @@ internal class c_ZGA
 
 	private SshHostKeyAlgorithm hostKeyAlgorithm;
 
-	public SshMacAlgorithm c_YKQ
+	public SshMacAlgorithm OutgoingMac
 	{
 		get
 		{
@@ -48,7 +48,7 @@ internal class c_ZGA
 		}
 	}
 
-	public SshEncryptionAlgorithm c_ZKQ
+	public SshEncryptionAlgorithm OutgoingCipher
 	{
 		get
 		{
@@ -56,7 +56,7 @@ internal class c_ZGA
 		}
 	}
 
-	public SshMacAlgorithm c_AMQ
+	public SshMacAlgorithm IncomingMac
 	{
 		get
 		{
@@ -64,7 +64,7 @@ internal class c_ZGA
 		}
 	}
 
-	public SshEncryptionAlgorithm c_BMQ
+	public SshEncryptionAlgorithm IncomingCipher
 	{
 		get
 		{
@@ -72,7 +72,7 @@ internal class c_ZGA
 		}
 	}
 
-	public SshKeyExchangeAlgorithm c_G2D
+	public SshKeyExchangeAlgorithm KeyExchangeAlgorithm
 	{
 		get
 		{
@@ -80,7 +80,7 @@ internal class c_ZGA
 		}
 	}
 
-	public SshHostKeyAlgorithm c_CMQ
+	public SshHostKeyAlgorithm HostKeyAlgorithm
 	{
 		get
 		{
@@ -88,7 +88,7 @@ internal class c_ZGA
 		}
 	}
 
-	public bool c_DMQ
+	public bool OutgoingCompression
 	{
 		get
 		{
@@ -96,7 +96,7 @@ internal class c_ZGA
 		}
 	}
 
-	public bool c_EMQ
+	public bool IncomingCompression
 	{
 		get
 		{
@@ -157,11 +157,11 @@ internal class c_ZGA
 		return stringBuilder.ToString();
 	}
 
-	private c_ZGA()
+	private NegotiatedAlgorithms()
 	{
 	}
 
-	internal c_ZGA(SshMacAlgorithm outgoingMac, SshMacAlgorithm incomingMac, SshEncryptionAlgorithm outgoingCipher, string outgoingCipherName, SshEncryptionAlgorithm incomingCipher, string incomingCipherName, SshKeyExchangeAlgorithm keyExchangeAlgorithm, SshHostKeyAlgorithm hostKeyAlgorithm, int outgoingKeySize, int incomingKeySize, bool outgoingCompression, bool incomingCompression)
+	internal NegotiatedAlgorithms(SshMacAlgorithm outgoingMac, SshMacAlgorithm incomingMac, SshEncryptionAlgorithm outgoingCipher, string outgoingCipherName, SshEncryptionAlgorithm incomingCipher, string incomingCipherName, SshKeyExchangeAlgorithm keyExchangeAlgorithm, SshHostKeyAlgorithm hostKeyAlgorithm, int outgoingKeySize, int incomingKeySize, bool outgoingCompression, bool incomingCompression)
 	{
 		this.outgoingMac = outgoingMac;
 		this.outgoingCipher = outgoingCipher;

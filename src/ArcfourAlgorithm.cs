@@ -5,8 +5,8 @@ using Org.BouncyCastle.Crypto.Engines;
 /// Arcfour (RC4), a stream cipher: encrypting and decrypting are the same operation and the IV
 /// is not used.
 /// </summary>
-internal class c_HD : SymmetricAlgorithm {
-    public c_HD() {
+internal class ArcfourAlgorithm : SymmetricAlgorithm {
+    public ArcfourAlgorithm() {
         LegalBlockSizesValue = new[] { new KeySizes(8, 8, 0) };
         LegalKeySizesValue = new[] { new KeySizes(40, 2048, 8) };
         BlockSizeValue = 8;

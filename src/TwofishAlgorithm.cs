@@ -4,8 +4,8 @@ using Org.BouncyCastle.Crypto.Engines;
 /// <summary>
 /// Twofish (128-bit blocks, keys of 128, 192 or 256 bits), ECB or CBC, no padding.
 /// </summary>
-internal class c_LE : SymmetricAlgorithm {
-    public c_LE() {
+internal class TwofishAlgorithm : SymmetricAlgorithm {
+    public TwofishAlgorithm() {
         LegalBlockSizesValue = new[] { new KeySizes(128, 128, 0) };
         LegalKeySizesValue = new[] { new KeySizes(128, 256, 64) };
         BlockSizeValue = 128;

@@ -5,7 +5,7 @@ namespace ComponentPro.Net
 	/// <summary>
 	/// Base of a client session: the server it talks to, the user, and an id for trace lines.
 	/// </summary>
-	internal abstract class c_AA
+	internal abstract class SessionBase
 	{
 		private static int lastId;
 
@@ -17,7 +17,7 @@ namespace ComponentPro.Net
 
 		private string userName;
 
-		public int c_HYB
+		public int Id
 		{
 			get
 			{
@@ -25,7 +25,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		public string c_FYB
+		public string Host
 		{
 			get
 			{
@@ -37,7 +37,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		public int c_GYB
+		public int Port
 		{
 			get
 			{
@@ -49,7 +49,7 @@ namespace ComponentPro.Net
 			}
 		}
 
-		public string c_EYB
+		public string UserName
 		{
 			get
 			{

@@ -6,7 +6,7 @@ using System.Threading;
 /// Runs a method of a target on the thread pool for a Begin/End pair. The end call returns the
 /// method's result, or the exception it threw.
 /// </summary>
-internal class c_A : IAsyncResult
+internal class AsyncMethodResult : IAsyncResult
 {
 	private readonly object target;
 
@@ -24,7 +24,7 @@ internal class c_A : IAsyncResult
 
 	private bool completed;
 
-	public c_A(object target, MethodInfo method, AsyncCallback callback, object state, object[] args)
+	public AsyncMethodResult(object target, MethodInfo method, AsyncCallback callback, object state, object[] args)
 	{
 		this.target = target;
 		this.method = method;
@@ -33,7 +33,7 @@ internal class c_A : IAsyncResult
 		this.args = args;
 	}
 
-	public void c_QBB()
+	public void Start()
 	{
 		ThreadPool.QueueUserWorkItem(delegate
 		{
@@ -61,7 +61,7 @@ internal class c_A : IAsyncResult
 	/// <summary>
 	/// Waits for the call to finish.
 	/// </summary>
-	public object c_SBB(object target, MethodInfo method)
+	public object End(object target, MethodInfo method)
 	{
 		this.done.WaitOne();
 		return this.result;

@@ -14,16 +14,16 @@ namespace ComponentPro.Net.SecureShell {
     using ComponentPro.Net;
     using ComponentPro.Security.Authentication;
 
-    internal class c_QHA : c_AA, ISecureShellClient {
+    internal class SshSession : SessionBase, ISecureShellClient {
 
         #region Constants
 
         /// <summary>
         /// Port assigned to SSH by IANA, 22.
         /// </summary>
-        public const int c_TNQ = 22;
+        public const int DefaultPort = 22;
 
-        internal const string c_SS = "SshSession";
+        internal const string ComponentName = "SshSession";
 
         // Numbers lower than SSH_MAX_BANNER_LEN (32768 bytes) MUST NOT be used for MAX_PACKET_SIZE
         private const int InitialReceiveBufferSize = 32 * 1024;
@@ -40,7 +40,7 @@ namespace ComponentPro.Net.SecureShell {
         private int _waitStart;
 
         // unencrypted channel
-        private c_Y _socket;
+        private ISocket _socket;
 
         // stores the queried host name
         private string _hostName;
@@ -52,16 +52,16 @@ namespace ComponentPro.Net.SecureShell {
         private byte[] _sessionId;
 
         // holds session options
-        private c_FHA _options;
+        private SshSessionOptions _options;
 
         // receive buffer position
         private int _receivedLength;
 
         // holds the most recently used channel
-        private c_XGA _activeChannel;
+        private SshChannel _activeChannel;
 
         // session state
-        private c_HHA _state;
+        private SshSessionState _state;
 
         // client state flags
         private bool _authenticated, _sending, _authenticating, _serviceAccepted;
@@ -133,17 +133,17 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Holds SSH algorithms in use.
         /// </summary>
-        private c_ZGA _algorithms = c_ZGA.c_A2D;
+        private NegotiatedAlgorithms _algorithms = NegotiatedAlgorithms.None;
 
         /// <summary>
         /// Holds input (decryption) channel object.
         /// </summary>
-        private PacketCodec _inbound = new c_BI();
+        private PacketCodec _inbound = new PlainPacketCodec();
 
         /// <summary>
         /// Holds outbound (encryption) channel object.
         /// </summary>
-        private PacketCodec _outbound = new c_BI();
+        private PacketCodec _outbound = new PlainPacketCodec();
 
         /// <summary>
         /// Reusable buffer for sending.
@@ -196,13 +196,13 @@ namespace ComponentPro.Net.SecureShell {
         // held by the thread that receives packets
         private object _receiveLock = new object();
 
-        internal object c_F3D { get { return _syncRoot; } } // synchronization root
+        internal object SyncRoot { get { return _syncRoot; } } // synchronization root
 
         /// <summary>
         /// Gets or sets the length of time until a receive call will time out.
         /// The value is specified in milliseconds. Value -1 means infinite.
         /// </summary>
-        public int c_SXB {
+        public int Timeout {
             get { return _timeout == Int32.MaxValue ? -1 : _timeout; }
             set {
                 if (value < -1) {
@@ -220,12 +220,12 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Holds underlaying non-encrypted stream.
         /// </summary>
-        public c_Y c_WYB { get { return _socket; } }
+        public ISocket BaseSocket { get { return _socket; } }
 
         /// <summary>
         /// Gets or sets the encoding that should be used to encode command and server responses.
         /// </summary>
-        public Encoding c_R1B {
+        public Encoding Encoding {
             get { return _encoding; }
             set {
                 if (value == null) {
@@ -241,27 +241,27 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Gets the IPEndPoint to which this object is connected.
         /// </summary>
-        public EndPoint c_WXB { get { return _socket.c_WXB; } }
+        public EndPoint RemoteEndPoint { get { return _socket.RemoteEndPoint; } }
         
         /// <summary>
         /// Gets the EndPoint to which this object connection is bound.
         /// </summary>
-        public EndPoint c_VXB { get { return _socket.c_VXB; } }
+        public EndPoint LocalEndPoint { get { return _socket.LocalEndPoint; } }
         
         /// <summary>
         /// Gets or Sets whether the object has semi-permanent connection to the resource.
         /// </summary>
-        public bool c_UXB { get { return _socket.c_UXB; } }
+        public bool Connected { get { return _socket.Connected; } }
 
         /// <summary>
         /// Gets the value that indicates whether the session is authenticated.
         /// </summary>
-        public bool c_VNQ { get { return _authenticated; } }
+        public bool IsAuthenticated { get { return _authenticated; } }
 
         /// <summary>
         /// Gets or sets session parameters.
         /// </summary>
-        public SshParameters c_EYC {
+        public SshParameters Parameters {
             get { return _parameters; }
             set {
                 if (_parameters.IsReadOnly) {
@@ -281,7 +281,7 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Gets or sets options for this session.
         /// </summary>
-        public c_FHA c_Y7A {
+        public SshSessionOptions Options {
             get { return _options; }
             set { _options = value; }
         }
@@ -289,17 +289,17 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Gets information about algorithms used in the current session.
         /// </summary>
-        public c_ZGA c_Z6A { get { return _algorithms; } }
+        public NegotiatedAlgorithms Algorithms { get { return _algorithms; } }
 
         /// <summary>
         /// Gets session host key fingerprint.
         /// </summary>
-        public SecureShellFingerprint c_WNQ { get { return _fingerprint; } }
+        public SecureShellFingerprint Fingerprint { get { return _fingerprint; } }
 
         /// <summary>
         /// Gets the state of this connection.
         /// </summary>
-        public c_HHA c_MB { get { return _state; } }
+        public SshSessionState State { get { return _state; } }
 
         /// <summary>
         /// Gets string identifying the server.
@@ -309,7 +309,7 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Gets whether the client waits for the server's identification before sending its own.
         /// </summary>
-        public bool WaitForServerWelcomeMessage { get { return (_options & c_FHA.WaitForServerIdentification) != 0; } }
+        public bool WaitForServerWelcomeMessage { get { return (_options & SshSessionOptions.WaitForServerIdentification) != 0; } }
 
         public SshMacAlgorithm MacAlgorithms { get { return _parameters.MacAlgorithm; } }
 
@@ -360,40 +360,40 @@ namespace ComponentPro.Net.SecureShell {
         #endregion
         #region Basic event handling members
 
-        internal void c_D0D( TraceEventType eventType, string message, byte[] data, int offset, int count) {
-            XTrace.WriteLine( null, this, eventType, base.c_HYB, message, "SecureShell", data, offset, count);
+        internal void WriteTrace( TraceEventType eventType, string message, byte[] data, int offset, int count) {
+            XTrace.WriteLine( null, this, eventType, base.Id, message, "SecureShell", data, offset, count);
         }
 
-        internal void c_D0D( TraceEventType eventType, string message) {
-            XTrace.WriteLine( null, this, eventType, base.c_HYB, message, "SSH");
+        internal void WriteTrace( TraceEventType eventType, string message) {
+            XTrace.WriteLine( null, this, eventType, base.Id, message, "SSH");
         }
 
-        internal void c_D0D( TraceEventType eventType, string format, params object[] args) {
-            XTrace.WriteLine( null, this, eventType, base.c_HYB, String.Format( format, args), "SSH");
+        internal void WriteTrace( TraceEventType eventType, string format, params object[] args) {
+            XTrace.WriteLine( null, this, eventType, base.Id, String.Format( format, args), "SSH");
         }
 
-        internal void c_VIE( Exception error) {
-            c_D0D( TraceEventType.Error, error.ToString());
+        internal void TraceError( Exception error) {
+            WriteTrace( TraceEventType.Error, error.ToString());
         }
 
         #endregion
 
         // must be public
-        public c_QHA() : this((c_Y) null) {
+        public SshSession() : this((ISocket) null) {
             // CTOR
         }
 
-        public c_QHA( Socket socket) : this((c_Y) new c_MA( socket)) {
+        public SshSession( Socket socket) : this((ISocket) new TcpSocket( socket)) {
             // CTOR
         }
 
-        public c_QHA( c_Y socket) {
+        public SshSession( ISocket socket) {
             if (socket != null) {
                 _socket = socket;
 
                 // session state depending on stream state
-                if (_socket.c_QWB() == SessionState.Connected) {
-                    _state = c_HHA.Connected;
+                if (_socket.GetState() == SessionState.Connected) {
+                    _state = SshSessionState.Connected;
                 }
             }
 
@@ -409,7 +409,7 @@ namespace ComponentPro.Net.SecureShell {
         /// Gets a value indicating whether there is some data to be read. Note that error
         /// may occur nonetheless as session may have terminated.
         /// </summary>
-        internal bool c_C0D { get { return _receivedLength > 0; } }
+        internal bool HasReceivedData { get { return _receivedLength > 0; } }
 
         /// <summary>
         /// Receives enough bytes to make at least count bytes available.
@@ -419,13 +419,13 @@ namespace ComponentPro.Net.SecureShell {
                 return true;
             }
 
-            if (_state == c_HHA.Terminated) {
+            if (_state == SshSessionState.Terminated) {
                 return false;
             }
 
             if (count > _receiveBuffer.Length) {
                 if (count >= MaxPacketSize) {
-                    throw new SshException( c_GHA.ProtocolError,
+                    throw new SshException( DisconnectReason.ProtocolError,
                         string.Format( "Received a packet that is too long - {0} bytes.", count));
                 }
 
@@ -442,7 +442,7 @@ namespace ComponentPro.Net.SecureShell {
             int nStart = Environment.TickCount;
 
             do {
-                if (!_socket.c_RWB( 1000000, c_W.Receive)) {
+                if (!_socket.Poll( 1000000, SelectMode.SelectRead)) {
                     int nWait = Environment.TickCount - nStart;
                     if (nWait > _timeout) {
                         throw new SshException( SshExceptionStatus.Timeout,
@@ -450,23 +450,23 @@ namespace ComponentPro.Net.SecureShell {
                     }
                     continue;
                 }
-                int nPosition = _socket.c_LXB(
+                int nPosition = _socket.Receive(
                     _receiveBuffer, _receivedLength, _receiveBuffer.Length - _receivedLength, SocketFlags.None);
                 if (nPosition == 0) {
                     // connection closed
 
                     // disconnect
                     lock (_syncRoot) {
-                        _state = c_HHA.Terminated;
-                        _socket.c_AUB();
+                        _state = SshSessionState.Terminated;
+                        _socket.Close();
                     }
 
-                    c_D0D( TraceEventType.Verbose, "SSH connection closed.");
+                    WriteTrace( TraceEventType.Verbose, "SSH connection closed.");
 
                     return false;
                 }
 
-                c_D0D( TraceEventType.Transfer, "Received SSH data: ", _receiveBuffer, _receivedLength, nPosition);
+                WriteTrace( TraceEventType.Transfer, "Received SSH data: ", _receiveBuffer, _receivedLength, nPosition);
 
                 _receivedLength += nPosition;
             } while (_receivedLength < count);
@@ -479,15 +479,15 @@ namespace ComponentPro.Net.SecureShell {
         /// </summary>
         /// <param name="packet">Message to send.</param>
         /// <param name="force">True if the message has to be sent even while keys are being exchanged.</param>
-        internal void c_OIQ(c_HG packet, bool force) {
+        internal void SendMessage(SshMessage packet, bool force) {
             bool bQueued = false;
             while (true) {
                 lock (_syncRoot) {
-                    if (_state != c_HHA.KeyExchange && _state != c_HHA.Ready) {
-                        throw new SshException( c_GHA.ProtocolError,
+                    if (_state != SshSessionState.KeyExchange && _state != SshSessionState.Ready) {
+                        throw new SshException( DisconnectReason.ProtocolError,
                             "Cannot perform requested operation in current session state.");
                     }
-                    if (_state != c_HHA.KeyExchange || force) {
+                    if (_state != SshSessionState.KeyExchange || force) {
                         if (!_sending) {
                             _sending = true;
                         } else {
@@ -503,9 +503,9 @@ namespace ComponentPro.Net.SecureShell {
             }
 
             if (bQueued) {
-                while (packet.c_GHQ == false) {
+                while (packet.IsSent == false) {
                     if (_sendError != null) {
-                        throw new SshException( c_GHA.ProtocolError,
+                        throw new SshException( DisconnectReason.ProtocolError,
                             "Error while sending packet.", _sendError);
                     }
                     Thread.Sleep( 0);
@@ -517,21 +517,21 @@ namespace ComponentPro.Net.SecureShell {
                 while (true) {
                     try {
                         _packetWriter.SetLength( 0);
-                        packet.c_GUB( _packetWriter);
+                        packet.Write( _packetWriter);
                         byte[] aBuf = _packetWriter.GetBuffer();
                         byte uCode = aBuf[ 0];
                         int nLength = (int) _packetWriter.Length;
 
                         // authentication requests may carry a password
-                        int nTraced = uCode == (byte) c_KGA.SSH_MSG_USERAUTH_REQUEST ? 0 : nLength;
-                        c_D0D( TraceEventType.Transfer, String.Format( "-> Packet {0} ({1} bytes).",
-                            (c_KGA) uCode, nLength), aBuf, 0, nTraced);
+                        int nTraced = uCode == (byte) SshMessageType.SSH_MSG_USERAUTH_REQUEST ? 0 : nLength;
+                        WriteTrace( TraceEventType.Transfer, String.Format( "-> Packet {0} ({1} bytes).",
+                            (SshMessageType) uCode, nLength), aBuf, 0, nTraced);
 
                         nLength = _outbound.Encode( aBuf, nLength, _sendBuffer);
-                        _socket.c_HXB( _sendBuffer, 0, nLength, SocketFlags.None);
+                        _socket.Send( _sendBuffer, 0, nLength, SocketFlags.None);
 
                         // mark packet as sent
-                        packet.c_GHQ = true;
+                        packet.IsSent = true;
 
                         lock (_syncRoot) {
                             if (_sendQueue.Count == 0) {
@@ -539,15 +539,15 @@ namespace ComponentPro.Net.SecureShell {
                                 _sending = false;
                                 return;
                             }
-                            packet = (c_HG) _sendQueue.Dequeue();
+                            packet = (SshMessage) _sendQueue.Dequeue();
                         }
                     } catch (Exception e) {
-                        Exception aError = new SshException( c_GHA.ProtocolError,
+                        Exception aError = new SshException( DisconnectReason.ProtocolError,
                             "Error while sending packet.", e);
                         lock (_syncRoot) {
                             _sendError = e;
                         }
-                        c_AUB( aError);
+                        Close( aError);
                         throw aError;
                     }
                 }
@@ -559,14 +559,14 @@ namespace ComponentPro.Net.SecureShell {
                     }
                 }
             }
-        } //c_OIQ
+        } //SendMessage
 
         /// <summary>
         /// Sends a message.
         /// </summary>
-        internal void c_OIQ( c_HG packet) {
-            c_OIQ( packet, false);
-        } //c_OIQ
+        internal void SendMessage( SshMessage packet) {
+            SendMessage( packet, false);
+        } //SendMessage
 
         /// <summary>
         /// Receives a packet.
@@ -597,9 +597,9 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Forcibly disconnects from SSH server.
         /// </summary>
-        internal void c_AUB(Exception error) {
-            c_HHA nState = _state;
-            if (nState == c_HHA.Initial || nState == c_HHA.Terminated) {
+        internal void Close(Exception error) {
+            SshSessionState nState = _state;
+            if (nState == SshSessionState.Initial || nState == SshSessionState.Terminated) {
                 return; //already disconnected
             }
 
@@ -611,7 +611,7 @@ namespace ComponentPro.Net.SecureShell {
                     uCode = 2;
                     SshException aE = error as SshException;
                     if (aE != null) {
-                        if (!aE.c_MMQ) {
+                        if (!aE.SendDisconnect) {
                             // error does not require sending disconnect message
                             return;
                         }
@@ -629,43 +629,43 @@ namespace ComponentPro.Net.SecureShell {
                 }
                 if (!bRemote) {
                     try {
-                        c_EFA aC = new c_EFA( uCode, sMessage);
-                        c_OIQ( aC, true);
+                        DisconnectMessage aC = new DisconnectMessage( uCode, sMessage);
+                        SendMessage( aC, true);
                     } catch {
                         // cannot ensure delivery
                     }
                 }
             } finally {
                 lock (_syncRoot) {
-                    _state = c_HHA.Terminated;
-                    _socket.c_AUB();
+                    _state = SshSessionState.Terminated;
+                    _socket.Close();
                 }
             }
-        } //c_AUB
+        } //Close
 
         /// <summary>
         /// Forciby closes the object.
         /// </summary>
-        public void c_AUB() {
+        public void Close() {
             try {
-                c_AUB((Exception) null);
+                Close((Exception) null);
             } catch (Exception e) {
-                c_VIE(e);
+                TraceError(e);
                 throw;
             }
-        } //c_AUB
+        } //Close
 
         /// <summary>
         /// Starts measuring the wait time.
         /// </summary>
-        internal void c_C1D() {
+        internal void StartWait() {
             _waitStart = Environment.TickCount;
-        } //c_C1D
+        } //StartWait
 
         /// <summary>
         /// Determines whether the wait has taken too long.
         /// </summary>
-        internal void c_RIE() {
+        internal void CheckTimeout() {
             if (_timeout <= 0) {
                 return;
             }
@@ -674,28 +674,28 @@ namespace ComponentPro.Net.SecureShell {
                 throw new SshException( SshExceptionStatus.Timeout,
                     "The operation was not completed within the specified time limit.");
             }
-        } //c_RIE
+        } //CheckTimeout
 
         /// <summary>
         /// Performs key renegotiation and/or message processing.
         /// </summary>
         /// <param name="condition">Provides condition that must be satisfied for wait to end. The wait
-        /// continues while the method returns c_C1B. If null, only pending data is processed.
+        /// continues while the method returns KeepWaiting. If null, only pending data is processed.
         /// </param>
-        internal object c_D1D( c_SHA condition, params object[] args) {
+        internal object ProcessPackets( WaitCondition condition, params object[] args) {
             bool bKeeper;
             lock (_syncRoot) {
                 switch (_state) {
-                    case c_HHA.Terminated:
+                    case SshSessionState.Terminated:
                         if (_receivedLength == 0) {
                             return null;
                         }
                         break;
-                    case c_HHA.KeyExchange:
-                    case c_HHA.Ready:
+                    case SshSessionState.KeyExchange:
+                    case SshSessionState.Ready:
                         break;
                     default:
-                        throw new SshException( c_GHA.ProtocolError,
+                        throw new SshException( DisconnectReason.ProtocolError,
                             "Cannot perform requested operation in current session state.");
                 }
 
@@ -716,7 +716,7 @@ namespace ComponentPro.Net.SecureShell {
                     aRes = condition( args);
 
                     // we're done once the condition is fulfiled
-                    if (aRes != c_C1B) {
+                    if (aRes != KeepWaiting) {
                         return aRes;
                     }
                 } while (Monitor.TryEnter( _receiveLock, 1) == false);
@@ -729,12 +729,12 @@ namespace ComponentPro.Net.SecureShell {
                     // got condition to end wait?
                     if (condition != null) {
                         aRes = condition( args);
-                        if (aRes != c_C1B) {
+                        if (aRes != KeepWaiting) {
                             return aRes;
                         }
                     } else {
                         // nothing to receive?
-                        if (_receivedLength == 0 && !_socket.c_RWB( 1, c_W.Receive)) {
+                        if (_receivedLength == 0 && !_socket.Poll( 1, SelectMode.SelectRead)) {
                             return null;
                         }
                     }
@@ -747,12 +747,12 @@ namespace ComponentPro.Net.SecureShell {
                         return null;
                     }
 
-                    c_D0D( TraceEventType.Transfer, String.Format("<- Packet {0} ({1} bytes).",
-                        (c_KGA) aPacket[0], nLength), aPacket, 0, nLength);
+                    WriteTrace( TraceEventType.Transfer, String.Format("<- Packet {0} ({1} bytes).",
+                        (SshMessageType) aPacket[0], nLength), aPacket, 0, nLength);
 
                     // handle key re-exchange request
-                    if (aPacket[0] == (byte) c_KGA.SSH_MSG_KEXINIT && _state != c_HHA.KeyExchange) {
-                        _state = c_HHA.KeyExchange;
+                    if (aPacket[0] == (byte) SshMessageType.SSH_MSG_KEXINIT && _state != SshSessionState.KeyExchange) {
+                        _state = SshSessionState.KeyExchange;
                         byte[] aKexInit = new byte[ nLength];
                         Array.Copy( aPacket, 0, aKexInit, 0, nLength);
                         PerformKeyExchange( aKexInit, false);
@@ -761,14 +761,14 @@ namespace ComponentPro.Net.SecureShell {
                     }
                 }
             } catch (Exception e) {
-                c_AUB( e);
+                Close( e);
                 throw;
             } finally {
                 lock (_syncRoot) {
                     Monitor.Exit( _receiveLock);
                 }
             }
-        } //c_D1D
+        } //ProcessPackets
 
         /// <summary>
         /// Distributes packet.
@@ -777,15 +777,15 @@ namespace ComponentPro.Net.SecureShell {
             byte uCode = data[ offset];
             if (uCode == 0) {
                 // undefined packets must be responded to
-                c_IFA aFl = new c_IFA(_inbound.SequenceNumber);
-                c_OIQ( aFl, true);
+                UnimplementedMessage aFl = new UnimplementedMessage(_inbound.SequenceNumber);
+                SendMessage( aFl, true);
             } else if (uCode < 50) {
                 DispatchTransportPacket( data, offset, count); //transport layer
             } else if (uCode < 80) { //authentication
                 if (uCode == 50) {
                     //not implemented
-                    c_IFA aFl = new c_IFA(_inbound.SequenceNumber);
-                    c_OIQ( aFl, true);
+                    UnimplementedMessage aFl = new UnimplementedMessage(_inbound.SequenceNumber);
+                    SendMessage( aFl, true);
                     return;
                 }
 
@@ -800,52 +800,52 @@ namespace ComponentPro.Net.SecureShell {
                 }
 
                 // we're not checking authentication at the time, message is not expected
-                throw new SshException( c_GHA.ProtocolError,
+                throw new SshException( DisconnectReason.ProtocolError,
                     string.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.",
                     uCode));
 
             } else if (uCode < 90) { //channel client
-                c_KGA nCode = (c_KGA) uCode;
+                SshMessageType nCode = (SshMessageType) uCode;
                 switch (nCode) {
-                    case c_KGA.SSH_MSG_GLOBAL_REQUEST: //global requests
+                    case SshMessageType.SSH_MSG_GLOBAL_REQUEST: //global requests
                         #region Global request
 
-                        c_AGA aAq = new c_AGA(data, offset, count, _encoding);
-                        if (aAq.c_XEQ == false) {
+                        GlobalRequestMessage aAq = new GlobalRequestMessage(data, offset, count, _encoding);
+                        if (aAq.WantReply == false) {
                             break;
                         }
 
                         RequestFailureMessage aAs = new RequestFailureMessage();
-                        c_OIQ( aAs, true);
+                        SendMessage( aAs, true);
                         break;
 
                         #endregion
-                    case c_KGA.SSH_MSG_REQUEST_SUCCESS:
-                    case c_KGA.SSH_MSG_REQUEST_FAILURE: //request reply
+                    case SshMessageType.SSH_MSG_REQUEST_SUCCESS:
+                    case SshMessageType.SSH_MSG_REQUEST_FAILURE: //request reply
                         #region Request reply
 
-                        c_DHA aReq;
+                        PendingGlobalRequest aReq;
                         lock (_requestQueue.SyncRoot) {
                             if (_requestQueue.Count == 0) {
                                 throw new SshException( SshExceptionStatus.UnexpectedMessage,
                                     String.Format( "Unexpected {0} message received.", "SSH_MSG_REQUEST_FAILURE"));
                             }
-                            aReq = (c_DHA) _requestQueue.Dequeue();
+                            aReq = (PendingGlobalRequest) _requestQueue.Dequeue();
                         }
 
                         try {
-                            if (nCode == c_KGA.SSH_MSG_REQUEST_SUCCESS) {
+                            if (nCode == SshMessageType.SSH_MSG_REQUEST_SUCCESS) {
                                 RequestSuccessMessage aRep = new RequestSuccessMessage(
-                                    data, offset, count, _encoding, aReq.c_FJE);
-                                aReq.c_SBB( aRep);
+                                    data, offset, count, _encoding, aReq.RequestType);
+                                aReq.Complete( aRep);
 
                                 int nPort = 0;
-                                switch (aReq.c_FJE) {
-                                    case c_MGA.ForwardPort:
-                                        nPort = (int) (uint) aReq.c_FTD.c_FXG[ 1];
+                                switch (aReq.RequestType) {
+                                    case GlobalRequestType.ForwardPort:
+                                        nPort = (int) (uint) aReq.Request.Data[ 1];
                                         break;
-                                    case c_MGA.ForwardAnyPort:
-                                        nPort = (int) (uint) aReq.c_FXG[ 0];
+                                    case GlobalRequestType.ForwardAnyPort:
+                                        nPort = (int) (uint) aReq.Data[ 0];
                                         break;
                                 }
 
@@ -865,14 +865,14 @@ namespace ComponentPro.Net.SecureShell {
                                 new RequestFailureMessage( data, offset, count, _encoding);
                             }
                         } finally {
-                            aReq.c_SBB();
+                            aReq.Complete();
                         }
                         break;
 
                         #endregion
                     default:
-                        c_IFA aFl = new c_IFA( _inbound.SequenceNumber);
-                        c_OIQ(aFl, true);
+                        UnimplementedMessage aFl = new UnimplementedMessage( _inbound.SequenceNumber);
+                        SendMessage(aFl, true);
                         break;
                 }
             } else if (uCode < 128) { //channel server
@@ -900,13 +900,13 @@ namespace ComponentPro.Net.SecureShell {
 
                     // closed port
                     ChannelOpenFailureMessage aAt = new ChannelOpenFailureMessage( aAr.SenderChannel, 1, "Not supported.");
-                    c_OIQ( aAt, true);
+                    SendMessage( aAt, true);
                     return;
                 }
 
                 if (count < 5) {
                     throw new SshException(
-                        c_GHA.ProtocolError, String.Format(
+                        DisconnectReason.ProtocolError, String.Format(
                         CultureInfo.InvariantCulture, "Unsupported packet {0}.", uCode));
                 }
 
@@ -914,31 +914,31 @@ namespace ComponentPro.Net.SecureShell {
                 uint uChannel = RandomGenerator.GetUInt32( data, offset + 1);
 
                 // lookup the channel
-                c_XGA aXn = _channels[ uChannel] as c_XGA;
+                SshChannel aXn = _channels[ uChannel] as SshChannel;
                 if (aXn == null) {
 
                     // packet 101 from OpenSSH is ignored
                     if (data[ offset] == 101 && _isOpenSsh) {
-                        c_D0D( TraceEventType.Verbose, "Ignoring packet 101.");
+                        WriteTrace( TraceEventType.Verbose, "Ignoring packet 101.");
                         return;
                     }
 
                     // packets for the most recently used channel are still accepted
-                    if (_activeChannel != null && _activeChannel.c_DFQ == uChannel
-                        && data[ offset] == (byte) c_KGA.SSH_MSG_CHANNEL_EXTENDED_DATA) {
+                    if (_activeChannel != null && _activeChannel.LocalId == uChannel
+                        && data[ offset] == (byte) SshMessageType.SSH_MSG_CHANNEL_EXTENDED_DATA) {
                         aXn = _activeChannel;
-                    } else if (_activeChannel != null && data[ offset] == (byte) c_KGA.SSH_MSG_CHANNEL_REQUEST) {
+                    } else if (_activeChannel != null && data[ offset] == (byte) SshMessageType.SSH_MSG_CHANNEL_REQUEST) {
                         aXn = _activeChannel;
                     } else {
-                        throw new SshException( c_GHA.ProtocolError,
+                        throw new SshException( DisconnectReason.ProtocolError,
                             "Packet for non-existent channel received.");
                     }
                 }
-                aXn.c_HIQ( data, offset, count);
+                aXn.HandlePacket( data, offset, count);
 
             } else {
                 throw new SshException(
-                    c_GHA.ProtocolError, String.Format(
+                    DisconnectReason.ProtocolError, String.Format(
                     CultureInfo.InvariantCulture, "Unsupported packet {0}.", uCode));
             }
         } //DispatchPacket
@@ -950,14 +950,14 @@ namespace ComponentPro.Net.SecureShell {
             byte uCode = data[ offset];
             switch (uCode) {
                 case 1:
-                    c_EFA aOn = new c_EFA(data, offset, count, _encoding);
-                    string sMessage = aOn.c_KUD;
+                    DisconnectMessage aOn = new DisconnectMessage(data, offset, count, _encoding);
+                    string sMessage = aOn.Description;
                     if (sMessage.Length > 0) {
                         char chUp = Char.ToUpper( sMessage[ 0], CultureInfo.InvariantCulture);
                         sMessage = chUp + sMessage.Substring( 1);
                         sMessage = sMessage.TrimEnd( '.');
                     }
-                    throw new SshException( aOn.c_T3L, true, sMessage);
+                    throw new SshException( aOn.Reason, true, sMessage);
 
                 case 2:
                 case 4:
@@ -969,15 +969,15 @@ namespace ComponentPro.Net.SecureShell {
                     throw new SshException( SshExceptionStatus.OperationFailure,
                         "Requested service is not implemented.");
 
-                case (byte) c_KGA.SSH_MSG_NEWKEYS:
-                    if (_state != c_HHA.KeyExchange) {
+                case (byte) SshMessageType.SSH_MSG_NEWKEYS:
+                    if (_state != SshSessionState.KeyExchange) {
                         throw new SshException( SshExceptionStatus.UnexpectedMessage,
                             String.Format( "Unexpected {0} message received.", "SSH_MSG_NEWKEYS"));
                     }
 
                     lock (_inbound) {
                         if (_inbound == null) {
-                            throw new SshException( c_GHA.ProtocolError,
+                            throw new SshException( DisconnectReason.ProtocolError,
                                 "Duplicate SSH_MSG_NEWKEYS received.");
                         }
 
@@ -987,12 +987,12 @@ namespace ComponentPro.Net.SecureShell {
                     break;
 
                 case 6:
-                case (byte) c_KGA.SSH_MSG_KEXINIT:
+                case (byte) SshMessageType.SSH_MSG_KEXINIT:
                     break;
 
                 default:
                     if (data[ offset] < (byte) 30) {
-                        throw new SshException( c_GHA.ProtocolError,
+                        throw new SshException( DisconnectReason.ProtocolError,
                             String.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.", data[ offset]));
                     }
                     break;
@@ -1011,7 +1011,7 @@ namespace ComponentPro.Net.SecureShell {
         /// </summary>
         private object DequeuePacket(object[] args) {
             Queue f = (Queue) args[ 0];
-            if (_state == c_HHA.Terminated) {
+            if (_state == SshSessionState.Terminated) {
                 return null;
             }
             byte[] aPack;
@@ -1024,44 +1024,44 @@ namespace ComponentPro.Net.SecureShell {
             if (aPack != null) {
                 return aPack;
             }
-            return c_C1B;
+            return KeepWaiting;
         } //DequeuePacket
 
         /// <summary>
         /// Gets the first packet from the given queue.
         /// </summary>
-        internal byte[] c_TLQ( c_IHA queueKind) {
+        internal byte[] WaitForPacket( PacketQueue queueKind) {
             Queue q;
-            if (queueKind == c_IHA.Authentication) {
+            if (queueKind == PacketQueue.Authentication) {
                 q = _authenticationQueue;
             } else {
                 q = _transportQueue;
             }
 
-            c_C1D();
+            StartWait();
 
-            c_SHA aRes = new c_SHA( DequeuePacket);
-            object nResult = c_D1D( aRes, q);
+            WaitCondition aRes = new WaitCondition( DequeuePacket);
+            object nResult = ProcessPackets( aRes, q);
 
-            if (_state == c_HHA.Terminated) {
+            if (_state == SshSessionState.Terminated) {
                 throw new SshException( SshExceptionStatus.ConnectionClosed,
                     "The session was closed by the remote connection end.");
             }
 
             return (byte[]) nResult;
-        } //c_TLQ
+        } //WaitForPacket
 
         /// <summary>
         /// Connects to SSH server.
         /// </summary>
-        public void c_TWB( string serverName) {
-            c_TWB( serverName, c_TNQ);
-        } //c_TWB
+        public void Connect( string serverName) {
+            Connect( serverName, DefaultPort);
+        } //Connect
 
         /// <summary>
         /// Connects to SSH server.
         /// </summary>
-        public void c_TWB( string serverName, int serverPort) {
+        public void Connect( string serverName, int serverPort) {
             if (serverName == null) {
                 throw new ArgumentNullException( "serverName", "Hostname cannot be null.");
             }
@@ -1075,21 +1075,21 @@ namespace ComponentPro.Net.SecureShell {
             try {
 
                 lock (_syncRoot) {
-                    if (_state != c_HHA.Initial) {
+                    if (_state != SshSessionState.Initial) {
                         throw new SshException( SshExceptionStatus.OperationFailure,
                             "The session has already been connected.");
                     }
-                    _state = c_HHA.Connected;
+                    _state = SshSessionState.Connected;
                     if (_socket == null) {
-                        _socket = new c_MA();
+                        _socket = new TcpSocket();
                     }
-                    c_D0D( TraceEventType.Information, "Connecting to {0}:{1} using {2} {3}.", serverName, serverPort,
-                        c_SS, GetType().Assembly.GetName().Version);
-                    _socket.c_TWB( serverName, serverPort);
+                    WriteTrace( TraceEventType.Information, "Connecting to {0}:{1} using {2} {3}.", serverName, serverPort,
+                        ComponentName, GetType().Assembly.GetName().Version);
+                    _socket.Connect( serverName, serverPort);
                     ExchangeIdentification();
 
-                    c_FYB = serverName;
-                    c_GYB = serverPort;
+                    Host = serverName;
+                    Port = serverPort;
 
                     if (_hostName == null) {
                         _hostName = serverName;
@@ -1097,36 +1097,36 @@ namespace ComponentPro.Net.SecureShell {
                 }
 
             } catch (Exception e) {
-                c_VIE( e);
+                TraceError( e);
                 throw;
             }
-        } //c_TWB
+        } //Connect
 
         /// <summary>
         /// Connects to SSH server.
         /// </summary>
-        public void c_TWB( EndPoint endPoint) {
+        public void Connect( EndPoint endPoint) {
             try {
                 lock (_syncRoot) {
-                    if (_state != c_HHA.Initial) {
+                    if (_state != SshSessionState.Initial) {
                         throw new SshException( SshExceptionStatus.OperationFailure,
                             "The session has already been connected.");
                     }
-                    _state = c_HHA.Connected;
+                    _state = SshSessionState.Connected;
                     if (_socket == null) {
-                        _socket = new c_MA();
+                        _socket = new TcpSocket();
                     }
-                    c_D0D( TraceEventType.Information, "Connecting to {0} using {1} {2}.", endPoint.ToString(),
-                        c_SS, GetType().Assembly.GetName().Version);
-                    _socket.c_TWB( endPoint);
+                    WriteTrace( TraceEventType.Information, "Connecting to {0} using {1} {2}.", endPoint.ToString(),
+                        ComponentName, GetType().Assembly.GetName().Version);
+                    _socket.Connect( endPoint);
                     ExchangeIdentification();
                 }
 
             } catch (Exception e) {
-                c_VIE( e);
+                TraceError( e);
                 throw;
             }
-        } //c_TWB
+        } //Connect
 
         /// <summary>
         /// Exchanges identification strings with the server and starts the key exchange.
@@ -1146,11 +1146,11 @@ namespace ComponentPro.Net.SecureShell {
                 aCr[ aCr.Length - 2] = 13;
                 aCr[ aCr.Length - 1] = 10;
 
-                bool bSendFirst = (_options & c_FHA.WaitForServerIdentification) == 0;
+                bool bSendFirst = (_options & SshSessionOptions.WaitForServerIdentification) == 0;
 
                 // send the message now unless the server's has to come first
                 if (bSendFirst) {
-                    _socket.c_HXB( aCr, 0, aCr.Length, SocketFlags.None);
+                    _socket.Send( aCr, 0, aCr.Length, SocketFlags.None);
                 }
 
                 // wait for welcome message from server
@@ -1159,7 +1159,7 @@ namespace ComponentPro.Net.SecureShell {
                 int nStart = Environment.TickCount;
                 int nLineCount = 0;
                 while (!bComplete) {
-                    if (!_socket.c_RWB( 1000000, c_W.Receive)) {
+                    if (!_socket.Poll( 1000000, SelectMode.SelectRead)) {
                         int nWait = (Environment.TickCount - nStart);
                         if (nWait > _timeout) {
                             throw new SshException( SshExceptionStatus.Timeout,
@@ -1170,7 +1170,7 @@ namespace ComponentPro.Net.SecureShell {
                     }
                     int nPosition;
                     try {
-                        nPosition = _socket.c_LXB( _receiveBuffer, _receivedLength, _receiveBuffer.Length - _receivedLength, SocketFlags.None);
+                        nPosition = _socket.Receive( _receiveBuffer, _receivedLength, _receiveBuffer.Length - _receivedLength, SocketFlags.None);
                     } catch (SocketException e) {
 
                         // connection reset is handled as closed connection
@@ -1182,8 +1182,8 @@ namespace ComponentPro.Net.SecureShell {
                     if (nPosition == 0) {
                         // connection closed
                         lock (_syncRoot) {
-                            _state = c_HHA.Terminated;
-                            _socket.c_AUB();
+                            _state = SshSessionState.Terminated;
+                            _socket.Close();
                         }
 
                         throw new SshException( SshExceptionStatus.ConnectionClosed,
@@ -1222,7 +1222,7 @@ namespace ComponentPro.Net.SecureShell {
                                 && Char.IsNumber( sBan[ 0]) && Char.IsNumber( sBan[ 1])
                                 && Char.IsNumber( sBan[ 2]) && (sBan[ 3] == ' ' || sBan[ 3] == '-')
                                 ) {
-                                throw new SshException( c_GHA.ConnectionLost,
+                                throw new SshException( DisconnectReason.ConnectionLost,
                                     "ComponentPro SFTP does not support FTP or FTP/SSL protocol. Use ComponentPro FTP or " +
                                     "FTP/SSL component instead.");
                             }
@@ -1241,10 +1241,10 @@ namespace ComponentPro.Net.SecureShell {
                                     bOk = true;
                                 }
                                 if (!bOk) {
-                                    throw new SshException( c_GHA.ProtocolVersionNotSupported,
+                                    throw new SshException( DisconnectReason.ProtocolVersionNotSupported,
                                         "Unsupported protocol version.");
                                 }
-                                c_D0D( TraceEventType.Verbose, "Server is '{0}'.", sBan);
+                                WriteTrace( TraceEventType.Verbose, "Server is '{0}'.", sBan);
 
                                 // store welcome info
                                 _serverIdentification = sBan;
@@ -1261,22 +1261,22 @@ namespace ComponentPro.Net.SecureShell {
                     _receivedLength += nPosition;
 
                     if (_receivedLength >= _receiveBuffer.Length) {
-                        throw new SshException( c_GHA.ProtocolError,
+                        throw new SshException( DisconnectReason.ProtocolError,
                             "Welcome message is too long.");
                     }
                 } //while !bComplete
 
                 // send the message now if it was held back
                 if (!bSendFirst) {
-                    _socket.c_HXB( aCr, 0, aCr.Length, SocketFlags.None);
+                    _socket.Send( aCr, 0, aCr.Length, SocketFlags.None);
                 }
 
                 // progress to key exchange
                 lock (_syncRoot) {
-                    _state = c_HHA.KeyExchange;
+                    _state = SshSessionState.KeyExchange;
                 }
             } catch (Exception e) {
-                c_AUB( e);
+                Close( e);
                 throw;
             }
 
@@ -1289,16 +1289,16 @@ namespace ComponentPro.Net.SecureShell {
         private void PerformKeyExchange( byte[] serverKexInit, bool verifyHostKey) {
             lock (_syncRoot) {
                 switch (_state) {
-                    case c_HHA.Ready:
+                    case SshSessionState.Ready:
                         if (serverKexInit != null) {
                             throw new SshException( SshExceptionStatus.OperationFailure,
                                 "Cannot perform requested operation in current session state.");
                         }
 
                         // user initiated key renegotiation
-                        _state = c_HHA.KeyExchange;
+                        _state = SshSessionState.KeyExchange;
                         break;
-                    case c_HHA.KeyExchange:
+                    case SshSessionState.KeyExchange:
                         break;
                     default:
                         throw new SshException( SshExceptionStatus.OperationFailure,
@@ -1306,17 +1306,17 @@ namespace ComponentPro.Net.SecureShell {
                 }
             }
 
-            c_D0D( TraceEventType.Information, "Negotiation started.");
+            WriteTrace( TraceEventType.Information, "Negotiation started.");
 
             try {
                 // build client description and read server's
                 KexInitMessage aDes = new KexInitMessage( _parameters, _serverIdentification);
-                c_OIQ( aDes, true);
-                byte[] aServ = aDes.c_GCC( _encoding);
+                SendMessage( aDes, true);
+                byte[] aServ = aDes.GetBytes( _encoding);
 
                 // if no negotiation is yet in progress, await packet from server
                 if (serverKexInit == null) {
-                    serverKexInit = c_TLQ( c_IHA.Transport);
+                    serverKexInit = WaitForPacket( PacketQueue.Transport);
                 }
                 KexInitMessage aCli = new KexInitMessage( serverKexInit, 0, serverKexInit.Length, _encoding);
 
@@ -1355,16 +1355,16 @@ namespace ComponentPro.Net.SecureShell {
                 if (bGuilty || !aCli.GuessesMatch( aDes)) {
                     // skip the packet sent on a wrong guess
                     if (aCli.FirstKexPacketFollows) {
-                        byte[] aPac = c_TLQ( c_IHA.Transport);
+                        byte[] aPac = WaitForPacket( PacketQueue.Transport);
                         if (aPac[ 0] < 30) {
-                            throw new SshException( c_GHA.ProtocolError,
+                            throw new SshException( DisconnectReason.ProtocolError,
                                 string.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.", aPac[ 0]));
                         }
                     }
                 }
 
                 if (bGuilty) {
-                    throw new SshException( c_GHA.KeyExchangeFailed,
+                    throw new SshException( DisconnectReason.KeyExchangeFailed,
                         "The client and the server have no common algorithms.");
                 }
 
@@ -1379,12 +1379,12 @@ namespace ComponentPro.Net.SecureShell {
                     // verify host's key
                     _fingerprint = SecureShellFingerprint.Compute( aHka);
                     if (verifyHostKey && HostKeyVerifying != null) {
-                        HostKeyVerifyingEventArgs e = new HostKeyVerifyingEventArgs(_fingerprint.c_E0C,
+                        HostKeyVerifyingEventArgs e = new HostKeyVerifyingEventArgs(_fingerprint.Key,
                             _fingerprint.ToString(), nHka.ToString().ToLower());
                         HostKeyVerifying( this, e);
                         if (e.Accept == false) {
-                            c_D0D( TraceEventType.Information, "Fingerprint rejected.");
-                            throw new SshException( c_GHA.KeyExchangeFailed,
+                            WriteTrace( TraceEventType.Information, "Fingerprint rejected.");
+                            throw new SshException( DisconnectReason.KeyExchangeFailed,
                                 "The fingerprint was rejected by the client.");
                         }
                     }
@@ -1416,10 +1416,10 @@ namespace ComponentPro.Net.SecureShell {
 
                     // relay new key
                     NewKeysMessage aNeKe = new NewKeysMessage();
-                    c_OIQ( aNeKe, true);
+                    SendMessage( aNeKe, true);
 
                     if (aC2SEnc is RijndaelManaged || aS2CEnc is RijndaelManaged) {
-                        c_D0D( TraceEventType.Verbose, ".NET 3.5 not available - slow AES implementation will be used.");
+                        WriteTrace( TraceEventType.Verbose, ".NET 3.5 not available - slow AES implementation will be used.");
                     }
 
                     // transform output channel
@@ -1431,7 +1431,7 @@ namespace ComponentPro.Net.SecureShell {
                     }
 
                     // wait for server's new keys
-                    byte[] apServ = c_TLQ( c_IHA.Transport);
+                    byte[] apServ = WaitForPacket( PacketQueue.Transport);
                     new NewKeysMessage(apServ, 0, apServ.Length, _encoding);
 
                 } catch (Exception e) {
@@ -1441,7 +1441,7 @@ namespace ComponentPro.Net.SecureShell {
                             aX.Reason, aX.Remote,
                             "Key exchange failed. " + e.Message, e);
                     }
-                    throw new SshException( c_GHA.KeyExchangeFailed,
+                    throw new SshException( DisconnectReason.KeyExchangeFailed,
                         "Key exchange failed.", e);
                 }
                 // setup input decryption
@@ -1453,26 +1453,26 @@ namespace ComponentPro.Net.SecureShell {
                     }
 
                     // remember algorithms
-                    _algorithms = new c_ZGA( nMac1, nMac2, nC2SEnc, sC2SEncName,
+                    _algorithms = new NegotiatedAlgorithms( nMac1, nMac2, nC2SEnc, sC2SEncName,
                         nS2CEnc, sS2CEncName, nKey, nHka, nC2SBlockSize, nS2CBlockSize,
                         sCompC2s != null, sCompS2c != null);
 
                     // return to ready state
-                    _state = c_HHA.Ready;
+                    _state = SshSessionState.Ready;
                 }
 
-                c_D0D( TraceEventType.Information, "Negotiation finished.");
+                WriteTrace( TraceEventType.Information, "Negotiation finished.");
             } catch (Exception e) {
-                c_D0D( TraceEventType.Verbose, "Negotiation failed: {0}", e);
-                c_AUB(e);
+                WriteTrace( TraceEventType.Verbose, "Negotiation failed: {0}", e);
+                Close(e);
                 throw;
             }
         } //PerformKeyExchange
 
-        public void c_N1D() {
+        public void Negotiate() {
             bool bBegin = false;
             lock (_syncRoot) {
-                if (_state == c_HHA.Connected) {
+                if (_state == SshSessionState.Connected) {
                     bBegin = true;
                 } else {
                     bBegin = false;
@@ -1486,7 +1486,7 @@ namespace ComponentPro.Net.SecureShell {
                     PerformKeyExchange((byte[]) null, false);
                 }
             } catch (Exception e) {
-                c_VIE(e);
+                TraceError(e);
                 throw;
             }
         }
@@ -1497,17 +1497,17 @@ namespace ComponentPro.Net.SecureShell {
         private byte[] ReceiveAuthenticationPacket() {
             while (true) {
 
-                byte[] aPac = c_TLQ( c_IHA.Authentication);
+                byte[] aPac = WaitForPacket( PacketQueue.Authentication);
                 byte uCode = aPac[ 0];
                 switch (uCode) {
-                    case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
-                        c_D0D( TraceEventType.Verbose, "Authentication successful.");
+                    case (byte) SshMessageType.SSH_MSG_USERAUTH_SUCCESS:
+                        WriteTrace( TraceEventType.Verbose, "Authentication successful.");
                         _inbound.EnableCompression();
                         _outbound.EnableCompression();
                         return aPac;
-                    case (byte) c_KGA.SSH_MSG_USERAUTH_BANNER: {
+                    case (byte) SshMessageType.SSH_MSG_USERAUTH_BANNER: {
                         UserAuthBannerMessage aBan = new UserAuthBannerMessage(aPac, 0, aPac.Length, _encoding);
-                        c_D0D( TraceEventType.Information, "Received banner: {0}", aBan.Message);
+                        WriteTrace( TraceEventType.Information, "Received banner: {0}", aBan.Message);
                         if (Banner != null) {
                             Banner( this, new BannerEventArgs( aBan.Message));
                         }
@@ -1525,7 +1525,7 @@ namespace ComponentPro.Net.SecureShell {
         /// <param name="userName">Username whose password to change.</param>
         /// <param name="oldPassword">Current password of the user</param>
         /// <param name="newPassword">User's new password.</param>
-        public SshPasswordChangeResult c_LPQ(string userName, string oldPassword, string newPassword) {
+        public SshPasswordChangeResult ChangePassword(string userName, string oldPassword, string newPassword) {
             if (userName == null) {
                 throw new ArgumentNullException( "userName");
             }
@@ -1546,7 +1546,7 @@ namespace ComponentPro.Net.SecureShell {
                         throw new SshException( SshExceptionStatus.OperationFailure,
                             "Already authenticated.");
                     }
-                    if (_state != c_HHA.Ready) {
+                    if (_state != SshSessionState.Ready) {
                         throw new SshException( SshExceptionStatus.OperationFailure,
                             "Cannot perform requested operation in current session state.");
                     }
@@ -1557,26 +1557,26 @@ namespace ComponentPro.Net.SecureShell {
                     RequestAuthenticationService();
 
                     // send query
-                    c_OIQ( new UserAuthRequestMessage( "ssh-connection", userName, oldPassword, newPassword, _encoding));
+                    SendMessage( new UserAuthRequestMessage( "ssh-connection", userName, oldPassword, newPassword, _encoding));
 
                     // process response
                     byte[] aPac = ReceiveAuthenticationPacket();
                     switch (aPac[ 0]) {
-                        case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                        case (byte) SshMessageType.SSH_MSG_USERAUTH_SUCCESS:
                             _authenticated = true;
                             return SshPasswordChangeResult.Success;
-                        case (byte) c_KGA.SSH_MSG_USERAUTH_PASSWD_CHANGEREQ:
+                        case (byte) SshMessageType.SSH_MSG_USERAUTH_PASSWD_CHANGEREQ:
                             // not accepted
-                            throw new SshException( c_GHA.AuthenticationFailed,
+                            throw new SshException( DisconnectReason.AuthenticationFailed,
                                 "The password was not changed because the new password was not acceptable.");
-                        case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                        case (byte) SshMessageType.SSH_MSG_USERAUTH_FAILURE:
                             UserAuthFailureMessage aFai = new  UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
                             if (aFai.PartialSuccess) {
                                 return SshPasswordChangeResult.NotAuthenticated;
                             }
                             return SshPasswordChangeResult.Failure;
                         default:
-                            throw new SshException( c_GHA.AuthenticationFailed,
+                            throw new SshException( DisconnectReason.AuthenticationFailed,
                                 string.Format(CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
                     }
                 } finally {
@@ -1585,30 +1585,30 @@ namespace ComponentPro.Net.SecureShell {
                     }
                 }
             } catch (Exception e) {
-                c_VIE(e);
+                TraceError(e);
                 throw;
             }
-        } //c_LPQ
+        } //ChangePassword
 
         /// <summary>
         /// Authenticate user with private key.
         /// </summary>
         /// <param name="userName">User name to authenticate</param>
         /// <param name="privateKey">Private key to authenticate with.</param>
-        public void c_O6B( string userName, SecureShellKey privateKey) {
+        public void Authenticate( string userName, SecureShellKey privateKey) {
             if (userName == null) {
                 throw new ArgumentNullException( "userName");
             }
             if (privateKey == null) {
                 throw new ArgumentNullException( "privateKey");
             }
-            c_O6B( userName, null, privateKey);
-        } //c_O6B
+            Authenticate( userName, null, privateKey);
+        } //Authenticate
 
         /// <summary>
         /// Authenticate user with password.
         /// </summary>
-        public void c_O6B( string userName, string password) {
+        public void Authenticate( string userName, string password) {
             if (userName == null) {
                 throw new ArgumentNullException( "userName");
             }
@@ -1616,12 +1616,12 @@ namespace ComponentPro.Net.SecureShell {
                 throw new ArgumentNullException( "password");
             }
             Authenticate( userName, password, null, null);
-        } //c_O6B
+        } //Authenticate
 
         /// <summary>
         /// Authenticate user with password and/or public key.
         /// </summary>
-        public void c_O6B( string userName, string password, SecureShellKey privateKey) {
+        public void Authenticate( string userName, string password, SecureShellKey privateKey) {
             if (userName == null) {
                 throw new ArgumentNullException( "userName");
             }
@@ -1630,28 +1630,28 @@ namespace ComponentPro.Net.SecureShell {
                     "Either private key or password must be specified.");
             }
             Authenticate( userName, password, privateKey, null);
-        } //c_O6B
+        } //Authenticate
 
         /// <summary>
         /// Authenticate user with single signon.
         /// </summary>
-        public void c_O6B( c_AHA credentials) {
+        public void Authenticate( SspiCredentials credentials) {
             if (credentials == null) {
                 throw new ArgumentNullException( "credentials");
             }
-            Authenticate( credentials.c_EYB ?? string.Empty, null, null, credentials);
-        } //c_O6B
+            Authenticate( credentials.UserName ?? string.Empty, null, null, credentials);
+        } //Authenticate
 
         /// <summary>
         /// Requests authentication service.
         /// </summary>
         private void RequestAuthenticationService() {
             if (!_serviceAccepted) {
-                c_OIQ( new c_HFA( "ssh-userauth"), false);
+                SendMessage( new ServiceRequestMessage( "ssh-userauth"), false);
 
                 // then we wait for service acceptance from the server
-                byte[] aPac = c_TLQ( c_IHA.Transport);
-                new c_GFA(aPac, 0, aPac.Length, _encoding);
+                byte[] aPac = WaitForPacket( PacketQueue.Transport);
+                new ServiceAcceptMessage(aPac, 0, aPac.Length, _encoding);
                 // if we're here, no exception was thrown and service was accepted
                 _serviceAccepted = true;
             }
@@ -1660,52 +1660,52 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Authenticate user through gssapi-with-mic method.
         /// </summary>
-        private void AuthenticateGssapi(string userName, string targetName, c_AHA credentials) {
-            string[] aMechs = credentials.c_UMQ();
-            c_D0D( TraceEventType.Verbose, "Trying GSSAPI authentication ({0}).",
+        private void AuthenticateGssapi(string userName, string targetName, SspiCredentials credentials) {
+            string[] aMechs = credentials.GetMechanismOids();
+            WriteTrace( TraceEventType.Verbose, "Trying GSSAPI authentication ({0}).",
                 string.Join( ", ", aMechs));
 
             // send request
-            c_OIQ( new UserAuthRequestMessage("ssh-connection", aMechs, userName), false);
+            SendMessage( new UserAuthRequestMessage("ssh-connection", aMechs, userName), false);
 
             // get response type packet
             byte[] aPac = ReceiveAuthenticationPacket();
             string sMech;
             switch (aPac[ 0]) {
-                case (byte) c_KGA.SSH_MSG_USERAUTH_GSSAPI_RESPONSE:
+                case (byte) SshMessageType.SSH_MSG_USERAUTH_GSSAPI_RESPONSE:
                     GssapiResponseMessage aRes = new GssapiResponseMessage(aPac, 0, aPac.Length, _encoding);
-                    sMech = aRes.Mechanism.c_RAC;
-                    c_D0D( TraceEventType.Verbose, "Selected algorithm is {0}.", sMech);
+                    sMech = aRes.Mechanism.Value;
+                    WriteTrace( TraceEventType.Verbose, "Selected algorithm is {0}.", sMech);
                     break;
 
-                case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                case (byte) SshMessageType.SSH_MSG_USERAUTH_FAILURE:
                     new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
-                    throw new SshException( c_GHA.AuthenticationFailed,
+                    throw new SshException( DisconnectReason.AuthenticationFailed,
                         "Authentication through SSPI failed.");
 
                 default:
-                    throw new SshException( c_GHA.AuthenticationFailed,
+                    throw new SshException( DisconnectReason.AuthenticationFailed,
                         string.Format( CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
             }
 
-            c_TA aSspi = null;
+            SspiContext aSspi = null;
 
             try {
                 switch (sMech) {
                     case "1.3.6.1.4.1.311.2.2.10":
-                        aSspi = new c_TA( "NTLM",
-                            c_WA.Outbound, targetName, c_VA.Confidentiality |
-                            c_VA.Integrity, credentials.c_EYB,
-                            credentials.c_GZB, credentials.c_CU);
+                        aSspi = new SspiContext( "NTLM",
+                            SspiDirection.Outbound, targetName, SspiContextFlags.Confidentiality |
+                            SspiContextFlags.Integrity, credentials.UserName,
+                            credentials.Password, credentials.Domain);
                         break;
                     case "1.2.840.113554.1.2.2":
-                        aSspi = new c_TA( "Kerberos",
-                            c_WA.Outbound, "host/" + targetName, c_VA.Confidentiality |
-                            c_VA.Integrity, credentials.c_EYB,
-                            credentials.c_GZB, credentials.c_CU);
+                        aSspi = new SspiContext( "Kerberos",
+                            SspiDirection.Outbound, "host/" + targetName, SspiContextFlags.Confidentiality |
+                            SspiContextFlags.Integrity, credentials.UserName,
+                            credentials.Password, credentials.Domain);
                         break;
                     default:
-                        throw new SshException( c_GHA.AuthenticationFailed,
+                        throw new SshException( DisconnectReason.AuthenticationFailed,
                             "Unsupported SSPI mechanism.");
                 }
 
@@ -1715,9 +1715,9 @@ namespace ComponentPro.Net.SecureShell {
 
                     // get new gssapi token and send it
                     bool bOk = false;
-                    byte[] aTok = aSspi.c_A3B( aSer, out bOk);
+                    byte[] aTok = aSspi.Initialize( aSer, out bOk);
                     if (aTok.Length > 0) {
-                        c_OIQ( new GssapiTokenMessage( aTok));
+                        SendMessage( new GssapiTokenMessage( aTok));
                     }
 
                     // gssapi is complete, send integrity check
@@ -1725,14 +1725,14 @@ namespace ComponentPro.Net.SecureShell {
 
                         // build message to integrity-check
                         PacketWriter aSec = new PacketWriter(_encoding);
-                        c_HG.c_GUB( aSec, _sessionId, false);
-                        c_HG.c_GUB( aSec, (byte) c_KGA.SSH_MSG_USERAUTH_REQUEST);
-                        c_HG.c_GUB( aSec, userName);
-                        c_HG.c_GUB( aSec, "ssh-connection");
-                        c_HG.c_GUB( aSec, "gssapi-with-mic");
-                        aTok = aSspi.c_J9B( aSec.ToArray());
+                        SshMessage.Write( aSec, _sessionId, false);
+                        SshMessage.Write( aSec, (byte) SshMessageType.SSH_MSG_USERAUTH_REQUEST);
+                        SshMessage.Write( aSec, userName);
+                        SshMessage.Write( aSec, "ssh-connection");
+                        SshMessage.Write( aSec, "gssapi-with-mic");
+                        aTok = aSspi.GetMic( aSec.ToArray());
 
-                        c_OIQ( new GssapiMicMessage(aTok));
+                        SendMessage( new GssapiMicMessage(aTok));
                     }
 
                     try {
@@ -1740,7 +1740,7 @@ namespace ComponentPro.Net.SecureShell {
                     } catch (SshException e) {
                         // integrity check not accepted
                         if (bOk && e.Status == SshExceptionStatus.OperationFailure) {
-                            throw new SshException( c_GHA.ConnectionLost,
+                            throw new SshException( DisconnectReason.ConnectionLost,
                                 "Authentication through SSPI failed.");
                         }
                         throw;
@@ -1748,21 +1748,21 @@ namespace ComponentPro.Net.SecureShell {
 
                     // process packet
                     switch (aPac[ 0]) {
-                        case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                        case (byte) SshMessageType.SSH_MSG_USERAUTH_FAILURE:
                             new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
-                            throw new SshException( c_GHA.AuthenticationFailed,
+                            throw new SshException( DisconnectReason.AuthenticationFailed,
                                 "Authentication through SSPI failed.");
 
-                        case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                        case (byte) SshMessageType.SSH_MSG_USERAUTH_SUCCESS:
                             if (bOk) {
                                 return;
                             }
-                            throw new SshException( c_GHA.AuthenticationFailed,
+                            throw new SshException( DisconnectReason.AuthenticationFailed,
                                 string.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.", aPac[ 0]));
 
-                        case (byte) c_KGA.SSH_MSG_USERAUTH_GSSAPI_TOKEN:
+                        case (byte) SshMessageType.SSH_MSG_USERAUTH_GSSAPI_TOKEN:
                             if (bOk) {
-                                throw new SshException( c_GHA.AuthenticationFailed,
+                                throw new SshException( DisconnectReason.AuthenticationFailed,
                                     string.Format( CultureInfo.InvariantCulture, "Unexpected packet {0}.", aPac[ 0]));
                             }
                             GssapiTokenMessage aTokPac = new GssapiTokenMessage(aPac, 0, aPac.Length, _encoding);
@@ -1771,12 +1771,12 @@ namespace ComponentPro.Net.SecureShell {
                             break;
 
                         default:
-                            throw new SshException( c_GHA.AuthenticationFailed,
+                            throw new SshException( DisconnectReason.AuthenticationFailed,
                                 string.Format( CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
                     }
                 } //while
             } catch (SspiException e) {
-                throw new SshException( c_GHA.AuthenticationFailed,
+                throw new SshException( DisconnectReason.AuthenticationFailed,
                     e.Message, e);
             } finally {
                 // clean up
@@ -1791,27 +1791,27 @@ namespace ComponentPro.Net.SecureShell {
         /// </summary>
         private bool AuthenticatePassword(string userName, string password, bool publicKeyTried) {
             while (true) {
-                c_D0D( TraceEventType.Verbose, "Trying password authentication for '{0}'.", userName);
-                c_OIQ( new UserAuthRequestMessage( "ssh-connection", userName, password, _encoding), false);
+                WriteTrace( TraceEventType.Verbose, "Trying password authentication for '{0}'.", userName);
+                SendMessage( new UserAuthRequestMessage( "ssh-connection", userName, password, _encoding), false);
 
                 // receive response
                 byte[] aPac = ReceiveAuthenticationPacket();
                 switch (aPac[ 0]) {
-                    case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                    case (byte) SshMessageType.SSH_MSG_USERAUTH_SUCCESS:
                         _authenticated = true;
-                        c_EYB = userName;
+                        UserName = userName;
                         return true;
 
-                    case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                    case (byte) SshMessageType.SSH_MSG_USERAUTH_FAILURE:
                         UserAuthFailureMessage aFai = new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
                         if (aFai.PartialSuccess) {
                             // some methods OK, others didn't succeed
-                            c_D0D( TraceEventType.Verbose, "Partially successful.");
+                            WriteTrace( TraceEventType.Verbose, "Partially successful.");
                         }
                         if (publicKeyTried) {
 
                             if (aFai.PartialSuccess == false) {
-                                throw new SshException( c_GHA.AuthenticationFailed,
+                                throw new SshException( DisconnectReason.AuthenticationFailed,
                                     "A supplied password or user name is incorrect.");
                             }
 
@@ -1819,7 +1819,7 @@ namespace ComponentPro.Net.SecureShell {
                             bool bPas = Array.IndexOf<string>( aFai.AuthenticationMethods,
                                 "publickey") >= 0;
                             if (bPas == false) {
-                                throw new SshException( c_GHA.AuthenticationFailed,
+                                throw new SshException( DisconnectReason.AuthenticationFailed,
                                     string.Format( CultureInfo.InvariantCulture,
                                     "Authentication was partially successful, but server requires " +
                                     "additional authentication with: '{0}'.",
@@ -1828,7 +1828,7 @@ namespace ComponentPro.Net.SecureShell {
                         } else {
 
                             if (aFai.PartialSuccess) {
-                                throw new SshException( c_GHA.AuthenticationFailed,
+                                throw new SshException( DisconnectReason.AuthenticationFailed,
                                     string.Format( CultureInfo.InvariantCulture,
                                     "Authentication was partially successful, but server requires " +
                                     "additional authentication with: '{0}'.",
@@ -1836,7 +1836,7 @@ namespace ComponentPro.Net.SecureShell {
                             }
 
                             if (Array.IndexOf<string>( aFai.AuthenticationMethods, "password") < 0) {
-                                throw new SshException( c_GHA.AuthenticationFailed,
+                                throw new SshException( DisconnectReason.AuthenticationFailed,
                                     string.Format( CultureInfo.InvariantCulture,
                                     "Authentication method not supported. Supported " +
                                     "methods: '{0}'.", string.Join( ",", aFai.AuthenticationMethods)));
@@ -1844,7 +1844,7 @@ namespace ComponentPro.Net.SecureShell {
                         }
                         return false;
 
-                    case (byte) c_KGA.SSH_MSG_USERAUTH_PASSWD_CHANGEREQ:
+                    case (byte) SshMessageType.SSH_MSG_USERAUTH_PASSWD_CHANGEREQ:
                         // allow the password change request
                         _authenticating = false;
 
@@ -1861,7 +1861,7 @@ namespace ComponentPro.Net.SecureShell {
                                 break;
                             }
 
-                            SshPasswordChangeResult nRes = c_LPQ( userName, password,
+                            SshPasswordChangeResult nRes = ChangePassword( userName, password,
                                 e.NewPassword);
                             if (nRes == SshPasswordChangeResult.Success) {
                                 _authenticated = true;
@@ -1884,7 +1884,7 @@ namespace ComponentPro.Net.SecureShell {
                             "The user must change the password first.");
 
                     default:
-                        throw new SshException( c_GHA.AuthenticationFailed,
+                        throw new SshException( DisconnectReason.AuthenticationFailed,
                             string.Format( CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
                 }
             }
@@ -1894,8 +1894,8 @@ namespace ComponentPro.Net.SecureShell {
         /// Authenticate user through keyboard-interactive method.
         /// </summary>
         private bool AuthenticateInteractive(string userName, string password) {
-            c_D0D( TraceEventType.Verbose, "Trying interactive authentication for '{0}'.", userName);
-            c_OIQ( new UserAuthRequestMessage( "ssh-connection", userName, new string[0]), false);
+            WriteTrace( TraceEventType.Verbose, "Trying interactive authentication for '{0}'.", userName);
+            SendMessage( new UserAuthRequestMessage( "ssh-connection", userName, new string[0]), false);
 
             int nNac = 0;
             bool bEvent = false;
@@ -1904,40 +1904,40 @@ namespace ComponentPro.Net.SecureShell {
                 // get server's request
                 byte[] aPac = ReceiveAuthenticationPacket();
                 switch (aPac[ 0]) {
-                    case (byte) c_KGA.SSH_MSG_USERAUTH_INFO_REQUEST:
+                    case (byte) SshMessageType.SSH_MSG_USERAUTH_INFO_REQUEST:
                         break;
 
-                    case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                    case (byte) SshMessageType.SSH_MSG_USERAUTH_SUCCESS:
                         _authenticated = true;
-                        c_EYB = userName;
+                        UserName = userName;
                         return true;
 
-                    case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                    case (byte) SshMessageType.SSH_MSG_USERAUTH_FAILURE:
                         UserAuthFailureMessage aFai = new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
                         if (nNac > 0) {
                             if (Array.IndexOf<string>( aFai.AuthenticationMethods, "keyboard-interactive") >= 0) {
                                 if (bEvent || !bPas) {
-                                    throw new SshException( c_GHA.AuthenticationFailed,
+                                    throw new SshException( DisconnectReason.AuthenticationFailed,
                                         "Supplied information not accepted by the server.");
                                 }
                                 return false;
                             }
                             if (aFai.PartialSuccess) {
-                                throw new SshException( c_GHA.AuthenticationFailed,
+                                throw new SshException( DisconnectReason.AuthenticationFailed,
                                     string.Format( CultureInfo.InvariantCulture,
                                     "Authentication was partially successful, but server requires " +
                                     "additional authentication with: '{0}'.",
                                     string.Join( ",", aFai.AuthenticationMethods)));
                             }
                         }
-                        throw new SshException( c_GHA.AuthenticationFailed,
+                        throw new SshException( DisconnectReason.AuthenticationFailed,
                             string.Format( CultureInfo.InvariantCulture,
                             "Authentication method not supported. Supported " +
                             "methods: '{0}'.", string.Join( ",", aFai.AuthenticationMethods)));
 
                     default:
                         throw new SshException(
-                            c_GHA.AuthenticationFailed, String.Format(
+                            DisconnectReason.AuthenticationFailed, String.Format(
                             CultureInfo.InvariantCulture, "Unexpected packet {0}.", aPac[ 0]));
                 }
                 nNac++;
@@ -1957,16 +1957,16 @@ namespace ComponentPro.Net.SecureShell {
                     // request event handling
                     SshAuthenticationRequestEventArgs e = new SshAuthenticationRequestEventArgs(
                         aReq.Name, aReq.Instruction, aReq.Prompts, Array.ConvertAll(aReq.Echoes, echo => !echo));
-                    c_D0D(TraceEventType.Information, "Authentication request event called.");
+                    WriteTrace(TraceEventType.Information, "Authentication request event called.");
                     AuthenticationRequest(this, e);
                     if (e.Cancel) {
-                        c_D0D(TraceEventType.Information, "Authentication canceled.");
+                        WriteTrace(TraceEventType.Information, "Authentication canceled.");
                         throw new SshException(
-                            c_GHA.AuthenticationFailed, "Authentication canceled.");
+                            DisconnectReason.AuthenticationFailed, "Authentication canceled.");
                     }
                     if (e.Items.Count > 0) {
                         bEvent = true;
-                        aRes = new UserAuthInfoResponseMessage( e.Items.c_KLQ());
+                        aRes = new UserAuthInfoResponseMessage( e.Items.GetResponses());
                     }
                 }
 
@@ -1976,21 +1976,21 @@ namespace ComponentPro.Net.SecureShell {
                 }
 
                 if (aRes == null) {
-                    throw new SshException( c_GHA.AuthenticationFailed,
+                    throw new SshException( DisconnectReason.AuthenticationFailed,
                         String.Format(
                         CultureInfo.InvariantCulture, "Authentication prompt '{0}' (pass {1}) " +
                         "cannot be answered programatically. Use AuthenticationRequest " +
                         "event instead.", String.Join(",", aReq.Prompts), nNac));
                 }
 
-                c_OIQ( aRes, false);
+                SendMessage( aRes, false);
             }
         } //AuthenticateInteractive
 
         /// <summary>
         /// Authenticate user with password and/or private key or single signon.
         /// </summary>
-        private void Authenticate(string userName, string password, SecureShellKey privateKey, c_AHA credentials) {
+        private void Authenticate(string userName, string password, SecureShellKey privateKey, SspiCredentials credentials) {
             try {
                 string sTask = null;
 
@@ -2003,13 +2003,13 @@ namespace ComponentPro.Net.SecureShell {
                         throw new SshException( SshExceptionStatus.OperationFailure,
                             "Already authenticated.");
                     }
-                    if (_state != c_HHA.Ready) {
+                    if (_state != SshSessionState.Ready) {
                         throw new SshException( SshExceptionStatus.OperationFailure,
                             "Cannot perform requested operation in current session state.");
                     }
                     if (credentials != null) {
                         // target name used for gssapi only
-                        sTask = credentials.c_TMQ;
+                        sTask = credentials.TargetName;
                         if (sTask == null) {
                             sTask = _hostName;
                         }
@@ -2031,28 +2031,28 @@ namespace ComponentPro.Net.SecureShell {
                     byte[] aPac;
 
                     // request allowed auth methods
-                    c_OIQ( new UserAuthRequestMessage("ssh-connection", userName), false);
+                    SendMessage( new UserAuthRequestMessage("ssh-connection", userName), false);
                     while (aAuthRes == null) {
 
                         // get response type packet
                         aPac = ReceiveAuthenticationPacket();
                         byte uCode = aPac[ 0];
                         switch (uCode) {
-                            case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                            case (byte) SshMessageType.SSH_MSG_USERAUTH_FAILURE:
                                 UserAuthFailureMessage aFai = new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
                                 aAuthRes = aFai.AuthenticationMethods;
-                                c_D0D( TraceEventType.Verbose,
+                                WriteTrace( TraceEventType.Verbose,
                                     "Allowed authentication methods: {0}.", string.Join( ", ", aAuthRes));
                                 break;
 
-                            case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                            case (byte) SshMessageType.SSH_MSG_USERAUTH_SUCCESS:
                                 _authenticated = true;
-                                c_EYB = userName;
+                                UserName = userName;
                                 return;
 
                             default:
                                 throw new SshException(
-                                    c_GHA.AuthenticationFailed, String.Format(
+                                    DisconnectReason.AuthenticationFailed, String.Format(
                                     CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
                         }
                     } //while not aAuthRes
@@ -2077,7 +2077,7 @@ namespace ComponentPro.Net.SecureShell {
                         if (bGif) {
                             AuthenticateGssapi( userName, sTask, credentials);
                             _authenticated = true;
-                            c_EYB = userName;
+                            UserName = userName;
                             return;
                         }
                     }
@@ -2086,39 +2086,39 @@ namespace ComponentPro.Net.SecureShell {
                         if (bKey) {
                             if (password != null) {
                                 // try password first if requested
-                                if (bPad && (_options & c_FHA.PasswordBeforePublicKey) != 0
+                                if (bPad && (_options & SshSessionOptions.PasswordBeforePublicKey) != 0
                                     && AuthenticatePassword( userName, password, true)) {
                                     _authenticated = true;
-                                    c_EYB = userName;
+                                    UserName = userName;
                                     return;
                                 }
                             }
-                            c_D0D( TraceEventType.Verbose, "Trying public key authentication for '{0}'.", userName);
-                            c_OIQ( new UserAuthRequestMessage( "ssh-connection", userName, _sessionId, privateKey), false);
+                            WriteTrace( TraceEventType.Verbose, "Trying public key authentication for '{0}'.", userName);
+                            SendMessage( new UserAuthRequestMessage( "ssh-connection", userName, _sessionId, privateKey), false);
 
                             // receive success or failure
                             aPac = ReceiveAuthenticationPacket();
                             switch (aPac[ 0]) {
-                                case (byte) c_KGA.SSH_MSG_USERAUTH_SUCCESS:
+                                case (byte) SshMessageType.SSH_MSG_USERAUTH_SUCCESS:
                                     _authenticated = true;
-                                    c_EYB = userName;
+                                    UserName = userName;
                                     return;
 
-                                case (byte) c_KGA.SSH_MSG_USERAUTH_FAILURE:
+                                case (byte) SshMessageType.SSH_MSG_USERAUTH_FAILURE:
                                     UserAuthFailureMessage aFai = new UserAuthFailureMessage(aPac, 0, aPac.Length, _encoding);
                                     if (aFai.PartialSuccess == false) {
-                                        throw new SshException( c_GHA.AuthenticationFailed,
+                                        throw new SshException( DisconnectReason.AuthenticationFailed,
                                             "A supplied public key was not accepted by the server or the user name is incorrect.");
                                     }
 
                                     // partially accepted, another method is required
-                                    c_D0D( TraceEventType.Verbose, "Partially successful.");
+                                    WriteTrace( TraceEventType.Verbose, "Partially successful.");
                                     bPad = Array.IndexOf<string>( aFai.AuthenticationMethods,
                                         "password") >= 0;
                                     bKai = Array.IndexOf<string>( aFai.AuthenticationMethods,
                                         "keyboard-interactive") >= 0;
                                     if (password == null || (!bPad && !bKai)) {
-                                        throw new SshException( c_GHA.AuthenticationFailed,
+                                        throw new SshException( DisconnectReason.AuthenticationFailed,
                                             string.Format( CultureInfo.InvariantCulture,
                                             "Authentication was partially successful, but server requires " +
                                             "additional authentication with: '{0}'.",
@@ -2128,7 +2128,7 @@ namespace ComponentPro.Net.SecureShell {
 
                                 default:
                                     throw new SshException(
-                                        c_GHA.AuthenticationFailed, String.Format(
+                                        DisconnectReason.AuthenticationFailed, String.Format(
                                         CultureInfo.InvariantCulture, "Unsupported packet {0}.", aPac[ 0]));
                             }
                         }
@@ -2141,10 +2141,10 @@ namespace ComponentPro.Net.SecureShell {
                             }
                             // failed password authentication, try keyboard interactive on older servers
                             if (bKai && _isLegacyServer) {
-                                c_D0D( TraceEventType.Information,
+                                WriteTrace( TraceEventType.Information,
                                     "Unsuccessful authentication, trying interactive instead.");
                             } else {
-                                throw new SshException( c_GHA.AuthenticationFailed,
+                                throw new SshException( DisconnectReason.AuthenticationFailed,
                                     "A supplied password or user name is incorrect.");
                             }
                         }
@@ -2153,13 +2153,13 @@ namespace ComponentPro.Net.SecureShell {
                             if (AuthenticateInteractive( userName, password)) {
                                 return;
                             }
-                            throw new SshException( c_GHA.AuthenticationFailed,
+                            throw new SshException( DisconnectReason.AuthenticationFailed,
                                 "A supplied password or user name is incorrect.");
                         }
                     }
 
                     // no more authentication methods
-                    throw new SshException( c_GHA.AuthenticationFailed,
+                    throw new SshException( DisconnectReason.AuthenticationFailed,
                         string.Format( CultureInfo.InvariantCulture,
                         "No suitable authentication method is supported. Supported " +
                         "methods: '{0}'.", string.Join( ",", aAuthRes)));
@@ -2169,7 +2169,7 @@ namespace ComponentPro.Net.SecureShell {
                     }
                 }
             } catch (Exception e) {
-                c_VIE( e);
+                TraceError( e);
                 throw;
             }
         } //Authenticate
@@ -2177,17 +2177,17 @@ namespace ComponentPro.Net.SecureShell {
         #endregion
         #region Channel stuff
 
-        internal void c_PIQ( c_XGA channel) {
+        internal void RemoveChannel( SshChannel channel) {
             lock (_channels.SyncRoot) {
-                _channels.Remove( channel.c_DFQ);
+                _channels.Remove( channel.LocalId);
                 _activeChannel = channel;
             }
-        } //c_PIQ
+        } //RemoveChannel
 
         /// <summary>
         /// Creates a new channel.
         /// </summary>
-        private c_XGA CreateChannel( ChannelType channelType, int windowSize) {
+        private SshChannel CreateChannel( ChannelType channelType, int windowSize) {
             lock (_channels.SyncRoot) {
 
                 uint uNum;
@@ -2203,7 +2203,7 @@ namespace ComponentPro.Net.SecureShell {
                     } while (_channels.ContainsKey( uNum));
                 }
 
-                c_XGA aGan = new c_XGA( this, uNum, channelType, windowSize, _encoding);
+                SshChannel aGan = new SshChannel( this, uNum, channelType, windowSize, _encoding);
                 _channels.Add( uNum, aGan);
 
                 return aGan;
@@ -2214,13 +2214,13 @@ namespace ComponentPro.Net.SecureShell {
         /// Determines if the channel is still being opened.
         /// </summary>
         private object IsChannelOpening( object[] args) {
-            c_XGA aChl = (c_XGA) args[ 0];
-            if (_state == c_HHA.Terminated) {
+            SshChannel aChl = (SshChannel) args[ 0];
+            if (_state == SshSessionState.Terminated) {
                 return null;
             }
-            if (aChl.c_MB == ChannelState.Opening) {
+            if (aChl.State == ChannelState.Opening) {
                 // keep waiting
-                return c_C1B;
+                return KeepWaiting;
             }
             return null; // opened or failed
         } //IsChannelOpening
@@ -2228,36 +2228,36 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Sends a request to open new channel.
         /// </summary>
-        private c_XGA OpenChannel(ChannelType channelType, int windowSize, params object[] args) {
+        private SshChannel OpenChannel(ChannelType channelType, int windowSize, params object[] args) {
             try {
                 lock (_syncRoot) {
-                    if (_state != c_HHA.Ready) {
+                    if (_state != SshSessionState.Ready) {
                         throw new SshException( SshExceptionStatus.OperationFailure,
                             "Cannot perform requested operation in current session state.");
                     }
                 }
                 // request channel opening
-                c_XGA aChl = CreateChannel( channelType, windowSize);
+                SshChannel aChl = CreateChannel( channelType, windowSize);
 
                 ChannelOpenMessage aReq = new ChannelOpenMessage(aChl, args);
-                c_OIQ( aReq);
+                SendMessage( aReq);
 
                 // wait until confirmed
-                c_C1D();
-                c_SHA aRes = new c_SHA( IsChannelOpening);
-                c_D1D( aRes, aChl);
+                StartWait();
+                WaitCondition aRes = new WaitCondition( IsChannelOpening);
+                ProcessPackets( aRes, aChl);
 
-                if (_state == c_HHA.Terminated) {
+                if (_state == SshSessionState.Terminated) {
                     throw new SshException( SshExceptionStatus.ConnectionClosed,
                         "The session was closed by the remote connection end.");
                 }
-                if (aChl.c_KJO != null) {
-                    throw aChl.c_KJO;
+                if (aChl.OpenError != null) {
+                    throw aChl.OpenError;
                 }
 
                 return aChl;
             } catch (Exception e) {
-                c_VIE( e);
+                TraceError( e);
                 throw;
             }
         } //OpenChannel
@@ -2265,54 +2265,46 @@ namespace ComponentPro.Net.SecureShell {
         /// <summary>
         /// Opens a session channel.
         /// </summary>
-        public c_XGA c_VQQ( ChannelType channelType, int windowSize) {
+        public SshChannel OpenSession( ChannelType channelType, int windowSize) {
             if (channelType != ChannelType.Session) {
                 throw new SshException( SshExceptionStatus.OperationFailure,
                     "This method can only open session channels.");
             }
             return OpenChannel( channelType, windowSize);
-        } //c_VQQ
+        } //OpenSession
 
         /// <summary>
         /// Opens a default session channel.
         /// </summary>
-        public c_XGA c_XQQ() {
+        public SshChannel OpenSession() {
             return OpenChannel( ChannelType.Session, 128 * 1024);
-        } //c_XQQ
+        } //OpenSession
 
         /// <summary>
         /// Opens a direct-tcpip channel.
         /// </summary>
-        public c_XGA c_BKQ( IPEndPoint endPoint) {
+        public SshChannel OpenDirectTcpIp( IPEndPoint endPoint) {
             return OpenChannel( ChannelType.DirectTcpIp, 128 * 1024, endPoint.Address.ToString(), endPoint.Port);
-        } //c_BKQ
+        } //OpenDirectTcpIp
 
         /// <summary>
         /// Opens a direct-tcpip channel.
         /// </summary>
-        public c_XGA c_BKQ( string host, int port) {
+        public SshChannel OpenDirectTcpIp( string host, int port) {
             return OpenChannel( ChannelType.DirectTcpIp, 128 * 1024, host, port);
-        } //c_BKQ
-
-        public void KeepAlive() {
-            c_EIG();
-        }
-
-        public SshPasswordChangeResult ChangePassword(string userName, string oldPassword, string newPassword) {
-            return c_LPQ( userName, oldPassword, newPassword);
-        }
+        } //OpenDirectTcpIp
 
         public void AuthenticateGssApi(string userName, string password, string domain) {
-            c_O6B( new c_AHA( userName, password, domain));
+            Authenticate( new SspiCredentials( userName, password, domain));
         }
 
-        public void c_EIG() {
+        public void KeepAlive() {
             // build packet
-            c_FFA aPac = new c_FFA((byte[]) null);
+            IgnoreMessage aPac = new IgnoreMessage((byte[]) null);
 
             // send keep-alive message
-            c_OIQ( aPac, true);
-        } //c_EIG
+            SendMessage( aPac, true);
+        } //KeepAlive
 
         #endregion
         #region Forwarding responses processing
@@ -2321,38 +2313,38 @@ namespace ComponentPro.Net.SecureShell {
         /// Determines if the response has been processed.
         /// </summary>
         private object IsRequestCompleted( object[] args) {
-            c_DHA aFwd = (c_DHA) args[ 0];
-            if (_state == c_HHA.Terminated) {
+            PendingGlobalRequest aFwd = (PendingGlobalRequest) args[ 0];
+            if (_state == SshSessionState.Terminated) {
                 return null;
             }
-            if (aFwd.c_HLQ) {
-                return aFwd.c_FXG;
+            if (aFwd.IsCompleted) {
+                return aFwd.Data;
             }
-            return c_C1B; // still waiting
+            return KeepWaiting; // still waiting
         } //IsRequestCompleted
 
         /// <summary>
         /// Sends a request and awaits response.
         /// </summary>
         /// <returns>Response values, null if the request failed.</returns>
-        private object[] SendGlobalRequest(c_AGA request, c_MGA kind) {
-            c_DHA aReq = new c_DHA(request, kind);
+        private object[] SendGlobalRequest(GlobalRequestMessage request, GlobalRequestType kind) {
+            PendingGlobalRequest aReq = new PendingGlobalRequest(request, kind);
 
             object aRes;
             lock (_requestQueue.SyncRoot) {
 
                 // send request
-                c_OIQ(request);
+                SendMessage(request);
 
                 _requestQueue.Enqueue( aReq);
             }
 
             // wait for response
-            c_C1D();
-            c_SHA aAit = new c_SHA( IsRequestCompleted);
-            aRes = c_D1D( aAit, aReq);
+            StartWait();
+            WaitCondition aAit = new WaitCondition( IsRequestCompleted);
+            aRes = ProcessPackets( aAit, aReq);
 
-            if (_state == c_HHA.Terminated) {
+            if (_state == SshSessionState.Terminated) {
                 throw new SshException( SshExceptionStatus.ConnectionClosed,
                     "The session was closed by the remote connection end.");
             }
@@ -2368,9 +2360,9 @@ namespace ComponentPro.Net.SecureShell {
         /// </summary>
         /// <param name="address">Address to listen on at the remote end.</param>
         /// <param name="port">Port to open on remote end for listening, 0 for any.</param>
-        /// <returns>Object that must be used in c_DRQ( ) call to stop forwarding.
+        /// <returns>Object that must be used in CancelForwarding( ) call to stop forwarding.
         /// </returns>
-		public SshForwardingHandle c_ARQ( string address, int port) {
+		public SshForwardingHandle ForwardRemotePort( string address, int port) {
             if (address == null) {
                 throw new ArgumentNullException( "address");
             }
@@ -2412,9 +2404,9 @@ namespace ComponentPro.Net.SecureShell {
                                 continue;
                             }
                         }
-                        c_AGA aReq = new c_AGA(
+                        GlobalRequestMessage aReq = new GlobalRequestMessage(
                             "tcpip-forward", true, address, nPort);
-                        object[] aPtt = SendGlobalRequest( aReq, c_MGA.ForwardPort);
+                        object[] aPtt = SendGlobalRequest( aReq, GlobalRequestType.ForwardPort);
                         if (aPtt != null) {
                             port = nPort;
                             break;
@@ -2426,9 +2418,9 @@ namespace ComponentPro.Net.SecureShell {
                             "Unable to start port forwarding.");
                     }
                 } else {
-                    c_AGA aReq = new c_AGA(
+                    GlobalRequestMessage aReq = new GlobalRequestMessage(
                         "tcpip-forward", true, address, port);
-                    object[] aPtt = SendGlobalRequest( aReq, port == 0 ? c_MGA.ForwardAnyPort : c_MGA.ForwardPort);
+                    object[] aPtt = SendGlobalRequest( aReq, port == 0 ? GlobalRequestType.ForwardAnyPort : GlobalRequestType.ForwardPort);
                     if (aPtt == null) {
                         throw new SshException( SshExceptionStatus.OperationFailure,
                             "Unable to start port forwarding.");
@@ -2443,7 +2435,7 @@ namespace ComponentPro.Net.SecureShell {
                 SshForwardingHandle aClient = new SshForwardingHandle( address, port);
                 return aClient;
             } catch (Exception e) {
-                c_VIE( e);
+                TraceError( e);
                 throw;
             }
         }
@@ -2452,7 +2444,7 @@ namespace ComponentPro.Net.SecureShell {
         /// Stop forwarding.
         /// </summary>
         /// <param name="handle">Forwarding handle to discard.</param>
-        public void c_DRQ( SshForwardingHandle handle) {
+        public void CancelForwarding( SshForwardingHandle handle) {
             if (handle == null) {
                 throw new ArgumentNullException( "handle");
             }
@@ -2485,29 +2477,29 @@ namespace ComponentPro.Net.SecureShell {
                         break;
                     }
                     ChannelOpenFailureMessage aCls = new ChannelOpenFailureMessage( aCon.SenderChannel, 0, "");
-                    c_OIQ( aCls);
+                    SendMessage( aCls);
                 }
 
                 // send query
-                c_AGA aReq = new c_AGA(
+                GlobalRequestMessage aReq = new GlobalRequestMessage(
                     "cancel-tcpip-forward", true, handle.Address, handle.Port);
-                object[] aRep = SendGlobalRequest( aReq, c_MGA.CancelForwarding);
+                object[] aRep = SendGlobalRequest( aReq, GlobalRequestType.CancelForwarding);
                 if (aRep == null) {
                     throw new SshException( SshExceptionStatus.OperationFailure,
                         "Unable to start port forwarding.");
                 }
             } catch (Exception e) {
-                c_VIE( e);
+                TraceError( e);
                 throw;
             }
         }
 
         /// <summary>
-        /// Waits for a connection to port previously open with c_ARQ( ).
+        /// Waits for a connection to port previously open with ForwardRemotePort( ).
         /// </summary>
         /// <param name="handle">Forwarding handle.</param>
         /// <param name="timeout">Time to wait in milliseconds.</param>
-        public c_XGA c_GRQ(SshForwardingHandle handle, int timeout) {
+        public SshChannel AcceptForwardedChannel(SshForwardingHandle handle, int timeout) {
             if (handle == null) {
                 throw new ArgumentNullException( "handle");
             }
@@ -2524,12 +2516,12 @@ namespace ComponentPro.Net.SecureShell {
                 }
 
                 int nTime = Environment.TickCount;
-                c_C1D();
+                StartWait();
 
                 // wait for data on queue
                 while (true) {
-                    c_D1D( null, q, nTime, timeout);
-                    if (_state == c_HHA.Terminated) {
+                    ProcessPackets( null, q, nTime, timeout);
+                    if (_state == SshSessionState.Terminated) {
                         throw new SshException( SshExceptionStatus.ConnectionClosed,
                             "The session was closed by the remote connection end.");
                     }
@@ -2544,9 +2536,9 @@ namespace ComponentPro.Net.SecureShell {
                         }
                     }
                     if (aReq != null) {
-                        c_XGA aChl = CreateChannel(ChannelType.ForwardedTcpIp, 128 * 1024);
-                        ChannelOpenConfirmationMessage aChc = aChl.c_UIQ( aReq);
-                        c_OIQ( aChc);
+                        SshChannel aChl = CreateChannel(ChannelType.ForwardedTcpIp, 128 * 1024);
+                        ChannelOpenConfirmationMessage aChc = aChl.Accept( aReq);
+                        SendMessage( aChc);
                         return aChl;
                     }
 
@@ -2565,16 +2557,16 @@ namespace ComponentPro.Net.SecureShell {
 
                 return null;
             } catch (Exception e) {
-                c_VIE( e);
+                TraceError( e);
                 throw;
             }
         }
 
-        public c_XGA c_GRQ( SshForwardingHandle handle) {
-            return c_GRQ( handle, -1);
+        public SshChannel AcceptForwardedChannel( SshForwardingHandle handle) {
+            return AcceptForwardedChannel( handle, -1);
         }
 
-        public c_X c_AKQ() {
+        public ISocketFactory GetSocketFactory() {
             lock( _syncRoot ) {
                 if( _transportFactory == null ) {
                     _transportFactory = new TransportFactory( this);
@@ -2583,20 +2575,20 @@ namespace ComponentPro.Net.SecureShell {
             }
         }
 
-        internal static readonly object c_C1B = new object();
+        internal static readonly object KeepWaiting = new object();
 
-        private class TransportFactory: c_X {
-            private readonly c_QHA _session;
-            public TransportFactory( c_QHA session) {
+        private class TransportFactory: ISocketFactory {
+            private readonly SshSession _session;
+            public TransportFactory( SshSession session) {
                 _session = session;
             }
-            public c_Y c_PWB() {
-                return new c_YGA( _session);
+            public ISocket CreateSocket() {
+                return new ChannelSocket( _session);
             }
         }
 
-        internal delegate object c_SHA( object[] args);
+        internal delegate object WaitCondition( object[] args);
 
         #endregion
-    } //c_QHA
+    } //SshSession
 }

@@ -8,8 +8,8 @@ using Org.BouncyCastle.Crypto.Parameters;
 /// <summary>
 /// Blowfish (64-bit blocks, keys of 32 to 448 bits), ECB or CBC, no padding.
 /// </summary>
-internal class c_QD : SymmetricAlgorithm {
-    public c_QD() {
+internal class BlowfishAlgorithm : SymmetricAlgorithm {
+    public BlowfishAlgorithm() {
         LegalBlockSizesValue = new[] { new KeySizes(64, 64, 0) };
         LegalKeySizesValue = new[] { new KeySizes(32, 448, 8) };
         BlockSizeValue = 64;

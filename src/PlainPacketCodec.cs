@@ -5,7 +5,7 @@ using ComponentPro.Net;
 /// The codec before the first SSH_MSG_NEWKEYS: no cipher, no MAC, random padding to a multiple of
 /// 8 bytes (at least 4). SequenceNumber is the number of the last packet, so the first is 0.
 /// </summary>
-internal class c_BI : PacketCodec {
+internal class PlainPacketCodec : PacketCodec {
     private uint sequenceNumber = uint.MaxValue;
     private int payloadLength = -1;
     private byte[] payload = new byte[0];
@@ -32,7 +32,7 @@ internal class c_BI : PacketCodec {
         int packetLength = packet[0] << 24 | packet[1] << 16 | packet[2] << 8 | packet[3];
         int paddingLength = packet[4];
         if (packetLength < 0 || paddingLength < 4 || packetLength - paddingLength - 1 < 1)
-            throw new SshException(c_GHA.ProtocolError, "Received invalid packet.");
+            throw new SshException(DisconnectReason.ProtocolError, "Received invalid packet.");
         payloadLength = packetLength - paddingLength - 1;
         return packetLength + 4;
     }

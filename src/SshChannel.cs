@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using ComponentPro.Net;
@@ -9,16 +10,16 @@ using ComponentPro.Net.SecureShell;
 /// One channel of a session (RFC 4254). Received data waits in a buffer as large as the local
 /// window, and the window is adjusted once half of it has been read; sent data keeps within the
 /// remote window and packet size. The session's receiving thread hands the channel its packets
-/// through c_HIQ.
+/// through HandlePacket.
 /// </summary>
-internal class c_XGA {
-    private readonly c_QHA session;
+internal class SshChannel {
+    private readonly SshSession session;
     private readonly uint localId;
     private readonly ChannelType type;
     private readonly int windowSize;
     private readonly Encoding encoding;
     private readonly CircularBuffer received;
-    private readonly c_CHA exitStatus = new c_CHA();
+    private readonly ChannelExitStatus exitStatus = new ChannelExitStatus();
     private ChannelState state = ChannelState.Opening;
     private Exception openError;
     private uint remoteId;
@@ -33,7 +34,7 @@ internal class c_XGA {
     /// </summary>
     public event EventHandler<SshExtendedDataReceivedEventArgs> ExtendedDataReceived;
 
-    public c_XGA(c_QHA session, uint id, ChannelType type, int windowSize, Encoding encoding) {
+    public SshChannel(SshSession session, uint id, ChannelType type, int windowSize, Encoding encoding) {
         this.session = session;
         this.localId = id;
         this.type = type;
@@ -42,7 +43,7 @@ internal class c_XGA {
         this.received = new CircularBuffer(windowSize);
     }
 
-    public c_QHA c_E5D {
+    public SshSession Session {
         get {
             return session;
         }
@@ -51,13 +52,13 @@ internal class c_XGA {
     /// <summary>
     /// The local channel number.
     /// </summary>
-    public uint c_DFQ {
+    public uint LocalId {
         get {
             return localId;
         }
     }
 
-    public ChannelType c_MAA {
+    public ChannelType ChannelType {
         get {
             return type;
         }
@@ -66,13 +67,13 @@ internal class c_XGA {
     /// <summary>
     /// The local window size.
     /// </summary>
-    public int c_EFQ {
+    public int WindowSize {
         get {
             return windowSize;
         }
     }
 
-    public ChannelState c_MB {
+    public ChannelState State {
         get {
             return state;
         }
@@ -81,7 +82,7 @@ internal class c_XGA {
     /// <summary>
     /// Why the server refused to open the channel, or null.
     /// </summary>
-    public Exception c_KJO {
+    public Exception OpenError {
         get {
             return openError;
         }
@@ -90,7 +91,7 @@ internal class c_XGA {
     /// <summary>
     /// The exit status or signal of the command that ran on this channel.
     /// </summary>
-    public c_CHA ExitStatus {
+    public ChannelExitStatus ExitStatus {
         get {
             return exitStatus;
         }
@@ -99,7 +100,7 @@ internal class c_XGA {
     /// <summary>
     /// The number of received bytes waiting to be read.
     /// </summary>
-    public int c_TXB {
+    public int Available {
         get {
             return received.Length;
         }
@@ -108,58 +109,58 @@ internal class c_XGA {
     /// <summary>
     /// Handles a channel packet (types 91 to 100) addressed to this channel.
     /// </summary>
-    public void c_HIQ(byte[] data, int offset, int count) {
-        switch ((c_KGA)data[offset]) {
-            case c_KGA.SSH_MSG_CHANNEL_OPEN_CONFIRMATION:
+    public void HandlePacket(byte[] data, int offset, int count) {
+        switch ((SshMessageType)data[offset]) {
+            case SshMessageType.SSH_MSG_CHANNEL_OPEN_CONFIRMATION:
                 var confirmation = new ChannelOpenConfirmationMessage(data, offset, count, encoding);
                 remoteId = confirmation.SenderChannel;
                 remoteWindow = confirmation.InitialWindowSize;
                 remoteMaxPacket = confirmation.MaximumPacketSize;
                 state = ChannelState.Open;
                 break;
-            case c_KGA.SSH_MSG_CHANNEL_OPEN_FAILURE:
+            case SshMessageType.SSH_MSG_CHANNEL_OPEN_FAILURE:
                 var failure = new ChannelOpenFailureMessage(data, offset, count, encoding);
                 string[] reasons = { "administratively prohibited", "connect failed", "unknown channel type", "resource shortage" };
                 string reason = failure.ReasonCode >= 1 && failure.ReasonCode <= 4 ? reasons[failure.ReasonCode - 1] : failure.ReasonCode.ToString(CultureInfo.InvariantCulture);
                 openError = new SshException(SshExceptionStatus.OperationFailure, string.Format(CultureInfo.InvariantCulture, "Cannot open channel; {0}. {1}.", reason, failure.Description.TrimEnd('.')));
                 state = ChannelState.Closed;
-                session.c_PIQ(this);
+                session.RemoveChannel(this);
                 break;
-            case c_KGA.SSH_MSG_CHANNEL_WINDOW_ADJUST:
+            case SshMessageType.SSH_MSG_CHANNEL_WINDOW_ADJUST:
                 lock (this)
                     remoteWindow += new ChannelWindowAdjustMessage(data, offset, count, encoding).BytesToAdd;
                 break;
-            case c_KGA.SSH_MSG_CHANNEL_DATA:
+            case SshMessageType.SSH_MSG_CHANNEL_DATA:
                 var message = new ChannelDataMessage(data, offset, count, encoding);
                 if (message.Count > received.FreeSpace)
-                    throw new SshException(c_GHA.ProtocolError, "Window overflow.");
+                    throw new SshException(DisconnectReason.ProtocolError, "Window overflow.");
                 received.Write(message.Buffer, message.Offset, message.Count);
                 break;
-            case c_KGA.SSH_MSG_CHANNEL_EXTENDED_DATA:
+            case SshMessageType.SSH_MSG_CHANNEL_EXTENDED_DATA:
                 var extended = new ChannelExtendedDataMessage(data, offset, count, encoding);
                 Consume(extended.Data.Length);
                 if (ExtendedDataReceived != null)
                     ExtendedDataReceived(this, new SshExtendedDataReceivedEventArgs((int)extended.DataTypeCode, extended.Data, 0, extended.Data.Length));
                 break;
-            case c_KGA.SSH_MSG_CHANNEL_EOF:
+            case SshMessageType.SSH_MSG_CHANNEL_EOF:
                 endOfFile = true;
                 break;
-            case c_KGA.SSH_MSG_CHANNEL_CLOSE:
+            case SshMessageType.SSH_MSG_CHANNEL_CLOSE:
                 endOfFile = true;
                 SendClose();
                 state = ChannelState.Closed;
-                session.c_PIQ(this);
+                session.RemoveChannel(this);
                 break;
-            case c_KGA.SSH_MSG_CHANNEL_REQUEST:
+            case SshMessageType.SSH_MSG_CHANNEL_REQUEST:
                 HandleRequest(new ChannelRequestMessage(data, offset, count, encoding));
                 break;
-            case c_KGA.SSH_MSG_CHANNEL_SUCCESS:
-            case c_KGA.SSH_MSG_CHANNEL_FAILURE:
+            case SshMessageType.SSH_MSG_CHANNEL_SUCCESS:
+            case SshMessageType.SSH_MSG_CHANNEL_FAILURE:
                 var reply = new ChannelMessage(data, offset, count, encoding);
-                requestState = reply.MessageType == c_KGA.SSH_MSG_CHANNEL_SUCCESS ? RequestState.Succeeded : RequestState.Failed;
+                requestState = reply.MessageType == SshMessageType.SSH_MSG_CHANNEL_SUCCESS ? RequestState.Succeeded : RequestState.Failed;
                 break;
             default:
-                throw new SshException(c_GHA.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unsupported packet {0}.", data[offset]));
+                throw new SshException(DisconnectReason.ProtocolError, string.Format(CultureInfo.InvariantCulture, "Unsupported packet {0}.", data[offset]));
         }
     }
 
@@ -171,21 +172,21 @@ internal class c_XGA {
         var reader = new PacketReader(request.RequestData, 0, request.RequestData.Length, encoding);
         switch (request.RequestType) {
             case "exit-status":
-                exitStatus.c_VFQ(reader.ReadUInt32());
+                exitStatus.SetExitStatus(reader.ReadUInt32());
                 return;
             case "exit-signal":
-                exitStatus.c_ZFQ(reader.ReadString(), reader.ReadBoolean(), reader.ReadString());
+                exitStatus.SetExitSignal(reader.ReadString(), reader.ReadBoolean(), reader.ReadString());
                 return;
         }
         if (request.WantReply && !closeSent)
-            session.c_OIQ(new ChannelMessage(c_KGA.SSH_MSG_CHANNEL_FAILURE, remoteId), true);
+            session.SendMessage(new ChannelMessage(SshMessageType.SSH_MSG_CHANNEL_FAILURE, remoteId), true);
     }
 
     /// <summary>
     /// Accepts a forwarded-tcpip channel that the server opens and returns the confirmation to
     /// send.
     /// </summary>
-    public ChannelOpenConfirmationMessage c_UIQ(ChannelOpenMessage request) {
+    public ChannelOpenConfirmationMessage Accept(ChannelOpenMessage request) {
         remoteId = request.SenderChannel;
         remoteWindow = request.InitialWindowSize;
         remoteMaxPacket = (int)Math.Min(request.MaximumPacketSize, int.MaxValue);
@@ -200,7 +201,7 @@ internal class c_XGA {
     public void Request(string requestType, params object[] data) {
         CheckOpen();
         requestState = RequestState.Pending;
-        session.c_OIQ(new ChannelRequestMessage(remoteId, requestType, true, data));
+        session.SendMessage(new ChannelRequestMessage(remoteId, requestType, true, data));
         Wait(delegate { return requestState != RequestState.Pending || state == ChannelState.Closed; });
         if (requestState != RequestState.Succeeded)
             throw new SshException(SshExceptionStatus.OperationFailure, "The request has failed.");
@@ -209,32 +210,32 @@ internal class c_XGA {
     /// <summary>
     /// Starts measuring a wait.
     /// </summary>
-    public void c_C1D() {
-        session.c_C1D();
+    public void StartWait() {
+        session.StartWait();
     }
 
     /// <summary>
     /// Handles the session's pending packets; with wait, until data, the end of the data or the
     /// channel's close arrives.
     /// </summary>
-    public void c_XIQ(bool wait) {
+    public void Pump(bool wait) {
         if (wait)
             Wait(delegate { return received.Length > 0 || endOfFile || state != ChannelState.Open; });
         else
-            session.c_D1D(null);
+            session.ProcessPackets(null);
     }
 
     /// <summary>
     /// Waits up to the given time for data or the end of the data.
     /// </summary>
-    public bool c_RWB(int microSeconds, c_W mode) {
+    public bool Poll(int microSeconds, SelectMode mode) {
         int start = Environment.TickCount;
         while (true) {
             if (received.Length > 0 || endOfFile || state != ChannelState.Open)
                 return true;
-            if (session.c_MB == c_HHA.Terminated || microSeconds >= 0 && (Environment.TickCount - start) * 1000L >= microSeconds)
+            if (session.State == SshSessionState.Terminated || microSeconds >= 0 && (Environment.TickCount - start) * 1000L >= microSeconds)
                 return false;
-            session.c_D1D(null);
+            session.ProcessPackets(null);
             if (received.Length == 0)
                 Thread.Sleep(1);
         }
@@ -244,7 +245,7 @@ internal class c_XGA {
     /// Sends the data in packets that keep within the remote window and packet size, waiting for
     /// window adjusts as needed.
     /// </summary>
-    public int c_HXB(byte[] buffer, int offset, int count) {
+    public int Send(byte[] buffer, int offset, int count) {
         int sent = 0;
         while (sent < count) {
             CheckOpen();
@@ -255,7 +256,7 @@ internal class c_XGA {
                 chunk = (int)Math.Min(Math.Min(count - sent, remoteWindow), remoteMaxPacket);
                 remoteWindow -= chunk;
             }
-            session.c_OIQ(new ChannelDataMessage(remoteId, buffer, offset + sent, chunk));
+            session.SendMessage(new ChannelDataMessage(remoteId, buffer, offset + sent, chunk));
             sent += chunk;
         }
         return sent;
@@ -264,9 +265,9 @@ internal class c_XGA {
     /// <summary>
     /// Reads received data, waiting for some when none is there; 0 means the end of the data.
     /// </summary>
-    public int c_LXB(byte[] buffer, int offset, int count) {
+    public int Receive(byte[] buffer, int offset, int count) {
         if (received.Length == 0 && !endOfFile && state == ChannelState.Open)
-            c_XIQ(true);
+            Pump(true);
         int read = received.Read(buffer, offset, count);
         Consume(read);
         return read;
@@ -277,19 +278,19 @@ internal class c_XGA {
     /// </summary>
     public void SendEndOfFile() {
         CheckOpen();
-        session.c_OIQ(new ChannelMessage(c_KGA.SSH_MSG_CHANNEL_EOF, remoteId));
+        session.SendMessage(new ChannelMessage(SshMessageType.SSH_MSG_CHANNEL_EOF, remoteId));
     }
 
     /// <summary>
     /// Closes the channel and waits for the server to close its end.
     /// </summary>
-    public void c_AUB() {
+    public void Close() {
         if (state != ChannelState.Open)
             return;
         SendClose();
         Wait(delegate { return state != ChannelState.Open; });
         state = ChannelState.Closed;
-        session.c_PIQ(this);
+        session.RemoveChannel(this);
     }
 
     private void SendClose() {
@@ -298,8 +299,8 @@ internal class c_XGA {
                 return;
             closeSent = true;
         }
-        if (session.c_MB != c_HHA.Terminated)
-            session.c_OIQ(new ChannelMessage(c_KGA.SSH_MSG_CHANNEL_CLOSE, remoteId), true);
+        if (session.State != SshSessionState.Terminated)
+            session.SendMessage(new ChannelMessage(SshMessageType.SSH_MSG_CHANNEL_CLOSE, remoteId), true);
     }
 
     /// <summary>
@@ -308,7 +309,7 @@ internal class c_XGA {
     private void Consume(int count) {
         consumed += count;
         if (consumed >= windowSize / 2 && state == ChannelState.Open && !closeSent) {
-            session.c_OIQ(new ChannelWindowAdjustMessage(remoteId, (uint)consumed), true);
+            session.SendMessage(new ChannelWindowAdjustMessage(remoteId, (uint)consumed), true);
             consumed = 0;
         }
     }
@@ -323,9 +324,9 @@ internal class c_XGA {
     /// throws.
     /// </summary>
     private void Wait(Func<bool> condition) {
-        session.c_C1D();
-        session.c_D1D(delegate { return condition() ? null : c_QHA.c_C1B; });
-        if (!condition() && session.c_MB == c_HHA.Terminated)
+        session.StartWait();
+        session.ProcessPackets(delegate { return condition() ? null : SshSession.KeepWaiting; });
+        if (!condition() && session.State == SshSessionState.Terminated)
             throw new SshException(SshExceptionStatus.ConnectionClosed, "The session was closed by the remote connection end.");
     }
 }

@@ -7,7 +7,7 @@ using ComponentPro.Net;
 /// 32 KiB history in a SlidingWindow, so back-references reach into earlier packets. Input may be
 /// cut anywhere: a symbol or block header that is not complete waits for the next Write.
 /// </summary>
-internal class c_OK : IDataCodec {
+internal class ZlibDecompressor : IDataCodec {
     private static readonly short[] LengthBase = { 3, 4, 5, 6, 7, 8, 9, 10, 11, 13, 15, 17, 19, 23, 27, 31, 35, 43, 51, 59, 67, 83, 99, 115, 131, 163, 195, 227, 258 };
     private static readonly short[] LengthExtra = { 0, 0, 0, 0, 0, 0, 0, 0, 1, 1, 1, 1, 2, 2, 2, 2, 3, 3, 3, 3, 4, 4, 4, 4, 5, 5, 5, 5, 0 };
     private static readonly short[] DistanceBase = { 1, 2, 3, 4, 5, 7, 9, 13, 17, 25, 33, 49, 65, 97, 129, 193, 257, 385, 513, 769, 1025, 1537, 2049, 3073, 4097, 6145, 8193, 12289, 16385, 24577 };

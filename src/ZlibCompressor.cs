@@ -7,12 +7,12 @@ using ComponentPro.Net;
 /// The zlib compressor of a packet stream: raw deflate (the two zlib header bytes are written by
 /// PacketEncoder), flushed at the end of each packet so the peer can expand it at once.
 /// </summary>
-internal class c_LK : IDataCodec {
+internal class ZlibCompressor : IDataCodec {
     private readonly MemoryStream output = new MemoryStream();
     private readonly DeflateStream deflater;
     private int readPosition;
 
-    public c_LK() {
+    public ZlibCompressor() {
         deflater = new DeflateStream(output, CompressionLevel.Optimal, true);
     }
 

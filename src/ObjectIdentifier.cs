@@ -6,17 +6,17 @@ using System.Security.Cryptography;
 /// <summary>
 /// An object identifier, kept in its dotted form and encoded as DER content octets (X.690 8.19).
 /// </summary>
-internal class c_GE {
+internal class ObjectIdentifier {
     private readonly string value;
 
-    public c_GE(string value) {
+    public ObjectIdentifier(string value) {
         this.value = value;
     }
 
     /// <summary>
     /// The dotted form, such as "1.2.840.113549.1.1.1".
     /// </summary>
-    public string c_RAC {
+    public string Value {
         get {
             return value;
         }
@@ -25,7 +25,7 @@ internal class c_GE {
     /// <summary>
     /// The content octets: the first two arcs as 40 * a + b, then every arc in base 128.
     /// </summary>
-    public byte[] c_GCC() {
+    public byte[] GetBytes() {
         string[] parts = value.Split('.');
         var arcs = new List<ulong>();
         arcs.Add(ulong.Parse(parts[0], CultureInfo.InvariantCulture) * 40 + ulong.Parse(parts[1], CultureInfo.InvariantCulture));
@@ -46,7 +46,7 @@ internal class c_GE {
     /// <summary>
     /// Parses a DER-encoded OBJECT IDENTIFIER (tag 06).
     /// </summary>
-    public static c_GE c_ICC(byte[] der) {
+    public static ObjectIdentifier FromDer(byte[] der) {
         if (der.Length < 2 || der[0] != 0x06 || der[1] != der.Length - 2)
             throw new CryptographicException("Invalid object identifier.");
         var parts = new List<string>();
@@ -63,6 +63,6 @@ internal class c_GE {
             parts.Add(arc.ToString(CultureInfo.InvariantCulture));
             arc = 0;
         }
-        return new c_GE(string.Join(".", parts));
+        return new ObjectIdentifier(string.Join(".", parts));
     }
 }

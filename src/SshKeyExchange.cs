@@ -8,7 +8,7 @@ using ComponentPro.Net.SecureShell;
 /// </summary>
 internal abstract class SshKeyExchange
 {
-    public abstract void Exchange(c_QHA session, byte[] clientVersion, byte[] serverVersion, byte[] clientKexInit, byte[] serverKexInit, out byte[] sharedSecret, out byte[] exchangeHash, out byte[] hostKey);
+    public abstract void Exchange(SshSession session, byte[] clientVersion, byte[] serverVersion, byte[] clientKexInit, byte[] serverKexInit, out byte[] sharedSecret, out byte[] exchangeHash, out byte[] hostKey);
 
     /// <summary>
     /// Feeds data into the running hash as an SSH string: a 4-byte big-endian length, then the
@@ -44,10 +44,10 @@ internal abstract class SshKeyExchange
                 // SHA-1 hash. Inside FIPS-only mode the framework provider is used.
                 if (!ComponentPro.Security.SecuritySettings.FipsAlgorithmsOnly)
                 {
-                    c_WD dsa = new c_WD();
+                    DsaSigner dsa = new DsaSigner();
                     dsa.ImportParameters(dssparams);
                     hashAlgorithm = SHA1.Create();
-                    verified = dsa.c_B5C(data, hashAlgorithm, signature);
+                    verified = dsa.VerifyData(data, hashAlgorithm, signature);
                 }
                 else
                 {
@@ -62,10 +62,10 @@ internal abstract class SshKeyExchange
                 RSAParameters rsaparams = hostKey.GetRsaParameters();
                 if (!ComponentPro.Security.SecuritySettings.FipsAlgorithmsOnly)
                 {
-                    c_KE rsa = new c_KE();
+                    RsaSigner rsa = new RsaSigner();
                     rsa.ImportParameters(rsaparams);
                     hashAlgorithm = SHA1.Create();
-                    verified = rsa.c_B5C(data, hashAlgorithm, signature);
+                    verified = rsa.VerifyData(data, hashAlgorithm, signature);
                 }
                 else
                 {
@@ -87,7 +87,7 @@ internal abstract class SshKeyExchange
         }
         if (!verified)
         {
-            throw new SshException(ComponentPro.Net.c_GHA.KeyExchangeFailed, "Server signature is not valid.");
+            throw new SshException(ComponentPro.Net.DisconnectReason.KeyExchangeFailed, "Server signature is not valid.");
         }
     }
 }
@@ -105,7 +105,7 @@ internal class SshGroupExchangeKeyExchange : SshKeyExchange
     /// The order of the messages and of the hash inputs below is fixed. Sending or hashing them in
     /// another order gives a different exchange hash, and the server's signature will not match.
     /// </summary>
-    public override void Exchange(c_QHA session, byte[] clientVersion, byte[] serverVersion, byte[] clientKexInit, byte[] serverKexInit, out byte[] sharedSecret, out byte[] exchangeHash, out byte[] hostKey)
+    public override void Exchange(SshSession session, byte[] clientVersion, byte[] serverVersion, byte[] clientKexInit, byte[] serverKexInit, out byte[] sharedSecret, out byte[] exchangeHash, out byte[] hostKey)
     {
         // The one 1024-bit value is sent in the request and is also hashed below as a single
         // 4-byte big-endian field.
@@ -116,19 +116,19 @@ internal class SshGroupExchangeKeyExchange : SshKeyExchange
             System.Array.Reverse(preferredMinMaxBytes, 0, preferredMinMaxBytes.Length);
         }
 
-        session.c_D0D(System.Diagnostics.TraceEventType.Verbose, "Group exchange.");
+        session.WriteTrace(System.Diagnostics.TraceEventType.Verbose, "Group exchange.");
         KexDhGexRequestOldMessage gexinit = new KexDhGexRequestOldMessage(preferredBits);
-        session.c_OIQ(gexinit, true);
-        byte[] data = session.c_TLQ(ComponentPro.Net.c_IHA.Transport);
+        session.SendMessage(gexinit, true);
+        byte[] data = session.WaitForPacket(ComponentPro.Net.PacketQueue.Transport);
         KexDhGexGroupMessage msg = new KexDhGexGroupMessage(data, 0, data.Length, System.Text.Encoding.ASCII);
         byte[] generator = msg.GetGenerator();
         byte[] prime = msg.GetPrime();
 
-        session.c_D0D(System.Diagnostics.TraceEventType.Verbose, "Negotiating key.");
+        session.WriteTrace(System.Diagnostics.TraceEventType.Verbose, "Negotiating key.");
         KexDhGexInitMessage gexinitreply = new KexDhGexInitMessage(generator, prime);
-        session.c_OIQ(gexinitreply, true);
+        session.SendMessage(gexinitreply, true);
         byte[] clientPublic = gexinitreply.GetPublicValue();
-        data = session.c_TLQ(ComponentPro.Net.c_IHA.Transport);
+        data = session.WaitForPacket(ComponentPro.Net.PacketQueue.Transport);
         KexDhGexReplyMessage kexdhreply = new KexDhGexReplyMessage(data, 0, data.Length, System.Text.Encoding.ASCII);
         byte[] signature = kexdhreply.GetSignature();
         hostKey = kexdhreply.GetHostKey();
@@ -137,7 +137,7 @@ internal class SshGroupExchangeKeyExchange : SshKeyExchange
         // gexinitreply.
         sharedSecret = gexinitreply.ComputeSharedSecret(serverPublic);
 
-        session.c_D0D(System.Diagnostics.TraceEventType.Verbose, "Validating signature.");
+        session.WriteTrace(System.Diagnostics.TraceEventType.Verbose, "Validating signature.");
         HashAlgorithm hashAlgorithm = SHA1.Create();
         HashString(hashAlgorithm, clientVersion);
         HashString(hashAlgorithm, serverVersion);

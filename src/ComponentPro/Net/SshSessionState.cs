@@ -5,7 +5,7 @@ namespace ComponentPro.Net
 	/// <summary>
 	/// The life of a session: connected, exchanging keys, ready for requests, ended.
 	/// </summary>
-	internal enum c_HHA
+	internal enum SshSessionState
 	{
 		Initial,
 		Connected,
@@ -15,7 +15,7 @@ namespace ComponentPro.Net
 	}
 
 	[Flags]
-	internal enum c_FHA
+	internal enum SshSessionOptions
 	{
 		None = 0,
 		WaitForServerIdentification = 1,
@@ -25,24 +25,16 @@ namespace ComponentPro.Net
 	/// <summary>
 	/// The queues of received packets a caller can wait on.
 	/// </summary>
-	internal enum c_IHA
+	internal enum PacketQueue
 	{
 		Transport,
 		Authentication
 	}
 
 	/// <summary>
-	/// What a socket poll waits for.
-	/// </summary>
-	internal enum c_W
-	{
-		Receive
-	}
-
-	/// <summary>
 	/// The kinds of global request whose replies the session waits for.
 	/// </summary>
-	internal enum c_MGA
+	internal enum GlobalRequestType
 	{
 		ForwardPort,
 		ForwardAnyPort,

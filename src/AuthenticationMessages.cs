@@ -9,7 +9,7 @@ using ComponentPro;
 /// <summary>
 /// Parses a password change request: a one-byte identifier, then the prompt and the language tag.
 /// </summary>
-internal class PasswordChangeRequestMessage : c_HG {
+internal class PasswordChangeRequestMessage : SshMessage {
     private readonly string _prompt;
     private readonly string _language;
 
@@ -41,7 +41,7 @@ internal class PasswordChangeRequestMessage : c_HG {
 /// Parses an authentication failure: the methods that may continue, and whether the last attempt
 /// partly succeeded.
 /// </summary>
-internal class UserAuthFailureMessage : c_HG {
+internal class UserAuthFailureMessage : SshMessage {
     private const byte UserAuthFailure = 51;
 
     private readonly string[] _authenticationMethods;
@@ -56,7 +56,7 @@ internal class UserAuthFailureMessage : c_HG {
         // yields a garbage method list.
         if (messageId != UserAuthFailure) {
             throw new SshException(
-                c_GHA.ProtocolError,
+                DisconnectReason.ProtocolError,
                 String.Format(
                     CultureInfo.InvariantCulture,
                     "Unexpected packet {0}.", messageId));

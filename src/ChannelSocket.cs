@@ -7,47 +7,47 @@ using ComponentPro.Net.SecureShell;
 using System.Runtime.CompilerServices;
 
 /// <summary>
-/// Socket-style wrapper over one channel of a c_QHA session. The channel stays null until a connect
+/// Socket-style wrapper over one channel of an SshSession. The channel stays null until a connect
 /// call opens it or the second constructor supplies it.
 /// </summary>
-internal class c_YGA : c_Y
+internal class ChannelSocket : ISocket
 {
-	private readonly c_QHA session;
+	private readonly SshSession session;
 
-	private c_XGA channel;
+	private SshChannel channel;
 
 	private static readonly MethodInfo connectEndPointMethod;
 
 	private static readonly MethodInfo connectHostMethod;
 
-	internal c_YGA(c_QHA session)
+	internal ChannelSocket(SshSession session)
 	{
 		this.session = session;
 	}
 
-	internal c_YGA(c_XGA channel)
+	internal ChannelSocket(SshChannel channel)
 	{
 		// The session is taken from the channel, so both always refer to the same session.
-		this.session = channel.c_E5D;
+		this.session = channel.Session;
 		this.channel = channel;
 	}
 
-	public c_X c_RXB
+	public ISocketFactory SocketFactory
 	{
 		get
 		{
-			return this.session.c_AKQ();
+			return this.session.GetSocketFactory();
 		}
 	}
 
 	/// <summary>
 	/// The value always comes from the session, and assignments have no effect.
 	/// </summary>
-	public int c_SXB
+	public int Timeout
 	{
 		get
 		{
-			return this.session.c_SXB;
+			return this.session.Timeout;
 		}
 		set
 		{
@@ -56,35 +56,36 @@ internal class c_YGA : c_Y
 
 	/// <summary>
 	/// Keeps polling while no data is available. It polls only while the channel is in state
-	/// ChannelState.Open and the session reports c_C0D, and returns 0 once either stops holding.
+	/// ChannelState.Open and the session reports HasReceivedData, and returns 0 once either stops
+	/// holding.
 	/// </summary>
-	public int c_TXB
+	public int Available
 	{
 		get
 		{
 			while (true)
 			{
-				int available = this.channel.c_TXB;
+				int available = this.channel.Available;
 				if (available > 0)
 				{
 					return available;
 				}
-				if (this.channel.c_MB != ChannelState.Open)
+				if (this.channel.State != ChannelState.Open)
 				{
 					return 0;
 				}
-				if (!this.session.c_C0D)
+				if (!this.session.HasReceivedData)
 				{
 					break;
 				}
-				this.channel.c_C1D();
-				this.channel.c_XIQ(false);
+				this.channel.StartWait();
+				this.channel.Pump(false);
 			}
 			return 0;
 		}
 	}
 
-	public bool c_UXB
+	public bool Connected
 	{
 		get
 		{
@@ -92,17 +93,17 @@ internal class c_YGA : c_Y
 			{
 				return false;
 			}
-			// Reading c_TXB here can run the polling loop, which calls c_C1D and c_XIQ on the
+			// Reading Available here can run the polling loop, which calls StartWait and Pump on the
 			// channel.
-			if (this.c_TXB > 0)
+			if (this.Available > 0)
 			{
 				return true;
 			}
-			return this.channel.c_MB == ChannelState.Open;
+			return this.channel.State == ChannelState.Open;
 		}
 	}
 
-	public EndPoint c_VXB
+	public EndPoint LocalEndPoint
 	{
 		get
 		{
@@ -110,7 +111,7 @@ internal class c_YGA : c_Y
 		}
 	}
 
-	public EndPoint c_WXB
+	public EndPoint RemoteEndPoint
 	{
 		get
 		{
@@ -119,109 +120,109 @@ internal class c_YGA : c_Y
 	}
 
 	/// <summary>
-	/// Unlike c_UXB, this reads the channel's count directly and never runs the polling loop.
+	/// Unlike Connected, this reads the channel's count directly and never runs the polling loop.
 	/// </summary>
-	public SessionState c_QWB()
+	public SessionState GetState()
 	{
 		if (this.channel == null)
 		{
 			return SessionState.Disconnected;
 		}
-		if (this.channel.c_TXB > 0)
+		if (this.channel.Available > 0)
 		{
 			return SessionState.Connected;
 		}
-		if (this.channel.c_MB == ChannelState.Open)
+		if (this.channel.State == ChannelState.Open)
 		{
 			return SessionState.Connected;
 		}
 		return SessionState.Disconnected;
 	}
 
-	public bool c_RWB(int microSeconds, c_W mode)
+	public bool Poll(int microSeconds, SelectMode mode)
 	{
-		return this.channel.c_RWB(microSeconds, mode);
+		return this.channel.Poll(microSeconds, mode);
 	}
 
 	/// <summary>
 	/// Only IPEndPoint is accepted. Other endpoint types throw before any channel is opened.
 	/// </summary>
-	public void c_TWB(EndPoint remoteEndPoint)
+	public void Connect(EndPoint remoteEndPoint)
 	{
 		IPEndPoint endPoint = remoteEndPoint as IPEndPoint;
 		if (endPoint == null)
 		{
 			throw new ArgumentException("Only IPEndPoint is supported at the moment.");
 		}
-		this.channel = this.session.c_BKQ(endPoint);
+		this.channel = this.session.OpenDirectTcpIp(endPoint);
 	}
 
-	public void c_TWB(string host, int port)
+	public void Connect(string host, int port)
 	{
-		this.channel = this.session.c_BKQ(host, port);
+		this.channel = this.session.OpenDirectTcpIp(host, port);
 	}
 
 	/// <summary>
 	/// The endpoint is checked here, so a wrong type throws from this call and not from the end
 	/// call.
 	/// </summary>
-	public IAsyncResult c_XWB(EndPoint remoteEndPoint, AsyncCallback callback, object state)
+	public IAsyncResult BeginConnect(EndPoint remoteEndPoint, AsyncCallback callback, object state)
 	{
 		IPEndPoint endPoint = remoteEndPoint as IPEndPoint;
 		if (endPoint == null)
 		{
 			throw new ArgumentException("Only IPEndPoint is supported at the moment.");
 		}
-		c_A asyncResult = new c_A(this, c_YGA.connectEndPointMethod, callback, state, new object[]
+		AsyncMethodResult asyncResult = new AsyncMethodResult(this, ChannelSocket.connectEndPointMethod, callback, state, new object[]
 		{
 			remoteEndPoint
 		});
-		asyncResult.c_QBB();
+		asyncResult.Start();
 		return asyncResult;
 	}
 
-	public IAsyncResult c_XWB(string host, int port, AsyncCallback callback, object state)
+	public IAsyncResult BeginConnect(string host, int port, AsyncCallback callback, object state)
 	{
-		c_A asyncResult = new c_A(this, c_YGA.connectHostMethod, callback, state, new object[]
+		AsyncMethodResult asyncResult = new AsyncMethodResult(this, ChannelSocket.connectHostMethod, callback, state, new object[]
 		{
 			host,
 			port
 		});
-		asyncResult.c_QBB();
+		asyncResult.Start();
 		return asyncResult;
 	}
 
-	public void c_YWB(IAsyncResult asyncResult)
+	public void EndConnect(IAsyncResult asyncResult)
 	{
-		c_YGA.EndInvoke(this, asyncResult, c_YGA.connectEndPointMethod);
+		ChannelSocket.EndInvoke(this, asyncResult, ChannelSocket.connectEndPointMethod);
 	}
 
-	public EndPoint c_AXB(c_Y socket)
-	{
-		throw new NotSupportedException("The method or operation is not implemented.");
-	}
-
-	public IAsyncResult c_CXB(c_Y socket, AsyncCallback callback, object state)
+	public EndPoint Bind(ISocket socket)
 	{
 		throw new NotSupportedException("The method or operation is not implemented.");
 	}
 
-	public EndPoint c_DXB(IAsyncResult asyncResult)
+	public IAsyncResult BeginBind(ISocket socket, AsyncCallback callback, object state)
 	{
 		throw new NotSupportedException("The method or operation is not implemented.");
 	}
 
-	public c_Y c_EXB()
+	public EndPoint EndBind(IAsyncResult asyncResult)
 	{
 		throw new NotSupportedException("The method or operation is not implemented.");
 	}
 
-	public IAsyncResult c_FXB(AsyncCallback callback, object state)
+	public ISocket Accept()
 	{
 		throw new NotSupportedException("The method or operation is not implemented.");
 	}
 
-	public c_Y c_GXB(IAsyncResult asyncResult)
+	public IAsyncResult BeginAccept(AsyncCallback callback, object state)
+	{
+		throw new NotSupportedException("The method or operation is not implemented.");
+	}
+
+	public ISocket EndAccept(IAsyncResult asyncResult)
 	{
 		throw new NotSupportedException("The method or operation is not implemented.");
 	}
@@ -229,68 +230,68 @@ internal class c_YGA : c_Y
 	/// <summary>
 	/// socketFlags is ignored.
 	/// </summary>
-	public int c_HXB(byte[] buffer, int offset, int count, SocketFlags socketFlags)
+	public int Send(byte[] buffer, int offset, int count, SocketFlags socketFlags)
 	{
 		if (this.channel == null)
 		{
 			throw new InvalidOperationException("Socket is not connected.");
 		}
-		return this.channel.c_HXB(buffer, offset, count);
+		return this.channel.Send(buffer, offset, count);
 	}
 
-	public IAsyncResult c_KXB(byte[] buffer, int offset, int count, SocketFlags socketFlags, AsyncCallback callback, object state)
+	public IAsyncResult BeginSend(byte[] buffer, int offset, int count, SocketFlags socketFlags, AsyncCallback callback, object state)
 	{
 		throw new NotSupportedException("The method or operation is not supported.");
 	}
 
-	public int c_MXB(IAsyncResult asyncResult)
+	public int EndSend(IAsyncResult asyncResult)
 	{
 		throw new NotSupportedException("The method or operation is not supported.");
 	}
 
-	public int c_LXB(byte[] buffer, int offset, int count, SocketFlags socketFlags)
+	public int Receive(byte[] buffer, int offset, int count, SocketFlags socketFlags)
 	{
 		if (this.channel == null)
 		{
 			throw new InvalidOperationException("Socket is not connected.");
 		}
-		return this.channel.c_LXB(buffer, offset, count);
+		return this.channel.Receive(buffer, offset, count);
 	}
 
-	public IAsyncResult c_NXB(byte[] buffer, int offset, int count, SocketFlags socketFlags, AsyncCallback callback, object state)
+	public IAsyncResult BeginReceive(byte[] buffer, int offset, int count, SocketFlags socketFlags, AsyncCallback callback, object state)
 	{
 		throw new NotSupportedException("The method or operation is not implemented.");
 	}
 
-	public int c_OXB(IAsyncResult asyncResult)
+	public int EndReceive(IAsyncResult asyncResult)
 	{
 		throw new NotSupportedException("The method or operation is not implemented.");
 	}
 
 	/// <summary>
-	/// Has no effect. Only c_AUB closes the channel.
+	/// Has no effect. Only Close closes the channel.
 	/// </summary>
-	public void c_PXB(SocketShutdown how)
+	public void Shutdown(SocketShutdown how)
 	{
 	}
 
-	public void c_AUB()
+	public void Close()
 	{
 		if (this.channel != null)
 		{
-			this.channel.c_AUB();
+			this.channel.Close();
 		}
 	}
 
 	/// <summary>
 	/// An exception returned as the result is rethrown as a new SshException. An SshException keeps
-	/// its Reason and Remote, any other gets c_GHA.ConnectionLost with Remote false, and the original becomes
-	/// the inner exception.
+	/// its Reason and Remote, any other gets DisconnectReason.ConnectionLost with Remote false, and
+	/// the original becomes the inner exception.
 	/// </summary>
 	private static object EndInvoke(object target, IAsyncResult asyncResult, MethodInfo method)
 	{
-		c_A result = asyncResult as c_A;
-		object returnValue = result.c_SBB(target, method);
+		AsyncMethodResult result = asyncResult as AsyncMethodResult;
+		object returnValue = result.End(target, method);
 		Exception exception = returnValue as Exception;
 		if (exception != null)
 		{
@@ -299,22 +300,22 @@ internal class c_YGA : c_Y
 			{
 				throw new SshException(sshException.Reason, sshException.Remote, exception.Message, exception);
 			}
-			throw new SshException(c_GHA.ConnectionLost, false, exception.Message, exception);
+			throw new SshException(DisconnectReason.ConnectionLost, false, exception.Message, exception);
 		}
 		return returnValue;
 	}
 
 	/// <summary>
-	/// Resolved once by name and parameter types, so public "c_TWB" methods with the (EndPoint)
+	/// Resolved once by name and parameter types, so public "Connect" methods with the (EndPoint)
 	/// and (string, int) signatures must keep existing.
 	/// </summary>
-	static c_YGA()
+	static ChannelSocket()
 	{
-		c_YGA.connectEndPointMethod = typeof(c_YGA).GetMethod("c_TWB", new Type[]
+		ChannelSocket.connectEndPointMethod = typeof(ChannelSocket).GetMethod("Connect", new Type[]
 		{
 			typeof(EndPoint)
 		});
-		c_YGA.connectHostMethod = typeof(c_YGA).GetMethod("c_TWB", new Type[]
+		ChannelSocket.connectHostMethod = typeof(ChannelSocket).GetMethod("Connect", new Type[]
 		{
 			typeof(string),
 			typeof(int)

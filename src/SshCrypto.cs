@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 /// Diffie-Hellman arithmetic and the creation of algorithms by name. Numbers are passed as mpint
 /// bytes (big-endian two's complement without the length), as they are hashed and sent.
 /// </summary>
-internal static class c_SD {
+internal static class SshCrypto {
     private static BigInteger ToInteger(byte[] mpint) {
         return new BigInteger(mpint, false, true);
     }
@@ -18,7 +18,7 @@ internal static class c_SD {
     /// <summary>
     /// Chooses a random private exponent x and computes the public value e = g^x mod p.
     /// </summary>
-    public static void c_E3C(byte[] generator, byte[] prime, out byte[] privateExponent, out byte[] publicValue) {
+    public static void CreateDhKeyPair(byte[] generator, byte[] prime, out byte[] privateExponent, out byte[] publicValue) {
         BigInteger p = ToInteger(prime);
         int length = Math.Min(64, prime.Length - 1);
         byte[] random = new byte[length];
@@ -35,14 +35,14 @@ internal static class c_SD {
     /// <summary>
     /// The shared secret K = f^x mod p.
     /// </summary>
-    public static byte[] c_L3C(byte[] prime, byte[] privateExponent, byte[] serverPublicValue) {
+    public static byte[] ComputeDhSharedSecret(byte[] prime, byte[] privateExponent, byte[] serverPublicValue) {
         return ToMpint(BigInteger.ModPow(ToInteger(serverPublicValue), ToInteger(privateExponent), ToInteger(prime)));
     }
 
     /// <summary>
     /// Creates the framework's algorithm of that name ("AES", "SHA1", "MD5"), or null.
     /// </summary>
-    public static object c_KMC(string name) {
+    public static object CreateAlgorithm(string name) {
         return CryptoConfig.CreateFromName(name);
     }
 
@@ -50,8 +50,8 @@ internal static class c_SD {
     /// Creates a symmetric algorithm by name; with fallback, AES falls back to the managed
     /// Rijndael where the framework has no AES provider.
     /// </summary>
-    public static SymmetricAlgorithm c_KMC(string name, bool fallback) {
-        SymmetricAlgorithm algorithm = c_KMC(name) as SymmetricAlgorithm;
+    public static SymmetricAlgorithm CreateAlgorithm(string name, bool fallback) {
+        SymmetricAlgorithm algorithm = CreateAlgorithm(name) as SymmetricAlgorithm;
         if (algorithm == null && fallback && name == "AES")
             algorithm = new RijndaelManaged();
         return algorithm;
@@ -61,13 +61,13 @@ internal static class c_SD {
 /// <summary>
 /// HMAC (RFC 2104) over a hash algorithm given by its type, with a 64-byte block.
 /// </summary>
-internal class c_ZD : KeyedHashAlgorithm {
+internal class HmacAlgorithm : KeyedHashAlgorithm {
     private const int BlockSize = 64;
     private readonly Type hashType;
     private HashAlgorithm inner;
     private bool started;
 
-    public c_ZD(Type hashType) {
+    public HmacAlgorithm(Type hashType) {
         this.hashType = hashType;
         inner = (HashAlgorithm)Activator.CreateInstance(hashType);
         HashSizeValue = inner.HashSize;
@@ -121,7 +121,7 @@ internal class c_ZD : KeyedHashAlgorithm {
 /// <summary>
 /// RSA signatures with PKCS#1 v1.5 padding.
 /// </summary>
-internal class c_KE {
+internal class RsaSigner {
     private readonly RSA rsa = RSA.Create();
 
     public void ImportParameters(RSAParameters parameters) {
@@ -137,14 +137,14 @@ internal class c_KE {
     /// <summary>
     /// Signs a hash that was already computed with the named algorithm.
     /// </summary>
-    public byte[] c_OHC(byte[] hash, string hashName) {
+    public byte[] SignHash(byte[] hash, string hashName) {
         return rsa.SignHash(hash, new HashAlgorithmName(hashName), RSASignaturePadding.Pkcs1);
     }
 
     /// <summary>
     /// Hashes data with the given SHA-1 instance and checks the signature against that hash.
     /// </summary>
-    public bool c_B5C(byte[] data, HashAlgorithm hash, byte[] signature) {
+    public bool VerifyData(byte[] data, HashAlgorithm hash, byte[] signature) {
         return rsa.VerifyHash(hash.ComputeHash(data), signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
     }
 }
@@ -152,18 +152,18 @@ internal class c_KE {
 /// <summary>
 /// DSA signatures as the 40-byte r || s that ssh-dss uses.
 /// </summary>
-internal class c_WD {
+internal class DsaSigner {
     private readonly DSA dsa = DSA.Create();
 
     public void ImportParameters(DSAParameters parameters) {
         dsa.ImportParameters(parameters);
     }
 
-    public byte[] c_OHC(byte[] hash) {
+    public byte[] SignHash(byte[] hash) {
         return dsa.CreateSignature(hash);
     }
 
-    public bool c_B5C(byte[] data, HashAlgorithm hash, byte[] signature) {
+    public bool VerifyData(byte[] data, HashAlgorithm hash, byte[] signature) {
         return dsa.VerifySignature(hash.ComputeHash(data), signature);
     }
 }
