@@ -13,7 +13,7 @@ using ComponentPro.Net;
 /// </summary>
 internal class UserAuthRequestMessage : SshMessage {
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)50);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_USERAUTH_REQUEST);
         SshMessage.Write(writer, userName);
         SshMessage.Write(writer, serviceName);
         SshMessage.Write(writer, methodName);
@@ -107,7 +107,7 @@ internal class UserAuthRequestMessage : SshMessage {
         // server's signature check fails.
         var signedDataWriter = new PacketWriter(System.Text.Encoding.ASCII);
         SshMessage.Write(signedDataWriter, sessionId, false);
-        SshMessage.Write(signedDataWriter, (byte)50);
+        SshMessage.Write(signedDataWriter, (byte)SshMessageType.SSH_MSG_USERAUTH_REQUEST);
         SshMessage.Write(signedDataWriter, this.userName);
         SshMessage.Write(signedDataWriter, this.serviceName);
         SshMessage.Write(signedDataWriter, this.methodName);
@@ -142,7 +142,7 @@ internal class UserAuthBannerMessage : SshMessage {
         var reader = new PacketReader(data, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 53)
+        if (messageType != (byte)SshMessageType.SSH_MSG_USERAUTH_BANNER)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         var text = reader.ReadString();
@@ -202,7 +202,7 @@ internal class UserAuthInfoRequestMessage : SshMessage {
         var reader = new PacketReader(data, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 60)
+        if (messageType != (byte)SshMessageType.SSH_MSG_USERAUTH_INFO_REQUEST)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.name = reader.ReadString();
@@ -228,7 +228,7 @@ internal class UserAuthInfoResponseMessage : SshMessage {
     private readonly string[] responses;
 
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)61);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_USERAUTH_INFO_RESPONSE);
         // Responses must be given in the same order as the prompts they answer.
         SshMessage.Write(writer, (uint)this.responses.Length);
         for (var i = 0; i < this.responses.Length; i++)
@@ -256,7 +256,7 @@ internal class GssapiResponseMessage : SshMessage {
         var reader = new PacketReader(data, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 60)
+        if (messageType != (byte)SshMessageType.SSH_MSG_USERAUTH_GSSAPI_RESPONSE)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         var oidData = reader.ReadBlob();
@@ -271,7 +271,7 @@ internal class GssapiTokenMessage : SshMessage {
     /// Type 61 is shared with the keyboard-interactive info response.
     /// </summary>
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)61);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_USERAUTH_GSSAPI_TOKEN);
         SshMessage.Write(writer, token, false);
     }
 
@@ -289,7 +289,7 @@ internal class GssapiTokenMessage : SshMessage {
         var reader = new PacketReader(data, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 61)
+        if (messageType != (byte)SshMessageType.SSH_MSG_USERAUTH_GSSAPI_TOKEN)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.token = reader.ReadBlob();
@@ -300,7 +300,7 @@ internal class GssapiMicMessage : SshMessage {
     private readonly byte[] mic;
 
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)66);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_USERAUTH_GSSAPI_MIC);
         SshMessage.Write(writer, mic, false);
     }
 
@@ -325,7 +325,7 @@ internal class RequestSuccessMessage : SshMessage {
     }
 
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)81);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_REQUEST_SUCCESS);
         SshMessage.Write(writer, this.data);
     }
 
@@ -338,7 +338,7 @@ internal class RequestSuccessMessage : SshMessage {
         var reader = new PacketReader(buffer, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 81)
+        if (messageType != (byte)SshMessageType.SSH_MSG_REQUEST_SUCCESS)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         switch (requestType) {
@@ -360,14 +360,14 @@ internal class RequestSuccessMessage : SshMessage {
 
 internal class RequestFailureMessage : SshMessage {
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)82);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_REQUEST_FAILURE);
     }
 
     public RequestFailureMessage(byte[] data, int offset, int count, Encoding encoding) {
         var reader = new PacketReader(data, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 82)
+        if (messageType != (byte)SshMessageType.SSH_MSG_REQUEST_FAILURE)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
     }
 
@@ -417,7 +417,7 @@ internal class ChannelOpenMessage : SshMessage {
     }
 
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)90);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_CHANNEL_OPEN);
         SshMessage.Write(writer, this.channelType);
         SshMessage.Write(writer, this.senderChannel);
         SshMessage.Write(writer, this.initialWindowSize);
@@ -429,7 +429,7 @@ internal class ChannelOpenMessage : SshMessage {
         var reader = new PacketReader(buffer, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 90)
+        if (messageType != (byte)SshMessageType.SSH_MSG_CHANNEL_OPEN)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.channelType = reader.ReadString();
@@ -500,7 +500,7 @@ internal class ChannelOpenFailureMessage : SshMessage {
     private readonly string language;
 
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)92);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_CHANNEL_OPEN_FAILURE);
         SshMessage.Write(writer, recipientChannel);
         SshMessage.Write(writer, reasonCode);
         SshMessage.Write(writer, description);
@@ -539,7 +539,7 @@ internal class ChannelOpenFailureMessage : SshMessage {
         var reader = new PacketReader(data, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 92)
+        if (messageType != (byte)SshMessageType.SSH_MSG_CHANNEL_OPEN_FAILURE)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
@@ -582,7 +582,7 @@ internal class ChannelOpenConfirmationMessage : SshMessage {
     }
 
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)91);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_CHANNEL_OPEN_CONFIRMATION);
         SshMessage.Write(writer, recipientChannel);
         SshMessage.Write(writer, senderChannel);
         SshMessage.Write(writer, initialWindowSize);
@@ -593,7 +593,7 @@ internal class ChannelOpenConfirmationMessage : SshMessage {
         var reader = new PacketReader(data, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 91)
+        if (messageType != (byte)SshMessageType.SSH_MSG_CHANNEL_OPEN_CONFIRMATION)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
@@ -628,7 +628,7 @@ internal class ChannelWindowAdjustMessage : SshMessage {
     }
 
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)93);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_CHANNEL_WINDOW_ADJUST);
         SshMessage.Write(writer, recipientChannel);
         SshMessage.Write(writer, bytesToAdd);
     }
@@ -642,7 +642,7 @@ internal class ChannelWindowAdjustMessage : SshMessage {
         var reader = new PacketReader(data, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 93)
+        if (messageType != (byte)SshMessageType.SSH_MSG_CHANNEL_WINDOW_ADJUST)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
@@ -701,7 +701,7 @@ internal class ChannelDataMessage : SshMessage {
     private readonly int count;
 
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)94);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_CHANNEL_DATA);
         SshMessage.Write(writer, recipientChannel);
         SshMessage.Write(writer, buffer, offset, count, false);
     }
@@ -739,7 +739,7 @@ internal class ChannelDataMessage : SshMessage {
         var reader = new PacketReader(data, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 94)
+        if (messageType != (byte)SshMessageType.SSH_MSG_CHANNEL_DATA)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
@@ -769,7 +769,7 @@ internal class ChannelExtendedDataMessage : SshMessage {
         var reader = new PacketReader(buffer, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 95)
+        if (messageType != (byte)SshMessageType.SSH_MSG_CHANNEL_EXTENDED_DATA)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();
@@ -808,7 +808,7 @@ internal class ChannelRequestMessage : SshMessage {
     }
 
     public override void Write(PacketWriter writer) {
-        SshMessage.Write(writer, (byte)98);
+        SshMessage.Write(writer, (byte)SshMessageType.SSH_MSG_CHANNEL_REQUEST);
         SshMessage.Write(writer, recipientChannel);
         SshMessage.Write(writer, requestType);
         SshMessage.Write(writer, wantReply);
@@ -826,7 +826,7 @@ internal class ChannelRequestMessage : SshMessage {
         var reader = new PacketReader(buffer, offset, count, encoding);
 
         byte messageType = reader.ReadByte();
-        if (messageType != 98)
+        if (messageType != (byte)SshMessageType.SSH_MSG_CHANNEL_REQUEST)
             throw new ComponentPro.Net.SshException(DisconnectReason.ProtocolError, string.Format("Unexpected packet {0}.", messageType));
 
         this.recipientChannel = reader.ReadUInt32();

@@ -383,7 +383,7 @@ namespace ComponentPro.Net.SecureShell {
             // CTOR
         }
 
-        public SshSession( Socket socket) : this((ISocket) new TcpSocket( socket)) {
+        public SshSession( Socket socket) : this(new TcpSocket( socket)) {
             // CTOR
         }
 
@@ -608,7 +608,7 @@ namespace ComponentPro.Net.SecureShell {
                 uint uCode;
                 string sMessage;
                 if (error != null) {
-                    uCode = 2;
+                    uCode = (uint) DisconnectReason.ProtocolError;
                     SshException aE = error as SshException;
                     if (aE != null) {
                         if (!aE.SendDisconnect) {
@@ -624,7 +624,7 @@ namespace ComponentPro.Net.SecureShell {
                         sMessage = "Internal error.";
                     }
                 } else {
-                    uCode = 11;
+                    uCode = (uint) DisconnectReason.ByApplication;
                     sMessage = "Session closed.";
                 }
                 if (!bRemote) {
@@ -782,7 +782,7 @@ namespace ComponentPro.Net.SecureShell {
             } else if (uCode < 50) {
                 DispatchTransportPacket( data, offset, count); //transport layer
             } else if (uCode < 80) { //authentication
-                if (uCode == 50) {
+                if (uCode == (byte) SshMessageType.SSH_MSG_USERAUTH_REQUEST) {
                     //not implemented
                     UnimplementedMessage aFl = new UnimplementedMessage(_inbound.SequenceNumber);
                     SendMessage( aFl, true);
@@ -876,7 +876,7 @@ namespace ComponentPro.Net.SecureShell {
                         break;
                 }
             } else if (uCode < 128) { //channel server
-                if (uCode == 90) {
+                if (uCode == (byte) SshMessageType.SSH_MSG_CHANNEL_OPEN) {
                     ChannelOpenMessage aAr = new ChannelOpenMessage( data, offset, count, _encoding);
 
                     // connection request
@@ -1280,7 +1280,7 @@ namespace ComponentPro.Net.SecureShell {
                 throw;
             }
 
-            PerformKeyExchange((byte[]) null, true);
+            PerformKeyExchange(null, true);
         } //ExchangeIdentification
 
         /// <summary>
@@ -1483,7 +1483,7 @@ namespace ComponentPro.Net.SecureShell {
                 if (bBegin) {
                     ExchangeIdentification();
                 } else {
-                    PerformKeyExchange((byte[]) null, false);
+                    PerformKeyExchange(null, false);
                 }
             } catch (Exception e) {
                 TraceError(e);
@@ -2299,11 +2299,8 @@ namespace ComponentPro.Net.SecureShell {
         }
 
         public void KeepAlive() {
-            // build packet
-            IgnoreMessage aPac = new IgnoreMessage((byte[]) null);
-
             // send keep-alive message
-            SendMessage( aPac, true);
+            SendMessage( new IgnoreMessage( null), true);
         } //KeepAlive
 
         #endregion
