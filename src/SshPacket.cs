@@ -331,7 +331,7 @@ internal class RequestSuccessMessage : SshMessage {
 
     /// <summary>
     /// The reply does not say which request it answers, so the caller supplies requestType to
-    /// decide the payload shape. Only B carries a value (one uint); unknown types throw
+    /// decide the payload shape. Only ForwardAnyPort carries a value (one uint); unknown types throw
     /// NotSupportedException.
     /// </summary>
     public RequestSuccessMessage(byte[] buffer, int offset, int count, Encoding encoding, GlobalRequestType requestType) {
